@@ -1,0 +1,9 @@
+namespace AutoUpdate.Enumerations
+{
+    public enum InstallTypeEnum
+    {
+        InstallOrUpdate,
+        Install,
+        Update
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Diagnostics;
+
+namespace AutoUpdate
+{
+    public static class ExecuteProcess
+    {
+        public static int StartProcess(string cmd,string commandLineArgs="")
+        {
+            int exitCode = Constants.ERROR_INVALID_COMMAND;
+            try
+            {
+                    var processInfo = new ProcessStartInfo(cmd, commandLineArgs)
+                    {
+                        UseShellExecute = false,
+                        CreateNoWindow = true,
+                        WindowStyle = ProcessWindowStyle.Hidden
+                    };
+
+                    Process process = Process.Start(processInfo);
+                    process.WaitForExit();
+
+                    exitCode = process.ExitCode;
+                 
+            }
+            catch (Exception)
+            {
+                exitCode = Constants.ERROR_INVALID_COMMAND;
+            }
+            return exitCode;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AutoUpdate
+{
+    public class UpdateApplicationEventArgs : InfoEventArgs
+    {
+        public UpdateApplicationEventArgs(string message) : base(message)
+        {
+        }
+    }
+}

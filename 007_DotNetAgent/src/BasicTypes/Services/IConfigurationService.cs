@@ -1,0 +1,12 @@
+namespace DotNetAgent.BasicTypes.Services
+{
+    /// <summary>
+    /// Service that reloads configuration.
+    /// </summary>
+    public interface IConfigurationService :IService
+    {
+
+        void RefreshConfiguration();
+        
+    }
+}

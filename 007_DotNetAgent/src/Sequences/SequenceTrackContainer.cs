@@ -1,0 +1,11 @@
+namespace DotNetAgent.Sequences
+{
+    public class SequenceTrackContainer
+    {
+        public SequenceTrackContainer()
+        {
+
+        }
+        
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+using DotNetAgent.BasicTypes;
+using DotNetAgent.BasicTypes.Config;
+using DotNetAgent.BasicTypes.Protos;
+using DotNetAgent.BasicTypes.Sequences;
+using DotNetAgent.BasicTypes.Services;
+using DotNetAgent.BasicTypes.Thread;
+using DotNetAgent.DataCollection;
+using DotNetAgent.Util.Config;
+
+using Thread = System.Threading.Thread;
+using DotNetAgent.DataCollection.Timers;
+using DotNetAgent.Util.Sequences;
+using DotNetAgent.Util.Timers;
+using Timer = System.Threading.Timer;
+using DotNetAgent.Util.Thread;
+
+using WelreRel.DotNetAgent.Logging;
+
+namespace DotNetAgent.Services
+{
+    public class SequenceService : ISequenceService
+    {
+        private readonly IAgent dotNetAgent;
+        /// <summary>
+        /// Held weakly so queued sequences can still be collected; nothing in this class dequeues
+        /// or reads them.
+        /// </summary>
+        private Queue<WeakReference> sequenceCollector = new Queue<WeakReference>();
+
+        /// <summary>
+        /// Registers itself with the agent during construction, so the agent holds this instance
+        /// before the constructor returns.
+        /// </summary>
+        public SequenceService(IAgent agent)
+        {
+            DateTime start = DateTime.Now;
+
+            dotNetAgent = agent;
+
+            dotNetAgent.AddService(this);
+            DateTime end = DateTime.Now;
+            if (AgentLogger.Instance.Log.IsDebugEnabled)
+                AgentLogger.Instance.Log.DebugFormat("Time taken in SequenceService ctor {0}",
+                    (end - start).TotalMilliseconds);
+        }
+
+        public int Count { get; set; }
+        public bool IsAlive { get; set; }
+
+        /// <summary>
+        /// Start and Stop only log; Count and IsAlive are never changed here.
+        /// </summary>
+        public void Start(object agent)
+        {
+            if (AgentLogger.Instance.Log.IsDebugEnabled)
+                AgentLogger.Instance.Log.DebugFormat("SequenceService started");
+        }
+
+        public void Stop(object agent)
+        {
+            if (AgentLogger.Instance.Log.IsDebugEnabled)
+                AgentLogger.Instance.Log.DebugFormat("SequenceService stopped");
+        }
+
+        public void AddSequenceToMonitor(ISequence sequence)
+        {
+            sequenceCollector.Enqueue(new WeakReference(sequence));
+        }
+    }
+}

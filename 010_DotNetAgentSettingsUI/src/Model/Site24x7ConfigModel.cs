@@ -1,0 +1,36 @@
+using DotNetAgent.BasicTypes.Config;
+using DotNetAgent.Config;
+
+namespace DotNetAgent.SettingsUI.Model
+{
+    public class Site24x7ConfigModel : SubConfigModel, ISite24x7Config
+    {
+        public Site24x7ConfigModel(DotNetAgentConfig config) : base(config)
+        {
+            Initialize();
+        }
+
+        /// <summary>
+        /// Initialize the model from the collector information of the agent configuration.
+        /// </summary>
+        protected override void Initialize()
+        {
+            if (configModel != null)
+            {
+                // The explicit cast throws InvalidCastException if CollectorInfo does not
+                // implement ISite24x7Config. A null CollectorInfo makes the property access throw.
+                LicenseKey = ((ISite24x7Config)configModel.CollectorInfo).LicenseKey;
+                EncryptedLicenseKey = ((ISite24x7Config)configModel.CollectorInfo).EncryptedLicenseKey;
+            }
+        }
+
+        /// <summary>
+        /// CroppedLicenseKey is not filled by Initialize.
+        /// </summary>
+        public string LicenseKey { get; set; }
+
+        public string EncryptedLicenseKey { get; set; }
+
+        public string CroppedLicenseKey { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PerfMonitor
+{
+    /// <summary>
+    /// Exposes only a name for an attribute.
+    /// </summary>
+    public interface IAttribute
+    {
+        string Name { get; }
+    }
+}

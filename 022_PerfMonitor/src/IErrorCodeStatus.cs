@@ -1,0 +1,11 @@
+namespace PerfMonitor
+{
+    /// <summary>
+    /// Pairs a numeric error code with its message.
+    /// </summary>
+    internal interface IErrorCodeStatus
+    {
+        int ErrorCode { get; }
+        string Message { get; }
+    }
+}
