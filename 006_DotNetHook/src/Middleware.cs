@@ -61,11 +61,10 @@ namespace DotNetHook
 
                 if (!string.IsNullOrEmpty(s247Home))
                 {
-                    string agentLocation = Path.Combine(s247Home, "DotNetAgent.dll");
+                    string agentLocation = Path.Combine(s247Home, assemblyName + ".dll");
 
                     if (File.Exists(agentLocation))
                     {
-                        // This path always loads DotNetAgent.dll, whatever assemblyName asked for.
                         assembly = Assembly.LoadFrom(agentLocation);
                     }
                 }
