@@ -6,7 +6,6 @@ using HealthMonitor.TestAttributes;
 
 namespace HealthMonitor.TestBehaviourModel
 {
-    using Type = TypeAttribute;
     #region Match behaviour
 
     public class BaseMatchBehaviour : BasePresenceBehaviour, IMatchBehaviour

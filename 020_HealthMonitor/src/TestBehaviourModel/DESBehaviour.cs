@@ -7,7 +7,6 @@ using HealthMonitor.Constants;
 
 namespace HealthMonitor.TestBehaviourModel
 {
-    using Type = TypeAttribute;
     #region DES Encryption behaviour
 
     /// <summary>

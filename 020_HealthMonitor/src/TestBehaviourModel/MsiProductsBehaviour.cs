@@ -5,7 +5,6 @@ using HealthMonitor.Constants;
 
 namespace HealthMonitor.TestBehaviourModel
 {
-    using Type = TypeAttribute;
     #region Presence behaviour
 
     /// <summary>

@@ -5,7 +5,6 @@ using HealthMonitor.TestAttributes;
 
 namespace HealthMonitor.TestBehaviourModel
 {
-    using Type = TypeAttribute;
     #region Match behaviour
 
     /// <summary>

@@ -173,7 +173,7 @@ namespace HealthMonitor.TestCaseModel
                     // here.
                     if (this.status == null)
                     {
-                        this.status = output.TestError != null;
+                        this.status = output.TestError == null;
                     }
                     return output;
                 }

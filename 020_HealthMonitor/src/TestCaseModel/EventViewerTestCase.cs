@@ -16,7 +16,6 @@ using HealthMonitor.TestAttributes;
 
 namespace HealthMonitor.TestCaseModel
 {
-    using Type = TypeAttribute;
 
     #region Event Viewer Test Case
 

@@ -4,7 +4,6 @@ using HealthMonitor.Interfaces;
 using HealthMonitor.TestInputModel;
 using HealthMonitor.TestOutputModel;
 using System.IO;
-using HealthMonitor.Win32Enumerations;
 using HealthMonitor.Constants;
 using HealthMonitor.Exceptions;
 using HealthMonitor.TestBehaviourModel;
@@ -12,7 +11,6 @@ using HealthMonitor.TestAttributes;
 
 namespace HealthMonitor.TestCaseModel
 {
-    using Type = TypeAttribute;
 
     #region Gac Test case
 

@@ -1,4 +1,5 @@
 using HealthMonitor.Exceptions;
+using HealthMonitor.Interfaces;
 using HealthMonitor.TestAttributes;
 using HealthMonitor.TestBehaviourModel;
 using HealthMonitor.TestInputModel;

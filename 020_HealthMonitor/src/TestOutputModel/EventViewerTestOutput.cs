@@ -7,7 +7,6 @@ using HealthMonitor.TestAttributes;
 
 namespace HealthMonitor.TestOutputModel
 {
-    using Type = TypeAttribute;
 
     #region Event Viewer Test Case outuput
 

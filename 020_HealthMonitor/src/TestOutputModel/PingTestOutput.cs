@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 
 namespace HealthMonitor.TestOutputModel
 {
-    using Type = TypeAttribute;
 
     #region Ping test output
 

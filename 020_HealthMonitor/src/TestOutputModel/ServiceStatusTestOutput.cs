@@ -6,7 +6,6 @@ using HealthMonitor.Constants;
 
 namespace HealthMonitor.TestOutputModel
 {
-    using Type = TypeAttribute;
 
     #region Service Status Output
 
