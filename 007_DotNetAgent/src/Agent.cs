@@ -6,19 +6,14 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using DotNetAgent.ApiImpl;
-using DotNetAgent.Auto_Instrumentation;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.BasicTypes.CustomMonitor;
-using DotNetAgent.BasicTypes.Logging;
 using DotNetAgent.BasicTypes.Managers;
-using DotNetAgent.BasicTypes.MetricData;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Services;
 using DotNetAgent.Communication;
 using DotNetAgent.Config;
-using DotNetAgent.Logging;
 using DotNetAgent.Services;
 using DotNetAgent.Util;
 using DotNetAgent.Util.PerfMon;
@@ -39,7 +34,7 @@ namespace DotNetAgent
     /// Agent class is a singleton class. It is responsible for starting the required services for the agent
     /// and it also provides the api methods for the agent.
     /// </summary>
-    public class DotNetAgent : IAgent
+    public class Agent : IAgent
     {
         /// <summary>
         /// It has the instance of dotNetAgentManager class.
@@ -81,7 +76,7 @@ namespace DotNetAgent
         /// <summary>
         /// private constructor for the singleton class.
         /// </summary>
-        private DotNetAgent()
+        private Agent()
         {
         }
 
@@ -722,7 +717,7 @@ namespace DotNetAgent
                 {
                     AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.Log4Net);
 
-                    dotNetAgent = new DotNetAgent();
+                    dotNetAgent = new Agent();
                     IConfigurationManager configManager = new ConfigurationManager(AgentUtility.GetDotNetAgentPath());
                     dotNetAgent.Initialize(Guid.NewGuid(), configManager);
                     return dotNetAgent;

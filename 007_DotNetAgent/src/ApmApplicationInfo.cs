@@ -8,11 +8,6 @@ namespace DotNetAgent
     using DotNetAgent.Config;
     using DotNetAgent.BasicTypes.Communication;
     using System.Web;
-    using DotNetAgent.Diagnostics;
-    using DotNetAgent.Background;
-    using DotNetAgent.Background.Sampling;
-    using DotNetAgent.Background.Sampling.Java;
-    using DotNetAgent.Sampling.Sampling.Clr;
     using WelreRel.DotNetAgent.Logging;
     using DotNetAgent.Util;
     /// <summary>

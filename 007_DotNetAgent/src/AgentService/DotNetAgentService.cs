@@ -17,9 +17,8 @@ namespace DotNetAgent.AgentService
     using DotNetAgent.Config;
     using DotNetAgent.Util;
     using DotNetAgent.Metrics;
-    using DotNetAgent.JSONAdaptor;
+    using JSONAdaptor;
     using DotNetAgent.BasicTypes.Managers;
-    using PerfMonitor.Managers;
     using DotNetAgent.BasicTypes.Protocol;
 
     /// <summary>

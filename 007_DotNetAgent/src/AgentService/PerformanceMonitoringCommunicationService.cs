@@ -6,7 +6,6 @@ using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
 using System.Threading;
 using DotNetAgent.BasicTypes.Communication;
-using DotNetAgent.Communication.Http;
 
 
 namespace DotNetAgent.AgentService

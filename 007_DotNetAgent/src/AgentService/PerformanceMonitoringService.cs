@@ -4,8 +4,6 @@ using DotNetAgent.BasicTypes.Services;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.Config;
 using DotNetAgent.Util;
-using DotNetAgent.BasicTypes.Collectors;
-using DotNetAgent.BasicTypes.Collectors.Data;
 using JSONAdaptor;
 using PerfMonitor.Services;
 using System.Threading;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using DotNetAgent.BasicTypes;
-using DotNetAgent.BasicTypes.Perf;
 using DotNetAgent.BasicTypes.Services;
 using DotNetAgent.Util;
 using System.Threading;

@@ -16,7 +16,6 @@ using WelreRel.DotNetAgent.Logging;
 
 using System.Data;
 using DotNetAgent.Util;
-using DotNetAgent.AgentPerformanceMonitoring;
 
 namespace DotNetAgent.Communication
 {

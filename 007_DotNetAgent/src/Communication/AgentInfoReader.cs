@@ -1,4 +1,3 @@
-using DotNetAgent.Connection;
 using DotNetAgent.Util;
 using System;
 using System.Collections;

@@ -1,4 +1,3 @@
-using WelreRel.DotNetAgent.Configurator;
 using WelreRel.DotNetAgent.Logging;
 using System;
 using DotNetAgent.BasicTypes;

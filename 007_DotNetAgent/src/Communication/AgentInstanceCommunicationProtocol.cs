@@ -1,12 +1,9 @@
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.BasicTypes.Config.Rules;
 using DotNetAgent.BasicTypes.JSON;
 using DotNetAgent.BasicTypes.Protocol;
-using DotNetAgent.BasicTypes.Response;
 using DotNetAgent.Util;
 using WelreRel.DotNetAgent.BasicTypes.Logging;
-using WelreRel.DotNetAgent.Comm;
 using WelreRel.DotNetAgent.Logging;
 using System.Collections;
 using System.Collections.Generic;

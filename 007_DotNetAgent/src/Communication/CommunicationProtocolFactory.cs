@@ -1,10 +1,5 @@
-using WelreRel.DotNetAgent.Configurator;
 using WelreRel.DotNetAgent.Logging;
-using WelreRel.DotNetAgent.NetworkModule;
-using WelreRel.DotNetAgent.Serializer;
-using WelreRel.DotNetAgent.Common;
 
-using WelreRel.DotNetAgent.ThreadDump;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Services;

@@ -1,5 +1,4 @@
 using DotNetAgent.BasicTypes.Communication;
-using DotNetAgent.BasicTypes.Trace;
 
 namespace DotNetAgent.Communication
 {

@@ -1,7 +1,6 @@
 namespace DotNetAgent.Config {
   using DotNetAgent.Communication;
   using DotNetAgent.Util;
-  using DotNetAgent.Util.Logging;
   using System;
   using System.Collections.Generic;
   using System.Collections.Specialized;

@@ -8,7 +8,6 @@ using System.Security;
 using System.Runtime.CompilerServices;
 using DotNetAgent.Util;
 using WelreRel.DotNetAgent.Logging;
-using JSONAdaptor.Interface;
 using JSONAdaptor;
 
 namespace DotNetAgent.Instrumenter

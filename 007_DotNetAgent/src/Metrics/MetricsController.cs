@@ -1,6 +1,5 @@
 using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Metrics;
-using DotNetAgent.BasicTypes.Metrics.Stores;
 using DotNetAgent.Transactions;
 using DotNetAgent.BasicTypes.Config;
 

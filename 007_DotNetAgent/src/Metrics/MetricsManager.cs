@@ -7,12 +7,8 @@ using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Metrics;
 using DotNetAgent.BasicTypes.Protocol;
-using DotNetAgent.Communication.Protocol;
 using DotNetAgent.Metrics.MetricData;
-using DotNetAgent.Metrics.Reporting;
-using DotNetAgent.MonitoringConfig;
 using DotNetAgent.Util.PerfMon;
-using DotNetAgent.Util.Time;
 using WelreRel.DotNetAgent.Logging;
 
 namespace DotNetAgent.Metrics

@@ -10,9 +10,9 @@ namespace DotNetAgent.RealUserMonitoring
 
         public string GetScriptBlock()
         {
-            if (DotNetAgent.Instance != null)
+            if (Agent.Instance != null)
             {
-                return DotNetAgent.Instance.RealUserMonitorSnippet;
+                return Agent.Instance.RealUserMonitorSnippet;
             }
             return null;
         }

@@ -5,7 +5,6 @@ using DotNetAgent.BasicTypes.Metrics;
 using DotNetAgent.BasicTypes.Protocol;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
-using DotNetAgent.Instrumentation.BasicTypes;
 using DotNetAgent.Metrics;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.Exceptions;

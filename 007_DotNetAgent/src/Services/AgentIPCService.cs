@@ -7,16 +7,11 @@ using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Exceptions;
 using DotNetAgent.BasicTypes.Protocol;
 using DotNetAgent.BasicTypes.Services;
-using DotNetAgent.BasicTypes.Transactions;
-using DotNetAgent.BasicTypes.UrlPatterns;
-using DotNetAgent.BasicTypes.MethodInvocations;
-using DotNetAgent.Configuration;
 using WelreRel.DotNetAgent.Logging;
 
 using DotNetAgent.Communication;
 using DotNetAgent.Communication.Response;
 using System.Collections;
-using DotNetAgent.BasicTypes.Caller;
 
 
 namespace DotNetAgent.Services

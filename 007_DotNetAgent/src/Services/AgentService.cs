@@ -18,7 +18,6 @@ using DotNetAgent.Util.PerfMon;
 using DotNetAgent.BasicTypes.Exceptions;
 using System.Linq;
 using DotNetAgent.BasicTypes.Communication;
-using DotNetAgent.BasicTypes.Config.Logging;
 using DotNetAgent.Util;
 using DotNetAgent.BasicTypes.Managers;
 using System.Diagnostics;

@@ -2,20 +2,15 @@ using System;
 using System.Threading;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.BasicTypes.Config.Tracking;
 using DotNetAgent.BasicTypes.Listeners;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Services;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.Metrics;
 using DotNetAgent.Util;
-using DotNetAgent.Util.Call;
 using WelreRel.DotNetAgent.Logging;
-using DotNetAgent.BasicTypes.Managers.Cleanup;
 using DotNetAgent.Util.PerfMon;
 using DotNetAgent.BasicTypes.Communication;
-using DotNetAgent.BasicTypes.Automations;
-using DotNetAgent.Util.Automations;
 namespace DotNetAgent.Services
 {
     /// <summary>

@@ -4,19 +4,11 @@ using System.Threading;
 
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.BasicTypes.Protos;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Services;
-using DotNetAgent.BasicTypes.Thread;
-using DotNetAgent.DataCollection;
-using DotNetAgent.Util.Config;
 
 using Thread = System.Threading.Thread;
-using DotNetAgent.DataCollection.Timers;
-using DotNetAgent.Util.Sequences;
-using DotNetAgent.Util.Timers;
 using Timer = System.Threading.Timer;
-using DotNetAgent.Util.Thread;
 
 using WelreRel.DotNetAgent.Logging;
 

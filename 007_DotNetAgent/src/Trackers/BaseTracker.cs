@@ -11,7 +11,6 @@ using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Exceptions;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.AdditionalData;
-using DotNetAgent.Extensions.Extensions.Utils;
 using System.Collections.Concurrent;
 
 namespace DotNetAgent.Trackers

@@ -1,5 +1,4 @@
 using System.Web;
-using DotNetAgent.BasicTypes.Trackers.Connectors;
 using DotNetAgent.BasicTypes.Trackers;
 
 namespace DotNetAgent.Trackers

@@ -12,7 +12,6 @@ using DotNetAgent.BasicTypes.StackTraces;
 using DotNetAgent.Util.StackTraces;
 using DotNetAgent.BasicTypes.Trackers.Components;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.BasicTypes.Registries;
 using DotNetAgent.BasicTypes.AdditionalData;
 
 

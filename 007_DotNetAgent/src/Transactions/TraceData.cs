@@ -1,7 +1,6 @@
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Protocol;
-using DotNetAgent.BasicTypes.Protocol.Operations;
 using DotNetAgent.BasicTypes.JSON;
 
 namespace DotNetAgent.Transactions

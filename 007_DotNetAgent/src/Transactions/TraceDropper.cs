@@ -6,7 +6,6 @@ using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Protocol;
-using DotNetAgent.BasicTypes.Protocol.Operations;
 using DotNetAgent.BasicTypes.JSON;
 using DotNetAgent.BasicTypes.Config;
 namespace DotNetAgent.Transactions

@@ -1,12 +1,9 @@
 namespace DotNetAgent.Transactions
 {
     using BasicTypes.Config;
-    using BasicTypes.Messages;
-    using BasicTypes.Recorders;
     using BasicTypes.Sequences;
     using BasicTypes.Trackers;
     using BasicTypes.Trackers.Exceptions;
-    using BasicTypes.Method;
     using BasicTypes;    
     using System;
     using System.Collections.Generic;

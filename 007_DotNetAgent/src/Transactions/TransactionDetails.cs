@@ -4,7 +4,6 @@ namespace DotNetAgent.Transactions
     using BasicTypes.Sequences;
     using BasicTypes.Trackers;
     using BasicTypes.Protocol;
-    using BasicTypes.Recorders;
     using BasicTypes.Http;
     using BasicTypes.Config;
     using BasicTypes.JSON;

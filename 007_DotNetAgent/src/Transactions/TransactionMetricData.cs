@@ -1,4 +1,3 @@
-using DotNetAgent.Agents.Util;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Sequences;

@@ -1,4 +1,3 @@
-using DotNetAgent.AgentUtil.Config;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Http;

@@ -8,7 +8,6 @@ using AutoUpdate.Enumerations;
 using WelreRel.DotNetAgent.Logging;
 
 using DotNetAgent.Util;
-using AutoUpdate.Util;
 using System.Diagnostics;
 
 namespace DotNetAgent.Updater

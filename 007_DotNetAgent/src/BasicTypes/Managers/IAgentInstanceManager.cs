@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.BasicTypes.Monitoring;
 using DotNetAgent.BasicTypes.Services;
 
 namespace DotNetAgent.BasicTypes.Managers

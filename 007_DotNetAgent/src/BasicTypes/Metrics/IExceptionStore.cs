@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using DotNetAgent.BasicTypes.Exceptions;
 using DotNetAgent.BasicTypes.JSON;
-using DotNetAgent.BasicTypes.Monitoring.Exceptions;
 using DotNetAgent.BasicTypes.Trackers.Exceptions;
 
 namespace DotNetAgent.BasicTypes.Metrics

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using DotNetAgent.BasicTypes.Monitoring.Metrics;
 
 namespace DotNetAgent.BasicTypes.Metrics
 {    

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Exceptions;
 using DotNetAgent.BasicTypes.Http;
-using DotNetAgent.BasicTypes.Monitoring.Configuration.Options.TransactionTracer;
 using DotNetAgent.BasicTypes.Trackers;
 using System.Xml.Serialization;
 

@@ -1,6 +1,5 @@
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Managers;
-using DotNetAgent.BasicTypes.Monitoring.Configuration.Options.TransactionTracer;
 using DotNetAgent.BasicTypes.Sequences;
 
 namespace DotNetAgent.BasicTypes.Services

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Linq;
 using DotNetAgent.BasicTypes.Protocol;
 using DotNetAgent.BasicTypes.Communication;
-using DotNetAgent.Communication.Config;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Exceptions;
 namespace DotNetAgent.Communication.Response

@@ -2,7 +2,6 @@ using WelreRel.DotNetAgent.Logging;
 using System;
 using System.Collections;
 using System.Linq;
-using DotNetAgent.Communication.Config;
 using DotNetAgent.BasicTypes.Protocol;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using DotNetAgent.BasicTypes.Protocol;
 using DotNetAgent.BasicTypes.Communication;
-using DotNetAgent.Communication.Config;
 using DotNetAgent.BasicTypes.Config;
 namespace DotNetAgent.Communication.Response
 {

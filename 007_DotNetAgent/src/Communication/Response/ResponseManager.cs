@@ -5,7 +5,6 @@ namespace DotNetAgent.Communication.Response
 	using System.Collections.Generic;
 
 	using DotNetAgent.BasicTypes;
-    using DotNetAgent.Communication.Protocol;
     using DotNetAgent.BasicTypes.Config;
     using DotNetAgent.BasicTypes.Communication;
     using DotNetAgent.BasicTypes.Protocol;

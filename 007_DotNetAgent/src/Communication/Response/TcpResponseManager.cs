@@ -4,7 +4,6 @@ namespace DotNetAgent.Communication.Response
 	using System.Collections;
 
 	using DotNetAgent.BasicTypes;
-    using DotNetAgent.Communication.Protocol;
     using DotNetAgent.BasicTypes.Communication;
     using DotNetAgent.BasicTypes.Protocol;
     using WelreRel.DotNetAgent.Logging;

@@ -1,5 +1,4 @@
 using DotNetAgent.BasicTypes.Metrics;
-using DotNetAgent.BasicTypes.Trackers.HttpError;
 using System;
 using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.BasicTypes.JSON;

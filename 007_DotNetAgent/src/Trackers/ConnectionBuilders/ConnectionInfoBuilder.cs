@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Reflection;
 #if !NET40
 using DotNetAgent.Trackers.http;
-using DotNetAgent.AgentExtensions.ToolBox;
 #endif
 
 namespace DotNetAgent.Trackers.ConnectionBuilders

@@ -1,5 +1,4 @@
 #if !NET40
-using DotNetAgent.Extensions.ToolBox;
 #endif
 using WelreRel.DotNetAgent.Logging;
 using System;

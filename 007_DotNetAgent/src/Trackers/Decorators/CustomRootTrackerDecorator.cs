@@ -4,12 +4,8 @@ using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.CountStore;
-using DotNetAgent.BasicTypes.Trackers.Metric;
-using DotNetAgent.BasicTypes.Trackers.StackTrace;
 using DotNetAgent.BasicTypes.Trackers.db;
-using DotNetAgent.BasicTypes.Trackers.Metric.Sql;
 
-using DotNetAgent.Util.Trackers;
 using WelreRel.DotNetAgent.Logging;
 
 

@@ -8,12 +8,10 @@ using AgentLogger = WelreRel.DotNetAgent.Logging.AgentLogger;
 
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.AdditionalData;
-using DotNetAgent.BasicTypes.AdditionalData.Trace;
 
 using JSONAdaptor;
 using System.Web;
 using DotNetAgent.BasicTypes.Config;
-using DotNetAgent.Extensions;
 using DotNetAgent.Util;
 using System.Linq;
 using System.Net.Http;

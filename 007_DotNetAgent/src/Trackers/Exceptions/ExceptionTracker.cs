@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DotNetAgent.BasicTypes;
-using DotNetAgent.BasicTypes.Category;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Exceptions;
 using DotNetAgent.BasicTypes.Managers;

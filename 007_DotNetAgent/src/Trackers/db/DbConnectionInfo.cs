@@ -4,7 +4,6 @@ using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.BasicTypes.Trackers;
 using System.Net;
 using System.Collections.Specialized;
-using DotNetAgent.BasicTypes.Protocol.json;
 
 namespace DotNetAgent.Trackers.db
 {

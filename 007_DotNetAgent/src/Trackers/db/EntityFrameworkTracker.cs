@@ -2,7 +2,6 @@ using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
-using DotNetAgent.BasicTypes.Utils;
 
 namespace DotNetAgent.Trackers.db
 {

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using DotNetAgent.Util;
-using DotNetAgent.Util.Type;
 using AutoUpdate;
 using System.Security;
 

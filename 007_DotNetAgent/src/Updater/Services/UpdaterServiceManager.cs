@@ -7,7 +7,6 @@ using DotNetAgent.Util;
 using DotNetAgent.BasicTypes.Config;
 using WelreRel.DotNetAgent.Logging;
 
-using DotNetAgent.Extensions;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Services;
 

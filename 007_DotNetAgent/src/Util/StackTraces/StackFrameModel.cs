@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Security;
 using DotNetAgent.BasicTypes.StackTraces;
 using DotNetAgent.Util.SystemExtensions;
-using DotNetAgent.Extensions;
 using WelreRel.DotNetAgent.Logging;
 
 namespace DotNetAgent.Util.StackTraces

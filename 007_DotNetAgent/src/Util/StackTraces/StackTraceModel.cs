@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using DotNetAgent.BasicTypes.StackTraces;
 using System.Security;
-using WelreRel.DotNetAgent.Instrumentation;
-using DotNetAgent.Extensions;
 using WelreRel.DotNetAgent.Logging;
 
 namespace DotNetAgent.Util.StackTraces

@@ -9,14 +9,12 @@ using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Exceptions;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
-using DotNetAgent.Exceptions;
 using DotNetAgent.Instrumenter.Factories;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
 using DotNetAgent.Trackers.Exceptions;
 using DotNetAgent.Transactions;
 using DotNetAgent.Util;
-using DotNetAgent.AgentService.Monitoring;
 
 namespace DotNetAgent.Instrumenter.Factories.Custom
 {

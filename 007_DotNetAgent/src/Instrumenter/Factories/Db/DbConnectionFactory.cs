@@ -14,7 +14,6 @@ using DotNetAgent.Transactions;
 using DotNetAgent.Util;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
-using DotNetAgent.Util.Db;
 
 namespace DotNetAgent.Instrumenter.Factories.Db
 {

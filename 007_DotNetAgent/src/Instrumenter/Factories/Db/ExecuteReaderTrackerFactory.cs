@@ -23,15 +23,15 @@ namespace DotNetAgent.Instrumenter.Factories.Db
 		{
 			try
 			{
-				if (!DotNetAgent.Instance.IsAgentEnabled)
+				if (!Agent.Instance.IsAgentEnabled)
 					return;
-				if (!DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CanCaptureSql)
+				if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CanCaptureSql)
 					return;
 
 				// With no current sequence, the call is recorded only when background transactions
 				// are enabled; otherwise it is skipped with a debug note.
 				ISequence seq = Sequence.CurrentSequence;
-				if (seq == null && !DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IBackgroundTransactionConfig>().BackgroundTransaction)
+				if (seq == null && !Agent.Instance.ConfigManager.GetCurrentConfig<IBackgroundTransactionConfig>().BackgroundTransaction)
 				{
 					AgentLogger.Instance.Log.Debug("Enable background transaction to view this db transaction.");
 					return;
@@ -55,14 +55,14 @@ namespace DotNetAgent.Instrumenter.Factories.Db
 					IDbCommandTracker commandTracker = null;
 					if (jps.ThisObject is IDbCommand)
 						commandTracker = new DbCommandTracker(seq, jps, null,
-														DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().SqlTraceT,
-														DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CanCaptureSql,
-														DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TransactionTraceSqlParameterize);
+														Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().SqlTraceT,
+														Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CanCaptureSql,
+														Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TransactionTraceSqlParameterize);
 					else if (jps.ThisObject is IDbDataAdapter)
 						commandTracker = new DataAdapterDbTracker(seq, jps, null,
-														DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().SqlTraceT,
-														DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CanCaptureSql,
-														DotNetAgent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TransactionTraceSqlParameterize);
+														Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().SqlTraceT,
+														Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CanCaptureSql,
+														Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TransactionTraceSqlParameterize);
 
 					if (commandTracker == null)
 					{
@@ -71,10 +71,10 @@ namespace DotNetAgent.Instrumenter.Factories.Db
 					}
 					// The trackerAdded flag is passed so the sequence knows it was opened by this
 					// tracker.
-					seq.StartTracker(commandTracker, DotNetAgent.Instance.AgentManager.TrackerFactory, DotNetAgent.Instance, trackerAdded);
+					seq.StartTracker(commandTracker, Agent.Instance.AgentManager.TrackerFactory, Agent.Instance, trackerAdded);
 					// A sequence created here is released at once when the configuration says to
 					// drop it, so it does not linger on the thread.
-					if (trackerAdded && seq.DropSequence(DotNetAgent.Instance.ConfigManager))
+					if (trackerAdded && seq.DropSequence(Agent.Instance.ConfigManager))
 					{
 						AgentLogger.Instance.Log.Debug("Sequence dropped..!");
 						seq.Release();
@@ -102,7 +102,7 @@ namespace DotNetAgent.Instrumenter.Factories.Db
 			{
 				ISequence seq = Sequence.CurrentSequence;
 				if (seq != null)
-					seq.FinishTracker(seq.TrackerAtStart, DotNetAgent.Instance);
+					seq.FinishTracker(seq.TrackerAtStart, Agent.Instance);
 			}
 			catch (Exception ex)
 			{

@@ -12,7 +12,6 @@ using DotNetAgent.BasicTypes.Trackers.db;
 using DotNetAgent.BasicTypes.Sequences;
 
 
-using DotNetAgent.Logging;
 using DotNetAgent.Transactions;
 
 namespace DotNetAgent.Instrumenter.Factories.Db

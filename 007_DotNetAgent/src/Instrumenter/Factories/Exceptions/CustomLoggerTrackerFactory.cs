@@ -9,8 +9,6 @@ using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.db;
 using DotNetAgent.BasicTypes.Sequences;
-using DotNetAgent.Logging;
-using DotNetAgent.Extensions;
 using DotNetAgent.BasicTypes.StackTraces;
 using DotNetAgent.Transactions;
 using DotNetAgent.Trackers;

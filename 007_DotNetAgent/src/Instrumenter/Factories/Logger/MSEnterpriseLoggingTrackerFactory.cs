@@ -8,7 +8,6 @@ using DotNetAgent.Util.Exceptions;
 using WelreRel.DotNetAgent.Logging;
 using System.Reflection;
 using System.Collections.Concurrent;
-using DotNetAgent.Util.MiscUtils;
 
 namespace DotNetAgent.Instrumenter.Factories.Logger
 {

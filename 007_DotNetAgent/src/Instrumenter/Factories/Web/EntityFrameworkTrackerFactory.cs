@@ -5,7 +5,6 @@ using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.http;
-using DotNetAgent.BasicTypes.Trackers.DAO;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.Transactions;
@@ -13,7 +12,6 @@ using DotNetAgent.Util;
 using DotNetAgent.Trackers.http;
 using DotNetAgent.Trackers.db;
 using DotNetAgent.Trackers.ConnectionBuilders;
-using DotNetAgent.Instrumenter.Util;
 
 
 namespace DotNetAgent.Instrumenter.Factories.Web

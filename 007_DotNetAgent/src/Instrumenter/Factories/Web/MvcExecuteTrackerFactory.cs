@@ -13,7 +13,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using DotNetAgent.Trackers.ConnectionBuilders;
 using DotNetAgent.Util;
-using DotNetAgent.Instrumenter.Util;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
 

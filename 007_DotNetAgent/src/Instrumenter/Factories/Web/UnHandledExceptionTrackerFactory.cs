@@ -17,12 +17,12 @@ namespace DotNetAgent.Instrumenter.Factories.Web
         {
             try
             {
-                if (!DotNetAgent.Instance.IsAgentEnabled)
+                if (!Agent.Instance.IsAgentEnabled)
                     return;
 
                 // Besides the enabled flag, the agent manager must exist because its tracker
                 // factory is used below.
-                if (DotNetAgent.Instance.AgentManager == null)
+                if (Agent.Instance.AgentManager == null)
                     return;
 
                 if (exception == null)
@@ -49,7 +49,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web
                 var exceptionModel = new ExceptionModel(exception, true);
 
                 var exceptionTracker = new ExceptionTracker(sequence, new JointPointSignature((object)exceptionClass, exceptionOrigin, exceptionClass),null, exceptionModel);
-                sequence.StartTracker(exceptionTracker, DotNetAgent.Instance.AgentManager.TrackerFactory, DotNetAgent.Instance,false);
+                sequence.StartTracker(exceptionTracker, Agent.Instance.AgentManager.TrackerFactory, Agent.Instance,false);
                 // Prefers whatever exception the started tracker now holds, falling back to a
                 // fresh model of the caught exception.
                 IException ex = (sequence.CurrentTracker.Exception) ?? new ExceptionModel(exception, true);
@@ -66,7 +66,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web
                 }
                 // Ends the whole request trace as failed from the current tracker, not only the
                 // exception tracker.
-                sequence.ErroredFinshSequence(sequence.CurrentTracker, DotNetAgent.Instance, ex);
+                sequence.ErroredFinshSequence(sequence.CurrentTracker, Agent.Instance, ex);
             }
             catch(Exception ex)
             {

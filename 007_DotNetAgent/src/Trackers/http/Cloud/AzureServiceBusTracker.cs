@@ -6,7 +6,6 @@ using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.http;
-using DotNetAgent.BasicTypes.Web;
 using WelreRel.DotNetAgent.Logging;
 using Timer = DotNetAgent.BasicTypes.Timer;
 using DotNetAgent.Trackers.http.External;

@@ -4,7 +4,6 @@ using DotNetAgent.BasicTypes.AdditionalData;
 using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
-using DotNetAgent.Interfaces;
 using WelreRel.DotNetAgent.Logging;
 using Wintellect.PowerCollections;
 using Timer = DotNetAgent.BasicTypes.Timer;

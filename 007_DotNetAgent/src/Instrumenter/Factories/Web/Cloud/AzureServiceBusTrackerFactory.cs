@@ -4,7 +4,6 @@ using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.Instrumenter.Factories;
 using DotNetAgent.Transactions;
-using DotNetAgent.Util.MiscUtils;
 using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.Trackers.ConnectionBuilders;

@@ -14,7 +14,6 @@ using DotNetAgent.Transactions;
 using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.Util.Exceptions;
 using DotNetAgent.Trackers.Exceptions;
-using Instrumenter.Configurations;
 using DotNetAgent.Trackers.ConnectionBuilders;
 
 namespace DotNetAgent.Instrumenter.Factories.Web.ExceptionFactory

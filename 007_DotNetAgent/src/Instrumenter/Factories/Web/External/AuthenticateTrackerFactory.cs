@@ -1,7 +1,6 @@
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
-using DotNetAgent.BasicTypes.Transactions;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
 using DotNetAgent.Trackers.http.External;

@@ -5,7 +5,6 @@ using DotNetAgent.Trackers;
 using DotNetAgent.Transactions;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
-using DotNetAgent.BasicTypes.Collections;
 using DotNetAgent.BasicTypes;
 using System.ServiceModel;
 using WelreRel.DotNetAgent.Logging;
