@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+using HealthMonitor.Interfaces;
+using HealthMonitor.TestCaseModel;
+using HealthMonitor.TestInputModel;
+using HealthMonitor.Util;
+using Xunit;
+
+namespace HealthMonitor.Tests
+{
+    public class RuleTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "hm-rules-" + Guid.NewGuid().ToString("N"));
+
+        public RuleTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private List<ITestCase> Read(string testCases)
+        {
+            var file = Path.Combine(dir, "cases.xml");
+            File.WriteAllText(file, "<TestCases><TestCaseBehaviours/>" + testCases + "</TestCases>");
+            return new XmlParser().Read(file);
+        }
+
+        [Fact]
+        public void TestSetsStatusFromWhetherTheCheckRanWithoutError()
+        {
+            var env = new EnvironmentSettingsTestCase("env");
+            env.Test(new EnvironmentSettingsTestInput("path", "PATH", ""));
+            Assert.True(env.Status);
+
+            var service = new ServiceStatusTestCase("service");
+            var output = service.Test(new ServiceStatusTestInput("none", "no-such-service", "Running"));
+            Assert.NotNull(output.TestError);
+            Assert.False(service.Status);
+        }
+
+        [Fact]
+        public void CaseForAnotherPlatformIsNotExecuted()
+        {
+            var testCase = new EnvironmentSettingsTestCase("other platform") { TargetPlatform = IntPtr.Size == 8 ? "x86" : "x64" };
+            testCase.SetTestInputs(new EnvironmentSettingsTestInput("path", "PATH", ""));
+            testCase.Execute();
+
+            Assert.Null(testCase.Status);
+            var results = XElement.Parse(new XmlParser().Write(new List<ITestCase> { testCase }));
+            Assert.Equal("1", (string)results.Attribute("NotExecuted"));
+            Assert.Equal("NA", (string)results.Element("TestCase").Attribute("Status"));
+        }
+
+        [Fact]
+        public void TypeKeysChooseTheClassesAndInputsOfAnotherKindAreDropped()
+        {
+            var cases = Read("<TestCase Type=\"Process\" Name=\"p\"><Behaviours/>"
+                + "<TestCaseInput Type=\"Ping\" Name=\"ping\"><parameter value=\"127.0.0.1\"/></TestCaseInput>"
+                + "<TestCaseInput Type=\"Environment\" Name=\"env\"><parameter value=\"PATH\"/><parameter value=\"x\"/></TestCaseInput></TestCase>");
+
+            var testCase = Assert.IsType<ProcessEnvironmentTestCase>(Assert.Single(cases));
+            Assert.IsType<EnvironmentSettingsTestInput>(Assert.Single(testCase.Inputs));
+        }
+
+        [Fact]
+        public void UnknownCaseTypeKeyFailsTheRead()
+        {
+            Assert.Null(Read("<TestCase Type=\"NoSuchKind\" Name=\"x\"><Behaviours/></TestCase>"));
+        }
+    }
+}
