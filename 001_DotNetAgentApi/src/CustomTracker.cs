@@ -159,10 +159,10 @@ namespace DotNetAgent.Api
 
             StackFrame topFrame = null;
 
-            // Walks from the outermost frame inward and keeps the first one whose assembly name
-            // has none of the listed markers; if every frame matches, the innermost frame is
+            // Walks from the innermost frame outward and keeps the first one whose assembly name
+            // has none of the listed markers; if every frame matches, the outermost frame is
             // returned.
-            for (int i = stackTrace.FrameCount - 1; i >= 0; i--)
+            for (int i = 0; i < stackTrace.FrameCount; i++)
             {
                 topFrame = stackTrace.GetFrame(i);
                 System.Reflection.MethodBase methodBase = topFrame.GetMethod();

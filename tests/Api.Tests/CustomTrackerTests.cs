@@ -1,5 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using DotNetAgent.Api;
 using Xunit;
 
@@ -7,20 +10,46 @@ namespace Api.Tests
 {
     public class CustomTrackerTests
     {
-        [Fact]
-        public void TrackerWritesStartAndStopLines()
+        private static string Capture(Action action)
         {
             var writer = new StringWriter();
             var listener = new TextWriterTraceListener(writer);
             Trace.Listeners.Add(listener);
             try
             {
-                using (new CustomTracker(typeof(CustomTrackerTests))) { }
+                action();
                 listener.Flush();
             }
             finally { Trace.Listeners.Remove(listener); }
-            Assert.Contains("\"ai\":\"start\"", writer.ToString());
-            Assert.Contains("\"ai\":\"stop\"", writer.ToString());
+            return writer.ToString();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SaveOrder()
+        {
+            using (new CustomTracker(typeof(CustomTrackerTests))) { }
+        }
+
+        [Fact]
+        public void TrackerWritesStartAndStopLinesNamingTheCallingMethod()
+        {
+            string text = Capture(SaveOrder);
+            Assert.Contains("{\"ai\":\"start\",\"this\":\"Api.Tests.CustomTrackerTests\",\"cn\":\"CustomTrackerTests\",\"mn\":\"SaveOrder\"}", text);
+            Assert.Matches("\\{\"ai\":\"stop\",\"jp\":\"Api.Tests.CustomTrackerTests.CustomTrackerTests.SaveOrder\",\"et\":\"[0-9.,]+\"\\}", text);
+        }
+
+        [Fact]
+        public void StopWithExceptionWritesStopErrorAndDisposeAddsNoSecondStop()
+        {
+            string text = Capture(() =>
+            {
+                using (var tracker = new CustomTracker(typeof(CustomTrackerTests), "Orders", "Fail"))
+                {
+                    tracker.StopTracker(new InvalidOperationException());
+                }
+            });
+            Assert.Contains("\"ai\":\"stoperror\",\"jp\":\"Api.Tests.CustomTrackerTests.Orders.Fail\"", text);
+            Assert.Single(Regex.Matches(text, "\"ai\":\"stop"));
         }
     }
 }
