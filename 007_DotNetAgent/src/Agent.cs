@@ -156,6 +156,28 @@ namespace DotNetAgent
         /// </summary>
         public string InstanceId { get; private set; }
 
+        public string AppId { get; private set; }
+
+        public string RealUserMonitorSnippet { get; private set; }
+
+        public Dictionary<string, object> ConnectInfoMap { get; private set; }
+
+        public string IISApplicationPath { get; private set; }
+
+        public string IISApplicationPool { get; private set; }
+
+        public string ServerMonitorKey { get; private set; }
+
+        public string IISMonitorKey { get; private set; }
+
+        public string ProcessRuleName { get; private set; }
+
+        public string ProcessUID { get; private set; }
+
+        public string AutoProfilerVersion { get; private set; }
+
+        public string OperatorVersion { get; private set; }
+
         /// <summary>
         /// Manager class for various api calls.
         /// </summary>
@@ -187,6 +209,10 @@ namespace DotNetAgent
         /// Service which is responsible for communicating with other monitors.
         /// </summary>
         public IPerformanceMonitorService PerformanceMonitorService { get; private set; }
+        /// <summary>
+        /// Service which connects to the exporter and sends it the traces.
+        /// </summary>
+        public BasicTypes.AllTraces.ITraceProcessorService TraceProcessorService { get; private set; }
         /// <summary>
         /// Service which is responsible for Reading Application,Agent,Security config from file Agent.conf and server config
         /// </summary>
@@ -436,6 +462,7 @@ namespace DotNetAgent
 
                 PrintApplicationInfo();
 
+                TraceProcessorService = new AllTraces.TraceProcessorService(configManager);
                 CommunicationService = new AgentIPCService(this);
                 this.agentUniqueId = agentUniqueId;
                 if (AgentLogger.Instance.Log.IsInfoEnabled)
@@ -563,9 +590,9 @@ namespace DotNetAgent
                         this.EnableAgent();
 
                         dotNetAgentManager = new DotNetAgentManager(this);
-                        AgentService = new AgentService(this, 15000);
+                        AgentService = new Services.AgentService(this, 15000);
 
-                        if (this.ConfigManager.GetCurrentConfig<IAgentConfig>().ProcessDataParallelEnabled)
+                        if (this.ConfigManager.GetCurrentConfig<IAgentConfig>().ProcessDataParallelEnabled == true)
                         {
                             AgentLogger.Instance.Log.Info("Data parallel processing enabled..!");
                             TrackMetricDataService = new ParallelTrackMetricDataService(this);
@@ -691,6 +718,22 @@ namespace DotNetAgent
                 AgentLogger.Instance.Log.ErrorFormat("st: {0}", e.StackTrace.ToString());
             }
         }
+        public void Initialize(Guid agentUniqueId)
+        {
+            Initialize(agentUniqueId, new ConfigurationManager(AgentUtility.GetDotNetAgentPath()));
+        }
+        public void UpdateAppId(string appId)
+        {
+            AppId = appId;
+        }
+        public void UpdateRealUserMonitorSnippet(string realUserMonitorSnippet)
+        {
+            RealUserMonitorSnippet = realUserMonitorSnippet;
+        }
+        public void UpdateConnectInfoMap(Dictionary<string, object> connectInfoMap)
+        {
+            ConnectInfoMap = connectInfoMap;
+        }
         public void UpdateInstanceId(string instanceId)
         {
             InstanceId = instanceId;
@@ -715,11 +758,11 @@ namespace DotNetAgent
                 IAgent dotNetAgent = null;
                 try
                 {
-                    AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.Log4Net);
+                    AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.log4net);
 
                     dotNetAgent = new Agent();
                     IConfigurationManager configManager = new ConfigurationManager(AgentUtility.GetDotNetAgentPath());
-                    dotNetAgent.Initialize(Guid.NewGuid(), configManager);
+                    ((Agent)dotNetAgent).Initialize(Guid.NewGuid(), configManager);
                     return dotNetAgent;
                 }
                 catch (Exception ex)

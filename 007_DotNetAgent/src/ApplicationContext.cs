@@ -4,6 +4,7 @@ using System.Diagnostics;
 #endif
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.Util;
+using DotNetAgent.Config;
 
 namespace DotNetAgent
 {

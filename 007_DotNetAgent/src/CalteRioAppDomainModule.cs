@@ -21,7 +21,6 @@ using Instrumenter;
 using WelreRel.DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Services;
 using System.Runtime.CompilerServices;
-using DO = DotNetAgent.BasicTypes.DataCapture;
 using System.ServiceModel.Security;
 using DotNetAgent.Config;
 using System.Diagnostics;

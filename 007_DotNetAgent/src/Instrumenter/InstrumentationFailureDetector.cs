@@ -9,6 +9,7 @@ using System.Runtime.CompilerServices;
 using DotNetAgent.Util;
 using WelreRel.DotNetAgent.Logging;
 using JSONAdaptor;
+using WelreRel.DotNetAgent.BasicTypes.JSON;
 
 namespace DotNetAgent.Instrumenter
 {

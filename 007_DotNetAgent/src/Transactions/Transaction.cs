@@ -12,7 +12,7 @@ namespace DotNetAgent.Transactions
     using System.Reflection;
     using System.Runtime.Serialization.Json;
     using System.Threading;
-    using Exceptions;
+    using Trackers.Exceptions;
     using Instrumenter;
     using Trackers;
     using Util;

@@ -7,6 +7,7 @@ using DotNetAgent.BasicTypes.Protocol;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Exceptions;
+using DotNetAgent.BasicTypes;
 namespace DotNetAgent.Communication.Response
 {
     /// <summary>

@@ -11,7 +11,7 @@ using DotNetAgent.BasicTypes.Trackers.Exceptions;
 using DotNetAgent.BasicTypes.Trackers.http;
 using DotNetAgent.Trackers.http;
 using WelreRel.DotNetAgent.Logging;
-using Timer = DotNetAgent.BasicTypes.Timer;
+using Timer = DotNetAgent.Util.Timer;
 
 namespace DotNetAgent.Trackers.Exceptions
 {

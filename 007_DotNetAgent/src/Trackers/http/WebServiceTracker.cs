@@ -21,6 +21,7 @@ using System.Security;
 using System.Runtime;
 using System.ServiceModel;
 using DotNetAgent.BasicTypes.Sequences;
+using DotNetAgent.BasicTypes.Trackers;
 
 namespace DotNetAgent.Trackers.http
 {

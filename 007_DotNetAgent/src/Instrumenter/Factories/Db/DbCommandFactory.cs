@@ -14,6 +14,7 @@ using DotNetAgent.Transactions;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
 using DotNetAgent.BasicTypes.Config;
+using DotNetAgent.BasicTypes.Communication;
 
 namespace DotNetAgent.Instrumenter.Factories.Db
 {
@@ -76,7 +77,7 @@ namespace DotNetAgent.Instrumenter.Factories.Db
             {
                 // Service applications always get a background transaction, even when
                 // TrackBackgroundSqlCalls is off.
-                if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TrackBackgroundSqlCalls && Agent.Instance.ApplicationType != Common.Enums.ApplicationType.Service)
+                if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TrackBackgroundSqlCalls && Agent.Instance.ApplicationType != ApplicationType.DOTNET_SERVICE)
                 {
                     return null;
                 }

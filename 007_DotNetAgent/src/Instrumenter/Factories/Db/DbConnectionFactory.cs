@@ -14,6 +14,7 @@ using DotNetAgent.Transactions;
 using DotNetAgent.Util;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
+using System.Data;
 
 namespace DotNetAgent.Instrumenter.Factories.Db
 {

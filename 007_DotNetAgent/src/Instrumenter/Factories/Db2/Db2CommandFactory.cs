@@ -8,6 +8,7 @@ using WelreRel.DotNetAgent.Logging;
 using System;
 using System.Data;
 using System.Security;
+using DotNetAgent.BasicTypes.Communication;
 using TransactionType = DotNetAgent.Transactions.TransactionType;
 
 namespace DotNetAgent.Instrumenter.Factories.Db2
@@ -102,7 +103,7 @@ namespace DotNetAgent.Instrumenter.Factories.Db2
             if (tx != null && tx.TransactionMetaData.IsDropped) return null;
             if (tx == null)
             {
-                if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TrackBackgroundSqlCalls && Agent.Instance.ApplicationType != ApplicationType.Web) return null;
+                if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TrackBackgroundSqlCalls && Agent.Instance.ApplicationType != ApplicationType.DOTNET) return null;
                 tx = TransactionService.GetOrCreateTransaction();
             } 
 

@@ -13,6 +13,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Security;
+using DotNetAgent.BasicTypes;
 
 namespace DotNetAgent.Instrumenter.Factories.Logger
 {

@@ -119,7 +119,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web
             {
                 if (e.Exception != null)
                 {
-                    DotNetAgent.Instrumenter.Factories.Web.InstrumentationFailureDetector.Observe(e.Exception);
+                    DotNetAgent.Instrumenter.InstrumentationFailureDetector.Observe(e.Exception);
                 }
             }
             catch { /* defense in depth - faulting inside this handler would infinite-loop the runtime */ }

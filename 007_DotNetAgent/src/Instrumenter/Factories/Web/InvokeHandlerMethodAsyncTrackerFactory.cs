@@ -8,6 +8,7 @@ using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.Trackers;
 using DotNetAgent.Trackers.ConnectionBuilders;
 using DotNetAgent.Trackers.http;
+using DotNetAgent.BasicTypes;
 
 namespace DotNetAgent.Instrumenter.Factories.Web
 {

@@ -14,6 +14,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using DotNetAgent.BasicTypes;
 
 namespace DotNetAgent.Instrumenter.Factories.Web
 {

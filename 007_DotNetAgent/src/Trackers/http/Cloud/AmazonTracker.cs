@@ -2,6 +2,7 @@ using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers.http;
 using DotNetAgent.BasicTypes.Trackers;
+using DotNetAgent.BasicTypes;
 
 namespace DotNetAgent.Trackers.http.Cloud
 {

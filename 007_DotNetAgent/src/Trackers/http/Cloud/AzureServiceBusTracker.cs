@@ -7,8 +7,9 @@ using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.http;
 using WelreRel.DotNetAgent.Logging;
-using Timer = DotNetAgent.BasicTypes.Timer;
+using Timer = DotNetAgent.Util.Timer;
 using DotNetAgent.Trackers.http.External;
+using DotNetAgent.BasicTypes;
 namespace DotNetAgent.Trackers.http.Cloud
 {
     /// <summary>

@@ -4,6 +4,7 @@ using DotNetAgent.BasicTypes.Trackers.http;
 using DotNetAgent.Util;
 using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.BasicTypes.Trackers;
+using DotNetAgent.BasicTypes;
 
 namespace DotNetAgent.Trackers.http.Cloud
 {

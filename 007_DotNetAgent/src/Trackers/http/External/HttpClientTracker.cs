@@ -6,7 +6,8 @@ using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
 using WelreRel.DotNetAgent.Logging;
 using Wintellect.PowerCollections;
-using Timer = DotNetAgent.BasicTypes.Timer;
+using DotNetAgent.BasicTypes;
+using Timer = DotNetAgent.Util.Timer;
 
 namespace DotNetAgent.Trackers.http.External
 {

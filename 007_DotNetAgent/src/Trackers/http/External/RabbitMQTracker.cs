@@ -4,6 +4,7 @@ using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.http;
+using DotNetAgent.BasicTypes;
 namespace DotNetAgent.Trackers.http.External
 {
     /// <summary>

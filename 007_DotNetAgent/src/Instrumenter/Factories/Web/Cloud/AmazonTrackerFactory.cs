@@ -4,6 +4,7 @@ using DotNetAgent.Trackers.ConnectionBuilders;
 using DotNetAgent.Trackers.http.Cloud;
 using DotNetAgent.Transactions;
 using System;
+using DotNetAgent.BasicTypes;
 
 namespace DotNetAgent.Instrumenter.Factories.Web.Cloud
 {
