@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -16,8 +17,7 @@ namespace JSONAdaptor.JSONParser
     {
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-            DateParseHandling = DateParseHandling.None
+            ReferenceLoopHandling = ReferenceLoopHandling.Ignore
         };
 
         public static string JsonEncode(object obj)
@@ -36,7 +36,15 @@ namespace JSONAdaptor.JSONParser
             }
             try
             {
-                return Convert(JsonConvert.DeserializeObject<JToken>(json, settings));
+                using (JsonTextReader reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
+                {
+                    JToken token = JToken.ReadFrom(reader);
+                    if (reader.Read())
+                    {
+                        throw new JsonReaderException("Additional text after the JSON value.");
+                    }
+                    return Convert(token);
+                }
             }
             catch (JsonException ex)
             {
