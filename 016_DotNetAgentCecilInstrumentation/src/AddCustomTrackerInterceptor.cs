@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using Site24x7.Agent;
+using DotNetAgent.Api;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Cecil.Rocks;
@@ -65,14 +65,14 @@ namespace DotNetAgent.CecilInstrumentation
             body.SimplifyMacros();
             ILProcessor worker = body.GetILProcessor();
 
-            InjectCustomTracker();
+            //Logic to Leave try after Ctor call
+            Instruction firstInstructionInMethod = FirstInstructionSkipCtor();
+            //END
+
+            InjectCustomTracker(worker, firstInstructionInMethod);
 
             //logic to Fix returns statement
             Instruction ret = FixReturns();
-            //END
-
-            //Logic to Leave try after Ctor call
-            Instruction firstInstructionInMethod = FirstInstructionSkipCtor();
             //END
 
             //Insert Stoptracker before after ret/Leave Statement
@@ -81,7 +81,7 @@ namespace DotNetAgent.CecilInstrumentation
             // receiver, and the block sits just before the single exit instruction that every
             // leave targets.
             worker.InsertBefore(ret, callStopTrakcer);
-            MethodInfo theInfo2 = typeof(Site24x7.Agent.Api).GetMethod("StopTracker", Type.EmptyTypes);
+            MethodInfo theInfo2 = typeof(CustomTracker).GetMethod("StopTracker", Type.EmptyTypes);
             // Import makes the reflected Api.StopTracker usable as an operand in this module.
             Instruction calltrakcer = worker.Create(OpCodes.Callvirt, method.Module.Import(theInfo2));
             worker.InsertBefore(ret, calltrakcer);
@@ -105,9 +105,19 @@ namespace DotNetAgent.CecilInstrumentation
             body.OptimizeMacros();
         }
 
-        private void InjectCustomTracker()
+        /// <summary>
+        /// Just before the try, creates the tracker as new CustomTracker(GetType(), class name,
+        /// method name) and stores it in a new local 0, which the finally stops.
+        /// </summary>
+        private void InjectCustomTracker(ILProcessor worker, Instruction tryStart)
         {
-          
+            body.Variables.Insert(0, new VariableDefinition(method.Module.Import(typeof(CustomTracker))));
+            worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldarg_0));
+            worker.InsertBefore(tryStart, worker.Create(OpCodes.Call, method.Module.Import(typeof(object).GetMethod("GetType"))));
+            worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldstr, method.DeclaringType.Name));
+            worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldstr, method.Name));
+            worker.InsertBefore(tryStart, worker.Create(OpCodes.Newobj, method.Module.Import(typeof(CustomTracker).GetConstructor(new[] { typeof(Type), typeof(string), typeof(string) }))));
+            worker.InsertBefore(tryStart, worker.Create(OpCodes.Stloc_0));
         }
 
         /// <summary>
@@ -151,9 +161,11 @@ namespace DotNetAgent.CecilInstrumentation
                 for (int i = 0; i < il.Count - 1; i++)
                 {
                     // The loop stops before the appended ret, which stays the only ret.
+                    // Changed in place, so branches that target this ret now reach the leave.
                     if (il[i].OpCode == OpCodes.Ret)
                     {
-                        il[i] = Instruction.Create(OpCodes.Leave, ret);
+                        il[i].OpCode = OpCodes.Leave;
+                        il[i].Operand = ret;
                     }
                 }
 
@@ -177,11 +189,13 @@ namespace DotNetAgent.CecilInstrumentation
                 {
                     // The bound skips the appended ldloc and ret. It is re-read every pass because
                     // each insert grows the list.
+                    // The ret itself becomes the stloc, so branches that target it store the value too.
                     if (il[i].OpCode == OpCodes.Ret)
                     {
-                        il[i] = Instruction.Create(OpCodes.Leave, endLoad);
-                        il.Insert(i, Instruction.Create(OpCodes.Stloc, returnVariable));
-                        // Steps over the inserted stloc so the loop continues after the new leave.
+                        il[i].OpCode = OpCodes.Stloc;
+                        il[i].Operand = returnVariable;
+                        il.Insert(i + 1, Instruction.Create(OpCodes.Leave, endLoad));
+                        // Steps over the inserted leave so the loop continues after it.
                         i++;
                     }
                 }
@@ -192,14 +206,13 @@ namespace DotNetAgent.CecilInstrumentation
         }
 
         /// <summary>
-        /// For instance constructors, the ldarg.0 and base-constructor call stay outside the try.
-        /// Otherwise the try starts at the first ldarg.0. First throws when nothing matches, and
-        /// Intercept catches that.
+        /// For instance constructors, everything up to the base-constructor call stays outside the try.
+        /// Otherwise the try starts at the first instruction.
         /// </summary>
         Instruction FirstInstructionSkipCtor()
         {
-            // For instance constructors, skip ldarg_0 and the base constructor call.
-            return method.IsConstructor && !method.IsStatic ? method.Body.Instructions.Skip(2).First() : method.Body.Instructions.First(ins => ins.OpCode == OpCodes.Ldarg_0);
+            // For instance constructors, skip field initializers, ldarg_0 and the base constructor call.
+            return method.IsConstructor && !method.IsStatic ? method.Body.Instructions.SkipWhile(ins => !(ins.OpCode == OpCodes.Call && ((MethodReference)ins.Operand).Name == ".ctor")).Skip(1).First() : method.Body.Instructions.First();
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace DotNetAgent.CecilInstrumentation
     /// </summary>
     public class CustomInstrumentationManager
     {
-        private const string DOTAGENTAPI = "Site24x7.Agent.Api.dll";
+        private const string DOTAGENTAPI = "DotNetAgent.Api.dll";
         private string customConfigFilePath = string.Empty;
         private readonly List<AssemblyModel> assemblyMatchers = new List<AssemblyModel>();
         private List<InsMethod> toBeMatchedMethods = new List<InsMethod>();
@@ -88,7 +88,7 @@ namespace DotNetAgent.CecilInstrumentation
                 // path string, so every overload of a listed name is instrumented.
                 var intersectedMethods = (from c in assembly.MainModule.Types
                                           from m in c.Methods
-                                          select new InsMethod { MethoDef = m, MethodName = m.DeclaringType.FullName + "." + m.Name, AssemblyPath = assemblyPath }).Intersect(toBeMatchedMethods, new InsMethodEqualityComparer());
+                                          select new InsMethod { MethoDef = m, MethodName = m.DeclaringType.FullName + "." + m.Name, AssemblyPath = assemblyPath }).Where(m => toBeMatchedMethods.Contains(m, new InsMethodEqualityComparer()));
                 // This query is lazy, and so is intersectedMethods. Each enumeration here, in
                 // Count and in RemoveInstrumentedMethods re-runs the match against the module.
                 var customTrackerInterceptors = from m in intersectedMethods
