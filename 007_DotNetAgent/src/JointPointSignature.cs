@@ -59,16 +59,16 @@ namespace DotNetAgent
             SetComponent(string.Empty);
         }
 
-        public JointPointSignature(object thisObject, string methodName, string className, string componentName)
-            : this(thisObject, methodName, className) 
+        public JointPointSignature(object thisObj, string methodName, string className, string context)
+            : this(thisObj, methodName, className) 
         {
-            SetComponent(componentName);        
+            SetComponent(context);        
         }
 
-        public JointPointSignature(object thisObject, string methodName, string className, string componentName, object[] args)
-            : this(thisObject, methodName, className, componentName)
+        public JointPointSignature(object thisObj, string methodName, string className, string context, object[] paraObjects)
+            : this(thisObj, methodName, className, context)
         {
-            SetMethodArgs(args);                    
+            SetMethodArgs(paraObjects);                    
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace DotNetAgent.BasicTypes
         /// </summary>
         /// <param name="dayOfWeek"></param>
         /// <returns></returns>
-        public static DayOfWeek ToDayOfWeek(string dayOfWeek)
+        public static DayOfWeek ToDayOfWeek(this string dayOfWeek)
         {
             // Null or empty input is not rejected; it falls back to Sunday, while any other
             // unknown text throws.
@@ -59,7 +59,7 @@ namespace DotNetAgent.BasicTypes
         /// <summary>
         /// Convert.ToString turns null into an empty string, so a null object also yields Sunday.
         /// </summary>
-        public static DayOfWeek ToDayOfWeek(object dayOfWeek)
+        public static DayOfWeek ToDayOfWeek(this object dayOfWeek)
         {
             string str = Convert.ToString(dayOfWeek);
             return ToDayOfWeek(str);

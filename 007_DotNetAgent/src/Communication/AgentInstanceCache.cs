@@ -15,6 +15,22 @@ namespace DotNetAgent.Communication
             this.InstanceId = instanceId;
             // New instances start as managed until told otherwise.
             this.IsInstanceManaged = true;
+            this.LastModifiedTime = DateTime.Now;
+        }
+
+        public DateTime LastModifiedTime { get; private set; }
+
+        public bool IsValid()
+        {
+            return IsAgentInfoAvailable;
+        }
+
+        /// <summary>
+        /// Same rule as AgentInstanceInfo: an unmanaged instance expires 360 hours after it was recorded.
+        /// </summary>
+        public bool IsLicenseExpired()
+        {
+            return !IsInstanceManaged && (DateTime.Now - LastModifiedTime).TotalHours >= 360;
         }
 
         public void SaveAgentInfo()

@@ -18,8 +18,8 @@ namespace DotNetAgent.Communication
     {
         private string monitorType;
         public string BaseUrl { get; private set; }
-        private IReadOnlyDictionary<string, string> operationUrlMapper;
-        public IReadOnlyDictionary<string, string> OperationUrlMapper
+        private BasicTypes.IReadOnlyDictionary<string, string> operationUrlMapper;
+        public BasicTypes.IReadOnlyDictionary<string, string> OperationUrlMapper
         {
             get
             {
@@ -34,8 +34,8 @@ namespace DotNetAgent.Communication
         public MonitoringServiceCommunicationProtocol(IConfigurationManager configManager, IMonitoringServiceConfig config) : base(configManager)
         {
             // Only a ReadOnlyDictionary survives the cast; any other dictionary type becomes null,
-            // and the wrapper constructor throws on null.
-            operationUrlMapper = new ReadOnlyDictionary<string, string>(config.OperationAPIs as ReadOnlyDictionary<string, string>);
+            // and the map is left empty.
+            operationUrlMapper = new Util.ReadOnlyDictionary<string, string>(config.OperationAPIs as Util.ReadOnlyDictionary<string, string>);
             var agentConfig = configManager.GetCurrentConfig<IAgentConfig>();
             if (agentConfig != null)
             {

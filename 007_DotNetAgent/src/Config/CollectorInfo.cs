@@ -194,7 +194,7 @@ namespace DotNetAgent.Config
             {
                 if (string.IsNullOrEmpty(this.LicenseKey))
                 {
-                    this.LicenseKey = ConfigurationManager.AppSettings["CALTERIO_LICENSEKEY"];
+                    this.LicenseKey = System.Configuration.ConfigurationManager.AppSettings["CALTERIO_LICENSEKEY"];
                     if(!String.IsNullOrEmpty(this.LicenseKey))
                         AgentLogger.Instance.Log.DebugFormat("Fetching License key from AppSettings {0} : {1}", "CALTERIO_LICENSEKEY", this.ObfuscatedLicenseKey);
                 }
@@ -202,9 +202,9 @@ namespace DotNetAgent.Config
                 // the host empty.
                 if (string.IsNullOrEmpty(this.ApmHost))
                 {
-                    this.ApmHost = ConfigurationManager.AppSettings["apm.host"];
+                    this.ApmHost = System.Configuration.ConfigurationManager.AppSettings["apm.host"];
 
-                    string port = ConfigurationManager.AppSettings["apm.port"];
+                    string port = System.Configuration.ConfigurationManager.AppSettings["apm.port"];
 
                     int parsedPort = 443;
                     if (!int.TryParse(port, out parsedPort))
@@ -216,23 +216,23 @@ namespace DotNetAgent.Config
                 // exporter ports set in the environment are then replaced as well.
                 if (string.IsNullOrEmpty(this.ExporterHost))
                 {
-                    this.ExporterHost = ConfigurationManager.AppSettings["APM_EXPORTER_HOST"];
+                    this.ExporterHost = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_HOST"];
 
-                    string port = ConfigurationManager.AppSettings["APM_EXPORTER_STATUS_PORT"];
+                    string port = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_STATUS_PORT"];
 
                     int parsedPort = 20021;
                     if (!int.TryParse(port, out parsedPort))
                         parsedPort = 20021;
                     this.ExporterStatusPort = parsedPort;
 
-                    string dataport = ConfigurationManager.AppSettings["APM_EXPORTER_DATA_PORT"];
+                    string dataport = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_DATA_PORT"];
 
                     int parsedDataport = 20022;
                     if (!int.TryParse(dataport, out parsedDataport))
                         parsedDataport = 20022;
                     this.ExporterDataPort = parsedDataport;
 
-                    string fileport = ConfigurationManager.AppSettings["APM_EXPORTER_FILE_PORT"];
+                    string fileport = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_FILE_PORT"];
 
                     int parsedFileport = 20023;
                     if (!int.TryParse(fileport, out parsedFileport))

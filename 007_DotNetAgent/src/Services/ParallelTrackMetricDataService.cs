@@ -17,7 +17,7 @@ namespace DotNetAgent.Services
     /// Moves metric tracking for finished transactions onto thread-pool threads, off the
     /// application thread.
     /// </summary>
-    public class ParallelTrackMetricDataService : IMetricDataService
+    public class ParallelTrackMetricDataService : IMetricDataService, BasicTypes.Listeners.IPrepareListener
     {
 
         public ParallelTrackMetricDataService(IAgent dotNetAgent)

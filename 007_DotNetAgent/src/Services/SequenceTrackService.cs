@@ -19,7 +19,7 @@ namespace DotNetAgent.Services
     /// Builds and stores a slow-request sequence track for each finished transaction on pool
     /// threads. At most 50 distinct transaction names are kept.
     /// </summary>
-    public class SequenceTrackService : ISequenceTrackService
+    public class SequenceTrackService : ISequenceTrackService, BasicTypes.Listeners.IPrepareListener
     {
         private int workerCount;
         private const int WAIT_TIME = 100;

@@ -33,7 +33,7 @@ namespace DotNetAgent.Transactions
 
         private readonly List<SequenceTrackItem> children=null;
 
-        public SequenceTrackItem(long startTime, string itemName, string component, long duration, long exclusive, Object details, string spanId)
+        public SequenceTrackItem(long startTime, string itemName, string component, long duration, long exclusive, Object details = null, string spanId = null)
         {
             this.startTime = startTime;
             this.itemName = itemName;

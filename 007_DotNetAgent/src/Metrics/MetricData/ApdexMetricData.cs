@@ -88,7 +88,7 @@ namespace DotNetAgent.Metrics.MetricData
             base.ResetData();
 
             ErrorCount = 0;
-            Satisfied = Toleration = Frustrated = Count = 0;
+            Count = 0; Satisfied = Toleration = Frustrated = 0;
         }
 
         public override void Write(TextWriter writer)

@@ -11,6 +11,15 @@ namespace DotNetAgent.Metrics.MetricData
     {
         public long ErrorCount { get; protected set; }
 
+        // Background work has no Apdex buckets: these stay 0.
+        public int Satisfied { get; }
+
+        public int Toleration { get; }
+
+        public int Frustrated { get; }
+
+        public float Apdex { get; }
+
         public override void RecordData(long value)
         {
             base.RecordData(value);

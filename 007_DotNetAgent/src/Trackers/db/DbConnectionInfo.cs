@@ -96,7 +96,9 @@ namespace DotNetAgent.Trackers.db
 			private set;
 		}
 
-		public int Port { get; private set; }
+		public int Port { get; set; }
+
+		public string HostNameOrIP { get; set; }
 		/// <summary>
 		/// Resolved once and cached. The "\sqlexpress" instance suffix is removed, and an IP
 		/// address is reverse-resolved to its short host name. A failed lookup keeps the IP; an
@@ -129,6 +131,7 @@ namespace DotNetAgent.Trackers.db
 				if (string.IsNullOrEmpty(host)) host = "UnknownHost";
 				return host;
 			}
+			set { host = value; }
 		}
 
 		/// <summary>
@@ -166,6 +169,7 @@ namespace DotNetAgent.Trackers.db
 				}
 				return ipAddress;
 			}
+			set { ipAddress = value; }
 		}
 
 		public string CallType { get; private set; }

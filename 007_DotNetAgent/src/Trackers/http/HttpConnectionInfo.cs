@@ -3,7 +3,7 @@ namespace DotNetAgent.Trackers.http
     /// <summary>
     /// Setters are internal so only this assembly fills in the connection details.
     /// </summary>
-    public class HttpConnectionInfo : BasicTypes.Trackers.IHttpConnectionInfo
+    public class HttpConnectionInfo : BasicTypes.Trackers.http.IHttpConnectionInfo
     {
         #region Properties
         public int Port

@@ -48,7 +48,7 @@ namespace DotNetAgent.Trackers.http
             return b.ToString();
         }
 
-        private string GetMethodName() 
+        protected virtual string GetMethodName() 
         {
             try
             {

@@ -104,7 +104,7 @@ namespace DotNetAgent.Instrumenter.Factories.Db2
             if (tx == null)
             {
                 if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TrackBackgroundSqlCalls && Agent.Instance.ApplicationType != ApplicationType.DOTNET) return null;
-                tx = TransactionService.GetOrCreateTransaction();
+                tx = TransactionService.GetOrCreateTransaction(false);
             } 
 
             AgentLogger.Instance.Log.DebugFormat("Db2CommandFactory: invoked for {0}",

@@ -72,7 +72,7 @@ namespace DotNetAgent.Instrumenter.Factories.Db2
 				{
 				    if (!Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().TrackBackgroundSqlCalls) return null;
                     
-    				tx = TransactionService.GetOrCreateTransaction();
+    				tx = TransactionService.GetOrCreateTransaction(false);
                     isCreated = true;
 					tx.TransactionMetaData.SetRequestBeginTime(DateTime.UtcNow);
 					tx.SetTransactionName(jp.MethodName, TransactionType.BackGround, TransactionNamePriority.CustomTransactionName);

@@ -117,6 +117,16 @@ namespace DotNetAgent.Instrumenter.Factories.Web
     /// </summary>
     public static class MvcNamingHelper
     {
+        /// <summary>
+        /// ASP.NET Core: reads the names from the invoker's action descriptor (thisObj), by reflection.
+        /// </summary>
+        public static void GetControllerAction(object thisObj, out string controller, out string action)
+        {
+            object descriptor = thisObj == null ? null : thisObj.GetType().GetField("_actionDescriptor", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(thisObj);
+            controller = Convert.ToString(descriptor?.GetType().GetProperty("ControllerName")?.GetValue(descriptor, null));
+            action = Convert.ToString(descriptor?.GetType().GetProperty("ActionName")?.GetValue(descriptor, null));
+        }
+
         public static void GetControllerAction(out string controller, out string action)
         {
             controller = string.Empty ;

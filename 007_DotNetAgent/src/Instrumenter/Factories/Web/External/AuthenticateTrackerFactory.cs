@@ -36,7 +36,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.External
 
                 // param2 is the argument handed to AuthenticateConnBuilder through the signature.
                 IJointPointSignature signature = new JointPointSignature(thisObj, methodName.ToString(), thisObj.GetType().ToString(), context.ToString(), new Object[] { param2 });
-                tracker = new WebRequestTracker(transaction, signature);
+                tracker = new WebRequestTracker(transaction as ITransactionTrackerState, signature, null);
                 tracker.SetConnectionInfoBuilder(new AuthenticateConnBuilder(signature));
                 if (tracker == null)
                 {

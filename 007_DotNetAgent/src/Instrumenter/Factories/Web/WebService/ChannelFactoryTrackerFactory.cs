@@ -88,7 +88,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                 // thisObj is dereferenced without a check, so a null receiver ends in the catch
                 // and yields null.
                 IJointPointSignature signature = new JointPointSignature(thisObj, (methodName != null ? methodName.ToString() : null), thisObj.GetType().ToString(), context != null ? context.ToString() : null);
-                tracker = new DotNetAgent.Trackers.http.webservice.ChannelHandlerWebServiceTracker(transaction, signature);
+                tracker = new DotNetAgent.Trackers.http.webservice.ChannelHandlerWebServiceTracker(transaction as ITransactionTrackerState, signature, null);
                 if (tracker != null) tracker.SetConnectionInfoBuilder(new WebServiceConnBuilder(signature));
                 if (tracker == null)
                 {

@@ -97,7 +97,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                 // param1 is kept in the signature arguments so that WebServiceConnBuilder can read
                 // the request.
                 IJointPointSignature signature = new JointPointSignature(thisObj, (methodName != null ? methodName.ToString() : null), thisObj.GetType().ToString(), context != null ? context.ToString() : null, new Object[] { param1 });
-                tracker = new DotNetAgent.Trackers.http.webservice.ChannelHandlerWebServiceTracker(transaction, signature);
+                tracker = new DotNetAgent.Trackers.http.webservice.ChannelHandlerWebServiceTracker(transaction as ITransactionTrackerState, signature, null);
                 if (tracker != null) tracker.SetConnectionInfoBuilder(new WebServiceConnBuilder(signature));
                 if (tracker == null)
                 {

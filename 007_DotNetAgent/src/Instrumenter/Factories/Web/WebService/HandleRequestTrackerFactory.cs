@@ -103,7 +103,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                 // methodName and context are dereferenced unchecked. Null values throw into the
                 // catch and yield null.
                 IJointPointSignature signature = new JointPointSignature(thisObj, methodName.ToString(), thisObj.GetType().ToString(), context.ToString());
-                tracker = new HandleRequestWebServiceTracker(transaction, signature);
+                tracker = new HandleRequestWebServiceTracker(transaction as ITransactionTrackerState, signature, null);
                 tracker.SetConnectionInfoBuilder(new ConnectionInfoBuilder(signature));
             }
             catch (Exception ex)

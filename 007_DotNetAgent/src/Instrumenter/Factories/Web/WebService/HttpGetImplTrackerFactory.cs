@@ -94,7 +94,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                 if (transaction.TransactionMetaData.IsDropped) return null;
 
                 signature = new JointPointSignature(thisObj, methodName.ToString(), thisObj.GetType().ToString(), context.ToString(), new Object[] { arg1 });
-                tracker = new WebServiceTracker(transaction, signature);
+                tracker = new WebServiceTracker(transaction as ITransactionTrackerState, signature, null);
                 tracker.SetConnectionInfoBuilder(new WebServiceConnBuilder(signature));
             }
             catch (Exception ex)
@@ -143,7 +143,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
 
                 if (transaction.TransactionMetaData.IsDropped) return null;
                 signature = new JointPointSignature(thisObj, methodName.ToString(), thisObj.GetType().ToString(), context.ToString(), new Object[] { arg1 });
-                tracker = new WebServiceTracker(transaction, signature);
+                tracker = new WebServiceTracker(transaction as ITransactionTrackerState, signature, null);
                 tracker.SetConnectionInfoBuilder(new WebServiceConnBuilder(signature));
             }
             catch (Exception ex)

@@ -53,7 +53,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                 // from HttpContext.
                 transaction.TransactionMetaData.SetTraceIdFromRequestHeader(HttpContext.Current);
                 signature = new JointPointSignature(thisObj, methodName.ToString(), thisObj.GetType().ToString(), context.ToString(), new Object[] { param1 });
-                tracker = new MvcRequestTracker(transaction, signature);
+                tracker = new MvcRequestTracker(transaction as ITransactionTrackerState, signature, null);
                 tracker.SetConnectionInfoBuilder(new ConnectionInfoBuilder(signature));
 
                 if (tracker != null && Agent.Instance.ConfigManager.GetCurrentConfig<DotNetAgent.BasicTypes.Config.IAgentConfig>().DistributedTracingEnabled)
