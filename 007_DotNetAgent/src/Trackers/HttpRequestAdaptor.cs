@@ -447,6 +447,23 @@ if (identifyUserExecutionFlow)
             }
         }
 
+        public void SetHttpResponseParams(Microsoft.AspNetCore.Http.HttpResponse response)
+        {
+            try
+            {
+                if (response != null && ((IHttpConfig)Agent.Instance.ConfigManager
+                    .GetCurrentConfig<IAgentConfig>(RequestUrl.TrimStart('/').ToLower())).RecordHttpHeaders)
+                {
+                    SetResponseHeader(new ConcurrentDictionary<string, string>(
+                        response.Headers.ToDictionary(t => t.Key, t => t.Value.ToString())));
+                }
+            }
+            catch (Exception ex)
+            {
+                AgentLogger.Instance.Log.ErrorFormat("Ex: {0}", ex.ToString());
+            }
+        }
+
         private void ExtractQueryKeyValue(string queryKeyToAppendInURL, NameValueCollection queryString)
         {
             try

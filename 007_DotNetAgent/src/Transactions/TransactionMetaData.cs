@@ -254,6 +254,40 @@ namespace DotNetAgent.Transactions
         {
             HttpRequest = new HttpRequestAdaptor(context, RequestBeginTime);
         }
+
+        /// <summary>
+        /// ASP.NET Core (context is its HttpContext): records url-encoded form fields within the payload
+        /// limit as POST parameters before the app runs; the parsed form stays cached for the app.
+        /// </summary>
+        public async System.Threading.Tasks.Task CaptureHttpFormParamsAsync(object context)
+        {
+            var request = (context as Microsoft.AspNetCore.Http.HttpContext)?.Request;
+            if (request == null || HttpRequest == null || !RecordHttpParams()) return;
+            if (request.ContentLength > 0 && request.ContentLength <= 1024 * 1024
+                && (request.ContentType ?? string.Empty).IndexOf("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase) >= 0)
+                SetPostParams(await request.ReadFormAsync());
+        }
+
+        /// <summary>
+        /// ASP.NET Core: records the fields of a multipart form only when the app has already parsed
+        /// it, so the body is never read twice.
+        /// </summary>
+        public void CaptureMultipartFormFieldsIfParsed(object context)
+        {
+            var form = (context as Microsoft.AspNetCore.Http.HttpContext)?.Features.Get<Microsoft.AspNetCore.Http.Features.IFormFeature>()?.Form;
+            if (form != null && HttpRequest != null && RecordHttpParams()) SetPostParams(form);
+        }
+
+        private bool RecordHttpParams()
+        {
+            return ((IHttpConfig)Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(HttpRequest.RequestUrl.TrimStart('/').ToLower())).RecordHttpParams;
+        }
+
+        private void SetPostParams(Microsoft.AspNetCore.Http.IFormCollection form)
+        {
+            HttpRequest.SetPostParam(new System.Collections.Concurrent.ConcurrentDictionary<string, string>(
+                form.Where(f => !string.IsNullOrEmpty(f.Key)).ToDictionary(f => f.Key, f => f.Value.ToString(), StringComparer.OrdinalIgnoreCase)));
+        }
         #endregion
 
         public void SetTransactionName(ITransactionName transactionName)

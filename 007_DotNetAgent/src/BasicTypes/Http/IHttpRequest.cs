@@ -70,6 +70,11 @@ namespace DotNetAgent.BasicTypes.Http
         /// </summary>
         void SetHttpResponseParams(HttpContext context);
 
+        /// <summary>
+        /// Reads response details from an ASP.NET Core response.
+        /// </summary>
+        void SetHttpResponseParams(Microsoft.AspNetCore.Http.HttpResponse response);
+
         int HttpResponseCode { get; }
 
         /// <summary>

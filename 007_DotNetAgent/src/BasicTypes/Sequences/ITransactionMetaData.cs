@@ -80,6 +80,13 @@ namespace DotNetAgent.BasicTypes.Sequences
         /// </summary>
         void SetUpWebTransactionMetaData(Object context);
 
+        /// <summary>
+        /// ASP.NET Core form capture; context is its HttpContext.
+        /// </summary>
+        System.Threading.Tasks.Task CaptureHttpFormParamsAsync(object context);
+
+        void CaptureMultipartFormFieldsIfParsed(object context);
+
         void StopTimer();
 
         IDictionary<string,string> CustomParams { get; }
