@@ -13,7 +13,7 @@ namespace DotNetAgent
     /// Null-object agent: every reference member returns null and every method does nothing, so
     /// callers must null-check AgentManager, ConfigManager and the services before use.
     /// </summary>
-    public class DummyAgent : IAgent
+    public class DummyAgent : IAgent, IDummyAgent
     {
         /// <summary>
         /// int.MinValue marks "no process" and "no thread" because it cannot be a real id.
