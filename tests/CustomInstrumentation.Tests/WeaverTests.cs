@@ -107,6 +107,10 @@ namespace CustomInstrumentation.Tests
             Assert.True(File.Exists(Path.Combine(dir, "app", "Backup", "Sample_old.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "app", "Backup", "Sample_instrumented.exe")));
 
+            // The constructor's try starts after its field initializers and base constructor call.
+            MethodDefinition ctor = Methods(sample, ".ctor").Single();
+            Assert.Contains(ctor.Body.Instructions.TakeWhile(i => i != ctor.Body.ExceptionHandlers[0].TryStart), i => i.OpCode == OpCodes.Call && ((MethodReference)i.Operand).Name == ".ctor");
+
             string woven = Mono(sample, "", dir);
             Assert.Contains("{\"ai\":\"start\",\"this\":\"SampleApp.Worker\",\"cn\":\"Worker\",\"mn\":\".ctor\"}Worker created", woven);
             Assert.Contains("{\"ai\":\"start\",\"this\":\"SampleApp.Worker\",\"cn\":\"Worker\",\"mn\":\"Run\"}Run called, count=1", woven);
