@@ -104,7 +104,7 @@ namespace CustomInstrumentation.Tests
             string xml = WeaveXml("", ".ctor", "Run", "Add", "Fail");
 
             Assert.Equal("", Mono(weaver, "\"" + xml + "\"", dir));
-            Assert.True(File.Exists(Path.Combine(dir, "app", "Backup", "Sample_old.exe")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(BinDir, "Sample.exe")), File.ReadAllBytes(Path.Combine(dir, "app", "Backup", "Sample_old.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "app", "Backup", "Sample_instrumented.exe")));
 
             // The constructor's try starts after its field initializers and base constructor call.
