@@ -72,6 +72,7 @@ namespace PerfMonitor
                 XmlNode node = xdoc.SelectSingleNode("Metrics");
                 string name = GetAttributeValue(node, "Name");
                 PerformanceMetrics metrics = new PerformanceMetrics(name);
+                metrics.Initialize(metricManager);
 
                 string hostName = GetAttributeValue(node, "Host");
                 // An empty or missing Host attribute means the local machine.

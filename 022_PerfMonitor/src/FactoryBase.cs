@@ -20,7 +20,7 @@ namespace PerfMonitor
             instanceTypeDictionary = new Dictionary<string, Type>();
             Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var types = new List<Type>(assembly.GetTypes());
-            var perfType = typeof(U);
+            var perfType = typeof(T);
             types.FindAll(p => perfType.IsAssignableFrom(p)).ForEach(p =>
             {
                 var attributes = p.GetCustomAttributes(typeof(U), false);

@@ -362,9 +362,9 @@ namespace PerfMonitor
 						// A first NextValue call primes rate counters; their value is only
 						// meaningful from the second call.
 						value = counter.NextValue();
-						if (counter.CounterType == PerformanceCounterType.Timer100Ns)
+						if (counter.CounterType == PerformanceCounterType.Timer100Ns || counter.CounterType == PerformanceCounterType.Timer100NsInverse)
 						{
-							// The pause gives Timer100Ns counters a time window between the two
+							// The pause gives Timer100Ns counters (and inverse ones such as % Processor Time) a time window between the two
 							// samples, so the second read is not computed over a near-zero
 							// interval.
 							Thread.Sleep(50);	// I.e. sample processor utilization over 50 ms
