@@ -8,7 +8,6 @@ using System.ServiceProcess;
 using System.Threading;
 using DotNetAgent.Util;
 using System.Collections;
-using J2N.Threading.Atomic;
 using JSONAdaptor;
 
 namespace DotNetAgent.WindowsServiceNew {
