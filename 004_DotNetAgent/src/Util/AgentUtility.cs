@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Net;
 using System.Security.Cryptography;
 using DotNetAgent.BasicTypes;
@@ -138,21 +137,7 @@ namespace DotNetAgent.Util
         /// </summary>
         public static string GetWindowsServiceName()
         {
-            try
-            {
-                int processId = System.Diagnostics.Process.GetCurrentProcess().Id;
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_Service WHERE ProcessId = " + processId))
-                {
-                    foreach (ManagementObject service in searcher.Get())
-                    {
-                        return Convert.ToString(service["Name"]);
-                    }
-                }
-            }
-            catch (Exception)
-            {
-            }
-            return null;
+            return ServiceHelper.GetServiceName(System.Diagnostics.Process.GetCurrentProcess().Id);
         }
 
         /// <summary>
