@@ -67,7 +67,7 @@ namespace DotNetAgent.HealthMonitor
                 {
                     logfilePath = logDir;
                 }
-                WelreRel.DotNetAgent.Logging.AgentLoggerBootStrapper.InitializeLogger(WelreRel.DotNetAgent.Logging.eLoggerFramework.Boost);
+                WelreRel.DotNetAgent.Logging.AgentLoggerBootStrapper.InitializeLogger(WelreRel.DotNetAgent.Logging.eLoggerFramework.log4net);
                 WelreRel.DotNetAgent.Logging.AgentLoggerBootStrapper.ConfigureLogger(WelreRel.DotNetAgent.Logging.AgentLogger.Instance,
                                                                                           new AgentLoggerConfig(logfilePath),
                                                                                           new AgentLogConfig(string.Empty));

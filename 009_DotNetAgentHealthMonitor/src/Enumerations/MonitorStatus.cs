@@ -39,5 +39,7 @@ namespace DotNetAgent.HealthMonitor.Enumerations
         Suspended = 910,
         [Description("Monitor is in Active state")]
 		Active = 911,
+        [Description("Service is not running. Restart the service to start monitoring")]
+        NotRunning = -3,
 	}
 }

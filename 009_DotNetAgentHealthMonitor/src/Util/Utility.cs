@@ -1183,7 +1183,7 @@ namespace DotNetAgent.HealthMonitor.Util
 
         /// <summary>
         /// Maps a license key to the regional host that its prefix selects. The prefix is the
-        /// lower-cased text before the first underscore. For example, "EU_abc123" gives "eu" and so
+        /// lower-cased text before the first underscore, or before the second one when the table has that two-part prefix ("in_hd"). For example, "EU_abc123" gives "eu" and so
         /// "plusinsight.site24x7.eu". A null or empty key, a key with no underscore, and an unknown
         /// prefix all fall back to the default host.
         /// </summary>
@@ -1195,11 +1195,11 @@ namespace DotNetAgent.HealthMonitor.Util
                 return defaultHost;
             }
 
-            // The split stops at two parts, so everything after the first underscore stays
-            // together in the second part. RemoveEmptyEntries drops empty pieces, so "_abc" or
+            // The split stops at three parts, so a two-part prefix such as "in_hd" can be tried
+            // before the first part alone. RemoveEmptyEntries drops empty pieces, so "_abc" or
             // "abc_" yields one part and goes to the default host.
-            var keyParts = licenseKey.ToLower().Split(new char[] { '_' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            if (keyParts.Length != 2)
+            var keyParts = licenseKey.ToLower().Split(new char[] { '_' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            if (keyParts.Length < 2)
             {
                 return defaultHost;
             }
@@ -1207,7 +1207,12 @@ namespace DotNetAgent.HealthMonitor.Util
             var prefix = keyParts[0];
             // TryGetValue leaves the host null when the prefix is missing, and the empty check
             // below handles that case.
-            dataCentres.TryGetValue(prefix, out string dataCentreHost);
+            string dataCentreHost = null;
+            if (keyParts.Length == 3 && dataCentres.TryGetValue(prefix + "_" + keyParts[1], out dataCentreHost))
+            {
+                return dataCentreHost;
+            }
+            dataCentres.TryGetValue(prefix, out dataCentreHost);
             if (string.IsNullOrEmpty(dataCentreHost))
             {
                 return defaultHost;
