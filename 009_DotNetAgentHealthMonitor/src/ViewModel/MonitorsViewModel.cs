@@ -123,6 +123,19 @@ namespace DotNetAgent.HealthMonitor.ViewModel
             Application = new ApplicationModel(new ApplicationStatusModel(conf != null, isExporterInstalled,
                 agentServiceStatus == WindowsServiceStatus.Running, GetServiceStatus(Constants.EXPORTERSERVICENAME) == WindowsServiceStatus.Running,
                 conf != null && conf.GetBooleanProperty(Constants.USE_APP_FILTERS, false), communication));
+            try
+            {
+                // The installer registers the agent under its product code, with the version it installed.
+                using (RegistryUtility reg = new RegistryUtility())
+                {
+                    Application.Status.InstalledVersion = reg.GetString(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"
+                        + (ProcessUtility.Is64BitOperatingSystem ? Constants.PRODUCTCODEX64 : Constants.PRODUCTCODEX86), "DisplayVersion");
+                }
+            }
+            catch (Exception ex)
+            {
+                AgentLogger.Instance.Log.InfoFormat("Installed version unknown: {0}", ex.Message);
+            }
 
             if (conf != null && conf.GetBooleanProperty(Constants.IGNORE_CLOUD_DETECTION, Constants.IGNORE_CLOUD_DETECTION_DV))
             {
