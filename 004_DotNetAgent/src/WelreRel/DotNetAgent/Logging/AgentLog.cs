@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using log4net;
 using log4net.Appender;
 using log4net.Core;
@@ -19,7 +20,8 @@ namespace WelreRel.DotNetAgent.Logging
 
         internal AgentLog(string repositoryName)
         {
-            repository = (Hierarchy)LogManager.CreateRepository(repositoryName);
+            // A second copy of this assembly in the process shares the repository instead of failing.
+            repository = (Hierarchy)(LogManager.GetAllRepositories().FirstOrDefault(r => r.Name == repositoryName) ?? LogManager.CreateRepository(repositoryName));
             repository.Root.Level = Level.Off;
             repository.Configured = true;
             log = LogManager.GetLogger(repositoryName, "DotNetAgent");
