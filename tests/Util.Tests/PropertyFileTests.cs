@@ -21,7 +21,7 @@ namespace Util.Tests
             string[] lines = File.ReadAllLines(file);
             Assert.Equal("# agent settings", lines[0]);
             Assert.Equal("", lines[1]);
-            Assert.Equal("LICENSE.KEY=k=v==", lines[2]);
+            Assert.Equal("license.key=k=v==", lines[2]);
             Assert.Equal("apm.host = localhost ", lines[3]);
 
             PropertyFileReader reader = PropertyFileReader.ReadFromFile(file);

@@ -36,7 +36,7 @@ namespace DotNetAgent.Util
 
         /// <summary>
         /// Sets the given properties in the file: a line holding one of the keys (any case) gets the
-        /// new value, keys the file lacks are appended, and every other line (comments, blank lines,
+        /// new value under the file's spelling of the key, keys the file lacks are appended, and every other line (comments, blank lines,
         /// other keys) stays as it was. A missing file is created only when createIfMissing.
         /// </summary>
         public void ReplaceProperties(string filePath, bool createIfMissing = false)
@@ -44,15 +44,14 @@ namespace DotNetAgent.Util
             List<string> lines = (createIfMissing && !File.Exists(filePath)) ? new List<string>() : new List<string>(File.ReadAllLines(filePath));
             foreach (KeyValuePair<string, string> property in properties)
             {
-                string newLine = property.Key + "=" + property.Value;
-                int index = lines.FindIndex(line => KeyOf(line) != null && string.Equals(KeyOf(line), property.Key, StringComparison.OrdinalIgnoreCase));
+                int index = lines.FindIndex(line => string.Equals(KeyOf(line), property.Key, StringComparison.OrdinalIgnoreCase));
                 if (index >= 0)
                 {
-                    lines[index] = newLine;
+                    lines[index] = KeyOf(lines[index]) + "=" + property.Value;
                 }
                 else
                 {
-                    lines.Add(newLine);
+                    lines.Add(property.Key + "=" + property.Value);
                 }
             }
             File.WriteAllLines(filePath, lines.ToArray());
