@@ -50,7 +50,7 @@ namespace DotNetAgent.Services
                 AgentLogger.Instance.Log.Info("ParallelTrackMetricDataService started");
         }
 
-        private void ProcessWork(ITransaction transaction)
+        protected void ProcessWork(ITransaction transaction)
         {
             try
             {
@@ -146,7 +146,7 @@ namespace DotNetAgent.Services
             }
         }
 
-        public void Stop(object param)
+        public virtual void Stop(object param)
         {
             IsAlive = false;
 
@@ -172,7 +172,7 @@ namespace DotNetAgent.Services
         /// The exporter connect info is sent before the transaction is queued. Dropped transactions
         /// are not queued but are still counted as enqueued.
         /// </summary>
-        public void FinishSequence(ITransaction processor)
+        public virtual void FinishSequence(ITransaction processor)
         {
 
             if (processor != null)

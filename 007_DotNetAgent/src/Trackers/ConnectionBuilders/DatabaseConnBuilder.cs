@@ -36,6 +36,7 @@ namespace DotNetAgent.Trackers.ConnectionBuilders
         {
             try
             {
+                SetServerDetails();
             }
             catch (Exception e)
             {
