@@ -8,6 +8,7 @@ namespace DotNetAgent.Api.Manager {
     /// </summary>
     public partial class ApiManagerView : Window {
         public ApiManagerView() {
+            InitializeComponent();
         }
     }
 }

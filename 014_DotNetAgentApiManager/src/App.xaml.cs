@@ -4,10 +4,12 @@ using System.Windows;
 using System.Threading;
 using System.Collections.Generic;
 using DotNetAgent.Api.Manager.Util;
+using DotNetAgent.Util;
 using DotNetAgent.Api.Manager.Models;
 using DotNetAgent.Api.Manager.Controller;
 using DotNetAgent.Api.Manager.Commands;
 using DotNetAgent.CecilInstrumentation.Models;
+using WelreRel.DotNetAgent.Logging;
 
 namespace DotNetAgent.Api.Manager {
     /// <summary>
@@ -20,6 +22,8 @@ namespace DotNetAgent.Api.Manager {
         /// </summary>
         protected override void OnStartup(StartupEventArgs e) {
             base.OnStartup(e);
+            AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.log4net);
+            AgentLoggerBootStrapper.ConfigureLogger(AgentLogger.Instance, AgentLoggerConfig.Instance, new AgentLogConfig());
             this.SetLanguageDictionary();
             this.AddPackageMethods(e.Args);
         }

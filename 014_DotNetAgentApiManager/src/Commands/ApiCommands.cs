@@ -2,7 +2,9 @@ using DotNetAgent.Api.Manager.Controller;
 using DotNetAgent.Api.Manager.Enums;
 using DotNetAgent.Api.Manager.UserControls;
 using DotNetAgent.Api.Manager.Util;
+using DotNetAgent.Util;
 using DotNetAgent.Api.Manager.ViewModels;
+using DotNetAgent.CecilInstrumentation.Models;
 using WelreRel.DotNetAgent.Logging;
 using Microsoft.Win32;
 using System;
@@ -301,6 +303,66 @@ namespace DotNetAgent.Api.Manager.Commands
                 // the window's DataContext.
                 editWindow.ShowDialog();
             }
+        }
+    }
+
+    /// <summary>
+    /// Sends the checked methods under the given tree node (an assembly) to the selection that is
+    /// saved, one single-method AssemblyModel per method.
+    /// </summary>
+    public class SelectCommand : ApiCommand
+    {
+        public override void Execute(object parameter)
+        {
+            TreeViewItemViewModel item = parameter as TreeViewItemViewModel;
+            if (item != null)
+            {
+                List<AssemblyModel> assemblyModels = new List<AssemblyModel>();
+                foreach (TreeViewItemViewModel classViewModel in item.Children)
+                {
+                    foreach (TreeViewItemViewModel methodViewModel in classViewModel.Children)
+                    {
+                        if (methodViewModel is MethodViewModel && methodViewModel.IsChecked == true)
+                        {
+                            assemblyModels.Add((methodViewModel as MethodViewModel).GetAssemblyModel());
+                        }
+                    }
+                }
+                ApiController.Instance.PublishAPIAdded(assemblyModels);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Drops the unsaved changes: the saved selection is loaded again.
+    /// </summary>
+    public class ResetCommand : ApiCommand
+    {
+        public override void Execute(object parameter)
+        {
+            ApiController.Instance.PublishReset();
+        }
+    }
+
+    /// <summary>
+    /// Loads the assembly tree again from the catalogue.
+    /// </summary>
+    public class RefreshCommand : ApiCommand
+    {
+        public override void Execute(object parameter)
+        {
+            ApiController.Instance.PublishSourceLoaded();
+        }
+    }
+
+    /// <summary>
+    /// Saves the selection; the parameter "Instrument" also runs the weaver on it.
+    /// </summary>
+    public class ProcessCommand : ApiCommand
+    {
+        public override void Execute(object parameter)
+        {
+            ApiController.Instance.PublishSaved("Instrument".Equals(parameter));
         }
     }
 }

@@ -76,11 +76,11 @@ namespace DotNetAgent.Api.Manager.Models
         public Dictionary<string, object> ToJson(string assemblyName)
         {
             Dictionary<string, object> result = new Dictionary<string, object>();
-            foreach (AssemblyModel assemblyModel in AssemblyModels)
+            foreach (AssemblyModel assemblyModel in AssemblyModels.Where(a => a.Name.Equals(assemblyName)))
             {
-                // The indexer overwrites, so a later assembly with a duplicate name replaces the
-                // earlier one. The cast throws unless the model's ToJson yields a
-                // Dictionary<string, object>.
+                // Only the named assembly, as in ToXml. The indexer overwrites, so a later assembly
+                // with a duplicate name replaces the earlier one. The cast throws unless the model's
+                // ToJson yields a Dictionary<string, object>.
                 result[assemblyModel.Name] = (Dictionary<string, object>)assemblyModel.ToJson();
             }
             return result;

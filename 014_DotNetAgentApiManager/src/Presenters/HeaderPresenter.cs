@@ -6,7 +6,6 @@ using DotNetAgent.Api.Manager.Controller;
 using DotNetAgent.Api.Manager.Interfaces.Views;
 using DotNetAgent.Api.Manager.Models;
 using DotNetAgent.Api.Manager.ViewModels;
-using DotNetAgent.Util.Constants;
 using WelreRel.DotNetAgent.Logging;
 
 namespace DotNetAgent.Api.Manager.Presenters

@@ -9,7 +9,6 @@ using DotNetAgent.Api.Manager.Enums;
 using DotNetAgent.Api.Manager.Interfaces.Views;
 using DotNetAgent.Api.Manager.ViewModels;
 using DotNetAgent.CecilInstrumentation.Models;
-using DotNetAgent.Util.Constants;
 using Microsoft.Win32;
 using WelreRel.DotNetAgent.Logging;
 

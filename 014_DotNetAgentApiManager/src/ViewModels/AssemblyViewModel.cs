@@ -6,9 +6,8 @@ using DotNetAgent.Api.Manager;
 using DotNetAgent.Api.Manager.Commands;
 using DotNetAgent.CecilInstrumentation;
 using DotNetAgent.CecilInstrumentation.Models;
-using DotNetAgent.CecilInstrumentation.Util;
-using DotNetAgent.CecilInstrumentation.XmlConfig;
 using DotNetAgent.Api.Manager.Util;
+using DotNetAgent.Util;
 using WelreRel.DotNetAgent.Logging;
 using DotNetAgent.Api.Manager.Controller;
 using DotNetAgent.Api.Manager.ApiEventArgs;
@@ -155,13 +154,13 @@ namespace DotNetAgent.Api.Manager.ViewModels
         }
 
         /// <summary>
-        /// Returns true when Snk is null or empty.
+        /// Returns true when a key path is set.
         /// </summary>
         public bool HasSnk
         {
             get
             {
-                return (string.IsNullOrEmpty(assemblyModel.Snk));
+                return !(string.IsNullOrEmpty(assemblyModel.Snk));
             }
         }
 

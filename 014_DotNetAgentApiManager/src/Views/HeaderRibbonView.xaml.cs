@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using DotNetAgent.Api.Manager.Interfaces.Views;
-using Microsoft.Windows.Controls.Ribbon;
 using DotNetAgent.Api.Manager.Presenters;
 
 namespace DotNetAgent.Api.Manager.Views

@@ -1,0 +1,6 @@
+namespace DotNetAgent.Api.Manager.Interfaces.Views
+{
+    public interface ISelectionView : IView
+    {
+    }
+}
