@@ -13,6 +13,7 @@ using DotNetAgent.Api.Manager.Enums;
 using DotNetAgent.Api.Manager.Interfaces.Views;
 using DotNetAgent.Api.Manager.Models;
 using DotNetAgent.Api.Manager.Presenters;
+using DotNetAgent.Api.Manager.ViewModels;
 using DotNetAgent.CecilInstrumentation.Models;
 using DotNetAgent.Util;
 using Xunit;
@@ -103,6 +104,15 @@ namespace ApiManager.Tests
             }
         }
 
+        private string WriteXml(string name, string path)
+        {
+            string xml = Path.Combine(dir, name + ".xml");
+            File.WriteAllText(xml, "<CustomInstrumentation><Assemblies><Assembly Name='" + name + "' Path='" + path + "' FullName='" + name
+                + "' Architecture='x64' Runtime='.NET 4.0' StrongNameKey=''><Class Name='Job' NameSpace='Other'><Method Name='Run' Params='' ReturnType='System.Void'/>"
+                + "</Class></Assembly></Assemblies></CustomInstrumentation>");
+            return xml;
+        }
+
         private class DestinationView : IDestinationView
         {
             public object DataContext { get; set; }
@@ -139,15 +149,6 @@ namespace ApiManager.Tests
             Assert.True(File.Exists(GeneralUtility.GetCustomDataFilePath("DotNetAgent.Api", ".json")));
         }
 
-        private string WriteXml(string name, string path)
-        {
-            string xml = Path.Combine(dir, name + ".xml");
-            File.WriteAllText(xml, "<CustomInstrumentation><Assemblies><Assembly Name='" + name + "' Path='" + path + "' FullName='" + name
-                + "' Architecture='x64' Runtime='.NET 4.0' StrongNameKey=''><Class Name='Job' NameSpace='Other'><Method Name='Run' Params='' ReturnType='System.Void'/>"
-                + "</Class></Assembly></Assemblies></CustomInstrumentation>");
-            return xml;
-        }
-
         [Fact]
         public void SelectedMethodsAreSavedWovenAndRemoved()
         {
@@ -178,7 +179,7 @@ namespace ApiManager.Tests
             new ProcessCommand().Execute("Save");
             Assert.Empty(Directory.GetFiles(GeneralUtility.DataPath));
             ApiController.Instance.PublishReset();
-            Assert.Empty(((DotNetAgent.Api.Manager.ViewModels.PackageViewModel)view.DataContext).GetPackageModel().AssemblyModels);
+            Assert.Empty(((PackageViewModel)view.DataContext).GetPackageModel().AssemblyModels);
         }
 
         [Fact]
