@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Threading;
 using System.Xml;
 using System.Xml.Linq;
@@ -226,6 +227,7 @@ namespace ApiManager.Tests
                 {
                     try
                     {
+                        Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName("w3wp").Length > 0, 10000));
                         new RecycleAppPoolCommand().Execute(null);
                     }
                     finally
