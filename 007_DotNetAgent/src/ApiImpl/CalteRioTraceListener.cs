@@ -28,6 +28,13 @@ namespace DotNetAgent.ApiImpl
         [ThreadStatic]
         private static List<KeyValuePair<string, object>> openTrackers;
 
+        /// <summary>
+        /// Set while this thread dispatches, so trace output written by the agent itself meanwhile
+        /// is not read back.
+        /// </summary>
+        [ThreadStatic]
+        private static bool reading;
+
         public override void Write(string message)
         {
             Read(message, false);
@@ -43,8 +50,9 @@ namespace DotNetAgent.ApiImpl
 
         private void Read(string message, bool lineEnd)
         {
-            if (string.IsNullOrEmpty(message) && !lineEnd)
+            if ((string.IsNullOrEmpty(message) && !lineEnd) || reading)
                 return;
+            reading = true;
             try
             {
                 if (pending == null)
@@ -74,6 +82,10 @@ namespace DotNetAgent.ApiImpl
             {
                 pending = null;
                 AgentLogger.Instance.Log.ErrorFormat("CalteRioTraceListener: {0}", e.ToString());
+            }
+            finally
+            {
+                reading = false;
             }
         }
 

@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using DotNetAgent.Metrics.MetricData;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// How response times fold into a metric within an interval and across intervals.
+    /// </summary>
+    public class MetricAggregationTests
+    {
+        [Fact]
+        public void ApdexSortsResponseTimesAndKeepsMinMaxCountAndTotal()
+        {
+            ApdexMetricData metric = new ApdexMetricData(100);
+            metric.RecordData(50);   // satisfied: up to T
+            metric.RecordData(300);  // tolerating: up to 4T
+            metric.RecordData(401);  // frustrated: above 4T
+            metric.RecordData(100);
+            metric.RecordError();
+
+            List<object> json = new List<object>();
+            metric.AddJSONObject(json);
+
+            // [total, min, max, count, apdex, S, T, F, errors]
+            Assert.Equal(new List<object> { 851L, 50L, 401L, 4L, 0.625f, 2, 1, 1, 1L }, (List<object>)json[0]);
+        }
+
+        [Fact]
+        public void MergingIntervalsKeepsTheExtremesAndAddsCounts()
+        {
+            ApdexMetricData first = new ApdexMetricData(100);
+            first.RecordData(80);
+            first.RecordData(900);
+            ApdexMetricData second = new ApdexMetricData(100);
+            second.RecordData(20);
+            second.RecordData(200);
+
+            first.UpdateMetricData(second);
+
+            Assert.Equal(20, first.MinResponseTime);
+            Assert.Equal(900, first.MaxResponseTime);
+            Assert.Equal(4, first.Count);
+            Assert.Equal(1200, first.ResponseTime);
+            Assert.Equal(new[] { 2, 1, 1 }, new[] { first.Satisfied, first.Toleration, first.Frustrated });
+
+            // An empty metric takes the other's minimum rather than keeping its own zero.
+            ResponseTimeMetricData empty = new ResponseTimeMetricData();
+            empty.UpdateMetricData(second);
+            Assert.Equal(20, empty.MinResponseTime);
+        }
+    }
+}
