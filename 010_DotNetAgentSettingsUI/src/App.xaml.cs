@@ -9,6 +9,7 @@ using WelreRel.DotNetAgent.BasicTypes.Logging;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using DotNetAgent.Util;
+using DotNetAgent.Config;
 using System.Windows.Controls;
 
 namespace DotNetAgent.SettingsUI
@@ -101,7 +102,7 @@ namespace DotNetAgent.SettingsUI
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             currentLangDictionary = null;
-            AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.ENLOG4NET);
+            AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.log4net);
             AgentLoggerBootStrapper.ConfigureLogger(AgentLogger.Instance, AgentLoggerConfig.Instance, new LogConfigModel());
             SetLanguageDictionary();   
             // StartupUri is picked in the Startup event, after the logger and strings are set up,

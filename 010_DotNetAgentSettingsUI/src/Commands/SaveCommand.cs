@@ -43,8 +43,9 @@ namespace DotNetAgent.SettingsUI.Commands
         public event EventHandler CanExecuteChanged;
 
         /// <summary>
-        /// The order matters: app config, then service config, then the profiler environment; any
-        /// exception escaping here is logged and rethrown to the caller.
+        /// The order matters: app config, then service, background transaction and update config,
+        /// then the profiler environment; any exception escaping here is logged and rethrown to
+        /// the caller.
         /// </summary>
         public virtual void Execute(object parameter)
         {
@@ -52,6 +53,8 @@ namespace DotNetAgent.SettingsUI.Commands
             {
                 SaveAppConfig();
                 SaveServiceConfig();
+                SaveBgTransactionConfig();
+                SaveUpdaterConfig();
                 SetProfilerEnvironment();
             }
             catch (Exception ex)
@@ -226,7 +229,7 @@ namespace DotNetAgent.SettingsUI.Commands
                 configModels["APM_EXPORTER_STATUS_PORT"] = configModel.ApmConfig.ExporterStatusPort.ToString();
             }
             else
-                configModels["WELREREL_COMMUNICATION_MODE"] = BasicTypes.Communication.CommunicationMode.DIRECT.ToString();
+                configModels["WELREREL_COMMUNICATION_MODE"] = BasicTypes.Communication.CommunicationMode.Direct.ToString();
 
             configModels["behind.proxy"] = configModel.ApmConfig.IsBehindProxy.ToString();
             if (configModel.ApmConfig.IsBehindProxy)

@@ -28,9 +28,9 @@ namespace DotNetAgent.SettingsUI.Model
                 ApmHost = configModel.CollectorInfo.ApmHost;
                 ApmPort = configModel.CollectorInfo.ApmPort;
                 DataCollectionInterval = configModel.CollectorInfo.DataCollectionInterval;
-                // The exporter counts as enabled only in Socket communication mode. Any other mode
+                // The exporter counts as enabled only in ExporterService communication mode. Any other mode
                 // leaves it false.
-                EnableExporter = configModel.AgentCommunicationMode == CommunicationMode.Socket;
+                EnableExporter = configModel.AgentCommunicationMode == CommunicationMode.ExporterService;
                 ExporterHost = configModel.CollectorInfo.ExporterHost;
                 ExporterDataPort = configModel.CollectorInfo.ExporterDataPort;
                 ExporterStatusPort = configModel.CollectorInfo.ExporterStatusPort;

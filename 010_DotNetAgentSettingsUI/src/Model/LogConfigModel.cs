@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using DotNetAgent.Config;
-using WelreRel.DotNetAgent.ext;
 using WelreRel.DotNetAgent.BasicTypes.Logging;
 using WelreRel.DotNetAgent.Logging;
 

@@ -1,8 +1,6 @@
 using System.Linq;
 using DotNetAgent.Config;
 using DotNetAgent.BasicTypes.Config;
-using WelreRel.DotNetAgent.APM.Core;
-using WelreRel.DotNetAgent.APM;
 
 
 namespace DotNetAgent.SettingsUI.Model

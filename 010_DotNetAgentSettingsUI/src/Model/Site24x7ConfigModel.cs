@@ -3,7 +3,7 @@ using DotNetAgent.Config;
 
 namespace DotNetAgent.SettingsUI.Model
 {
-    public class Site24x7ConfigModel : SubConfigModel, ISite24x7Config
+    public class Site24x7ConfigModel : SubConfigModel, IEvsavoConfig
     {
         public Site24x7ConfigModel(DotNetAgentConfig config) : base(config)
         {
@@ -18,9 +18,9 @@ namespace DotNetAgent.SettingsUI.Model
             if (configModel != null)
             {
                 // The explicit cast throws InvalidCastException if CollectorInfo does not
-                // implement ISite24x7Config. A null CollectorInfo makes the property access throw.
-                LicenseKey = ((ISite24x7Config)configModel.CollectorInfo).LicenseKey;
-                EncryptedLicenseKey = ((ISite24x7Config)configModel.CollectorInfo).EncryptedLicenseKey;
+                // implement IEvsavoConfig. A null CollectorInfo makes the property access throw.
+                LicenseKey = ((IEvsavoConfig)configModel.CollectorInfo).LicenseKey;
+                EncryptedLicenseKey = ((IEvsavoConfig)configModel.CollectorInfo).EncryptedLicenseKey;
             }
         }
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml.Serialization;
 using DotNetAgent.SettingsUI.Model;
 using DotNetAgent.SettingsUI.ViewModel;
-using DotNetAgent.Util.ExtensionMethods;
 using DotNetAgent.Util.Models;
 
 namespace DotNetAgent.SettingsUI.Utilities

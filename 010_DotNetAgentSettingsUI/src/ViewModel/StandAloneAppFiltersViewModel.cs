@@ -580,8 +580,8 @@ namespace DotNetAgent.SettingsUI.ViewModel
         /// <param name="e">PropertyChangedEventArgs</param>
         private void app_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            WindowsAppFilterModel application = sender as WindowsAppFilterModel;
-            // Only WindowsAppFilterModel senders are handled; any other sender is ignored.
+            StandAloneAppFilterModel application = sender as StandAloneAppFilterModel;
+            // Only StandAloneAppFilterModel senders are handled; any other sender is ignored.
             if (application == null) return;
 
             // Only changes to the monitored check are handled; the monitor-all state and the

@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Xml.Linq;
 using DotNetAgent.BasicTypes;
-using DotNetAgent.SettingsUI.Command;
 using DotNetAgent.SettingsUI.Model;
 using DotNetAgent.SettingsUI.Utilities;
 using DotNetAgent.Util;
@@ -407,7 +406,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
                     {
                         // Excludes services under the Windows, system32 and syswow64 folders, plus
                         // the named helper services.
-                        if (!imagePath.ToLower().Contains("%SystemRoot%") && //ignore services in sysroot
+                        if (!imagePath.ToLower().Contains("%systemroot%") && //ignore services in sysroot
                             !imagePath.ToLower().Contains("\\system32\\") &&
                             !imagePath.ToLower().Contains("\\syswow64\\") &&
                             !imagePath.ToLower().Contains("\\windows\\") &&
