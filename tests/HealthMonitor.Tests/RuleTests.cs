@@ -69,6 +69,17 @@ namespace HealthMonitor.Tests
         }
 
         [Fact]
+        public void EventsKeyCreatesTheNamedEventViewerCase()
+        {
+            var cases = Read("<TestCase Type=\"Events\" Name=\"events\"><Behaviours/>"
+                + "<TestCaseInput Type=\"EventViewer\" Name=\"app\"><parameter value=\"Application\"/><parameter value=\"5\"/></TestCaseInput></TestCase>");
+
+            var testCase = Assert.IsType<EventViewerTestCase>(Assert.Single(cases));
+            Assert.Equal("events", testCase.Name);
+            Assert.IsType<EventViewerTestInput>(Assert.Single(testCase.Inputs));
+        }
+
+        [Fact]
         public void UnknownCaseTypeKeyFailsTheRead()
         {
             Assert.Null(Read("<TestCase Type=\"NoSuchKind\" Name=\"x\"><Behaviours/></TestCase>"));

@@ -29,8 +29,8 @@ namespace HealthMonitor.TestCaseModel
         /// <summary>
         /// Default constructor.
         /// </summary>
-        public EventViewerTestCase()
-            : base(null)
+        public EventViewerTestCase(string name = null)
+            : base(name)
         {
         }
 
