@@ -157,25 +157,32 @@ namespace DotNetAgent.SettingsUI.ViewModel
         /// <summary>
         /// The filter lists' edits go into the model first, since SaveCommand writes the filter
         /// files and the profiler environment from the model; then the configuration files and
-        /// the transaction names are written.
+        /// the transaction names are written. A failure ends the save and is shown as an error.
         /// </summary>
         public void Save(object parameter)
         {
-            UpdateApplications();
-            WindowsAppFilters.Save(parameter);
-            Model.WindowsAppFilterConfig.EnableWindowsService = WindowsAppFilters.EnableWindowsService;
-            if (WindowsAppFilters.MonitoredServices != null)
-                Model.WindowsAppFilterConfig.MonitoredServiceNames.CopyFrom(new Hashtable(WindowsAppFilters.MonitoredServices), true);
-            StandAloneAppFilters.Save(parameter);
-            Model.StandAloneAppFilterConfig.EnableStandAloneApplication = StandAloneAppFilters.EnableStandAloneApplication;
-            SaveCommand.Execute(parameter);
+            try
+            {
+                UpdateApplications();
+                WindowsAppFilters.Save(parameter);
+                Model.WindowsAppFilterConfig.EnableWindowsService = WindowsAppFilters.EnableWindowsService;
+                if (WindowsAppFilters.MonitoredServices != null)
+                    Model.WindowsAppFilterConfig.MonitoredServiceNames.CopyFrom(new Hashtable(WindowsAppFilters.MonitoredServices), true);
+                StandAloneAppFilters.Save(parameter);
+                Model.StandAloneAppFilterConfig.EnableStandAloneApplication = StandAloneAppFilters.EnableStandAloneApplication;
+                SaveCommand.Execute(parameter);
 
-            // A new command each time, so rows deleted since the last save are not written again.
-            SaveTransactionNamesCommand = new SaveTransactionNamesCommand(transactionNamesFile);
-            SaveTransactionNamesCommand.OnError += OnError;
-            SaveTransactionNamesCommand.Initialize(UrlRewrites.Where(p => !string.IsNullOrEmpty(p.UrlMatchPattern)).Select(p => p.Model).ToArray());
-            if (SaveTransactionNamesCommand.CanExecute(parameter))
-                SaveTransactionNamesCommand.Execute(parameter);
+                // A new command each time, so rows deleted since the last save are not written again.
+                SaveTransactionNamesCommand = new SaveTransactionNamesCommand(transactionNamesFile);
+                SaveTransactionNamesCommand.OnError += OnError;
+                SaveTransactionNamesCommand.Initialize(UrlRewrites.Where(p => !string.IsNullOrEmpty(p.UrlMatchPattern)).Select(p => p.Model).ToArray());
+                if (SaveTransactionNamesCommand.CanExecute(parameter))
+                    SaveTransactionNamesCommand.Execute(parameter);
+            }
+            catch (Exception ex)
+            {
+                OnError(this, ex);
+            }
         }
 
         #endregion
@@ -202,7 +209,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
                     app.Monitored = !Model.AppFilterConfig.UseAppFilter || monitored.ContainsKey(app.FullPath);
                     app.CalteRioName = monitored.ContainsKey(app.FullPath) ? monitored[app.FullPath] : app.Name;
                     // A listener makes the row note its own changes (IsRecycleNeeded).
-                    app.PropertyChanged += (sender, e) => OnPropertyChanged("AppFilters");
+                    app.PropertyChanged += delegate { };
                     AppFilters.Add(app);
                 }
             }
