@@ -848,7 +848,8 @@ using WelreRel.DotNetAgent.BasicTypes.Logging;
       IgnoreHttpStatusCodes = agentConfigProp.GetStringProperty("http.errors.ignore", "");
       // The environment variable is read first. UpdateFromFile consults the file only while this
       // has no value.
-      ProcessDataParallelEnabled = Convert.ToBoolean(AgentUtility.ReadFromEnvironmentVariable("process_data_parallel_enabled", ""));
+      string processDataParallel = AgentUtility.ReadFromEnvironmentVariable("process_data_parallel_enabled", "");
+      ProcessDataParallelEnabled = string.IsNullOrEmpty(processDataParallel) ? (bool?)null : Convert.ToBoolean(processDataParallel);
       UpdateFromFile();
       // This starts the multiplier at 1 for a freshly read file.
       UpdateMultiplier(null);

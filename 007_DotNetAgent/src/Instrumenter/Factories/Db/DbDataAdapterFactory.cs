@@ -98,7 +98,7 @@ namespace DotNetAgent.Instrumenter.Factories.Db
 
             // Adapters are timed with a DbCommandTracker, using the SQL settings for this
             // transaction name.
-            IDbCommandTracker tracker = new DbCommandTracker(sequence as ITransactionTrackerState, jointPointSignature, null, Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(trasName).SqlTraceT, Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(trasName).CanCaptureSql, Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(trasName).TransactionTraceSqlParameterize);
+            IDbCommandTracker tracker = new DataAdapterDbTracker(sequence as ITransactionTrackerState, jointPointSignature, null, Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(trasName).SqlTraceT, Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(trasName).CanCaptureSql, Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(trasName).TransactionTraceSqlParameterize);
             tracker.SetConnectionInfoBuilder(new DatabaseConnBuilder(jointPointSignature, tracker.ConnectionString));
             if (tracker == null)
             {
