@@ -46,7 +46,7 @@ namespace DotNetAgent.Trackers
         
         
         /// <summary>
-        /// Only HttpContext, OperationContext and RequestContext are recognised; any other object
+        /// Only HttpContext (System.Web or ASP.NET Core), OperationContext and RequestContext are recognised; any other object
         /// leaves the URL empty, Initialize uncalled and the parameter holders null.
         /// </summary>
         public HttpRequestAdaptor(object context,DateTime requestBeginTime)
@@ -90,6 +90,9 @@ namespace DotNetAgent.Trackers
 
                         this.Initialize(method, uri.Query);
                     }
+                    break;
+                case Microsoft.AspNetCore.Http.HttpContext coreContext:
+                    SetupFromHttpContext(coreContext.Request);
                     break;
             }
             // Assigned after setup, so the queue time read during SetupFromHttpContext measures
@@ -138,6 +141,28 @@ namespace DotNetAgent.Trackers
             // the holders Initialize creates.
             Initialize(httpContext.Request.HttpMethod, uri.Query);
             SetHttpRequestParams(httpContext);
+        }
+
+        /// <summary>
+        /// ASP.NET Core request: URL (path base and path), method and query; request headers when
+        /// they are recorded, as for the System.Web request.
+        /// </summary>
+        private void SetupFromHttpContext(Microsoft.AspNetCore.Http.HttpRequest request)
+        {
+            this.uri = new Uri(Microsoft.AspNetCore.Http.Extensions.UriHelper.GetEncodedUrl(request));
+            this.rawUrl = uri.AbsoluteUri;
+            this.VirtualPath = request.PathBase.HasValue ? request.PathBase.Value : "/";
+            Initialize(request.Method, uri.Query);
+            try
+            {
+                if (((IHttpConfig)Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>(RequestUrl.TrimStart('/').ToLower())).RecordHttpHeaders)
+                    SetRequestHeader(new ConcurrentDictionary<string, string>(
+                        request.Headers.ToDictionary(h => h.Key, h => h.Value.ToString(), StringComparer.OrdinalIgnoreCase)));
+            }
+            catch (Exception ex)
+            {
+                AgentLogger.Instance.Log.ErrorFormat("Ex: {0}", ex.ToString());
+            }
         }
 
         public HttpRequestAdaptor(Uri url, string methodType)
