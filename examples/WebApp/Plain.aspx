@@ -1,0 +1,2 @@
+<%@ Page Language="C#" ContentType="text/plain" %>
+Orders: none. </head> stays as it is in text.
