@@ -69,6 +69,7 @@ namespace DotNetAgent
 
         private Thread sendingThread = null;
         private Thread threadProfilerThread = null;
+        private Thread configCheckingThread = null;
 
         private CalteRioHttpModuleFactory factory = new CalteRioHttpModuleFactory();
         private CalteRioAppDomainModule appDomainModule = new CalteRioAppDomainModule();
@@ -620,6 +621,11 @@ namespace DotNetAgent
                         this.sendingThread.IsBackground = true;
                         this.sendingThread.Name = "AgentSendingThread";
                         this.sendingThread.Start(this);
+
+                        this.configCheckingThread = new Thread(new ParameterizedThreadStart(AgentService.CheckConfiguration));
+                        this.configCheckingThread.IsBackground = true;
+                        this.configCheckingThread.Name = "ConfigCheckingThread";
+                        this.configCheckingThread.Start(this);
 
                         AgentLogger.Instance.Log.Info("Agent started..!");
                         // The flag is set only after both threads start. An exception earlier

@@ -24,6 +24,8 @@ namespace Instrumenter
         {
             try
             {
+                // The first read of the instance creates the agent, which reads its config and connects.
+                DotNetAgent.BasicTypes.IAgent agent = DotNetAgent.Agent.Instance;
             }
             catch (Exception e)
             {

@@ -139,15 +139,17 @@ namespace DotNetAgent.Services
                     {
                         retry = false;
                         bool flag = true;
-                        // The || LicenseExpired clause makes LicenseExpired clear flag as well;
-                        // flag stays true only for AgentDelete, AgentInvalid, AgentShutdown and
-                        // Exception.
-                        if (CommunicationStatus.Status.CodeType != ResponseCodeType.AgentDelete
-                            && CommunicationStatus.Status.CodeType != ResponseCodeType.AgentInvalid
-                            && CommunicationStatus.Status.CodeType != ResponseCodeType.AgentShutdown
-                            && CommunicationStatus.Status.CodeType != ResponseCodeType.Exception
-                            && CommunicationStatus.Status.CodeType != ResponseCodeType.LicenseExpired
-                            || CommunicationStatus.Status.CodeType == ResponseCodeType.LicenseExpired) 
+                        // The terminal codes, every licence refusal and a last failed attempt
+                        // clear flag, so the agent never starts on them.
+                        if (CommunicationStatus.Status.CodeType == ResponseCodeType.NotConnected
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.AgentDelete
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.AgentInvalid
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.AgentShutdown
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.Exception
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.LicenseExpired
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.LicenseInstancesExceeded
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.InstanceAddFailed
+                            || CommunicationStatus.Status.CodeType == ResponseCodeType.InsufficientCredits)
                         {
                             if (AgentLogger.Instance.Log.IsInfoEnabled) AgentLogger.Instance.Log.InfoFormat("Communication msg: {0}", CommunicationStatus.Status.Message);
                             flag = false;
