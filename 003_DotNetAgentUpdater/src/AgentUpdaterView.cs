@@ -10,10 +10,8 @@ using System.Timers;
 
 namespace DotNetAgent.Updater
 {
-	public class AgentUpdaterView : IAutoUpdateView
+	public class AgentUpdaterView : AutoUpdateBaseView, IAutoUpdateView
 	{
-		public event EventHandler UpdateCompleted;
-		public event EventHandler<LogEventArgs> LogEvent;
 		private int slTime = 60000;
 		private string CalteRioNETIns = "APM_INSIGHT_NET_INS_PATH";
 		private string destinationDirectory = "DotNetAgent";
@@ -21,16 +19,14 @@ namespace DotNetAgent.Updater
 		private const string x64 = "x64";
 		private const string x86 = "x86";
 		private const string LOGSDIRKEY = "calterio.log.dir";
-		IUpdateApplicationController controller;
         int retryAttempts;
         int updateAttempts;
-		int lastKnownError;
 		string sourceDirectory = null;
 		string dataDirectory = null;
 		string sourceLogsDirectory = null;
 		string serviceName;
 		System.Timers.Timer downloadTimer;
-		AutoUpdate.Msi.MsiAutoUpdateConfig config;
+		AutoUpdate.AutoUpdateConfig config;
 		string serviceFile = "service.conf";
 		string configFile = "calterio.conf";
 		string infofile = "calterio.net.info";
@@ -38,7 +34,6 @@ namespace DotNetAgent.Updater
         string transactionDropConfig = "transaction_drop_patterns.conf";
         string bgTransactionConfig = "background_transaction.conf";
         string appfilterconfig = "appfilter.conf";
-		string exceptionInfo;
 
 		public AutoUpdate.AutoUpdateConfig Config
 		{
@@ -46,10 +41,16 @@ namespace DotNetAgent.Updater
 			{
 				return config;
 			}
-			private set
+			protected set
 			{
-				config = value as AutoUpdate.Msi.MsiAutoUpdateConfig;
+				config = value;
 			}
+		}
+
+		// The product being updated (MSI packages only).
+		string ProductCode
+		{
+			get { return config is MsiAutoUpdateConfig ? ((MsiAutoUpdateConfig)config).ProductCode : string.Empty; }
 		}
 
 		public AgentUpdaterView (string uri, string appVersion, string fileName, string productCode)
@@ -73,7 +74,7 @@ namespace DotNetAgent.Updater
             // reports completion straight away.
             if (updateAttempts == 0)
             {
-                LogEventInfo(string.Format("Update failed on {0} due to an exception: {1}\r\nRollback initiated. {2}", config.ProductCode, e.Error.Message, e.Error.StackTrace), EventLogType.Error);
+                LogEventInfo(string.Format("Update failed on {0} due to an exception: {1}\r\nRollback initiated. {2}", ProductCode, e.Error.Message, e.Error.StackTrace), EventLogType.Error);
                 updateAttempts++;
             }
 			else
@@ -87,7 +88,7 @@ namespace DotNetAgent.Updater
 			lastKnownError = (int)UpdateStatus.UPDATE_ROLLBACK_FAILED;
 			if (e != null)
 				exceptionInfo = e.EventMessage;
-            LogEventInfo(string.Format("Rollback failed on {0} due to an exception: {1}", config.ProductCode, e.Error.Message), EventLogType.Error);
+            LogEventInfo(string.Format("Rollback failed on {0} due to an exception: {1}", ProductCode, e.Error.Message), EventLogType.Error);
 			RaiseEvent ();
 		}
 
@@ -113,6 +114,7 @@ namespace DotNetAgent.Updater
 			exceptionInfo = string.Empty;
 			retryAttempts = 0;
             RaiseEvent ();
+            RaiseDownloadCompletedEvent();
 		}
 
 		public void controller_DownloadProgress (object sender, UpdateApplicationEventArgs e)
@@ -124,7 +126,7 @@ namespace DotNetAgent.Updater
 		{
 			lastKnownError = (int)UpdateStatus.UPDATE_NONE;
 			exceptionInfo = string.Empty;
-            LogEventInfo(string.Format("Product {0} successfully updated to {1}", config.ProductCode, config.Version), EventLogType.Information);
+            LogEventInfo(string.Format("Product {0} successfully updated to {1}", ProductCode, config.Version), EventLogType.Information);
 			// Restore runs on its own thread, so the controller's callback returns without waiting
 			// on file copies and service control.
 			StartThread (StartRestore);
@@ -133,7 +135,7 @@ namespace DotNetAgent.Updater
 		public void controller_RollbackSuccess (object sender, UpdateApplicationEventArgs e)
 		{
 			lastKnownError = (int)UpdateStatus.UPDATE_NONE;
-            exceptionInfo = string.Format("Update failed on product {0} for version {1}. Product rolled back to previous version.", config.ProductCode, config.Version);
+            exceptionInfo = string.Format("Update failed on product {0} for version {1}. Product rolled back to previous version.", ProductCode, config.Version);
 			LogEventInfo (exceptionInfo, EventLogType.Warning);
 			// After a rollback the backed-up settings are still restored and the service
 			// restarted, while exceptionInfo keeps the rollback message for the caller.
@@ -142,7 +144,7 @@ namespace DotNetAgent.Updater
 
 		public void DownloadNew ()
 		{
-            LogEventInfo(string.Format("Update triggered for {0} for version {1}", config.ProductCode, config.Version),EventLogType.Information);
+            LogEventInfo(string.Format("Update triggered for {0} for version {1}", ProductCode, config.Version),EventLogType.Information);
             StartThread(StartDownload);
 		}
 
@@ -168,20 +170,10 @@ namespace DotNetAgent.Updater
 			}
 		}
 
-		public int GetLastError()
-		{
-			return lastKnownError;
-		}
-
-		public string GetExceptionMessage()
-		{
-			return exceptionInfo;
-		}
-
-        private void Initialize(string productCode, string uri, string appVersion, string fileName, string commandLineParams = "", string serviceName = "", string method = "", string jsonData = "", bool isDebug = false)
+        protected override void Initialize(string productCode, string uri, string appVersion, string fileName, string commandLineParams = "", string serviceName = "", string method = "", string jsonData = "", bool isDebug = false, string proxyconfig = "")
         {
             Console.WriteLine(string.Format("PCode:{1}{0}Uri:{2}{0}Version:{3}{0}File {4}{0} params:{5}{0} service: {6}{0}", Environment.NewLine, productCode, uri, appVersion, fileName, commandLineParams, serviceName));
-            config = new AutoUpdate.Msi.MsiAutoUpdateConfig(uri, appVersion, fileName, productCode, commandLineParams) { Method = method, Data = jsonData, IsDebugEnvironment = isDebug };
+            config = new AutoUpdate.Msi.MsiAutoUpdateConfig(uri, appVersion, fileName, productCode, commandLineParams) { Method = method, Data = jsonData, IsDebugEnvironment = isDebug, ProxyConfig = proxyconfig };
             controller = UpdateApplicationController.CreateController(this);
             controller.DownloadSuccess += controller_DownloadSuccess;
             controller.DownloadProgress += controller_DownloadProgress;
@@ -194,7 +186,7 @@ namespace DotNetAgent.Updater
             // The environment variable name takes the process bitness as a suffix, so a 64-bit
             // updater reads the x64 install path and a 32-bit one reads the x86 path.
             string CALTERIOENV = string.Format("{0}{1}", CalteRioNETIns, IntPtr.Size == 8 ? x64 : x86);
-            sourceDirectory = Environment.GetEnvironmentVariable(CALTERIOENV, EnvironmentVariableTarget.Machine);
+            sourceDirectory = Environment.GetEnvironmentVariable(CALTERIOENV, EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable(CALTERIOENV);
             sourceDirectory = Path.Combine(sourceDirectory, AgentUpdateConstants.DOTNETAGENT);
             
             dataDirectory = GetDataDirectory();
@@ -208,71 +200,6 @@ namespace DotNetAgent.Updater
             destinationDirectory = AppDomain.CurrentDomain.BaseDirectory;
             destinationLogsDirectory = Path.Combine(destinationDirectory, destinationLogsDirectory);
             this.serviceName = serviceName;
-        }
-
-		private void Initialize(Dictionary<string, string> args)
-		{
-			string uri = "";
-            string productCode = "";
-            string appVersion = "";
-            // This installer file name is the default when no filename argument is given.
-            string fileName = "newAgent.msi";
-			string commandLineParams = "";
-            string serviceName = "";
-            string method = "";
-            string jsonData = "";
-            bool isDebug = false;
-            if (args != null && args.Count > 0)
-            {
-                foreach (string key in args.Keys)
-                {
-                    // Keys are matched in lower case, but values are passed on unchanged. An
-                    // unknown key is ignored, and a repeated key differing only in case keeps the
-                    // last value seen.
-                    string lowerkey = key.ToLower();
-                    string lowervalue = args[key];
-                    switch (lowerkey)
-                    {
-                        case AgentUpdateConstants.URI_ARGS:
-                            uri = lowervalue;
-                            break;
-                        case AgentUpdateConstants.PCODE_ARGS:
-                            productCode = lowervalue;
-                            break;
-                        case AgentUpdateConstants.VERSION_ARGS:
-                            appVersion = lowervalue;
-                            break;
-                        case AgentUpdateConstants.FILENAME_ARGS:
-                            fileName = lowervalue;
-                            break;
-                        case AgentUpdateConstants.INSTALLER_ARGS:
-                            commandLineParams = lowervalue;
-                            break;
-                        case AgentUpdateConstants.SERVICE_NAME_ARGS:
-                            serviceName = lowervalue;
-                            break;
-                        case AgentUpdateConstants.URI_METHOD_ARGS:
-                            method = lowervalue;
-                            break;
-                        case AgentUpdateConstants.UPDATE_DATA_ARGS:
-                            jsonData = lowervalue;
-                            break;
-                        // An unparsable debug value falls back to false instead of aborting
-                        // initialisation.
-                        case AgentUpdateConstants.DEBUG_INFO:
-                            try
-                            {
-                                isDebug = Convert.ToBoolean(lowervalue);
-                            }
-                            catch (Exception)
-                            {
-                                isDebug = false;
-                            }
-                            break;
-                    }
-                }
-            }
-            Initialize(productCode, uri, appVersion, fileName, commandLineParams, serviceName, method, jsonData, isDebug);
         }
 
 		/// <summary>
@@ -343,6 +270,7 @@ namespace DotNetAgent.Updater
                 return;
             }
             RaiseEvent();
+            RaiseDownloadCompletedEvent();
 		}
 
 		private void StartRestore()
@@ -491,21 +419,12 @@ namespace DotNetAgent.Updater
 			}
 		}
 
-		private void LogEventInfo(string eventInfo, AutoUpdate.EventLogType type = AutoUpdate.EventLogType.Information)
-		{
-			if (LogEvent != null)
-				LogEvent (this, new LogEventArgs (eventInfo, type));
-
-			Console.WriteLine ("{3}{0:G}\t{1}\t{2}",DateTime.Now,type,eventInfo, Environment.NewLine);
-		}
-
 		/// <summary>
 		/// Raises the update completed event.
 		/// </summary>
 		private void RaiseEvent()
 		{
-			if (UpdateCompleted != null)
-				this.UpdateCompleted (this, new AutoUpdate.InfoEventArgs(string.Format("update.status={0}", lastKnownError)));
+			RaiseUpdateEvent();
 		}
 
 		private void CopyFiles(string sourceDir, string destDir, bool bOverwrite = true)

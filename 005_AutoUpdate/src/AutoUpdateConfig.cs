@@ -6,7 +6,7 @@ namespace AutoUpdate
     public class AutoUpdateConfig
     {
         public AutoUpdateConfig(string uri, string appVersion, string fileName, string commandLineParams = "",
-                                    string secondaryUri = "", InstallTypeEnum installationType = InstallTypeEnum.InstallOrUpdate)
+                                    string secondaryUri = "", InstallTypeEnum installationType = InstallTypeEnum.InstallOrUpdate, string installDir = "")
         {
             Uri = uri;
             Version = appVersion;
@@ -14,6 +14,7 @@ namespace AutoUpdate
             CommandLineParameters = commandLineParams;
             SecondaryUri = secondaryUri;
             InstallationType = installationType;
+            InstallDir = installDir;
         }
 
         public string Uri { get; private set; }
@@ -31,6 +32,11 @@ namespace AutoUpdate
         public string Data { get; set; }
 
         public bool IsDebugEnvironment { get; set; }
+
+        public string InstallDir { get; private set; }
+
+        // "user:password@host:port" of the proxy the download goes through; empty for none.
+        public string ProxyConfig { get; set; }
 
         
         public InstallTypeEnum InstallationType { get; set; }

@@ -4,7 +4,9 @@ namespace AutoUpdate
     {
         Error=1,
         Warning=2,
-        Information=4        
+        Information=4,
+        EROOR=Error,
+        WARNING=Warning
     }
 
     public class LogEventArgs: InfoEventArgs

@@ -1,3 +1,4 @@
+using AutoUpdate.Msi;
 using AutoUpdate.Zip;
 using System;
 using System.ComponentModel;
@@ -13,7 +14,11 @@ namespace AutoUpdate
 
         public static UpdateApplicationController CreateController(IAutoUpdateView view)
         {
-            if (view != null && view.Config != null)
+            if (view != null && view.Config is MsiAutoUpdateConfig)
+            {
+                return new MsiUpdateApplicationController(view);
+            }
+            else if (view != null && view.Config != null)
             {
                 return new ZipUpdateApplicationController(view);
             }
@@ -37,6 +42,8 @@ namespace AutoUpdate
             try
             {
                 var wc = new WebClient();
+                if (!string.IsNullOrEmpty(view.Config.ProxyConfig))
+                    wc.Proxy = GetProxy(view.Config.ProxyConfig);
 
                 wc.DownloadProgressChanged += wc_DownloadProgressChanged;
 
@@ -48,6 +55,17 @@ namespace AutoUpdate
             {
                 this.RaiseDownloadFailedEvent(new UpdateApplicationErrorEventArgs(e));
             }
+        }
+
+        // proxyConfig is "user:password@host:port"; user and password may be empty.
+        private static IWebProxy GetProxy(string proxyConfig)
+        {
+            int at = proxyConfig.LastIndexOf('@');
+            var proxy = new WebProxy("http://" + proxyConfig.Substring(at + 1));
+            string[] credentials = at > 0 ? proxyConfig.Substring(0, at).Split(new[] { ':' }, 2) : new string[0];
+            if (credentials.Length == 2 && credentials[0].Length > 0)
+                proxy.Credentials = new NetworkCredential(credentials[0], credentials[1]);
+            return proxy;
         }
 
         public abstract void UninstallAndInstall();

@@ -4,6 +4,8 @@ namespace AutoUpdate.Enumerations
     {
         InstallOrUpdate,
         Install,
-        Update
+        Update,
+        Client,
+        PerMachine
     }
 }

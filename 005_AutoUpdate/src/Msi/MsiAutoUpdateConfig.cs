@@ -5,8 +5,8 @@ namespace AutoUpdate.Msi
    public class MsiAutoUpdateConfig : AutoUpdateConfig
     {
             public MsiAutoUpdateConfig(string uri, string appVersion, string fileName, string productCode, string commandLineParams = "",
-                                        string secondaryUri = "", InstallTypeEnum installType = InstallTypeEnum.InstallOrUpdate)
-                                            : base(uri, appVersion, fileName, commandLineParams, secondaryUri, installType)
+                                        string secondaryUri = "", InstallTypeEnum installType = InstallTypeEnum.InstallOrUpdate, string installDir = "")
+                                            : base(uri, appVersion, fileName, commandLineParams, secondaryUri, installType, installDir)
             {
                 ProductCode = productCode;
             }

@@ -36,7 +36,7 @@ namespace DotNetAgent.Updater {
             config = new MsiAutoUpdateConfig(uri, appVersion, fileName, productCode,
                 commandLineParams, installDir: "") {
                     Method = method, Data = jsonData, IsDebugEnvironment = isDebug,
-                    InstallationType = Enumerations.InstallTypeEnum.PerMachine,
+                    InstallationType = AutoUpdate.Enumerations.InstallTypeEnum.PerMachine,
                     ProxyConfig = proxyconfig
                 };
 
