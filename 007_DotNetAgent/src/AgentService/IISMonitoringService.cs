@@ -17,11 +17,11 @@ namespace DotNetAgent.AgentService
         /// applies while the flag is still unset.
         /// </summary>
         private Boolean bEnableAppFilter = true;
-        private DotNetAgent.BasicTypes.IReadOnlyDictionary<String, String> monitoredApps;
+        private DotNetAgent.BasicTypes.IReadOnlyStringDictionary monitoredApps;
         public IISMonitoringService(String configFile)
             : base(configFile)
         {
-            monitoredApps = new DotNetAgent.Util.ReadOnlyDictionary<String, String>();
+            monitoredApps = new DotNetAgent.Util.ReadOnlyStringDictionary();
         }
 
         public override bool Initialize()

@@ -171,5 +171,13 @@ namespace DotNetAgent.AgentService
 
         }
 
+        public void SendThreadProfileData(IAgentCommunicator agentCommunicator, object addnInfo)
+        {
+        }
+
+        public void SendException(DotNetAgent.BasicTypes.Exceptions.IException exception, object addnInfo)
+        {
+        }
+
     }
 }

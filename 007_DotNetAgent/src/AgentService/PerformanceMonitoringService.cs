@@ -19,7 +19,7 @@ namespace DotNetAgent.AgentService
 	[Monitor("PerfMon")]
 	public class PerformanceMonitoringService : PerformanceMonitoringServiceBase
 	{
-		protected IPerformanceMonitorService perfMonService;
+		protected PerfMonitor.Services.IPerformanceMonitorService perfMonService;
 		/// <summary>
 		/// Auto-reset, so each Set releases exactly one WaitOne in Start; both connection callbacks
 		/// set it, so Start returns whether the connection succeeded or failed.

@@ -47,8 +47,8 @@ namespace DotNetAgent.AgentService
                     CommunicationStatus  = agentInsHttpProtocol.Connect(param);
                     switch(CommunicationStatus.Status.CodeType)
                     {
-                        case ResponseCodeType.NetworkFailure:
-                        case ResponseCodeType.AppServerFailure:
+                        case ResponseCodeType.NotConnected:
+                        case ResponseCodeType.InstanceAddFailed:
                             try
                             {
                                 retryCount++;
@@ -70,7 +70,7 @@ namespace DotNetAgent.AgentService
                                 }
                             }
                             break;
-                        case ResponseCodeType.Forbidden:
+                        case ResponseCodeType.LicenseInstancesExceeded:
                         case ResponseCodeType.LicenseExpired:
                             // IsLicenseExpired raises AgentInstanceShutDown itself when it returns
                             // true, so no event is raised here.
@@ -89,8 +89,8 @@ namespace DotNetAgent.AgentService
                                 Thread.Sleep(sleepTime);
                             }
                             break;
-                        case ResponseCodeType.Discard:
-                        case ResponseCodeType.AgentNotValid:
+                        case ResponseCodeType.Exception:
+                        case ResponseCodeType.AgentShutdown:
                             {
                                 continueLoop = false;
                                 if(AgentInstanceShutDown!=null)
@@ -100,8 +100,8 @@ namespace DotNetAgent.AgentService
                             }
                             break;
 
-                        case ResponseCodeType.ApprovalPending:
-                        case ResponseCodeType.DeleteAgent:
+                        case ResponseCodeType.InsufficientCredits:
+                        case ResponseCodeType.AgentDelete:
                             // The cast throws if the protocol is not an
                             // IHttpCommunicationProtocol; the outer catch then ends the loop
                             // without shutting down.

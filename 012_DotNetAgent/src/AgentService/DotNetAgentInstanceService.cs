@@ -509,7 +509,7 @@ namespace DotNetAgent.AgentService
             instanceId = string.Empty;
             IAgentInstanceManager oldInstanceManager = GetAgentInstanceManager(GetApplicationFullName(agentId.Name, agentId.ApplicationType));
             IAgentInstanceManager instanceManager = oldInstanceManager ?? new AgentInstanceManager(agentId.InstanceId, agentId.Name, serviceConfigManager.GetCurrentConfig<IAppFilterSettingsConfig>().MonitoredAppNames, agentId.ApplicationType, true);
-            instanceManager.SetDotNetVersion(agentId.DotNetVersion);
+            ((AgentInstanceManager)instanceManager).SetDotNetVersion(agentId.DotNetVersion);
 
             // A manager that is not initialized is never added, so AgentMap only receives
             // initialized managers.
@@ -667,15 +667,15 @@ namespace DotNetAgent.AgentService
 
                         switch (commStatus.Status.CodeType)
                         {
-                            case ResponseCodeType.ConnectionRefused:
-                            case ResponseCodeType.TimeOut:
-                            case ResponseCodeType.CycleTimeExceeded:
+                            case ResponseCodeType.NotConnected:
+                            case ResponseCodeType.InstanceAddFailed:
+                            case ResponseCodeType.UnManageAgent:
                                 AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Code.ToString());
                                 responseTable["result"] = false;
                                 responseTable["response-code"] = commStatus.Status.Code;
                                 break;
-                            case ResponseCodeType.UnlicensedAgent:
-                            case ResponseCodeType.HaveAlreadyFiveLicenseAgents:
+                            case ResponseCodeType.LicenseExpired:
+                            case ResponseCodeType.LicenseInstancesExceeded:
                                 // If the protocol is not an IAgentInstanceCommunicationProtocol,
                                 // the table is left unchanged for this status.
                                 IAgentInstanceCommunicationProtocol commProtocol = (instanceManager.CommunicationService as IAgentCommunicationService).CommProtocol as IAgentInstanceCommunicationProtocol;
@@ -699,15 +699,15 @@ namespace DotNetAgent.AgentService
                                     }
                                 }
                                 break;
-                            case ResponseCodeType.ProfilingDisabled:
-                            case ResponseCodeType.HostBlocked:
+                            case ResponseCodeType.InsufficientCredits:
+                            case ResponseCodeType.AgentShutdown:
                                 AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Code.ToString());
                                 responseTable["result"] = false;
                                 responseTable["response-code"] = commStatus.Status.Code;
                                 RemoveAgentInstanceManager(agentName);
                                 break;
-                            case ResponseCodeType.MarkedForDeleted:
-                            case ResponseCodeType.MarkedForCompress:
+                            case ResponseCodeType.AgentDelete:
+                            case ResponseCodeType.AgentInvalid:
                                 // The manager is removed only when CanDeleteInstance allows it for
                                 // the agent's info file. Otherwise the agent is told 910 and is
                                 // kept.
@@ -727,15 +727,15 @@ namespace DotNetAgent.AgentService
                                     responseTable["response-code"] = 910;
                                 }
                                 break;
-                            case ResponseCodeType.Success:
-                            case ResponseCodeType.AlreadyFiveLicenseAgents:
-                            case ResponseCodeType.RetryAfterSometime:
-                            case ResponseCodeType.VersionMismatched:
+                            case ResponseCodeType.ManageAgent:
+                            case ResponseCodeType.LicenseOk:
+                            case ResponseCodeType.ConfigUpdated:
+                            case ResponseCodeType.Normal:
                                 AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Code.ToString());
                                 responseTable["result"] = true;
                                 responseTable["response-code"] = commStatus.Status.Code;
                                 break;
-                            case ResponseCodeType.OtherFailure:
+                            case ResponseCodeType.Exception:
                                 AgentLogger.Instance.Log.DebugFormat("Agent communication has an exception agent, instance will be shutdown... {0}, {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Message);
                                 responseTable["result"] = false;
                                 responseTable["response-code"] = 900;
@@ -743,7 +743,7 @@ namespace DotNetAgent.AgentService
                                 break;
                             // "result" is set to true here, but no response code is added for this
                             // status.
-                            case ResponseCodeType.UpdateCurrentConfig:
+                            case ResponseCodeType.Empty:
                                 responseTable["result"] = true;
                                 break;
                         }
@@ -859,7 +859,7 @@ namespace DotNetAgent.AgentService
 				instanceManager.ConfigManager.UpdateConfiguration(e.Data);
                 
 				IUpdaterConfig instanceUpdaterConfig = instanceManager.ConfigManager.GetCurrentConfig<IUpdaterConfig>();
-                updaterService.ScheduleUpdate(e.Data, instanceUpdaterConfig, agentInfo, instanceManager.ConfigManager);
+                updaterService.ScheduleUpdate(e.Data, instanceUpdaterConfig, instanceManager.ConfigManager);
 
                 UpdateStatus(agentInfo, instanceManager.UpdateInfo);
             }
@@ -924,7 +924,7 @@ namespace DotNetAgent.AgentService
             if (instanceManager != null && updaterService != null)
             {
                 IAgentInstanceInfo agentInfo = GetInstanceInfo(instanceManager);
-                updaterService.InitializeStatus(agentInfo, instanceManager.UpdateInfo);
+                updaterService.InitializeStatus(instanceManager.UpdateInfo);
             }
         }
 
@@ -953,7 +953,7 @@ namespace DotNetAgent.AgentService
 
             if (commProtocol != null)
             {
-                updaterService.ReScheduleUpdate(commProtocol.AgentInstanceInfo, instanceManager.ConfigManager);
+                updaterService.ReScheduleUpdate(commProtocol.AgentInstanceInfo.InstanceId, instanceManager.ConfigManager);
                 UpdateStatus(commProtocol.AgentInstanceInfo, instanceManager.UpdateInfo);
             }
         }
@@ -965,7 +965,7 @@ namespace DotNetAgent.AgentService
                 return;
             }
 
-            updaterService.UpdateStatus(agentInfo, updaterInfo);
+            updaterService.UpdateStatus(updaterInfo);
         }
 
         /// <summary>

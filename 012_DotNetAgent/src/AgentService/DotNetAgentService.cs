@@ -2,7 +2,6 @@ using WelreRel.DotNetAgent.Logging;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
-using DotNetAgent.AgentService.Helper;
 using System.Threading;
 using DotNetAgent.Util;
 using DotNetAgent.BasicTypes;
@@ -12,7 +11,6 @@ using DotNetAgent.BasicTypes.Exceptions;
 using System.IO;
 using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.RealUserMonitoring;
-using DotNetAgent.BasicTypes.JMXInteraction;
 using DotNetAgent.Metrics;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Protocol;
@@ -101,7 +99,7 @@ namespace DotNetAgent.AgentService
             configManager = new ConfigurationManager(configDir);
             configManager.ConfigRefreshed += new EventHandler<EventArgs>(configManager_ConfigRefreshed);
             IAgentConfig config = configManager.GetCurrentConfig<IAgentConfig>();
-            AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.Log4Net);
+            AgentLoggerBootStrapper.InitializeLogger(eLoggerFramework.log4net);
             AgentLoggerBootStrapper.ConfigureLogger(AgentLogger.Instance, AgentLoggerConfig.Instance, config);
             ((IUpdateLogger)AgentLogger.Instance).UpdateLogLevel(config, new AgentDebugLogModel());
             loglevelUpdateRule = new LogLevelUpdateRule(config, true);
@@ -115,7 +113,7 @@ namespace DotNetAgent.AgentService
                 return;
             }
             commService = new DotNetAgent.Communication.AgentCommunicationService(this, configManager);
-            commService.CommProtocol.ResponseManager.UpdateCancelled += new EventHandler(ResponseManager_UpdateCancelled);
+            commService.CommProtocol.ResponseManager.UpdateCancelled += new EventHandler<DotNetAgent.BasicTypes.Config.UpdateEventArgs>(ResponseManager_UpdateCancelled);
             commService.CommProtocol.ResponseManager.UpdateAvailable += new EventHandler<DotNetAgent.BasicTypes.Config.UpdateEventArgs>(ResponseManager_UpdateAvailable);
             (commService as DotNetAgent.Communication.AgentCommunicationService).Connected += new EventHandler(commService_Connected);
             updaterService = new UpdaterServiceManager();
@@ -264,18 +262,18 @@ namespace DotNetAgent.AgentService
                 {
                     switch (status.Status.CodeType)
                     {
-                        case ResponseCodeType.AGENT_CERTIFICATE_VALIDATION_FAILED:
-                        case ResponseCodeType.EXCEPTION:
-                        case ResponseCodeType.CONNECT_EXCEPTION:
+                        case ResponseCodeType.InstanceAddFailed:
+                        case ResponseCodeType.NotConnected:
+                        case ResponseCodeType.UnManageAgent:
                             AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", status.Status.CodeType.ToString(), status.Status.Code.ToString());
                             responseTable["result"] = false;
                             responseTable["response-code"] = status.Status.Code;
                             setDataAction["message"] = "Agent status is " + commService.CommunicationStatus.Status.Message;
                             break;
-                        case ResponseCodeType.INVALID_LICENSE:
-                        case ResponseCodeType.INVALID_CUSTOMER_KEY:
-                        case ResponseCodeType.SUSPICIOUS_CLIENT:
-                        case ResponseCodeType.MANUAL_SHUTDOWN:
+                        case ResponseCodeType.LicenseExpired:
+                        case ResponseCodeType.LicenseInstancesExceeded:
+                        case ResponseCodeType.InsufficientCredits:
+                        case ResponseCodeType.AgentShutdown:
                             AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", status.Status.CodeType.ToString(), status.Status.Code.ToString());
                             responseTable["result"] = false;
                             responseTable["response-code"] = status.Status.Code;
@@ -284,8 +282,8 @@ namespace DotNetAgent.AgentService
                             // still returned to the caller afterwards.
                             ShutDown(status.Status);
                             break;
-                        case ResponseCodeType.MARKED_FOR_DELETED:
-                        case ResponseCodeType.INSTANCE_NOT_FOUND:
+                        case ResponseCodeType.AgentDelete:
+                        case ResponseCodeType.AgentInvalid:
                             // Whether the instance may be deleted now picks between shutting down
                             // with code 900 and answering 910 while the service stays up.
                             if (AgentUtility.CanDeleteInstance(AgentUtility.GetInfoFilePath(null)) == true)
@@ -306,23 +304,23 @@ namespace DotNetAgent.AgentService
                                 setDataAction["message"] = "Agent status is " + commService.CommunicationStatus.Status.Message;
                             }
                             break;
-                        case ResponseCodeType.OUT_OF_DATE:
-                        case ResponseCodeType.LICENSE_EXPIRED:
-                        case ResponseCodeType.MAX_AGENT_REACHED:
-                        case ResponseCodeType.SERVER_TRASHED:
+                        case ResponseCodeType.ManageAgent:
+                        case ResponseCodeType.LicenseOk:
+                        case ResponseCodeType.ConfigUpdated:
+                        case ResponseCodeType.Normal:
                             // These states keep "result" true, so agents continue even though the
                             // collector reported a problem.
                             responseTable["result"] = true;
                             responseTable["response-code"] = status.Status.Code;
                             setDataAction["message"] = "Agent status is " + commService.CommunicationStatus.Status.Message;
                             break;
-                        case ResponseCodeType.INFO:
+                        case ResponseCodeType.Exception:
                             AgentLogger.Instance.Log.DebugFormat("Agent received exception from collector.. Instance will shutdown {0}-{1}", status.Status.CodeType.ToString(), status.Status.Message);
                             responseTable["result"] = false;
                             responseTable["response-code"] = 900;
                             setDataAction["message"] = "Agent status is " + commService.CommunicationStatus.Status.Message;
                             break;
-                        case ResponseCodeType.MANUAL_UNINSTALL:
+                        case ResponseCodeType.Empty:
                             responseTable["result"] = true;
                             break;
                     }
@@ -524,8 +522,8 @@ namespace DotNetAgent.AgentService
                         // While the instance is marked for deletion or not found, the retry
                         // interval grows with retryCount in place of the normal interval; any
                         // other status resets retryCount to 0.
-                        if (commService.CommunicationStatus.Status.CodeType == ResponseCodeType.MARKED_FOR_DELETED
-                            || commService.CommunicationStatus.Status.CodeType == ResponseCodeType.INSTANCE_NOT_FOUND)
+                        if (commService.CommunicationStatus.Status.CodeType == ResponseCodeType.AgentDelete
+                            || commService.CommunicationStatus.Status.CodeType == ResponseCodeType.AgentInvalid)
                         {
                             sleepDuration = AgentUtility.GetConnectionRetryInterval(retryCount++);
                         }
@@ -696,19 +694,19 @@ namespace DotNetAgent.AgentService
             }
             switch (communicationStatus.Status.CodeType)
             {
-                case ResponseCodeType.INVALID_LICENSE:
-                case ResponseCodeType.INVALID_CUSTOMER_KEY:
-                case ResponseCodeType.SUSPICIOUS_CLIENT:
-                case ResponseCodeType.MANUAL_SHUTDOWN:
-                case ResponseCodeType.INFO:
+                case ResponseCodeType.LicenseExpired:
+                case ResponseCodeType.LicenseInstancesExceeded:
+                case ResponseCodeType.InsufficientCredits:
+                case ResponseCodeType.AgentShutdown:
+                case ResponseCodeType.Exception:
                     configManager.SetCanSendConfig(false);
                     commService.UpdateStatus(communicationStatus);
                     ShutDown(communicationStatus.Status);
                     break;
-                case ResponseCodeType.EXCEPTION:
+                case ResponseCodeType.NotConnected:
                     break;
-                case ResponseCodeType.MARKED_FOR_DELETED:
-                case ResponseCodeType.INSTANCE_NOT_FOUND:
+                case ResponseCodeType.AgentDelete:
+                case ResponseCodeType.AgentInvalid:
                     if (AgentUtility.CanDeleteInstance(AgentUtility.GetInfoFilePath(null)) == true)
                     {
                         AgentLogger.Instance.Log.Warn("Agent is in Marked_for_Deleted state. Now shutting down.");
@@ -726,22 +724,22 @@ namespace DotNetAgent.AgentService
                         enableService = false;
                     }
                     break;
-                case ResponseCodeType.CONNECT_EXCEPTION:
+                case ResponseCodeType.UnManageAgent:
                     configManager.SetCanSendConfig(false);
                     commService.UpdateStatus(communicationStatus);
                     enableService = false;
                     break;
-                case ResponseCodeType.OUT_OF_DATE:
-                case ResponseCodeType.LICENSE_EXPIRED:
-                case ResponseCodeType.MAX_AGENT_REACHED:
-                case ResponseCodeType.SERVER_TRASHED:
+                case ResponseCodeType.ManageAgent:
+                case ResponseCodeType.LicenseOk:
+                case ResponseCodeType.ConfigUpdated:
+                case ResponseCodeType.Normal:
                     configManager.SetCanSendConfig(true);
                     commService.UpdateStatus(communicationStatus);
                     // The only status branch that turns enableService back on after a connect
                     // exception or a pending deletion.
                     enableService = true;
                     break;
-                case ResponseCodeType.MANUAL_UNINSTALL:
+                case ResponseCodeType.Empty:
                     break;
             }
 
@@ -813,11 +811,11 @@ namespace DotNetAgent.AgentService
                 AgentLogger.Instance.Log.Debug(JSONAdaptor.JSONFormatter.Instance.ToJSON(e.Data));
                 // The update is marked Scheduled before the config is applied; if applying or
                 // scheduling throws, that status stays.
-                updateInfo.SetStatus(AgentUpgradeStatus.Scheduled);
+                updateInfo.SetStatus(0);
                 configManager.UpdateConfiguration(e.Data);
                 IUpdaterConfig updaterConfig = configManager.GetCurrentConfig<IUpdaterConfig>();
                 AgentLogger.Instance.Log.Debug(JSONAdaptor.JSONFormatter.Instance.ToJSON(e.Data));
-                updaterService.ScheduleUpdate(e.Data, updaterConfig, GetInstanceInfo(), configManager);
+                updaterService.ScheduleUpdate(e.Data, updaterConfig, configManager);
                 UpdateStatus();
             }
             catch (Exception ex)
@@ -840,7 +838,7 @@ namespace DotNetAgent.AgentService
             //intialize the status and check if the agent is updated
             if (updateInfo != null && updaterService != null)
             {
-                updaterService.InitializeStatus(GetInstanceInfo(), updateInfo);
+                updaterService.InitializeStatus(updateInfo);
             }
         }
         private void InvokeReScheduleUpdate(object configObject)
@@ -856,7 +854,7 @@ namespace DotNetAgent.AgentService
                 return;
             }
             AgentLogger.Instance.Log.DebugFormat("Rescheduling update : {0}", config.PrintConfig());
-            updaterService.ReScheduleUpdate(GetInstanceInfo(), configManager);
+            updaterService.ReScheduleUpdate(GetInstanceInfo()?.InstanceId, configManager);
             UpdateStatus();
         }
         private void UpdateStatus()
@@ -869,7 +867,7 @@ namespace DotNetAgent.AgentService
             {
                 return;
             }
-            updaterService.UpdateStatus(agentInfo, updateInfo);
+            updaterService.UpdateStatus(updateInfo);
         }
 
         /// <summary>

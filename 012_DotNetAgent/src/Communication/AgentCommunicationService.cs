@@ -113,18 +113,18 @@ namespace DotNetAgent.Communication
                     this.UpdateStatus(commStatus);
                     // These statuses end the loop for good and hand the status to the shutdown
                     // handler; no retry follows.
-                    if (commStatus.Status.CodeType == ResponseCodeType.NotInstalled
-                        || commStatus.Status.CodeType == ResponseCodeType.UnSupported
-                        || commStatus.Status.CodeType == ResponseCodeType.Disable
-                        || commStatus.Status.CodeType == ResponseCodeType.UpdateAvailable
-                        || commStatus.Status.CodeType == ResponseCodeType.Uninstalled)
+                    if (commStatus.Status.CodeType == ResponseCodeType.LicenseExpired
+                        || commStatus.Status.CodeType == ResponseCodeType.LicenseInstancesExceeded
+                        || commStatus.Status.CodeType == ResponseCodeType.InsufficientCredits
+                        || commStatus.Status.CodeType == ResponseCodeType.AgentShutdown
+                        || commStatus.Status.CodeType == ResponseCodeType.Exception)
                     {
                         doLoop = false;
                         AgentLogger.Instance.Log.DebugFormat("Comm status from connect. {0}, Message: {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Message);
                         (this.agentService as IShutdownHandler).ShutDown(commStatus.Status);
                         break;
                     }
-                    else if (commStatus.Status.CodeType == ResponseCodeType.Installing || commStatus.Status.CodeType == ResponseCodeType.Uninstalling)
+                    else if (commStatus.Status.CodeType == ResponseCodeType.AgentDelete || commStatus.Status.CodeType == ResponseCodeType.AgentInvalid)
                     {
                         if (AgentUtility.CanDeleteInstance(AgentUtility.GetInfoFilePath()))
                         {
@@ -136,7 +136,7 @@ namespace DotNetAgent.Communication
                     }
                     // Only these two statuses are retried; every other status not handled above is
                     // treated as connected.
-                    if (commStatus.Status.CodeType == ResponseCodeType.Disconnect || commStatus.Status.CodeType == ResponseCodeType.InternalError)
+                    if (commStatus.Status.CodeType == ResponseCodeType.NotConnected || commStatus.Status.CodeType == ResponseCodeType.InstanceAddFailed)
                     {
                         try
                         {

@@ -34,7 +34,7 @@ namespace DotNetAgent.AgentService.Monitoring
 				string propName = string.Format("monitor.{0}.url", operation);
 				operationAPIs[propName] = reader.GetStringProperty(propName, operation);
 			}
-			config.OperationAPIs = new ReadOnlyDictionary<string, string>(operationAPIs);
+			config.OperationAPIs = new Util.ReadOnlyDictionary<string, string>(operationAPIs);
 			return config;
 		}
 
@@ -57,7 +57,7 @@ namespace DotNetAgent.AgentService.Monitoring
 
         public string OperationsUrl { get; private set; }
 
-        public IReadOnlyDictionary<string, string> OperationAPIs { get;protected set; }
+        public BasicTypes.IReadOnlyDictionary<string, string> OperationAPIs { get;protected set; }
 
 
 		private List<string> operations;

@@ -9,13 +9,13 @@ using DotNetAgent.Updater.Services;
 using System.Collections;
 using WelreRel.DotNetAgent.Logging;
 using WelreRel.DotNetAgent.BasicTypes.Logging;
-using DotNetAgent.BasicTypes.RemoteInvocation;
 using DotNetAgent.Communication;
 using DotNetAgent.AgentService.ThreadProfiling;
 using DotNetAgent.BasicTypes.ThreadProfiling;
 using System.Threading;
 using DotNetAgent.Util;
 using DotNetAgent.BasicTypes.Managers;
+using DotNetAgent.Config;
 using DotNetAgent.Config.Rules;
 using Dalvavio.Threading;
 using DotNetAgent.BasicTypes;
@@ -52,6 +52,8 @@ namespace DotNetAgent.AgentService.AgentManager
         public IAgentInstanceCommunicationService CommunicationService { get; private set; }
         public ApplicationType ApplicationType { get; private set; }
         public string DotNetVersion { get; private set; }
+        public string RealUserMonitorSnippet { get; private set; }
+        public bool IsNewWebRUMSnippetReceived { get; set; }
 
         public void SetDotNetVersion(string dotNetVersion)
         {
@@ -72,8 +74,8 @@ namespace DotNetAgent.AgentService.AgentManager
                     if (CommunicationService.CommunicationStatus != null)
                     {
                         var statusCode = CommunicationService.CommunicationStatus.Status.CodeType;
-                        if (statusCode == ResponseCodeType.LicenseExpired || statusCode == ResponseCodeType.AccessDenied
-                                || statusCode == ResponseCodeType.Markedfordeletion || statusCode == ResponseCodeType.MarkedfordeletionWithKill)
+                        if (statusCode == ResponseCodeType.LicenseExpired || statusCode == ResponseCodeType.InsufficientCredits
+                                || statusCode == ResponseCodeType.AgentDelete || statusCode == ResponseCodeType.AgentInvalid)
                         {
                             result = false;
                         }
@@ -92,7 +94,7 @@ namespace DotNetAgent.AgentService.AgentManager
 
         public event EventHandler<EventArgs> ConfigRefreshed;
 
-        public event EventHandler<EventArgs> UpdateCancelled;
+        public event EventHandler<UpdateEventArgs> UpdateCancelled;
 
         public event EventHandler<EventArgs> Connected;
 
@@ -131,7 +133,7 @@ namespace DotNetAgent.AgentService.AgentManager
             dataUpdateQueue = new ProcessingQueue<AgentIdentifier>(AgentLogger.Instance.Log, "AgentInstanceManager." + AgentRawName);
             dataUpdateQueue.DoWork += dataUpdateQueue_DoWork;
 
-            CommunicationService = new AgentInstanceCommunicationService(new Communication.AgentInstanceCommunicationProtocol(configurationManager, AgentRawName, true));
+            CommunicationService = new AgentInstanceCommunicationService(new Communication.AgentInstanceCommunicationProtocol(configurationManager, AgentRawName, true, ApplicationType, AgentName));
 
             // Removing each handler before adding it keeps it attached only once.
             CommunicationService.AgentInstanceConnected -= CommunicationService_AgentInstanceConnected;
@@ -194,11 +196,11 @@ namespace DotNetAgent.AgentService.AgentManager
                 {
                     File.Copy(globalConfigFilePath, configFilePath, true);
                     int defaultIISPort = 80;
-                    if(ApplicationType == ApplicationType.IIS)
+                    if(ApplicationType == ApplicationType.DOTNET)
                     {
                         // For IIS the port becomes the numeric value of ApplicationType.IIS, not
                         // 80.
-                        defaultIISPort = Convert.ToInt32(ApplicationType.IIS);
+                        defaultIISPort = Convert.ToInt32(ApplicationType.DOTNET);
                     }
                     UpdateApplicationPort(configFilePath, defaultIISPort);
                 }
@@ -546,7 +548,7 @@ namespace DotNetAgent.AgentService.AgentManager
                 // CanExecute was false here, so CommunicationStatus was non-null when it was
                 // checked. Expired license and denied access stop all sending, with no backoff
                 // retries.
-                if (CommunicationService.CommunicationStatus.Status.CodeType == ResponseCodeType.LicenseExpired || CommunicationService.CommunicationStatus.Status.CodeType == ResponseCodeType.AccessDenied)
+                if (CommunicationService.CommunicationStatus.Status.CodeType == ResponseCodeType.LicenseExpired || CommunicationService.CommunicationStatus.Status.CodeType == ResponseCodeType.InsufficientCredits)
                 {
                     return;
                 }
@@ -768,19 +770,19 @@ namespace DotNetAgent.AgentService.AgentManager
                     {
 
                         case ResponseCodeType.LicenseExpired:
-                        case ResponseCodeType.AccessDenied:
+                        case ResponseCodeType.InsufficientCredits:
                         case ResponseCodeType.Exception:
                         // ServerFull and Exception shut the instance down just as an expired
                         // license does.
-                        case ResponseCodeType.ServerFull:
+                        case ResponseCodeType.LicenseInstancesExceeded:
                             configurationManager.SetCanSendConfig(false);
                             CommunicationService.UpdateStatus(commStatus);
                             ShutDown(commStatus.Status);
                             break;
-                        case ResponseCodeType.Success:
+                        case ResponseCodeType.Normal:
                             break;
-                        case ResponseCodeType.Markedfordeletion:
-                        case ResponseCodeType.MarkedfordeletionWithKill:
+                        case ResponseCodeType.AgentDelete:
+                        case ResponseCodeType.AgentInvalid:
                             // A deletion mark shuts down immediately only when the info file
                             // allows deletion. Otherwise sending continues under the backoff in
                             // Execute.
@@ -798,25 +800,25 @@ namespace DotNetAgent.AgentService.AgentManager
                                 CommunicationService.UpdateStatus(commStatus);
                             }
                             break;
-                        case ResponseCodeType.RetryIn5Mins:
+                        case ResponseCodeType.UnManageAgent:
                             configurationManager.SetCanSendConfig(false);
                             CommunicationService.UpdateStatus(commStatus);
                             break;
-                        case ResponseCodeType.CollectorServerListChanged:
-                        case ResponseCodeType.DataSendPending:
+                        case ResponseCodeType.ManageAgent:
+                        case ResponseCodeType.LicenseOk:
                             configurationManager.SetCanSendConfig(true);       // Retry after some time
                             CommunicationService.UpdateStatus(commStatus);
                             break;
-                        case ResponseCodeType.Connected:
+                        case ResponseCodeType.ConfigUpdated:
                             // Nothing here
                             break;
-                        case ResponseCodeType.NoData:
+                        case ResponseCodeType.Empty:
                             // Nothing here
                             break;
-                        case ResponseCodeType.Queued:
+                        case ResponseCodeType.LicenseKeyChanged:
                             // Nothing here
                             break;
-                        case ResponseCodeType.InProcess:
+                        case ResponseCodeType.NotConnected:
                             // Nothing here
                             break;
                     }
@@ -1000,12 +1002,12 @@ namespace DotNetAgent.AgentService.AgentManager
             CheckUpdate(e);
         }
 
-        private void ResponseManager_UpdateCancelled(object sender, EventArgs e)
+        private void ResponseManager_UpdateCancelled(object sender, UpdateEventArgs e)
         {
             AgentLogger.Instance.Log.Info("UpdateCancelled for multi instance");
             if (UpdateCancelled != null)
             {
-                UpdateCancelled(this, new EventArgs());
+                UpdateCancelled(this, e);
             }
         }
 
