@@ -131,12 +131,12 @@ namespace DotNetAgent.WindowsService
 
                 EventLog.WriteEntry(string.Format("Service started successfully from agent. Agent Version: {0}", "6.0.2"), EventLogEntryType.Information);
 
-                hostService_StatusEvent(this, new VMStatusEventArgs("enableapmagent", StatusEnumeration.SUCCESS, 0, "successfully started agent"));
+                hostService_StatusEvent(this, new VMStatusEventArgs("enableapmagent", StatusEnumeration.success, 0, "successfully started agent"));
             }
             catch (Exception e)
             {
                 EventLog.WriteEntry("Exception while starting service: Message: " + e.Message + "st: " + e.StackTrace, EventLogEntryType.Error);
-                hostService_StatusEvent(this, new VMStatusEventArgs("enableapmagent", StatusEnumeration.ERROR, 0, "failed to start agent" + e.ToString()));
+                hostService_StatusEvent(this, new VMStatusEventArgs("enableapmagent", StatusEnumeration.error, 0, "failed to start agent" + e.ToString()));
             }
         }
 
@@ -150,12 +150,12 @@ namespace DotNetAgent.WindowsService
                     p.StopService();
                 });
                 EventLog.WriteEntry(string.Format("APM Insight service was stopped. Agent Version: {0}", "6.0.2"), EventLogEntryType.Information);
-                hostService_StatusEvent(this, new VMStatusEventArgs("disableapmagent", StatusEnumeration.SUCCESS, 0, "successfully stopped agent"));
+                hostService_StatusEvent(this, new VMStatusEventArgs("disableapmagent", StatusEnumeration.success, 0, "successfully stopped agent"));
             }
             catch (Exception e)
             {
                 EventLog.WriteEntry("Exception while starting service: Message: " + e.Message + "st: " + e.StackTrace, EventLogEntryType.Error);
-                hostService_StatusEvent(this, new VMStatusEventArgs("disableapmagent", StatusEnumeration.ERROR, 0, "failed to stop agent" + e.ToString()));
+                hostService_StatusEvent(this, new VMStatusEventArgs("disableapmagent", StatusEnumeration.error, 0, "failed to stop agent" + e.ToString()));
             }
         }
 

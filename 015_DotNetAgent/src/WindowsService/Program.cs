@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
-using DotNetAgent.BasicTypes.ErrorLog;
-using DotNetAgent.BasicTypes.IAgent;
 using DotNetAgent.BasicTypes.Services;
 using DotNetAgent.AgentService;
 
