@@ -65,7 +65,7 @@ namespace DotNetAgent.HelperService
                 configManager = new DotNetAgent.Config.ConfigurationManager(AgentUtility.GetDotNetAgentPath());
                 // The logger must be initialized before ConfigureLogger and before any AgentLogger
                 // call below.
-                WelreRel.DotNetAgent.Logging.AgentLoggerBootStrapper.InitializeLogger(WelreRel.DotNetAgent.Logging.eLoggerFramework.LoggerFramework);
+                WelreRel.DotNetAgent.Logging.AgentLoggerBootStrapper.InitializeLogger(WelreRel.DotNetAgent.Logging.eLoggerFramework.log4net);
                 var currentConfig = configManager.GetCurrentConfig<DotNetAgent.BasicTypes.Config.IAgentConfig>();
                 // This is the baseline that the polling loop compares against when deciding
                 // whether to reapply a level.
@@ -78,7 +78,7 @@ namespace DotNetAgent.HelperService
                     string agentPath = AgentUtility.GetDotNetAgentPath();
                     string configFilePath = Path.Combine(agentPath, "calterio.conf");
                     WelreRel.DotNetAgent.BasicTypes.Logging.IAgentLogConfig log = new DotNetAgent.Config.AgentLogConfig(configFilePath);
-                    (WelreRel.DotNetAgent.Logging.AgentLogger.Instance as WelreRel.DotNetAgent.BasicTypes.Logging.IUpdateLogger).UpdateLogLevel(log, new AgentLogModel(currentConfig.HelperServiceLogLevel, currentConfig.EnableLogs));
+                    (WelreRel.DotNetAgent.Logging.AgentLogger.Instance as WelreRel.DotNetAgent.BasicTypes.Logging.IUpdateLogger).UpdateLogLevel(log, new WelreRel.DotNetAgent.BasicTypes.AgentLogModel(currentConfig.HelperServiceLogLevel, currentConfig.EnableLogs));
                 }
                 // Polling starts before the hosts exist, so log-level changes are picked up even
                 // if host creation fails.
@@ -213,18 +213,30 @@ namespace DotNetAgent.HelperService
         {
             while (!token.IsCancellationRequested)
             {
-                try
-                {
-                    configManager.RefreshConfiguration();
-                    var currentLevel = configManager.GetCurrentConfig<DotNetAgent.BasicTypes.Config.IAgentConfig>().HelperServiceLogLevel;
-                    if (prevLogLevel != currentLevel)
-                        (WelreRel.DotNetAgent.Logging.AgentLogger.Instance as WelreRel.DotNetAgent.BasicTypes.Logging.IUpdateLogger).UpdateLogLevel(currentLevel);
-                }
-                catch { }
+                CheckLogLevel();
                 // The token is checked only after this sleep, so a stop request can take up to 60
                 // seconds to end the loop.
                 Thread.Sleep(TimeSpan.FromSeconds(60));
             }
+        }
+
+        /// <summary>
+        /// One pass of the loop: reloads the configuration and applies the helper log level when it
+        /// differs from the one applied last.
+        /// </summary>
+        internal void CheckLogLevel()
+        {
+            try
+            {
+                configManager.RefreshConfiguration();
+                var currentLevel = configManager.GetCurrentConfig<DotNetAgent.BasicTypes.Config.IAgentConfig>().HelperServiceLogLevel;
+                if (prevLogLevel != currentLevel)
+                {
+                    (WelreRel.DotNetAgent.Logging.AgentLogger.Instance as WelreRel.DotNetAgent.BasicTypes.Logging.IUpdateLogger).UpdateLogLevel(currentLevel);
+                    prevLogLevel = currentLevel;
+                }
+            }
+            catch { }
         }
 
         /// <summary> 

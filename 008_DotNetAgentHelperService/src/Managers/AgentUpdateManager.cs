@@ -101,7 +101,7 @@ namespace DotNetAgent.HelperService.Managers
                 // This setting applies to the whole process, so every later connection uses TLS
                 // 1.2.
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                updateInfo.SetStatus((int)UpdateInfo.UpdateStatus.UpdateStatusCodes.CALLED_FOR_UPDATE);
+                updateInfo.SetStatus((int)BasicTypes.UpdateStatus.UpdateStatusCodes.CALLED_FOR_UPDATE);
                 configManager.UpdateConfiguration(updateData);
                 var updaterConfig = configManager.GetCurrentConfig<IUpdaterConfig>();
                 updaterServiceManager.ScheduleUpdate(updateData, updaterConfig, configManager);

@@ -4,7 +4,6 @@ using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.HelperService.Interfaces;
 using WelreRel.DotNetAgent.Logging;
-using WelreRel.DotNetAgent.Payload;
 
 namespace DotNetAgent.HelperService.Managers
 {

@@ -228,17 +228,17 @@ namespace DotNetAgent.HelperService.Services
         /// </summary>
         /// <param name="message">source message</param>
         /// <param name="type">Event type</param>
-        protected virtual void LogEvent(string message, LoggerEntryType type = LoggerEntryType.Debug)
+        protected virtual void LogEvent(string message, LoggerEntryType type = LoggerEntryType.Information)
         {
             switch (type)
             {
-                case LoggerEntryType.Debug:
+                case LoggerEntryType.Information:
                     AgentLogger.Instance.Log.DebugFormat(message);
                     break;
-                case LoggerEntryType.Critical:
+                case LoggerEntryType.Error:
                     AgentLogger.Instance.Log.CriticalErrorFormat(message);
                     break;
-                case LoggerEntryType.Warn:
+                case LoggerEntryType.Warning:
                 default:
                     AgentLogger.Instance.Log.WarnFormat(message);
                     break;

@@ -13,6 +13,9 @@ namespace DotNetAgent.BasicTypes.Communication
 
         DOTNET = 80,
 
-        DOTNET_AZURE_APP_SERVICE = 81
+        DOTNET_AZURE_APP_SERVICE = 81,
+
+        // The helper service's update requests to the exporter (application.type "DOTNET_CONFIG").
+        DOTNET_CONFIG = 82
     }
 }
