@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Threading;
+using DotNetAgent.Util;
+
+namespace AutoUpdate.Tests
+{
+    // The updater keeps its state in fixed places of the agent home (update.info, the downloaded installer), which the
+    // helper-service tests use too: while held, this puts them aside and gives them back afterwards.
+    public sealed class UpdaterHome : IDisposable
+    {
+        public static readonly string Installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "DotNetAgentUpdater" + AgentUtility.ProcessType + ".msi");
+        private static readonly string Lock = Path.Combine(AgentUtility.GetDotNetAgentPath(), "updater-tests.lock");
+        private readonly string info = AgentUtility.GetUpdateInfoPath();
+        private readonly string savedInfo;
+
+        public UpdaterHome()
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                try { File.Open(Lock, FileMode.CreateNew).Dispose(); break; }
+                catch (IOException) { Thread.Sleep(200); }
+            }
+            savedInfo = File.Exists(info) ? File.ReadAllText(info) : null;
+            Reset();
+        }
+
+        public void Reset()
+        {
+            File.Delete(info);
+            File.Delete(Installer);
+        }
+
+        public void Dispose()
+        {
+            Reset();
+            if (savedInfo != null)
+                File.WriteAllText(info, savedInfo);
+            File.Delete(Lock);
+        }
+    }
+}
