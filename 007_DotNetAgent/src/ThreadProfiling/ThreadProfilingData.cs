@@ -126,12 +126,15 @@ namespace DotNetAgent.ThreadProfiling
                         catch (ThreadStateException)
                         {
                         }
-                        try
+                        finally
                         {
-                            targetThread.Resume();
-                        }
-                        catch (ThreadStateException)
-                        {
+                            try
+                            {
+                                targetThread.Resume();
+                            }
+                            catch (ThreadStateException)
+                            {
+                            }
                         }
 
                         return capturedStackTrace;
