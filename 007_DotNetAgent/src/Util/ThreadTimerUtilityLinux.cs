@@ -19,8 +19,9 @@ namespace DotNetAgent.Util
 		private static extern IntPtr pthread_self();
 
 		/// <summary>
-		/// Returns CPU time of the calling thread in milliseconds, or 0 when a native call fails or
-		/// throws; failures are logged, never rethrown.
+		/// Returns CPU time of the calling thread in TimeSpan ticks (100 ns), as its Windows twin and
+		/// the callers read it, or 0 when a native call fails or throws; failures are logged, never
+		/// rethrown.
 		/// </summary>
 		public static Int64 GetThreadTime()
 		{
@@ -54,9 +55,8 @@ namespace DotNetAgent.Util
 				AgentLogger.Instance.Log.CriticalErrorFormat("Exception: {0}", e.ToString());
 			}
 
-			// Integer division to milliseconds: 2500000000 ns becomes 2500 ms, dropping the
-			// sub-millisecond remainder.
-			return currentThreadTime / 1000000;
+			// Integer division to ticks: 2500000000 ns becomes 25000000 ticks (2500 ms).
+			return currentThreadTime / 100;
 		}
 
 		/// <summary>
