@@ -84,7 +84,10 @@ namespace Exporter
             }) { IsBackground = true }.Start();
         }
 
-        /// <summary>One JSON line in, the licence refusal out.</summary>
+        /// <summary>
+        /// One JSON line in, one JSON object out: the licence refusal, or for an updater's line (agent_update_info) the
+        /// update the collector announces, held in agent_update.json of the file folder ({} when none; status reports get {}).
+        /// </summary>
         private void Status(Stream stream)
         {
             var reader = new StreamReader(stream, Encoding.ASCII);
@@ -92,7 +95,17 @@ namespace Exporter
             if (line == null)
                 return;
             Record("status", line, StatusLines);
-            byte[] reply = Encoding.ASCII.GetBytes(answer + "\r\n");
+            string text = answer;
+            var sent = Parse(line);
+            var update = sent != null && sent.ContainsKey("agent_update_info") ? sent["agent_update_info"] as Dictionary<string, object> : null;
+            if (update != null)
+            {
+                var data = update.ContainsKey("data") ? update["data"] as Dictionary<string, object> : null;
+                string announced = Path.Combine(fileFolder, "agent_update.json");
+                bool request = data != null && data.ContainsKey("status-code") && "AGENT_REQUEST".Equals(data["status-code"]);
+                text = request && File.Exists(announced) ? json.Serialize(json.DeserializeObject(File.ReadAllText(announced))) : "{}";
+            }
+            byte[] reply = Encoding.ASCII.GetBytes(text + "\r\n");
             stream.Write(reply, 0, reply.Length);
             stream.Flush();
         }
@@ -123,21 +136,25 @@ namespace Exporter
         private void Record(string channel, string text, List<string> received)
         {
             int number = Interlocked.Increment(ref count);
-            string summary;
-            try
-            {
-                var parsed = json.DeserializeObject(text) as Dictionary<string, object>;
-                var apm = parsed != null && parsed.ContainsKey("apm") ? parsed["apm"] as Dictionary<string, object> : null;
-                summary = string.Join(",", (apm ?? parsed ?? new Dictionary<string, object>()).Keys);
-            }
-            catch (ArgumentException e)
-            {
-                summary = "not JSON: " + e.Message;
-            }
+            var parsed = Parse(text);
+            var apm = parsed != null && parsed.ContainsKey("apm") ? parsed["apm"] as Dictionary<string, object> : null;
+            string summary = parsed == null ? "not a JSON object" : string.Join(",", (apm ?? parsed).Keys);
             File.WriteAllText(Path.Combine(recordFolder, string.Format("{0:D4}-{1}.json", number, channel)), text);
             lock (received)
                 received.Add(text);
             Print(string.Format("{0} {1} {2} ({3} chars)", number, channel, summary, text.Length));
+        }
+
+        private Dictionary<string, object> Parse(string text)
+        {
+            try
+            {
+                return json.DeserializeObject(text) as Dictionary<string, object>;
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
         }
 
         /// <summary>GET /path answers the file of that path under the file folder, or 404.</summary>

@@ -6,7 +6,9 @@
 // With APM_EXPORTER_CHANNEL_TYPE=NamedPipe it also serves the status and data pipes (APM_EXPORTER_STATUS_PIPE_NAME,
 // APM_EXPORTER_DATA_PIPE_NAME, default me_exporter_status_pipe / me_exporter_data_pipe), as the agent reads them.
 // The exporter forwards licences from the collector, which decides them; this stand-in always refuses the
-// licence: every status answer is {"instance.status":701} (or 702, 703, 704 when given).
+// licence: every status answer is {"instance.status":701} (or 702, 703, 704 when given). An updater asking for an
+// update (agent_update_info, status-code AGENT_REQUEST) gets what agent_update.json in the file folder holds, as the
+// exporter relays it from the collector ({} when there is none).
 //   mono Exporter.exe <status port> <data port> <file port> [record folder] [file folder] [refusal code]
 // A port of 0 takes any free port; the ports taken are printed.
 using System;
