@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using DotNetAgent.HelperService.Managers;
 using DotNetAgent.Util;
@@ -18,19 +19,25 @@ namespace HelperService.Tests
         private readonly string id = Guid.NewGuid().ToString("N");
         private readonly string home = AgentUtility.GetDotNetAgentPath();
         private readonly string filter = Path.Combine(AgentUtility.GetDotNetAgentPath(), "standalone_appfilter.xml");
-        private readonly string savedFilter;
+        private readonly bool filterExisted;
         private Process sleeper;
 
         public AppHealthTests(ExporterRun run)
         {
             this.run = run;
-            savedFilter = File.Exists(filter) ? File.ReadAllText(filter) : null;
+            filterExisted = File.Exists(filter);
         }
 
         public void Dispose()
         {
             if (sleeper != null) { sleeper.Kill(); sleeper.WaitForExit(); }
-            if (savedFilter != null) File.WriteAllText(filter, savedFilter); else File.Delete(filter);
+            // Other tests change the filter file too: only this test's entries are taken out again.
+            if (File.Exists(filter))
+            {
+                XElement root = XElement.Load(filter);
+                root.Descendants("application").Where(app => ((string)app.Attribute("name") ?? "").EndsWith(id)).Remove();
+                if (filterExisted || root.HasElements) root.Save(filter); else File.Delete(filter);
+            }
             foreach (string app in new[] { "up", "down" })
                 if (Directory.Exists(Path.Combine(home, App(app)))) Directory.Delete(Path.Combine(home, App(app)), true);
         }
@@ -55,8 +62,10 @@ namespace HelperService.Tests
         {
             sleeper = Process.Start("sleep", "120");
             string up = AddApp("up"), down = AddApp("down");
-            File.WriteAllText(filter, "<applications><application name=\"" + App("up") + "\" executable=\"sleep.exe_1.0\" />" +
-                "<application name=\"" + App("down") + "\" executable=\"helpertest" + id + ".exe\" /></applications>");
+            XElement root = filterExisted ? XElement.Load(filter) : new XElement("applications");
+            root.Add(new XElement("application", new XAttribute("name", App("up")), new XAttribute("executable", "sleep.exe_1.0")),
+                new XElement("application", new XAttribute("name", App("down")), new XAttribute("executable", "helpertest" + id + ".exe")));
+            root.Save(filter);
             var manager = new AppHealthManager(run.Config());
 
             manager.SendMonitoredApplicationStatus(null);

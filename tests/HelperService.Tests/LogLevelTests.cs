@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Threading;
 using DotNetAgent.HelperService;
@@ -8,26 +10,27 @@ using Xunit;
 
 namespace HelperService.Tests
 {
-    // The service reads the agent home's calterio.conf; the test adds its level lines and puts the file back.
+    // The service reads the agent home's calterio.conf, which other tests change too: the test adds its lines to it and
+    // takes them out again.
     public class LogLevelTests : IDisposable
     {
+        private static readonly string[] Levels = { "DEBUG", "WARN", "ERROR" };
         private readonly string conf = Path.Combine(AgentUtility.GetDotNetAgentPath(), "calterio.conf");
-        private readonly string saved;
         private DateTime next = DateTime.MinValue;
-
-        public LogLevelTests()
-        {
-            saved = File.Exists(conf) ? File.ReadAllText(conf) : null;
-        }
 
         public void Dispose()
         {
-            if (saved != null) File.WriteAllText(conf, saved); else File.Delete(conf);
+            Write(null);
         }
 
         private void Write(string helperLevel)
         {
-            File.WriteAllText(conf, (saved ?? string.Empty) + "\ncalterio.log.level=ERROR\nstartup.debug.enabled=false\nhelper.service.log.level=" + helperLevel + "\n");
+            var lines = File.Exists(conf) ? File.ReadAllLines(conf).ToList() : new List<string>();
+            lines.RemoveAll(line => line == "calterio.log.level=ERROR" || line == "startup.debug.enabled=false" ||
+                Levels.Any(level => line == "helper.service.log.level=" + level));
+            if (helperLevel != null)
+                lines.AddRange(new[] { "calterio.log.level=ERROR", "startup.debug.enabled=false", "helper.service.log.level=" + helperLevel });
+            File.WriteAllLines(conf, lines);
             // Each change must look newer to the configuration reload.
             DateTime time = DateTime.UtcNow > next ? DateTime.UtcNow : next;
             File.SetLastWriteTimeUtc(conf, time);
