@@ -51,6 +51,7 @@ namespace AgentRun.Tests
                 Assert.Equal("I1", Run.Get<string>(data, "query", "instance_id"));
                 object metrics = Run.Get<object>(data, "body", 2);
                 object[] work = Metric(metrics, "transaction/http/profilerdriver.program.work/apdex");
+                Assert.Equal(1, Run.Get<int>(work, 1, 0, 3));
                 Assert.Equal(new[] { "HTTP_CLIENT", "SQLITE", "POCO", "HANDLED_EXCEPTIONS" }, Names(Run.Get<object[]>(work, 1, 1, "components"), "name"));
                 Assert.Equal(1, Run.Get<int>(Metric(metrics, "transaction/http/profilerdriver.program.work/db/select/items"), 1, 3));
 

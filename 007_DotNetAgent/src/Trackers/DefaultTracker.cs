@@ -126,8 +126,9 @@ namespace DotNetAgent.Trackers
         {
             try
             {
-                // Durations are left out of the metric for transactions marked as errors.
-                if (!transactionMetricData.HasError)
+                // Durations are left out of the metric for transactions marked as errors. Only the
+                // root tracker's duration is the transaction's; a child (an outgoing call) has its own.
+                if (!transactionMetricData.HasError && IsRootTracker)
                     transactionMetricData.MetricData.RecordData(DurationInMilliSeconds);
                 AgentLogger.Instance.Log.DebugFormat("MetricData recorded... {0}", transactionMetricData.MetricData.ToString());
             }
