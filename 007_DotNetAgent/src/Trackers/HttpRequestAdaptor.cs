@@ -448,6 +448,7 @@ if (identifyUserExecutionFlow)
                 var response = context.Response;
                 if (response == null)
                     return;
+                HttpResponseCode = response.StatusCode;
 
                 var currentMVCAction = RequestUrl.TrimStart('/').ToLower();
 
