@@ -49,6 +49,7 @@ namespace AgentRun.Tests
         {
             process.Kill();
             process.WaitForExit();
+            Directory.Delete(Folder, true);
         }
     }
 
