@@ -5,15 +5,16 @@ using DotNetAgent.Util;
 
 namespace AutoUpdate.Tests
 {
-    // The updater keeps its state in fixed places of the agent home (update.info, the downloaded installer), which the
-    // helper-service tests use too: while held, this puts them aside and gives them back afterwards.
+    // The updater keeps its state in fixed places of the agent home (update.info, iisagent.info, the downloaded installer),
+    // which the helper-service tests (linking this file) use too: while held, this puts them aside and gives them back
+    // afterwards.
     public sealed class UpdaterHome : IDisposable
     {
         public static readonly string Installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "DotNetAgentUpdater" + AgentUtility.ProcessType + ".msi");
         private static readonly string Lock = Path.Combine(AgentUtility.GetDotNetAgentPath(), "updater-tests.lock");
-        private readonly string info = AgentUtility.GetUpdateInfoPath();
-        private readonly string savedInfo;
+        private readonly string[] infos = { AgentUtility.GetUpdateInfoPath(), Path.Combine(AgentUtility.GetDotNetAgentPath(), "iisagent.info") };
+        private readonly string[] savedInfos;
 
         public UpdaterHome()
         {
@@ -22,21 +23,22 @@ namespace AutoUpdate.Tests
                 try { File.Open(Lock, FileMode.CreateNew).Dispose(); break; }
                 catch (IOException) { Thread.Sleep(200); }
             }
-            savedInfo = File.Exists(info) ? File.ReadAllText(info) : null;
+            savedInfos = Array.ConvertAll(infos, info => File.Exists(info) ? File.ReadAllText(info) : null);
             Reset();
         }
 
         public void Reset()
         {
-            File.Delete(info);
+            Array.ForEach(infos, File.Delete);
             File.Delete(Installer);
         }
 
         public void Dispose()
         {
             Reset();
-            if (savedInfo != null)
-                File.WriteAllText(info, savedInfo);
+            for (int i = 0; i < infos.Length; i++)
+                if (savedInfos[i] != null)
+                    File.WriteAllText(infos[i], savedInfos[i]);
             File.Delete(Lock);
         }
     }
