@@ -125,6 +125,7 @@ namespace DotNetAgent.Metrics
 
         public MetricsManager()
         {
+            MetricDataFactory = global::DotNetAgent.Metrics.MetricData.MetricDataFactory.Instance;
         }
         #endregion
         #region Private Methods
@@ -500,8 +501,6 @@ namespace DotNetAgent.Metrics
                     if (AgentLogger.Instance.Log.IsWarnEnabled) AgentLogger.Instance.Log.WarnFormat("Metrics not created..! metric store for Database capacity Reached. {0}", 
                         metricDictionaryForDb.Count.ToString());
                     isDbMetricStoreLimitReached = true;
-                    // MetricDataFactory is never assigned in this class, so it must be set before
-                    // this line runs.
                     IMetric overflowMetric = CreateOverFlowMetric(MetricDataFactory.CreateResponseTimeMetricData("time"));
                     metricDictionaryForDb[overflowMetric.MetricName.ToString()] = overflowMetric;
                 }
