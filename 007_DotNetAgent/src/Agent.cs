@@ -622,10 +622,16 @@ namespace DotNetAgent
                         this.sendingThread.Name = "AgentSendingThread";
                         this.sendingThread.Start(this);
 
-                        this.configCheckingThread = new Thread(new ParameterizedThreadStart(AgentService.CheckConfiguration));
-                        this.configCheckingThread.IsBackground = true;
-                        this.configCheckingThread.Name = "ConfigCheckingThread";
-                        this.configCheckingThread.Start(this);
+                        // The loop checks the configuration with the local exporter, which the agent talks to in
+                        // exporter mode or when it captures all traces.
+                        IAgentConfig agentConfig = this.ConfigManager.GetCurrentConfig<IAgentConfig>();
+                        if (agentConfig.AgentCommunicationMode == CommunicationMode.ExporterService || agentConfig.CaptureAllTracesEnabled)
+                        {
+                            this.configCheckingThread = new Thread(new ParameterizedThreadStart(AgentService.CheckConfiguration));
+                            this.configCheckingThread.IsBackground = true;
+                            this.configCheckingThread.Name = "ConfigCheckingThread";
+                            this.configCheckingThread.Start(this);
+                        }
 
                         AgentLogger.Instance.Log.Info("Agent started..!");
                         // The flag is set only after both threads start. An exception earlier
