@@ -87,6 +87,8 @@ namespace Exporter
         /// <summary>
         /// One JSON line in, one JSON object out: the licence refusal, or for an updater's line (agent_update_info) the
         /// update the collector announces, held in agent_update.json of the file folder ({} when none; status reports get {}).
+        /// The agent's configuration check (application_config) gets with the refusal the settings the collector pushes,
+        /// held in exporter_config.json of the file folder (e.g. webtransaction.rum.snippet, thread.profile.duration).
         /// </summary>
         private void Status(Stream stream)
         {
@@ -104,6 +106,14 @@ namespace Exporter
                 string announced = Path.Combine(fileFolder, "agent_update.json");
                 bool request = data != null && data.ContainsKey("status-code") && "AGENT_REQUEST".Equals(data["status-code"]);
                 text = request && File.Exists(announced) ? json.Serialize(json.DeserializeObject(File.ReadAllText(announced))) : "{}";
+            }
+            string pushed = Path.Combine(fileFolder, "exporter_config.json");
+            if (sent != null && sent.ContainsKey("application_config") && File.Exists(pushed))
+            {
+                var settings = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(pushed));
+                foreach (var refusal in Parse(answer))
+                    settings[refusal.Key] = refusal.Value;
+                text = json.Serialize(settings);
             }
             byte[] reply = Encoding.ASCII.GetBytes(text + "\r\n");
             stream.Write(reply, 0, reply.Length);

@@ -8,7 +8,8 @@
 // The exporter forwards licences from the collector, which decides them; this stand-in always refuses the
 // licence: every status answer is {"instance.status":701} (or 702, 703, 704 when given). An updater asking for an
 // update (agent_update_info, status-code AGENT_REQUEST) gets what agent_update.json in the file folder holds, as the
-// exporter relays it from the collector ({} when there is none).
+// exporter relays it from the collector ({} when there is none). The agent's configuration check gets, with the
+// refusal, the settings held in exporter_config.json of the file folder (what the collector pushes through the exporter).
 //   mono Exporter.exe <status port> <data port> <file port> [record folder] [file folder] [refusal code]
 // A port of 0 takes any free port; the ports taken are printed.
 using System;

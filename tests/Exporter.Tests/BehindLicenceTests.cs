@@ -44,6 +44,14 @@ namespace Exporter.Tests
             Assert.True(Get<long>(spans[1], "st") >= Get<long>(spans[0], "st"));
         }
 
+        [Fact]
+        public void TheConfigurationCheckAsksTheExporterAndAppliesWhatItAnswers()
+        {
+            WaitFor(() => agent.RealUserMonitorSnippet == RumSnippet);
+            string check = Received(fixture.Exporter.StatusLines).First(l => l.Contains("\"application_config\""));
+            Assert.True(Get<bool>(Json.DeserializeObject(check), "application_config", "result"));
+        }
+
         /// <summary>
         /// Regular profiling on the "ThreadProfiler" loop, with the sampling interval and duration as the exporter's
         /// configuration sets them: two samples fold into one method tree with two hits per method. Mono can take the
