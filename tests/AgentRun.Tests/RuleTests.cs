@@ -68,11 +68,11 @@ namespace AgentRun.Tests
         {
             using (var collector = new Collector())
             {
-                Agent agent = Run.StartConnectedAgent(collector, "transaction.trace.threshold=0.05", "transaction.tracestore.size=2");
+                Agent agent = Run.StartConnectedAgent(collector, "transaction.trace.threshold=0.5", "transaction.tracestore.size=2");
                 ISequenceTrackManager traces = agent.AgentManager.SeqeunceTrackManager;
 
                 Run.HookedMethod("Rule.Fast", 5);
-                Run.HookedMethod("Rule.Slow", 100);
+                Run.HookedMethod("Rule.Slow", 600);
                 Run.WaitFor(() => traces.STCount == 1);
                 Run.HookedMethod("Rule.Failing", 5, fail: true);
                 Run.WaitFor(() => traces.STCount == 2);
@@ -93,12 +93,12 @@ namespace AgentRun.Tests
         {
             var service = new PerformanceMonitorService(Agent.Instance);
             Func<string, FieldInfo> field = name => typeof(PerformanceMonitorService).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-            // The last reading one second ago, with the CPU time this process has used since then at the given share of
+            // The last reading ten seconds ago, with the CPU time this process has used since then at the given share of
             // all cores; the five-minute wait between checks is over.
             field("lastCheckTime").SetValue(service, DateTime.MinValue);
-            field("lastTime").SetValue(service, DateTime.Now.AddSeconds(-1));
+            field("lastTime").SetValue(service, DateTime.Now.AddSeconds(-10));
             field("lastTotalProcessorTime").SetValue(service, Process.GetCurrentProcess().TotalProcessorTime
-                - TimeSpan.FromMilliseconds(10.0 * percent * Environment.ProcessorCount));
+                - TimeSpan.FromMilliseconds(100.0 * percent * Environment.ProcessorCount));
 
             Hashtable map = service.GetConfigMultiplierMap();
 
