@@ -1,8 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DotNetAgent;
+using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.Instrumenter.Factories.Custom;
 using DotNetAgent.Services;
@@ -42,6 +44,18 @@ namespace Exporter.Tests
             Assert.Contains("Reserve", Get<string>(spans[1], "fn"));
             Assert.Equal(Get<string>(spans[0], "si"), Get<string>(spans[1], "psi"));
             Assert.True(Get<long>(spans[1], "st") >= Get<long>(spans[0], "st"));
+        }
+
+        /// <summary>One polling interval's metric send, as AgentService.PrepareAndSend makes it after its wait.</summary>
+        [Fact]
+        public void APollingIntervalReportsToTheExporterAndTheAgentKeepsRunning()
+        {
+            int before = Received(fixture.Exporter.DataLines).Length;
+            typeof(AgentService).GetMethod("SendMetrics", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(agent.AgentService, new object[] { agent });
+
+            Assert.Equal(ResponseCodeType.Normal, fixture.Communication.CommunicationStatus.Status.CodeType);
+            Assert.True(agent.IsAgentEnabled);
+            Assert.Equal("ExporterTests", Get<string>(fixture.WaitForData(before, "application_info"), "apm", "application_info", "application_name"));
         }
 
         [Fact]

@@ -20,6 +20,17 @@ namespace DotNetAgent.Communication
         }
 
         /// <summary>
+        /// The periodic sends (op "data", "trace") go to the exporter too, in the same form as the
+        /// thread profiles; the exporter does not answer them, so the status is the response
+        /// manager's answer to a send.
+        /// </summary>
+        public override ICommunicationStatus Send(string operation, object data, object addnInfo)
+        {
+            object responseBody = SendThreadProfileData(operation, data, addnInfo).Data;
+            return new CommunicationStatus(ResponseManager.SendResponse(responseBody), responseBody);
+        }
+
+        /// <summary>
         /// The returned status always has a null response code; only the body from the exporter is
         /// carried.
         /// </summary>
