@@ -145,7 +145,12 @@ namespace AgentRun.Tests
         /// </summary>
         public static Agent StartConnectedAgent(Collector collector, params string[] conf)
         {
-            Agent agent = PrepareAgent(collector.Url, conf);
+            return StartConnectedAgent(collector.Url, conf);
+        }
+
+        public static Agent StartConnectedAgent(string collectorUrl, params string[] conf)
+        {
+            Agent agent = PrepareAgent(collectorUrl, conf);
             var ipc = (AgentIPCService)agent.CommunicationService;
             var instance = ((HttpCommunicationProtocol)ipc.CommProtocol).AgentInstanceInfo;
             instance.InstanceId = "I1";
