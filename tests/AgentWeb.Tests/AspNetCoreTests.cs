@@ -5,8 +5,11 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using AgentRun.Tests;
+using DotNetAgent;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.Instrumenter.Factories.Web;
+using DotNetAgent.Metrics;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -15,62 +18,38 @@ using Xunit;
 namespace AgentWeb.Tests
 {
     /// <summary>
-    /// Requests through the AspNetCoreApp example's Kestrel host, run in the test process with the agent behind the
-    /// licence check (exporter mode against a closed exporter port: its connect attempt finds nothing).
+    /// The AspNetCoreApp example's Kestrel host, run in the test process with the agent behind the licence check,
+    /// reporting to the collector stand-in.
     /// </summary>
-    public class AspNetCoreTests : IClassFixture<AspNetCoreTests.Host>
+    public sealed class CoreHost : IDisposable
     {
-        public sealed class Host : IDisposable
-        {
-            public readonly IWebHost Web;
-            public readonly string BaseUrl;
-
-            public Host()
-            {
-                int exporterPort = FreePort();
-                Environment.SetEnvironmentVariable("WELREREL_COMMUNICATION_MODE", "ExporterService");
-                Environment.SetEnvironmentVariable("APM_EXPORTER_HOST", "127.0.0.1");
-                Environment.SetEnvironmentVariable("APM_EXPORTER_STATUS_PORT", exporterPort.ToString());
-                Environment.SetEnvironmentVariable("APM_EXPORTER_DATA_PORT", exporterPort.ToString());
-                BehindLicence.Start();
-                int port = FreePort();
-                BaseUrl = "http://127.0.0.1:" + port;
-                Web = AspNetCoreApp.Program.CreateHost(port);
-                Web.Start();
-            }
-
-            public void Dispose()
-            {
-                Web.StopAsync().Wait();
-                Web.Dispose();
-            }
-
-            private static int FreePort()
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                return port;
-            }
-        }
-
-        private readonly Host host;
+        public readonly AgentRun.Tests.Collector Collector = new AgentRun.Tests.Collector();
+        public readonly Agent Agent;
+        public readonly IWebHost Web;
+        public readonly string BaseUrl;
         private static readonly HttpClient Client = new HttpClient();
 
-        public AspNetCoreTests(Host host)
+        public CoreHost()
         {
-            this.host = host;
+            Agent = BehindLicence.Start(Collector.Url);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            BaseUrl = "http://127.0.0.1:" + port;
+            Web = AspNetCoreApp.Program.CreateHost(port);
+            Web.Start();
         }
 
-        private ITransaction Request(string path, HttpStatusCode expected)
+        /// <summary>Sends a request and gives the transaction the agent ended for it.</summary>
+        public ITransaction Request(string path, HttpStatusCode expected)
         {
-            Assert.Equal(expected, Client.GetAsync(host.BaseUrl + path).Result.StatusCode);
+            Assert.Equal(expected, Client.GetAsync(BaseUrl + path).Result.StatusCode);
             string url = path.Split('?')[0];
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(30))
             {
-                ITransaction transaction = BehindLicence.Finished.ToArray().FirstOrDefault(t => t.TransactionMetaData.HttpRequest.RequestUrl == url);
+                ITransaction transaction = BehindLicence.TakeFinished().FirstOrDefault(t => t.TransactionMetaData.HttpRequest.RequestUrl == url);
                 if (transaction != null)
                     return transaction;
                 Thread.Sleep(50);
@@ -78,10 +57,27 @@ namespace AgentWeb.Tests
             throw new TimeoutException("No transaction ended for " + path);
         }
 
+        public void Dispose()
+        {
+            Web.StopAsync().Wait();
+            Web.Dispose();
+            Collector.Dispose();
+        }
+    }
+
+    public class AspNetCoreTests : IClassFixture<CoreHost>
+    {
+        private readonly CoreHost host;
+
+        public AspNetCoreTests(CoreHost host)
+        {
+            this.host = host;
+        }
+
         [Fact]
         public void RequestIsAWebTransactionWithUrlMethodStatusAndTime()
         {
-            ITransaction transaction = Request("/orders?page=2", HttpStatusCode.OK);
+            ITransaction transaction = host.Request("/orders?page=2", HttpStatusCode.OK);
 
             ITransactionMetaData data = transaction.TransactionMetaData;
             Assert.Equal("transaction/http/orders", data.TransactionName.PrefixedTransactionName);
@@ -92,8 +88,8 @@ namespace AgentWeb.Tests
         [Fact]
         public void UnhandledExceptionIsCapturedWithItsTransactionAndAnErrorStatusMarksAnError()
         {
-            ITransaction failed = Request("/fail", HttpStatusCode.InternalServerError);
-            ITransaction missing = Request("/missing", HttpStatusCode.NotFound);
+            ITransaction failed = host.Request("/fail", HttpStatusCode.InternalServerError);
+            ITransaction missing = host.Request("/missing", HttpStatusCode.NotFound);
 
             Assert.Equal(new object[] { 500, true, "System.InvalidOperationException" },
                 new object[] { failed.TransactionMetaData.HttpRequest.HttpResponseCode, failed.TransactionMetaData.HasError, failed.TransactionMetaData.Exception.ExceptionType });
@@ -118,6 +114,28 @@ namespace AgentWeb.Tests
             {
                 return next;
             }
+        }
+    }
+
+    /// <summary>Kept apart: the stand-in's refusal of the sent data shuts the agent down, as the code does on 701.</summary>
+    public class AspNetCoreReportingTests : IClassFixture<CoreHost>
+    {
+        private readonly CoreHost host;
+
+        public AspNetCoreReportingTests(CoreHost host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public void RequestMetricsReachTheCollector()
+        {
+            host.Request("/orders", HttpStatusCode.OK);
+            Run.WaitFor(() => MetricsController.ActiveMetricManager.FindMetric("transaction/http/orders") != null);
+            Run.PollingInterval(host.Agent);
+
+            string data = Run.Json.Serialize(Assert.Single(host.Collector.Requests("data")));
+            Assert.Contains("transaction/http/orders", data);
         }
     }
 }

@@ -1,35 +1,25 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
-using System.Threading;
+using AgentRun.Tests;
 using DotNetAgent;
-using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Services;
-using DotNetAgent.Services;
 
 namespace AgentWeb.Tests
 {
     /// <summary>
-    /// Test helper, used in the test process and inside the System.Web host: lets the agent's own connect attempt
-    /// end (nothing here answers it with a licence), then leaves the agent where the code's successful connect
-    /// leaves it (AgentIPCService marks the connection successful and starts the agent). It also records the
-    /// transactions the agent hands to its metric service when they end.
+    /// Test helper, used in the test process and inside the System.Web host: the agent started behind the licence
+    /// check as AgentRun.Tests starts it (config folder of its own, the collector stand-in's URL, the connection
+    /// marked successful as the code's successful connect leaves it), recording the transactions it hands to its
+    /// metric service when they end.
     /// </summary>
     public static class BehindLicence
     {
         public static readonly List<ITransaction> Finished = new List<ITransaction>();
 
-        public static IAgent Start()
+        public static Agent Start(string collectorUrl, params string[] conf)
         {
-            IAgent agent = Agent.Instance;
-            var communication = (AgentIPCService)agent.CommunicationService;
-            Stopwatch watch = Stopwatch.StartNew();
-            while (communication.CommunicationStatus == null && watch.Elapsed < TimeSpan.FromSeconds(60))
-                Thread.Sleep(100);
-            typeof(AgentIPCService).GetField("isConnectionSucessful", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(communication, true);
-            agent.StartAgent();
+            Agent agent = Run.StartConnectedAgent(collectorUrl, conf);
             PropertyInfo service = typeof(Agent).GetProperty("TrackMetricDataService");
             service.SetValue(agent, new Recorder((IMetricDataService)service.GetValue(agent)));
             return agent;

@@ -12,9 +12,8 @@ namespace AgentWeb.Tests
 {
     /// <summary>
     /// Serves a temporary copy of examples/WebApp the way Mono serves System.Web: fastcgi-mono-server4 behind nginx on
-    /// 127.0.0.1 (xsp4 4.2 does not load on Mono 6.8). The copy also registers the test module (first) and the test
-    /// handler (*.test). The agent in it runs in the exporter mode (its default) against a closed exporter port, so its
-    /// connect attempt finds nothing and the test module starts it behind the licence check.
+    /// 127.0.0.1 (xsp4 4.2 does not load on Mono 6.8). The copy names no application (so the agent does not connect by
+    /// itself), registers the test module first and the test handler for *.test, and carries the test's settings.
     /// </summary>
     public sealed class SystemWebHost : IDisposable
     {
@@ -25,7 +24,7 @@ namespace AgentWeb.Tests
         public readonly string BaseUrl;
         public readonly string Record;
 
-        public SystemWebHost(bool forceStopRumInjection)
+        public SystemWebHost(string collectorUrl, string serverConfig, string mergePatterns = "", string dropPatterns = "")
         {
             string example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/WebApp"));
             string app = Path.Combine(dir, "app");
@@ -34,13 +33,15 @@ namespace AgentWeb.Tests
                 File.Copy(page, Path.Combine(app, Path.GetFileName(page)));
             foreach (string file in Directory.GetFiles(Path.Combine(example, "bin")))
                 File.Copy(file, Path.Combine(app, "bin", Path.GetFileName(file)));
-            File.Copy(typeof(SystemWebHost).Assembly.Location, Path.Combine(app, "bin", "AgentWeb.Tests.dll"));
+            foreach (Type type in new[] { typeof(SystemWebHost), typeof(Xunit.Assert) })
+                File.Copy(type.Assembly.Location, Path.Combine(app, "bin", Path.GetFileName(type.Assembly.Location)));
 
             Record = Path.Combine(dir, "record.txt");
             XDocument config = XDocument.Load(Path.Combine(example, "Web.config"));
             XElement settings = config.Root.Element("appSettings");
-            settings.Add(Setting("test.record", Record), Setting("test.rum.snippet", Snippet),
-                Setting("test.forcestop.rum.injection", forceStopRumInjection.ToString().ToLower()));
+            settings.Elements().Where(e => (string)e.Attribute("key") == "application.name").Remove();
+            settings.Add(Setting("test.record", Record), Setting("test.rum.snippet", Snippet), Setting("test.collector", collectorUrl),
+                Setting("test.server.config", serverConfig), Setting("test.merge.patterns", mergePatterns), Setting("test.drop.patterns", dropPatterns));
             XElement web = config.Root.Element("system.web");
             web.Element("httpModules").AddFirst(new XElement("add", new XAttribute("name", "WebTestModule"), new XAttribute("type", "AgentWeb.Tests.WebTestModule, AgentWeb.Tests")));
             web.Add(new XElement("httpHandlers", new XElement("add", new XAttribute("verb", "*"), new XAttribute("path", "*.test"),
@@ -63,8 +64,8 @@ namespace AgentWeb.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
+            // In the exporter mode a finished transaction first tells the exporter about itself: here a closed port.
             int exporterPort = FreePort();
-            start.EnvironmentVariables["WELREREL_COMMUNICATION_MODE"] = "ExporterService";
             start.EnvironmentVariables["APM_EXPORTER_HOST"] = "127.0.0.1";
             start.EnvironmentVariables["APM_EXPORTER_STATUS_PORT"] = exporterPort.ToString();
             start.EnvironmentVariables["APM_EXPORTER_DATA_PORT"] = exporterPort.ToString();
@@ -74,6 +75,13 @@ namespace AgentWeb.Tests
             fastcgi.BeginOutputReadLine();
             fastcgi.BeginErrorReadLine();
             nginx = Process.Start(new ProcessStartInfo("nginx", "-c " + dir + "/nginx.conf -p " + dir) { UseShellExecute = false });
+            // The agent reads its licence key from the agent folder's calterio.conf, which other tests also write: the
+            // key of these tests stands there until the host's agent has read it (the distributed-tracing trust needs
+            // its last 12 characters).
+            string conf = DotNetAgent.Util.AgentUtility.GetConfigPath();
+            string kept = File.Exists(conf) ? File.ReadAllText(conf) : null;
+            File.WriteAllLines(conf, (kept ?? "").Split('\n').Where(l => !l.StartsWith("license.key") && !l.StartsWith("CALTERIO_AGENT_"))
+                .Concat(new[] { "license.key=agentweb-tests-licence-key" }));
             try
             {
                 WaitUntilServing();
@@ -82,6 +90,13 @@ namespace AgentWeb.Tests
             {
                 Dispose();
                 throw;
+            }
+            finally
+            {
+                if (kept == null)
+                    File.Delete(conf);
+                else
+                    File.WriteAllText(conf, kept);
             }
         }
 

@@ -3,63 +3,35 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using AgentRun.Tests;
 using Xunit;
-
-// The hosts of these tests read the agent folder's files that the System.Web fixture changes for a while: one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AgentWeb.Tests
 {
     /// <summary>
-    /// Requests through the WebApp example in Mono's System.Web host, with the agent behind the licence check. The
-    /// merge and drop pattern files of the agent folder get two patterns of these tests for the host's lifetime, and
-    /// calterio.conf a licence key of these tests (the distributed-tracing trust compares its last 12 characters)
-    /// until the host's agent has read it; each file is put back afterwards.
+    /// Requests through the WebApp example in Mono's System.Web host, with the agent behind the licence check, in the
+    /// exporter mode (where drop patterns apply) and with merge and drop patterns of these tests.
     /// </summary>
     public class SystemWebTests : IClassFixture<SystemWebTests.Host>
     {
         public sealed class Host : IDisposable
         {
-            private static readonly string Folder = DotNetAgent.Util.AgentUtility.GetDotNetAgentPath();
-            private readonly string[] files = { Path.Combine(Folder, "transaction_merge_patterns.conf"), Path.Combine(Folder, "transaction_drop_patterns.conf"),
-                Path.Combine(Folder, "calterio.conf") };
-            private readonly string[] kept;
+            private readonly AgentRun.Tests.Collector collector = new AgentRun.Tests.Collector();
             public readonly SystemWebHost Web;
 
             public Host()
             {
-                kept = files.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
-                File.AppendAllText(files[0], "\nagentweb/orders/*=agentweb/orders/{id}\n");
-                File.AppendAllText(files[1], "\nagentweb/health/*\n");
-                File.WriteAllLines(files[2], (kept[2] ?? "").Split('\n').Where(l => !l.StartsWith("license.key") && !l.StartsWith("CALTERIO_AGENT_"))
-                    .Concat(new[] { "license.key=" + Key }));
-                try
-                {
-                    Web = new SystemWebHost(false);
-                }
-                finally
-                {
-                    PutBack(2);
-                }
+                Web = new SystemWebHost(collector.Url, "WELREREL_COMMUNICATION_MODE=ExporterService",
+                    "agentweb/orders/*=agentweb/orders/{id}", "agentweb/health/*");
             }
 
             public void Dispose()
             {
                 Web.Dispose();
-                PutBack(0);
-                PutBack(1);
-            }
-
-            private void PutBack(int i)
-            {
-                if (kept[i] == null)
-                    File.Delete(files[i]);
-                else
-                    File.WriteAllText(files[i], kept[i]);
+                collector.Dispose();
             }
         }
 
-        private const string Key = "agentweb-tests-licence-key";
         private readonly SystemWebHost web;
 
         public SystemWebTests(Host host)
@@ -70,7 +42,7 @@ namespace AgentWeb.Tests
         [Fact]
         public void PageRequestIsAWebTransactionNamedFromItsUrlWithRumBeforeTheHeadEndAndTheTracingHeader()
         {
-            HttpResponseMessage response = web.Get("/Default.aspx?page=2", "X-SITE24X7-ID", Key.Substring(Key.Length - 12));
+            HttpResponseMessage response = web.Get("/Default.aspx?page=2", "X-SITE24X7-ID", web.Lines().First(l => l[0] == "key")[1]);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains(SystemWebHost.Snippet + "</head>", response.Content.ReadAsStringAsync().Result);
@@ -127,17 +99,59 @@ namespace AgentWeb.Tests
         }
     }
 
-    public class SystemWebForceStopRumTests
+    /// <summary>
+    /// The WebApp in its System.Web host with forcestop.rum.injection set, reporting to the collector stand-in (the
+    /// agent's Direct mode) behind the licence check.
+    /// </summary>
+    public class SystemWebReportingTests : IClassFixture<SystemWebReportingTests.Host>
     {
+        public sealed class Host : IDisposable
+        {
+            public readonly AgentRun.Tests.Collector Collector = new AgentRun.Tests.Collector();
+            public readonly SystemWebHost Web;
+
+            public Host()
+            {
+                Web = new SystemWebHost(Collector.Url, "forcestop.rum.injection=true");
+            }
+
+            public void Dispose()
+            {
+                Web.Dispose();
+                Collector.Dispose();
+            }
+        }
+
+        private readonly Host host;
+
+        public SystemWebReportingTests(Host host)
+        {
+            this.host = host;
+        }
+
         [Fact]
         public void NoRumScriptWhenForceStopRumInjectionIsSet()
         {
-            using (var web = new SystemWebHost(true))
-            {
-                string page = web.Get("/Default.aspx").Content.ReadAsStringAsync().Result;
-                Assert.Contains("</head>", page);
-                Assert.DoesNotContain(SystemWebHost.Snippet, page);
-            }
+            string page = host.Web.Get("/Default.aspx").Content.ReadAsStringAsync().Result;
+
+            Assert.Contains("</head>", page);
+            Assert.DoesNotContain(SystemWebHost.Snippet, page);
+        }
+
+        [Fact]
+        public void RequestMetricsAndErrorTracesReachTheCollector()
+        {
+            host.Web.Get("/Default.aspx");
+            host.Web.Get("/Error.aspx");
+            host.Web.Get("/agentweb/send.test?metric=transaction/http/error.aspx");
+
+            string data = Run.Json.Serialize(Assert.Single(host.Collector.Requests("data")));
+            Assert.Contains("transaction/http/default.aspx", data);
+            Assert.Contains("transaction/http/error.aspx", data);
+            string trace = Run.Json.Serialize(Assert.Single(host.Collector.Requests("trace")));
+            Assert.Contains("\"t_name\":\"transaction/http/error.aspx\"", trace);
+            Assert.Contains("\"httpcode\":500", trace);
+            Assert.Contains("Order export is not written yet.", trace);
         }
     }
 }

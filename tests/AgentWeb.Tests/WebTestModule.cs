@@ -2,18 +2,24 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Web.Configuration;
-using DotNetAgent.BasicTypes;
+using AgentRun.Tests;
+using DotNetAgent;
+using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Sequences;
+using DotNetAgent.Config;
+using DotNetAgent.Metrics;
 
 namespace AgentWeb.Tests
 {
     /// <summary>
     /// Test code that runs inside the System.Web host (registered first in the test copy of the WebApp's web.config):
-    /// brings the agent behind the licence check, hands it what its configuration check would (the RUM snippet,
-    /// forcestop.rum.injection) and, at the end of every request, writes the transactions the agent finished to the
-    /// record file (url, name, response code, error), one per line.
+    /// starts the agent behind the licence check, puts the test's merge and drop patterns into its config folder, hands
+    /// it what a configuration check would (settings such as forcestop.rum.injection, the RUM snippet) and, at the end
+    /// of every request, writes the transactions the agent ended to the record file (url, name, response code, error);
+    /// the record starts with the licence key part that callers present to be trusted.
     /// </summary>
     public class WebTestModule : IHttpModule
     {
@@ -28,9 +34,15 @@ namespace AgentWeb.Tests
             {
                 if (!started)
                 {
-                    IAgent agent = BehindLicence.Start();
-                    agent.ConfigManager.UpdateConfigFromServer(new Hashtable { { "forcestop.rum.injection", settings["test.forcestop.rum.injection"] ?? "false" } });
+                    Agent agent = BehindLicence.Start(settings["test.collector"]);
+                    string folder = ((ConfigurationManager)agent.ConfigManager).ConfigDirPath;
+                    File.WriteAllText(Path.Combine(folder, "transaction_merge_patterns.conf"), settings["test.merge.patterns"]);
+                    File.WriteAllText(Path.Combine(folder, "transaction_drop_patterns.conf"), settings["test.drop.patterns"]);
+                    agent.ConfigManager.RefreshConfiguration();
+                    agent.ConfigManager.UpdateConfigFromServer(new Hashtable(settings["test.server.config"].Split(';')
+                        .Select(pair => pair.Split('=')).ToDictionary(pair => pair[0], pair => pair[1])));
                     agent.UpdateRealUserMonitorSnippet(settings["test.rum.snippet"]);
+                    File.AppendAllText(record, "key\t" + agent.ConfigManager.GetCurrentConfig<IAgentConfig>().CollectorInfo.CroppedLicenseKey + Environment.NewLine);
                     started = true;
                 }
             }
@@ -49,8 +61,9 @@ namespace AgentWeb.Tests
     }
 
     /// <summary>
-    /// Test handler in the System.Web host (*.test paths): answers a line of text, or throws the exception type named
-    /// by ?throw=.
+    /// Test handler in the System.Web host (*.test paths): answers a line of text, throws the exception type named by
+    /// ?throw=, or (send.test) makes the agent's sends of one polling interval once the ?metric= named and a trace
+    /// are tracked.
     /// </summary>
     public class TestHandler : IHttpHandler
     {
@@ -61,6 +74,15 @@ namespace AgentWeb.Tests
             string type = context.Request.QueryString["throw"];
             if (type != null)
                 throw (Exception)Activator.CreateInstance(Type.GetType(type, true), "thrown by the test handler");
+            if (context.Request.Path.EndsWith("/send.test"))
+            {
+                // The ended transactions are tracked on the agent's own thread: their metric and trace first.
+                Agent agent = (Agent)Agent.Instance;
+                for (int i = 0; i < 300 && (MetricsController.ActiveMetricManager.FindMetric(context.Request.QueryString["metric"]) == null
+                                            || agent.AgentManager.SeqeunceTrackManager.STCount == 0); i++)
+                    System.Threading.Thread.Sleep(100);
+                Run.PollingInterval(agent);
+            }
             context.Response.ContentType = "text/plain";
             context.Response.Write("ok");
         }
