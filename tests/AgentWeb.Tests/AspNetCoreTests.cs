@@ -8,8 +8,11 @@ using System.Threading;
 using AgentRun.Tests;
 using DotNetAgent;
 using DotNetAgent.BasicTypes.Sequences;
+using DotNetAgent.BasicTypes.Trackers;
+using DotNetAgent.BasicTypes.Trackers.Exceptions;
 using DotNetAgent.Instrumenter.Factories.Web;
 using DotNetAgent.Metrics;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -41,11 +44,11 @@ namespace AgentWeb.Tests
             Web.Start();
         }
 
-        /// <summary>Sends a request and gives the transaction the agent ended for it.</summary>
+        /// <summary>Sends a request (to this host, or to the URL given) and gives the transaction the agent ended for it.</summary>
         public ITransaction Request(string path, HttpStatusCode expected)
         {
-            Assert.Equal(expected, Client.GetAsync(BaseUrl + path).Result.StatusCode);
-            string url = path.Split('?')[0];
+            Assert.Equal(expected, Client.GetAsync(path.StartsWith("http") ? path : BaseUrl + path).Result.StatusCode);
+            string url = new Uri(new Uri(BaseUrl), path).AbsolutePath;
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(30))
             {
@@ -97,6 +100,37 @@ namespace AgentWeb.Tests
         }
 
         [Fact]
+        public void ExceptionThatReachesTheAgentMiddlewareIsCapturedOnce()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            IWebHost bare = new WebHostBuilder().UseKestrel().UseUrls("http://127.0.0.1:" + port)
+                .ConfigureServices(services => AspNetCoreWebHostBuilderFactory.FinishTracker(null, "BuildCommonServices", services))
+                .Configure(app => app.Run(context => throw new TimeoutException("no answer")))
+                .Build();
+            bare.Start();
+            try
+            {
+                ITransaction transaction = host.Request("http://127.0.0.1:" + port + "/slow", HttpStatusCode.InternalServerError);
+
+                Assert.Equal(new object[] { 500, "System.TimeoutException" }, new object[] { transaction.TransactionMetaData.HttpRequest.HttpResponseCode, transaction.TransactionMetaData.Exception.ExceptionType });
+                Assert.Equal(1, ExceptionTrackers(transaction.TransactionMetaData.RootTracker));
+            }
+            finally
+            {
+                bare.StopAsync().Wait();
+                bare.Dispose();
+            }
+        }
+
+        private static int ExceptionTrackers(ITracker tracker)
+        {
+            return (tracker is IExceptionTracker ? 1 : 0) + (tracker.Children ?? new ITracker[0]).Sum(ExceptionTrackers);
+        }
+
+        [Fact]
         public void GenericHostHookPutsTheAgentStartupFilterFirstOnce()
         {
             IHostBuilder builder = new HostBuilder().ConfigureServices(services => services.AddTransient<IStartupFilter, OtherFilter>());
@@ -110,7 +144,7 @@ namespace AgentWeb.Tests
 
         private class OtherFilter : IStartupFilter
         {
-            public Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> Configure(Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> next)
+            public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
             {
                 return next;
             }

@@ -159,7 +159,6 @@ namespace DotNetAgent.Instrumenter.Factories.Web
 
                 if (exception != null)
                 {
-                    transaction.CaptureError(exception);
                     // An unhandled exception is reported as 500, because the response code is not
                     // yet set.
                     httpResponseCode = 500;
@@ -194,8 +193,8 @@ namespace DotNetAgent.Instrumenter.Factories.Web
                     return inspectHttpContextForErrorsIsEnabled;
                 }
 
-                // Only the exception from the exception-handler feature reaches here; one passed
-                // in was already captured above.
+                // The exception passed in, or else the one from the exception-handler feature, is
+                // captured here, once.
                 if (exception != null)
                 {
                     transaction.CaptureError(exception);
