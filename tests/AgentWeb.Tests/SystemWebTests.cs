@@ -48,6 +48,8 @@ namespace AgentWeb.Tests
             Assert.Contains(SystemWebHost.Snippet + "</head>", response.Content.ReadAsStringAsync().Result);
             Assert.Contains("\"t_name\":\"transaction/http/default.aspx\"", response.Headers.GetValues("X-SITE24X7-DT-DATA").Single());
             Assert.Equal(new[] { "/Default.aspx", "transaction/http/default.aspx", "200", "False" }, web.WaitForRecord(u => u == "/Default.aspx"));
+            web.Get("/agentweb/gone.test?status=410");
+            Assert.Equal(new[] { "transaction/http/agentweb/gone.test", "410" }, web.WaitForRecord(u => u == "/agentweb/gone.test").Skip(1).Take(2));
         }
 
         [Fact]

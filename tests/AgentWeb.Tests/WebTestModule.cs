@@ -61,8 +61,8 @@ namespace AgentWeb.Tests
     }
 
     /// <summary>
-    /// Test handler in the System.Web host (*.test paths): answers a line of text, throws the exception type named by
-    /// ?throw=, or (send.test) makes the agent's sends of one polling interval once the ?metric= named and a trace
+    /// Test handler in the System.Web host (*.test paths): answers a line of text (with the ?status= given), throws the
+    /// exception type named by ?throw=, or (send.test) makes the agent's sends of one polling interval once the ?metric= named and a trace
     /// are tracked.
     /// </summary>
     public class TestHandler : IHttpHandler
@@ -84,6 +84,7 @@ namespace AgentWeb.Tests
                 Run.PollingInterval(agent);
             }
             context.Response.ContentType = "text/plain";
+            context.Response.StatusCode = int.Parse(context.Request.QueryString["status"] ?? "200");
             context.Response.Write("ok");
         }
     }
