@@ -91,6 +91,14 @@ namespace AutoUpdate.Tests
         }
     }
 
+    public class SignedIISUpdaterService : IISUpdaterService
+    {
+        protected override bool VerifyAuthenticodeSignature()
+        {
+            return true;
+        }
+    }
+
     public class UpdateServiceTests : IClassFixture<ExporterUpdate>
     {
         private readonly ExporterUpdate update;
@@ -163,6 +171,26 @@ namespace AutoUpdate.Tests
             Assert.Equal("ERROR_OCCURRED", status[0]);
             Assert.StartsWith("Agent Authenticode signature verification failed.", status[1]);
             Assert.False(File.Exists(UpdaterHome.Installer));
+        }
+
+        [Fact]
+        public void IISAgentIsDownloadedCheckedAndInstalledWithMsiexec()
+        {
+            string installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvsavoWindowsAgent.msi");
+            var data = new Hashtable { { "iis.download.path", "agents/calterio-dotnetagent.msi" }, { "iis.checksum", update.Checksum } };
+            try
+            {
+                int before = Schedule(new SignedIISUpdaterService(), data);
+
+                Assert.Equal(new[] { "IIS_AGENT_DOWNLOAD_SUCCESS", "" }, update.NextStatus(before));
+                // The install runs msiexec, which Linux does not have.
+                Assert.Equal(new[] { "IIS_AGENT_UPDATE_FAILED", "msiexec.exe " + installer + " exited with 1" }, update.NextStatus(before + 1));
+                Assert.Equal(update.Package, File.ReadAllBytes(installer));
+            }
+            finally
+            {
+                File.Delete(installer);
+            }
         }
 
         [Fact]
