@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using DotNetAgent.Config;
 using DotNetAgent.HelperService.Managers;
@@ -7,24 +9,30 @@ using Xunit;
 
 namespace HelperService.Tests
 {
-    // The log cleaner works on the agent's log folder (calterio.log.dir of the agent's calterio.conf, else AgentLogs under
-    // the agent home); its files here go into a folder of their own there.
+    // The log cleaner works on the log folders of both agent homes (calterio.log.dir of each home's calterio.conf, else its
+    // AgentLogs), and other tests rewrite those calterio.conf files at any time: this test's logs go into a folder of its
+    // own in each folder the cleaner may take.
     public class LogCleanerTests : IDisposable
     {
-        private readonly string folder;
+        private readonly List<string> folders = new List<string>();
 
         public LogCleanerTests()
         {
-            string home = AgentUtility.GetDotNetAgentPath();
-            PropertyFileReader conf = PropertyFileReader.ReadFromFile(Path.Combine(home, "calterio.conf"));
-            string logDir = conf != null ? conf.GetStringProperty("calterio.log.dir", string.Empty) : string.Empty;
-            folder = Path.Combine(string.IsNullOrEmpty(logDir) ? Path.Combine(home, "AgentLogs") : logDir, "helpertest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string name = "helpertest-" + Guid.NewGuid().ToString("N");
+            foreach (string home in new[] { AgentUtility.GetDotNetAgentPath(), AgentUtility.GetDotNetCoreAgentPath() })
+            {
+                PropertyFileReader conf = PropertyFileReader.ReadFromFile(Path.Combine(home, "calterio.conf"));
+                string logDir = conf != null ? conf.GetStringProperty("calterio.log.dir", string.Empty) : string.Empty;
+                foreach (string folder in new[] { logDir, Path.Combine(home, "AgentLogs") })
+                    if (folder.Length > 0 && !folders.Contains(Path.Combine(folder, name)))
+                        folders.Add(Path.Combine(folder, name));
+            }
+            folders.ForEach(folder => Directory.CreateDirectory(folder));
         }
 
         public void Dispose()
         {
-            Directory.Delete(folder, true);
+            folders.ForEach(folder => Directory.Delete(folder, true));
         }
 
         private static AgentLogManager Manager(int retentionDays)
@@ -35,28 +43,30 @@ namespace HelperService.Tests
             return new AgentLogManager(new ConfigurationManager(configDir));
         }
 
-        private string Log(string name, TimeSpan age)
+        // The log in every folder.
+        private List<string> Log(string name, TimeSpan age)
         {
-            string path = Path.Combine(folder, name);
-            File.WriteAllText(path, name);
-            File.SetLastWriteTime(path, DateTime.Now - age);
-            return path;
+            var paths = folders.Select(folder => Path.Combine(folder, name)).ToList();
+            foreach (string path in paths)
+            {
+                File.WriteAllText(path, name);
+                File.SetLastWriteTime(path, DateTime.Now - age);
+            }
+            return paths;
         }
 
         [Fact]
         public void LogsOlderThanTheRetentionAreDeleted()
         {
-            string old = Log("old.log", TimeSpan.FromDays(30));
-            string justOver = Log("over.log", TimeSpan.FromDays(7) + TimeSpan.FromMinutes(1));
-            string justUnder = Log("under.log", TimeSpan.FromDays(7) - TimeSpan.FromMinutes(1));
-            string recent = Log("recent.log", TimeSpan.FromHours(1));
+            List<string> old = Log("old.log", TimeSpan.FromDays(30));
+            List<string> justOver = Log("over.log", TimeSpan.FromDays(7) + TimeSpan.FromMinutes(1));
+            List<string> justUnder = Log("under.log", TimeSpan.FromDays(7) - TimeSpan.FromMinutes(1));
+            List<string> recent = Log("recent.log", TimeSpan.FromHours(1));
 
             Manager(7).CleanOldLogs(null);
 
-            Assert.False(File.Exists(old));
-            Assert.False(File.Exists(justOver));
-            Assert.True(File.Exists(justUnder));
-            Assert.True(File.Exists(recent));
+            Assert.Contains(Enumerable.Range(0, folders.Count), i => !File.Exists(old[i]) && !File.Exists(justOver[i]));
+            Assert.All(justUnder.Concat(recent), path => Assert.True(File.Exists(path)));
         }
 
         [Fact]
@@ -64,12 +74,12 @@ namespace HelperService.Tests
         {
             AgentLogManager manager = Manager(7);
             manager.CleanOldLogs(null);
-            string later = Log("later.log", TimeSpan.FromDays(30));
+            List<string> later = Log("later.log", TimeSpan.FromDays(30));
             manager.CleanOldLogs(null);
-            Assert.True(File.Exists(later));
+            Assert.All(later, path => Assert.True(File.Exists(path)));
 
             Manager(0).CleanOldLogs(null);
-            Assert.True(File.Exists(later));
+            Assert.All(later, path => Assert.True(File.Exists(path)));
         }
     }
 }
