@@ -186,7 +186,7 @@ namespace DotNetAgent.Updater
             // The environment variable name takes the process bitness as a suffix, so a 64-bit
             // updater reads the x64 install path and a 32-bit one reads the x86 path.
             string CALTERIOENV = string.Format("{0}{1}", CalteRioNETIns, IntPtr.Size == 8 ? x64 : x86);
-            sourceDirectory = Environment.GetEnvironmentVariable(CALTERIOENV, EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable(CALTERIOENV);
+            sourceDirectory = Environment.GetEnvironmentVariable(CALTERIOENV, EnvironmentVariableTarget.Machine);
             sourceDirectory = Path.Combine(sourceDirectory, AgentUpdateConstants.DOTNETAGENT);
             
             dataDirectory = GetDataDirectory();

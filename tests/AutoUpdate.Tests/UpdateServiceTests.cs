@@ -32,8 +32,6 @@ namespace AutoUpdate.Tests
             Environment.SetEnvironmentVariable("APM_EXPORTER_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("APM_EXPORTER_STATUS_PORT", Exporter.StatusPort.ToString());
             Environment.SetEnvironmentVariable("APM_EXPORTER_FILE_PORT", Exporter.FilePort.ToString());
-            // Install folder of the agent (the updater backs up its files from there).
-            Environment.SetEnvironmentVariable("APM_INSIGHT_NET_INS_PATH" + AgentUtility.ProcessType, Folder);
             // The scheduled-task script the updater starts is Windows' schtasks wrapper; here a script in its place
             // records the command line.
             string bin = Path.Combine(Folder, "bin");
@@ -82,8 +80,8 @@ namespace AutoUpdate.Tests
     }
 
     // Windows checks the installer's Authenticode signature with WinVerifyTrust (wintrust.dll); Mono has no such check, so
-    // here it stands as passed and the run goes on to scheduling the install.
-    public class SignedUpdateService : UpdateService
+    // here it stands as passed and the run goes on to the install.
+    public class SignedIISUpdaterService : IISUpdaterService
     {
         protected override bool VerifyAuthenticodeSignature()
         {
@@ -91,11 +89,16 @@ namespace AutoUpdate.Tests
         }
     }
 
-    public class SignedIISUpdaterService : IISUpdaterService
+    // The agent update service with what it logs kept for the test.
+    public class LoggedUpdateService : UpdateService
     {
-        protected override bool VerifyAuthenticodeSignature()
+        public readonly System.Collections.Generic.List<string> Logged = new System.Collections.Generic.List<string>();
+
+        protected override void LogEvent(string message, LoggerEntryType type = LoggerEntryType.Information)
         {
-            return true;
+            lock (Logged)
+                Logged.Add(type + ": " + message);
+            base.LogEvent(message, type);
         }
     }
 
@@ -118,13 +121,18 @@ namespace AutoUpdate.Tests
             };
         }
 
-        // What UpdaterServiceManager.ScheduleUpdate does for the agent's update service, after the announcement went into the
-        // configuration (as the helper service does).
+        private Hashtable IISAnnouncement(string checksum)
+        {
+            return new Hashtable { { "iis.download.path", "agents/calterio-dotnetagent.msi" }, { "iis.checksum", checksum } };
+        }
+
+        // What the helper service does with an announcement (AgentUpdateManager.ScheduleUpdate, then
+        // UpdaterServiceManager.ScheduleUpdate) for one update service initialized before it came.
         private int Schedule(UpdateService service, Hashtable data)
         {
             ConfigurationManager config = update.Config();
-            config.UpdateConfiguration(data);
             service.InitializeService(config);
+            config.UpdateConfiguration(data);
             Assert.True(service.CanScheduleUpdate(data, config.GetCurrentConfig<IUpdaterConfig>()));
             int before;
             lock (update.Exporter.StatusLines)
@@ -134,65 +142,75 @@ namespace AutoUpdate.Tests
             return before;
         }
 
+        // The agent MSI's view (003 AgentUpdaterView) takes the agent install folder from the machine-level variable
+        // APM_INSIGHT_NET_INS_PATH<x64|x86>, which Mono reads as null: its constructor throws before the download, the
+        // update service logs the failure and reports nothing. On Windows the download, checksum and schedule follow.
         [Fact]
-        public void AnnouncedUpdateIsDownloadedCheckedAndScheduled()
+        public void AgentUpdateStopsAtTheMachineInstallFolderOnMono()
         {
-            DateTime tomorrow = DateTime.Now.AddDays(1);
-            int before = Schedule(new SignedUpdateService(), Announcement("7.4.0", update.Checksum.ToLower(), tomorrow.DayOfWeek));
+            var service = new LoggedUpdateService();
+            int before = Schedule(service, Announcement("7.4.0", update.Checksum, DateTime.Now.AddDays(1).DayOfWeek));
 
-            Assert.Equal(new[] { "DOWNLOAD_SUCCESS", "" }, update.NextStatus(before));
-            string[] scheduled = update.NextStatus(before + 1);
-            Assert.Equal("UPDATE_SCHEDULED", scheduled[0]);
-            Assert.Equal(tomorrow.ToString("yyyy/MM/dd") + " 23:00", scheduled[1]);
-            Assert.Equal(update.Package, File.ReadAllBytes(UpdaterHome.Installer));
+            lock (update.Exporter.StatusLines)
+                Assert.Equal(before, update.Exporter.StatusLines.Count);
+            Assert.Contains("Information: .NET Agent download URL is http://127.0.0.1:" + update.Exporter.FilePort + "/agents/calterio-dotnetagent.msi.", service.Logged);
+            Assert.Contains(service.Logged, line => line.StartsWith("Error: Update failed : System.ArgumentNullException") && line.Contains("path1"));
+            Assert.False(File.Exists(UpdaterHome.Installer));
+            Assert.Equal("7.4.0", new UpdateInfo(AgentUtility.GetUpdateInfoPath()).UpdateVersion);
+        }
+
+        // An agent MSI already downloaded for a pending version is scheduled when the announced schedule comes: the task
+        // command line goes to autoUpdaterTask.bat (here the recording script).
+        [Fact]
+        public void DownloadedAgentUpdateIsScheduledWithTheTaskCommandLine()
+        {
+            var info = new UpdateInfo(AgentUtility.GetUpdateInfoPath());
+            info.SetVersion("7.4.0");
+            info.Save();
+            File.WriteAllBytes(UpdaterHome.Installer, update.Package);
+            DateTime tomorrow = DateTime.Now.AddDays(1);
+            int before = Schedule(new UpdateService(), Announcement("7.4.0", update.Checksum, tomorrow.DayOfWeek));
+
+            Assert.Equal(new[] { "UPDATE_SCHEDULED", tomorrow.ToString("yyyy/MM/dd") + " 23:00" }, update.NextStatus(before));
             Assert.Equal(string.Format("23:00 {0} {1} /Log apmUpdate.log editconfig=false /quiet CalteRioDotNetAgentUpdater{2}",
                 tomorrow.ToString("MM/dd/yyyy"), UpdaterHome.Installer, AgentUtility.ProcessType),
                 File.ReadAllText(Path.Combine(update.Folder, "task.txt")).Trim());
-            var info = new UpdateInfo(AgentUtility.GetUpdateInfoPath());
-            Assert.Equal("7.4.0", info.UpdateVersion);
-            Assert.Equal(UpdateService.UPDATE_SCHEDULED, info.UpdateStatus);
+            Assert.True(File.Exists(UpdaterHome.Installer));
+            Assert.Equal(UpdateService.UPDATE_SCHEDULED, new UpdateInfo(AgentUtility.GetUpdateInfoPath()).UpdateStatus);
+        }
+
+        // The IIS agent's view (MsiAutoUpdateView) needs no machine-level variable: its announcement is downloaded from the
+        // exporter's file port, checksum-checked and installed.
+        [Fact]
+        public void IISAgentIsDownloadedCheckedAndInstalledWithMsiexec()
+        {
+            int before = Schedule(new SignedIISUpdaterService(), IISAnnouncement(update.Checksum.ToLower()));
+
+            Assert.Equal(new[] { "IIS_AGENT_DOWNLOAD_SUCCESS", "" }, update.NextStatus(before));
+            // The install runs msiexec, which Linux does not have.
+            Assert.Equal(new[] { "IIS_AGENT_UPDATE_FAILED", "msiexec.exe " + UpdaterHome.IISInstaller + " exited with 1" }, update.NextStatus(before + 1));
+            Assert.Equal(update.Package, File.ReadAllBytes(UpdaterHome.IISInstaller));
         }
 
         [Fact]
         public void PackageWithAnotherChecksumIsRefused()
         {
-            int before = Schedule(new SignedUpdateService(), Announcement("7.4.0", new string('0', 64), DayOfWeek.Sunday));
+            int before = Schedule(new SignedIISUpdaterService(), IISAnnouncement(new string('0', 64)));
 
-            Assert.Equal(new[] { "ERROR_OCCURRED", "Agent checksum verification failed." }, update.NextStatus(before));
-            Assert.False(File.Exists(UpdaterHome.Installer));
+            Assert.Equal(new[] { "IIS_AGENT_UPDATE_FAILED", "Agent checksum verification failed." }, update.NextStatus(before));
+            Assert.False(File.Exists(UpdaterHome.IISInstaller));
         }
 
         [Fact]
         public void UnsignedPackageIsRefusedOnMono()
         {
-            int before = Schedule(new UpdateService(), Announcement("7.4.0", update.Checksum, DayOfWeek.Sunday));
+            int before = Schedule(new IISUpdaterService(), IISAnnouncement(update.Checksum));
 
             string[] status = update.NextStatus(before);
-            Assert.Equal("ERROR_OCCURRED", status[0]);
+            Assert.Equal("IIS_AGENT_UPDATE_FAILED", status[0]);
             Assert.StartsWith("Agent Authenticode signature verification failed.", status[1]);
-            Assert.False(File.Exists(UpdaterHome.Installer));
+            Assert.False(File.Exists(UpdaterHome.IISInstaller));
         }
-
-        [Fact]
-        public void IISAgentIsDownloadedCheckedAndInstalledWithMsiexec()
-        {
-            string installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvsavoWindowsAgent.msi");
-            var data = new Hashtable { { "iis.download.path", "agents/calterio-dotnetagent.msi" }, { "iis.checksum", update.Checksum } };
-            try
-            {
-                int before = Schedule(new SignedIISUpdaterService(), data);
-
-                Assert.Equal(new[] { "IIS_AGENT_DOWNLOAD_SUCCESS", "" }, update.NextStatus(before));
-                // The install runs msiexec, which Linux does not have.
-                Assert.Equal(new[] { "IIS_AGENT_UPDATE_FAILED", "msiexec.exe " + installer + " exited with 1" }, update.NextStatus(before + 1));
-                Assert.Equal(update.Package, File.ReadAllBytes(installer));
-            }
-            finally
-            {
-                File.Delete(installer);
-            }
-        }
-
         [Fact]
         public void InstallerIsKeptOnlyForAPendingVersion()
         {

@@ -5,13 +5,15 @@ using DotNetAgent.Util;
 
 namespace AutoUpdate.Tests
 {
-    // The updater keeps its state in fixed places of the agent home (update.info, iisagent.info, the downloaded installer),
+    // The updater keeps its state in fixed places of the agent home (update.info, iisagent.info, the downloaded installers),
     // which the helper-service tests (linking this file) use too: while held, this puts them aside and gives them back
     // afterwards.
     public sealed class UpdaterHome : IDisposable
     {
         public static readonly string Installer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "DotNetAgentUpdater" + AgentUtility.ProcessType + ".msi");
+        public static readonly string IISInstaller = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "EvsavoWindowsAgent.msi");
         private static readonly string Lock = Path.Combine(AgentUtility.GetDotNetAgentPath(), "updater-tests.lock");
         private readonly string[] infos = { AgentUtility.GetUpdateInfoPath(), Path.Combine(AgentUtility.GetDotNetAgentPath(), "iisagent.info") };
         private readonly string[] savedInfos;
@@ -31,6 +33,7 @@ namespace AutoUpdate.Tests
         {
             Array.ForEach(infos, File.Delete);
             File.Delete(Installer);
+            File.Delete(IISInstaller);
         }
 
         public void Dispose()

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using AutoUpdate.Tests;
 using DotNetAgent.HelperService.Managers;
-using DotNetAgent.Util;
 using JSONAdaptor;
 using Xunit;
 
@@ -23,8 +22,6 @@ namespace HelperService.Tests
         {
             this.run = run;
             announcement = Path.Combine(run.Folder, "files", "agent_update.json");
-            // Install folder of the agent (the updater backs up its files from there).
-            Environment.SetEnvironmentVariable("APM_INSIGHT_NET_INS_PATH" + AgentUtility.ProcessType, run.Folder);
         }
 
         public void Dispose()
@@ -55,8 +52,9 @@ namespace HelperService.Tests
             string checksum;
             using (var sha = SHA256.Create())
                 checksum = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "").ToLower();
-            File.WriteAllText(announcement, "{\"agent_update_available\":\"7.4.0\",\"agent.download.path\":\"agents/calterio-dotnetagent.msi\"," +
-                "\"agent.checksum\":\"" + checksum + "\",\"scheduleddayofweek\":\"Sunday\",\"scheduledtime\":\"02:00\"}");
+            // The IIS agent's announcement: the agent MSI's own view stops on Mono before its download (it reads the
+            // machine-level install folder, see AutoUpdate.Tests), the IIS agent's does not.
+            File.WriteAllText(announcement, "{\"iis.download.path\":\"agents/calterio-dotnetagent.msi\",\"iis.checksum\":\"" + checksum + "\"}");
             before = run.Received().Count;
 
             manager.CheckUpdate(null);
@@ -68,8 +66,9 @@ namespace HelperService.Tests
             for (int i = 0; i < 300 && refusal == null; i++, Thread.Sleep(100))
                 refusal = run.Received().Skip(before).FirstOrDefault(line => line.Contains("Authenticode") || line.Contains("checksum verification"));
             Assert.NotNull(refusal);
-            Assert.Equal("ERROR_OCCURRED", StatusCode(refusal));
+            Assert.Equal("IIS_AGENT_UPDATE_FAILED", StatusCode(refusal));
             Assert.Contains("Agent Authenticode signature verification failed.", refusal);
+            Assert.False(File.Exists(UpdaterHome.IISInstaller));
         }
     }
 }
