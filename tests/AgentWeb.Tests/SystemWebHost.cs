@@ -7,24 +7,27 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
+using AgentRun.Tests;
 
 namespace AgentWeb.Tests
 {
     /// <summary>
     /// Serves a temporary copy of examples/WebApp the way Mono serves System.Web: fastcgi-mono-server4 behind nginx on
     /// 127.0.0.1 (xsp4 4.2 does not load on Mono 6.8). The copy names no application (so the agent does not connect by
-    /// itself), registers the test module first and the test handler for *.test, and carries the test's settings.
+    /// itself), registers the test module first and the test handler for *.test, and carries the test's settings. Given
+    /// settings, the Data Exporter stand-in (stubs/Exporter) answers the agent's configuration check with them, as the
+    /// collector pushes them through it.
     /// </summary>
     public sealed class SystemWebHost : IDisposable
     {
         public const string Snippet = "<script>/*rum*/</script>";
         private readonly string dir = Path.Combine(Path.GetTempPath(), "agentweb-" + Guid.NewGuid().ToString("N"));
-        private readonly Process fastcgi, nginx;
+        private readonly Process fastcgi, nginx, exporter;
         private readonly HttpClient client = new HttpClient();
         public readonly string BaseUrl;
         public readonly string Record;
 
-        public SystemWebHost(string collectorUrl, string serverConfig, string mergePatterns = "", string dropPatterns = "")
+        public SystemWebHost(string collectorUrl, string exporterConfig = null, string mergePatterns = "", string dropPatterns = "")
         {
             string example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../examples/WebApp"));
             string app = Path.Combine(dir, "app");
@@ -40,8 +43,9 @@ namespace AgentWeb.Tests
             XDocument config = XDocument.Load(Path.Combine(example, "Web.config"));
             XElement settings = config.Root.Element("appSettings");
             settings.Elements().Where(e => (string)e.Attribute("key") == "application.name").Remove();
-            settings.Add(Setting("test.record", Record), Setting("test.rum.snippet", Snippet), Setting("test.collector", collectorUrl),
-                Setting("test.server.config", serverConfig), Setting("test.merge.patterns", mergePatterns), Setting("test.drop.patterns", dropPatterns));
+            settings.Add(Setting("test.record", Record), Setting("test.collector", collectorUrl),
+                Setting("test.merge.patterns", mergePatterns), Setting("test.drop.patterns", dropPatterns),
+                Setting("test.configuration.check", (exporterConfig != null).ToString()));
             XElement web = config.Root.Element("system.web");
             web.Element("httpModules").AddFirst(new XElement("add", new XAttribute("name", "WebTestModule"), new XAttribute("type", "AgentWeb.Tests.WebTestModule, AgentWeb.Tests")));
             web.Add(new XElement("httpHandlers", new XElement("add", new XAttribute("verb", "*"), new XAttribute("path", "*.test"),
@@ -64,11 +68,16 @@ namespace AgentWeb.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
-            // In the exporter mode a finished transaction first tells the exporter about itself: here a closed port.
-            int exporterPort = FreePort();
-            start.EnvironmentVariables["APM_EXPORTER_HOST"] = "127.0.0.1";
-            start.EnvironmentVariables["APM_EXPORTER_STATUS_PORT"] = exporterPort.ToString();
-            start.EnvironmentVariables["APM_EXPORTER_DATA_PORT"] = exporterPort.ToString();
+            if (exporterConfig != null)
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "exporter"));
+                File.WriteAllText(Path.Combine(dir, "exporter", "exporter_config.json"), exporterConfig);
+                exporter = Run.Start("Exporter.exe", null, "0", "0", "0", Path.Combine(dir, "exporter-records"), Path.Combine(dir, "exporter"));
+                string[] ports = exporter.StandardOutput.ReadLine().Split(' ');
+                start.EnvironmentVariables["APM_EXPORTER_HOST"] = "127.0.0.1";
+                start.EnvironmentVariables["APM_EXPORTER_STATUS_PORT"] = ports[1].Split(':')[1];
+                start.EnvironmentVariables["APM_EXPORTER_DATA_PORT"] = ports[3].Split(':')[1];
+            }
             fastcgi = Process.Start(start);
             fastcgi.OutputDataReceived += (s, e) => { };
             fastcgi.ErrorDataReceived += (s, e) => { };
@@ -159,7 +168,7 @@ namespace AgentWeb.Tests
         {
             client.Dispose();
             Process.Start(new ProcessStartInfo("nginx", "-s stop -c " + dir + "/nginx.conf -p " + dir) { UseShellExecute = false }).WaitForExit(10000);
-            foreach (Process process in new[] { nginx, fastcgi })
+            foreach (Process process in new[] { nginx, fastcgi, exporter }.Where(p => p != null))
             {
                 if (!process.WaitForExit(process == nginx ? 10000 : 0))
                     process.Kill();

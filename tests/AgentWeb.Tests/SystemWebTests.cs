@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,8 +10,9 @@ using Xunit;
 namespace AgentWeb.Tests
 {
     /// <summary>
-    /// Requests through the WebApp example in Mono's System.Web host, with the agent behind the licence check, in the
-    /// exporter mode (where drop patterns apply) and with merge and drop patterns of these tests.
+    /// Requests through the WebApp example in Mono's System.Web host, with the agent behind the licence check, set by its
+    /// configuration check to the exporter mode (where drop patterns apply) and given the RUM snippet, with merge and drop
+    /// patterns of these tests.
     /// </summary>
     public class SystemWebTests : IClassFixture<SystemWebTests.Host>
     {
@@ -21,8 +23,10 @@ namespace AgentWeb.Tests
 
             public Host()
             {
-                Web = new SystemWebHost(collector.Url, "WELREREL_COMMUNICATION_MODE=ExporterService",
-                    "agentweb/orders/*=agentweb/orders/{id}", "agentweb/health/*");
+                Web = new SystemWebHost(collector.Url, Run.Json.Serialize(new Dictionary<string, object>
+                {
+                    { "WELREREL_COMMUNICATION_MODE", "ExporterService" }, { "webtransaction.rum.snippet", SystemWebHost.Snippet }
+                }), "agentweb/orders/*=agentweb/orders/{id}", "agentweb/health/*");
             }
 
             public void Dispose()
@@ -101,59 +105,46 @@ namespace AgentWeb.Tests
         }
     }
 
-    /// <summary>
-    /// The WebApp in its System.Web host with forcestop.rum.injection set, reporting to the collector stand-in (the
-    /// agent's Direct mode) behind the licence check.
-    /// </summary>
-    public class SystemWebReportingTests : IClassFixture<SystemWebReportingTests.Host>
+    public class SystemWebForceStopRumTests
     {
-        public sealed class Host : IDisposable
-        {
-            public readonly AgentRun.Tests.Collector Collector = new AgentRun.Tests.Collector();
-            public readonly SystemWebHost Web;
-
-            public Host()
-            {
-                Web = new SystemWebHost(Collector.Url, "forcestop.rum.injection=true");
-            }
-
-            public void Dispose()
-            {
-                Web.Dispose();
-                Collector.Dispose();
-            }
-        }
-
-        private readonly Host host;
-
-        public SystemWebReportingTests(Host host)
-        {
-            this.host = host;
-        }
-
         [Fact]
         public void NoRumScriptWhenForceStopRumInjectionIsSet()
         {
-            string page = host.Web.Get("/Default.aspx").Content.ReadAsStringAsync().Result;
+            using (var collector = new AgentRun.Tests.Collector())
+            using (var web = new SystemWebHost(collector.Url, Run.Json.Serialize(new Dictionary<string, object>
+                   {
+                       { "forcestop.rum.injection", true }, { "webtransaction.rum.snippet", SystemWebHost.Snippet }
+                   })))
+            {
+                string page = web.Get("/Default.aspx").Content.ReadAsStringAsync().Result;
 
-            Assert.Contains("</head>", page);
-            Assert.DoesNotContain(SystemWebHost.Snippet, page);
+                Assert.Contains("</head>", page);
+                Assert.DoesNotContain(SystemWebHost.Snippet, page);
+            }
         }
+    }
 
+    /// <summary>The WebApp in its System.Web host reporting to the collector stand-in, behind the licence check.</summary>
+    public class SystemWebReportingTests
+    {
         [Fact]
         public void RequestMetricsAndErrorTracesReachTheCollector()
         {
-            host.Web.Get("/Default.aspx");
-            host.Web.Get("/Error.aspx");
-            host.Web.Get("/agentweb/send.test?metric=transaction/http/error.aspx");
+            using (var collector = new AgentRun.Tests.Collector())
+            using (var web = new SystemWebHost(collector.Url))
+            {
+                web.Get("/Default.aspx");
+                web.Get("/Error.aspx");
+                web.Get("/agentweb/send.test?metric=transaction/http/error.aspx");
 
-            string data = Run.Json.Serialize(Assert.Single(host.Collector.Requests("data")));
-            Assert.Contains("transaction/http/default.aspx", data);
-            Assert.Contains("transaction/http/error.aspx", data);
-            string trace = Run.Json.Serialize(Assert.Single(host.Collector.Requests("trace")));
-            Assert.Contains("\"t_name\":\"transaction/http/error.aspx\"", trace);
-            Assert.Contains("\"httpcode\":500", trace);
-            Assert.Contains("Order export is not written yet.", trace);
+                string data = Run.Json.Serialize(Assert.Single(collector.Requests("data")));
+                Assert.Contains("transaction/http/default.aspx", data);
+                Assert.Contains("transaction/http/error.aspx", data);
+                string trace = Run.Json.Serialize(Assert.Single(collector.Requests("trace")));
+                Assert.Contains("\"t_name\":\"transaction/http/error.aspx\"", trace);
+                Assert.Contains("\"httpcode\":500", trace);
+                Assert.Contains("Order export is not written yet.", trace);
+            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
@@ -16,9 +15,9 @@ namespace AgentWeb.Tests
 {
     /// <summary>
     /// Test code that runs inside the System.Web host (registered first in the test copy of the WebApp's web.config):
-    /// starts the agent behind the licence check, puts the test's merge and drop patterns into its config folder, hands
-    /// it what a configuration check would (settings such as forcestop.rum.injection, the RUM snippet) and, at the end
-    /// of every request, writes the transactions the agent ended to the record file (url, name, response code, error);
+    /// starts the agent behind the licence check, puts the test's merge and drop patterns into its config folder, waits
+    /// for the answer of its configuration check (settings such as forcestop.rum.injection, the RUM snippet) and, at the
+    /// end of every request, writes the transactions the agent ended to the record file (url, name, response code, error);
     /// the record starts with the licence key part that callers present to be trusted.
     /// </summary>
     public class WebTestModule : IHttpModule
@@ -34,14 +33,16 @@ namespace AgentWeb.Tests
             {
                 if (!started)
                 {
-                    Agent agent = BehindLicence.Start(settings["test.collector"]);
+                    // The configuration check runs in the exporter mode or, as here, when all traces are captured.
+                    bool check = bool.Parse(settings["test.configuration.check"]);
+                    Agent agent = BehindLicence.Start(settings["test.collector"], check ? "capture.all.traces=true" : "capture.all.traces=false");
                     string folder = ((ConfigurationManager)agent.ConfigManager).ConfigDirPath;
                     File.WriteAllText(Path.Combine(folder, "transaction_merge_patterns.conf"), settings["test.merge.patterns"]);
                     File.WriteAllText(Path.Combine(folder, "transaction_drop_patterns.conf"), settings["test.drop.patterns"]);
                     agent.ConfigManager.RefreshConfiguration();
-                    agent.ConfigManager.UpdateConfigFromServer(new Hashtable(settings["test.server.config"].Split(';')
-                        .Select(pair => pair.Split('=')).ToDictionary(pair => pair[0], pair => pair[1])));
-                    agent.UpdateRealUserMonitorSnippet(settings["test.rum.snippet"]);
+                    // The first configuration check answers when the agent starts: its settings, then the RUM snippet.
+                    for (int i = 0; check && i < 300 && string.IsNullOrEmpty(agent.RealUserMonitorSnippet); i++)
+                        System.Threading.Thread.Sleep(100);
                     File.AppendAllText(record, "key\t" + agent.ConfigManager.GetCurrentConfig<IAgentConfig>().CollectorInfo.CroppedLicenseKey + Environment.NewLine);
                     started = true;
                 }
