@@ -10,6 +10,7 @@ using DotNetAgent.Instrumenter.Factories.Custom;
 using DotNetAgent.Services;
 using DotNetAgent.Util.ThreadProfiling;
 using Xunit;
+using static AgentRun.Tests.Run;
 using static Exporter.Tests.ExporterAgent;
 
 namespace Exporter.Tests

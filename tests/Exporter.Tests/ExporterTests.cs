@@ -10,6 +10,7 @@ using DotNetAgent.Communication;
 using DotNetAgent.Config;
 using DotNetAgent.Util;
 using Xunit;
+using static AgentRun.Tests.Run;
 using static Exporter.Tests.ExporterAgent;
 
 namespace Exporter.Tests
