@@ -12,7 +12,7 @@ namespace DotNetAgent.Communication
 {
     /// <summary>
     /// Keeps the agent's link to the central server: connects on a pool thread, retries while the
-    /// server reports Disconnect or InternalError, and shuts the agent down on terminal statuses.
+    /// server reports NotConnected or InstanceAddFailed, and shuts the agent down on terminal statuses.
     /// </summary>
     public class AgentCommunicationService : IAgentCommunicationService
     {

@@ -772,7 +772,7 @@ namespace DotNetAgent.AgentService.AgentManager
                         case ResponseCodeType.LicenseExpired:
                         case ResponseCodeType.InsufficientCredits:
                         case ResponseCodeType.Exception:
-                        // ServerFull and Exception shut the instance down just as an expired
+                        // LicenseInstancesExceeded and Exception shut the instance down just as an expired
                         // license does.
                         case ResponseCodeType.LicenseInstancesExceeded:
                             configurationManager.SetCanSendConfig(false);
