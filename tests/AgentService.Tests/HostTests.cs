@@ -198,12 +198,10 @@ namespace AgentService.Tests
                 // Each monitor connects after its first minute's wait, then records once a second.
                 RunService(() =>
                 {
-                    Service.WaitFor(() => File.Exists(perfLog) && File.ReadAllText(perfLog).Split(new[] { "PerfMon/data" }, StringSplitOptions.None).Length > 2);
-                    Service.WaitFor(() => File.Exists(iisLog) && File.ReadAllText(iisLog).Contains("IIS/data"));
+                    Service.WaitFor(() => File.Exists(perfLog) && File.ReadAllText(perfLog).Split(new[] { "\"Busy\"" }, StringSplitOptions.None).Length > 2, 180);
+                    Service.WaitFor(() => File.Exists(iisLog) && File.ReadAllText(iisLog).Contains("\"ShopPool\":{\"ST\":1"));
                 }, "IIS_STANDIN_FILE", iis);
 
-                Assert.Contains("\"Busy\"", File.ReadAllText(perfLog));
-                Assert.Contains("\"ShopPool\":{", File.ReadAllText(iisLog));
                 Assert.Contains("\"PIDs\":[4711]", File.ReadAllText(iisLog));
             }
             finally

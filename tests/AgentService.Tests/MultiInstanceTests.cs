@@ -48,13 +48,14 @@ namespace AgentService.Tests
                 IAgentInstanceManager manager = StartApp(service, name);
                 StartApp(service, name);
 
+                // The second start reuses the application's manager, which connects again.
                 Assert.Equal(new[] { name + "#80" }, service.AgentMap.Keys.ToArray());
+                Service.WaitFor(() => collector.Bodies("connect").Count == 2);
                 // The manager names its copy with a literal '\' after the folder (on Linux a file beside the folder).
                 var conf = PropertyFileReader.ReadFromFile(AgentUtility.GetDotNetAgentAppPath(name + "#80") + "\\calterio.conf");
                 Assert.Equal(name, conf.GetStringProperty("application.name"));
                 Assert.Equal("80", conf.GetStringProperty("agent.server.port"));
-                // The application's own connect was refused (licence): it is not connected.
-                Assert.Single(collector.Bodies("connect"));
+                // The application's own connects were refused (licence): it is not connected.
                 Assert.False(manager.CommunicationService.IsConnectionSucessful);
             }
         }

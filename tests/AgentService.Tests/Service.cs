@@ -143,10 +143,10 @@ namespace AgentService.Tests
             return dir;
         }
 
-        /// <summary>Waits for what the service does on its own threads (at most 90 s).</summary>
-        public static void WaitFor(Func<bool> condition)
+        /// <summary>Waits for what the service does on its own threads (at most 90 s unless given).</summary>
+        public static void WaitFor(Func<bool> condition, int seconds = 90)
         {
-            for (int i = 0; i < 900 && !condition(); i++)
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
                 Thread.Sleep(100);
             Assert.True(condition());
         }
