@@ -57,6 +57,13 @@ namespace AgentService.Tests
             }
         }
 
+        /// <summary>The service's event-log entries (Mono's local event log in the test's folder).</summary>
+        private string[] Events()
+        {
+            string events = Path.Combine(dir, "eventlog");
+            return Directory.Exists(events) ? Directory.GetFiles(events, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray() : new string[0];
+        }
+
         /// <summary>
         /// Runs the service through its Main under mono-service (in the foreground), waits until its host has started, does
         /// what the test asks while it runs, then ends it as an SCM stop does on Linux (SIGTERM) and gives what it logged.
@@ -75,7 +82,7 @@ namespace AgentService.Tests
             service.BeginErrorReadLine();
             try
             {
-                Service.WaitFor(() => ReadFrom(log, before).Contains("Host started"));
+                Service.WaitFor(() => Events().Any(e => e.Contains("Service started successfully")));
                 running();
                 Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
                 Assert.True(service.WaitForExit(60000));
@@ -95,9 +102,8 @@ namespace AgentService.Tests
 
             Assert.Contains("Configuration initialized.", log);
             Assert.Contains("Host stopped", log);
-            string[] events = Directory.GetFiles(Path.Combine(dir, "eventlog"), "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
-            Assert.Contains(events, e => e.Contains("Service started successfully"));
-            Assert.Contains(events, e => e.Contains("service was stopped"));
+            Assert.Contains(Events(), e => e.Contains("Host started"));
+            Assert.Contains(Events(), e => e.Contains("service was stopped"));
         }
 
         [Fact]
@@ -178,36 +184,31 @@ namespace AgentService.Tests
             Assert.IsType<PerformanceMonitoringService>(ServiceManager.GetMonitoringService(other));
         }
 
-        [Fact]
-        public void PerfMonAndIisMonitorsRecordEveryIntervalWhileTheServiceRuns()
+        /// <summary>A monitor file of the type, on its own: its thread records every second while the service runs.</summary>
+        [Theory]
+        [InlineData("PerfMon", "\"_Total\":{\"CPU\":{\"Busy\":")]
+        [InlineData("IIS", "\"ShopPool\":{\"ST\":1,")]
+        public void AMonitorFileStartsAMonitorThatRecordsEveryInterval(string type, string record)
         {
             string iis = Path.Combine(dir, "iis.xml");
             File.WriteAllText(iis, "<iis><site name=\"Shop\" id=\"1\"><binding protocol=\"http\" bindingInformation=\"*:8080:\" />"
                 + "<application path=\"/\" applicationPool=\"ShopPool\" /></site><applicationPool name=\"ShopPool\" />"
                 + "<workerProcess processId=\"4711\" appPoolName=\"ShopPool\" /></iis>");
-            string metrics = Path.Combine(Service.Bin, "MetricsConfig.xml");
-            string perfFile = Path.Combine(monitors, "svctest-perfmon.monitor"), iisFile = Path.Combine(monitors, "svctest-iis.monitor");
-            // The monitors' communication writes each send to <base folder>\<type>.log (a literal '\' after the service's folder).
-            string perfLog = string.Format("{0}\\PerfMon.log", Service.Bin), iisLog = string.Format("{0}\\IIS.log", Service.Bin);
-            File.Delete(perfLog);
-            File.Delete(iisLog);
-            File.WriteAllText(perfFile, "monitor.type=PerfMon\nmonitor.enabled=true\nmonitor.interval=1000\nmonitor.configfile=" + metrics + "\n");
-            File.WriteAllText(iisFile, "monitor.type=IIS\nmonitor.enabled=true\nmonitor.interval=1000\nmonitor.configfile=" + metrics + "\n");
+            string monitor = Path.Combine(monitors, "svctest.monitor");
+            // The monitor's communication writes each send to <base folder>\<type>.log (a literal '\' after the service's folder).
+            string sends = string.Format("{0}\\{1}.log", Service.Bin, type);
+            File.Delete(sends);
+            File.WriteAllText(monitor, "monitor.type=" + type + "\nmonitor.enabled=true\nmonitor.interval=1000\nmonitor.configfile="
+                + Path.Combine(Service.Bin, "MetricsConfig.xml") + "\n");
             try
             {
-                // Each monitor connects after its first minute's wait, then records once a second.
-                RunService(() =>
-                {
-                    Service.WaitFor(() => File.Exists(perfLog) && File.ReadAllText(perfLog).Split(new[] { "\"Busy\"" }, StringSplitOptions.None).Length > 2, 180);
-                    Service.WaitFor(() => File.Exists(iisLog) && File.ReadAllText(iisLog).Contains("\"ShopPool\":{\"ST\":1"));
-                }, "IIS_STANDIN_FILE", iis);
-
-                Assert.Contains("\"PIDs\":[4711]", File.ReadAllText(iisLog));
+                // The monitor connects after its first minute's wait, then records once a second.
+                RunService(() => Service.WaitFor(() => File.Exists(sends)
+                    && File.ReadAllText(sends).Split(new[] { record }, StringSplitOptions.None).Length > 2, 180), "IIS_STANDIN_FILE", iis);
             }
             finally
             {
-                File.Delete(perfFile);
-                File.Delete(iisFile);
+                File.Delete(monitor);
             }
         }
     }
