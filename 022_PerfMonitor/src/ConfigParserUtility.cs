@@ -10,7 +10,7 @@ namespace PerfMonitor
 {
     /// <summary>
     /// Static helper that turns the metrics XML into a PerformanceMetrics tree and configures the
-    /// MetricManager; shared static state means calls are not isolated from each other.
+    /// MetricManager; the category cache is shared static state, so one parse runs at a time.
     /// </summary>
     internal class ConfigParserUtility
     {
@@ -33,6 +33,7 @@ namespace PerfMonitor
         /// Returns null on a null manager or on any failure; failures are written to Errors.log in
         /// the application base directory instead of being thrown.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static PerformanceMetrics ParseConfig(MetricManager metricManager, string configFile = Constants.METRICS_CONFIG_DV)        
         {
             // MetricsConfig.xml file will be the default.

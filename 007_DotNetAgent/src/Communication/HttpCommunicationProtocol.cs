@@ -647,7 +647,8 @@ namespace DotNetAgent.Communication
                 }
                 else
                 {
-                    dataAfterCreateData = base.CreateData(operation, data);
+                    // Data already given as JSON text (what the agent service forwards for an agent) is reshaped as it is.
+                    dataAfterCreateData = data is string ? (string)data : base.CreateData(operation, data);
                     var obj = JSONAdaptor.JSONFormatter.Instance.ToObject(dataAfterCreateData);
                     if (obj is ArrayList)
                     {
