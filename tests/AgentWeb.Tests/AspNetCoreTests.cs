@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using AgentRun.Tests;
 using DotNetAgent;
+using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Trackers;
 using DotNetAgent.BasicTypes.Trackers.Exceptions;
@@ -34,7 +35,7 @@ namespace AgentWeb.Tests
 
         public CoreHost()
         {
-            Agent = BehindLicence.Start(Collector.Url);
+            Agent = BehindLicence.WithLicenceKey(() => BehindLicence.Start(Collector.Url));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -44,10 +45,19 @@ namespace AgentWeb.Tests
             Web.Start();
         }
 
-        /// <summary>Sends a request (to this host, or to the URL given) and gives the transaction the agent ended for it.</summary>
-        public ITransaction Request(string path, HttpStatusCode expected)
+        /// <summary>
+        /// Sends a request (to this host, or to the URL given; with the trusted caller's header when asked) and gives the
+        /// transaction the agent ended for it.
+        /// </summary>
+        public ITransaction Request(string path, HttpStatusCode expected, HttpResponseMessage[] response = null)
         {
-            Assert.Equal(expected, Client.GetAsync(path.StartsWith("http") ? path : BaseUrl + path).Result.StatusCode);
+            var request = new HttpRequestMessage(HttpMethod.Get, path.StartsWith("http") ? path : BaseUrl + path);
+            if (response != null)
+                request.Headers.Add("X-SITE24X7-ID", Agent.ConfigManager.GetCurrentConfig<IAgentConfig>().CollectorInfo.CroppedLicenseKey);
+            HttpResponseMessage answer = Client.SendAsync(request).Result;
+            Assert.Equal(expected, answer.StatusCode);
+            if (response != null)
+                response[0] = answer;
             string url = new Uri(new Uri(BaseUrl), path).AbsolutePath;
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(30))
@@ -78,14 +88,16 @@ namespace AgentWeb.Tests
         }
 
         [Fact]
-        public void RequestIsAWebTransactionWithUrlMethodStatusAndTime()
+        public void RequestIsAWebTransactionWithUrlMethodStatusAndTimeAndATrustedCallerGetsTheTracingHeader()
         {
-            ITransaction transaction = host.Request("/orders?page=2", HttpStatusCode.OK);
+            var response = new HttpResponseMessage[1];
+            ITransaction transaction = host.Request("/orders?page=2", HttpStatusCode.OK, response);
 
             ITransactionMetaData data = transaction.TransactionMetaData;
             Assert.Equal("transaction/http/orders", data.TransactionName.PrefixedTransactionName);
             Assert.Equal(new object[] { "GET", "page=2", 200, false }, new object[] { data.HttpRequest.MethodType, data.HttpRequest.QueryString, data.HttpRequest.HttpResponseCode, data.HasError });
             Assert.True(data.EndTime >= data.StartTime);
+            Assert.Contains("\"t_name\":\"transaction/http/orders\"", response[0].Headers.GetValues("X-SITE24X7-DT-DATA").Single());
         }
 
         [Fact]

@@ -1,9 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using AgentRun.Tests;
 using DotNetAgent;
 using DotNetAgent.BasicTypes.Sequences;
 using DotNetAgent.BasicTypes.Services;
+using DotNetAgent.Util;
 
 namespace AgentWeb.Tests
 {
@@ -23,6 +27,30 @@ namespace AgentWeb.Tests
             PropertyInfo service = typeof(Agent).GetProperty("TrackMetricDataService");
             service.SetValue(agent, new Recorder((IMetricDataService)service.GetValue(agent)));
             return agent;
+        }
+
+        /// <summary>
+        /// The agent reads its licence key from the agent folder's calterio.conf, which other tests also write: a key of
+        /// these tests stands there while the agent starts (the distributed-tracing trust needs its last 12 characters),
+        /// then the file is put back.
+        /// </summary>
+        public static T WithLicenceKey<T>(Func<T> start)
+        {
+            string conf = AgentUtility.GetConfigPath();
+            string kept = File.Exists(conf) ? File.ReadAllText(conf) : null;
+            File.WriteAllLines(conf, (kept ?? "").Split('\n').Where(l => !l.StartsWith("license.key") && !l.StartsWith("CALTERIO_AGENT_"))
+                .Concat(new[] { "license.key=agentweb-tests-licence-key" }));
+            try
+            {
+                return start();
+            }
+            finally
+            {
+                if (kept == null)
+                    File.Delete(conf);
+                else
+                    File.WriteAllText(conf, kept);
+            }
         }
 
         public static ITransaction[] TakeFinished()

@@ -84,35 +84,22 @@ namespace AgentWeb.Tests
             fastcgi.BeginOutputReadLine();
             fastcgi.BeginErrorReadLine();
             nginx = Process.Start(new ProcessStartInfo("nginx", "-c " + dir + "/nginx.conf -p " + dir) { UseShellExecute = false });
-            // The agent reads its licence key from the agent folder's calterio.conf, which other tests also write: the
-            // key of these tests stands there until the host's agent has read it (the distributed-tracing trust needs
-            // its last 12 characters).
-            string conf = DotNetAgent.Util.AgentUtility.GetConfigPath();
-            string kept = File.Exists(conf) ? File.ReadAllText(conf) : null;
-            File.WriteAllLines(conf, (kept ?? "").Split('\n').Where(l => !l.StartsWith("license.key") && !l.StartsWith("CALTERIO_AGENT_"))
-                .Concat(new[] { "license.key=agentweb-tests-licence-key" }));
             try
             {
-                WaitUntilServing();
+                // The host's agent starts with the first request.
+                BehindLicence.WithLicenceKey(WaitUntilServing);
             }
             catch
             {
                 Dispose();
                 throw;
             }
-            finally
-            {
-                if (kept == null)
-                    File.Delete(conf);
-                else
-                    File.WriteAllText(conf, kept);
-            }
         }
 
         /// <summary>
         /// The first request starts the application (and, in the test module, the agent behind the licence check).
         /// </summary>
-        private void WaitUntilServing()
+        private bool WaitUntilServing()
         {
             Stopwatch watch = Stopwatch.StartNew();
             HttpResponseMessage response = null;
@@ -131,7 +118,7 @@ namespace AgentWeb.Tests
             }
             if (response.StatusCode != HttpStatusCode.OK)
                 throw new InvalidOperationException(response.Content.ReadAsStringAsync().Result);
-            WaitForRecord(url => url == "/Plain.aspx");
+            return WaitForRecord(url => url == "/Plain.aspx") != null;
         }
 
         public HttpResponseMessage Get(string path, string header = null, string value = null)

@@ -254,7 +254,8 @@ namespace DotNetAgent.Trackers.DistributedTracing
 
         /// <summary>
         /// Writes DT data to the ASP.NET response only when the caller sent this account's
-        /// X-SITE24X7-ID. Any context that is not an HttpContext is ignored.
+        /// X-SITE24X7-ID. Any context that is not an HttpContext (System.Web or ASP.NET Core) is
+        /// ignored.
         /// </summary>
         public static void SetDTDataInResponse(ITransaction transaction, object context)
         {
@@ -279,6 +280,16 @@ namespace DotNetAgent.Trackers.DistributedTracing
                             AgentLogger.Instance.Log.Debug("No DT Data in Request header.");
                         }
                     }
+                }
+                else if (context is Microsoft.AspNetCore.Http.HttpContext coreContext && transaction != null
+                    && IsTrustedSite24x7Id(coreContext.Request.Headers[X_SITE24X7_ID], Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().CollectorInfo.CroppedLicenseKey))
+                {
+                    coreContext.Response.Headers[X_SITE24X7_DT_DATA] = JSONAdaptor.JSONFormatter.Instance.ToJSON(new Dictionary<string, object>
+                    {
+                        { "s_time", (long)(transaction.TransactionMetaData.StartTime - baseTime).TotalMilliseconds },
+                        { "t_name", transaction.TransactionMetaData.TransactionName.PrefixedTransactionName },
+                        { "instance_id", GetInstanceId() },
+                    }).ToString();
                 }
             }
             catch (Exception ex)
