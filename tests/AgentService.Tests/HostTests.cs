@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,9 +9,10 @@ using DotNetAgent.AgentService.Monitoring;
 using DotNetAgent.BasicTypes.Services;
 using DotNetAgent.Util;
 using DotNetAgent.WindowsService;
+using AgentRun.Tests;
 using Xunit;
 
-namespace AgentService.Tests
+namespace AgentServiceTests
 {
     /// <summary>
     /// The agent Windows service (015 WindowsService) and what it hosts: its start and stop, the IIS app-pool recycles, the
@@ -23,7 +25,7 @@ namespace AgentService.Tests
         private static readonly string HostServiceConf = Agent + "\\service.conf";
         private readonly string monitors = AgentUtility.GetMonitorsPath();
         private readonly AgentFolder folder = new AgentFolder();
-        private readonly string dir = Service.TempFolder("host");
+        private readonly string dir = Run.TempFolder("host");
 
         public HostTests()
         {
@@ -72,7 +74,7 @@ namespace AgentService.Tests
         {
             string log = ServiceLog(), lockFile = Path.Combine(dir, "lock");
             long before = File.Exists(log) ? new FileInfo(log).Length : 0;
-            var environment = new System.Collections.Generic.Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "eventlog") } };
+            var environment = new Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "eventlog") } };
             for (int i = 0; i < env.Length; i += 2)
                 environment[env[i]] = env[i + 1];
             Process service = Service.Start("mono-service", "--no-daemon -l:" + lockFile + " -d:" + Service.Bin + " DotNetAgent.WindowsService.exe", environment);
@@ -184,31 +186,37 @@ namespace AgentService.Tests
             Assert.IsType<PerformanceMonitoringService>(ServiceManager.GetMonitoringService(other));
         }
 
-        /// <summary>A monitor file of the type, on its own: its thread records every second while the service runs.</summary>
-        [Theory]
-        [InlineData("PerfMon", "\"_Total\":{\"CPU\":{\"Busy\":")]
-        [InlineData("IIS", "\"ShopPool\":{\"ST\":1,")]
-        public void AMonitorFileStartsAMonitorThatRecordsEveryInterval(string type, string record)
+        [Fact]
+        public void MonitorFilesStartMonitorsThatRecordEveryInterval()
         {
             string iis = Path.Combine(dir, "iis.xml");
             File.WriteAllText(iis, "<iis><site name=\"Shop\" id=\"1\"><binding protocol=\"http\" bindingInformation=\"*:8080:\" />"
                 + "<application path=\"/\" applicationPool=\"ShopPool\" /></site><applicationPool name=\"ShopPool\" />"
                 + "<workerProcess processId=\"4711\" appPoolName=\"ShopPool\" /></iis>");
-            string monitor = Path.Combine(monitors, "svctest.monitor");
-            // The monitor's communication writes each send to <base folder>\<type>.log (a literal '\' after the service's folder).
-            string sends = string.Format("{0}\\{1}.log", Service.Bin, type);
-            File.Delete(sends);
-            File.WriteAllText(monitor, "monitor.type=" + type + "\nmonitor.enabled=true\nmonitor.interval=1000\nmonitor.configfile="
-                + Path.Combine(Service.Bin, "MetricsConfig.xml") + "\n");
+            var records = new Dictionary<string, string> { { "PerfMon", "\"_Total\":{\"CPU\":{\"Busy\":" }, { "IIS", "\"ShopPool\":{\"ST\":1," } };
+            foreach (string type in records.Keys)
+            {
+                // Each monitor's communication writes its sends to <base folder>\<type>.log (a literal '\' after the service's folder).
+                File.Delete(string.Format("{0}\\{1}.log", Service.Bin, type));
+                File.WriteAllText(Path.Combine(monitors, "svctest-" + type + ".monitor"), "monitor.type=" + type
+                    + "\nmonitor.enabled=true\nmonitor.interval=1000\nmonitor.configfile=" + Path.Combine(Service.Bin, "MetricsConfig.xml") + "\n");
+            }
             try
             {
-                // The monitor connects after its first minute's wait, then records once a second.
-                RunService(() => Service.WaitFor(() => File.Exists(sends)
-                    && File.ReadAllText(sends).Split(new[] { record }, StringSplitOptions.None).Length > 2, 180), "IIS_STANDIN_FILE", iis);
+                // Each monitor has its own thread: it connects after its first minute's wait, then records once a second.
+                RunService(() =>
+                {
+                    foreach (var record in records)
+                    {
+                        string sends = string.Format("{0}\\{1}.log", Service.Bin, record.Key);
+                        Service.WaitFor(() => File.Exists(sends) && File.ReadAllText(sends).Split(new[] { record.Value }, StringSplitOptions.None).Length > 2, 180);
+                    }
+                }, "IIS_STANDIN_FILE", iis);
             }
             finally
             {
-                File.Delete(monitor);
+                foreach (string type in records.Keys)
+                    File.Delete(Path.Combine(monitors, "svctest-" + type + ".monitor"));
             }
         }
     }

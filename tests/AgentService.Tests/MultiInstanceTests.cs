@@ -6,8 +6,10 @@ using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.Util;
 using Xunit;
 
-namespace AgentService.Tests
+namespace AgentServiceTests
 {
+    using Collector = AgentRun.Tests.Collector;
+
     /// <summary>DotNetAgentInstanceService (multimonitor=true) called as WCF calls it, against the collector stand-in.</summary>
     public class MultiInstanceTests
     {
@@ -23,7 +25,7 @@ namespace AgentService.Tests
         {
             GlobalConfig();
             var service = new DotNetAgentInstanceService();
-            service.InitializeService(Service.ConfigFolder(collector.Port, "agent.polling.interval=5"));
+            service.InitializeService(Service.ConfigFolder(collector.Port(), "agent.polling.interval=5"));
             return service;
         }
 
@@ -67,7 +69,7 @@ namespace AgentService.Tests
             using (var folder = new AgentFolder())
             {
                 GlobalConfig();
-                string dir = Service.ConfigFolder(collector.Port);
+                string dir = Service.ConfigFolder(collector.Port());
                 string known = folder.App(), unnamed = folder.App(), noInfo = folder.App();
                 foreach (var app in new[] { known, unnamed, noInfo })
                 {

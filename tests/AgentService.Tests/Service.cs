@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using System.Web.Script.Serialization;
 using DotNetAgent.AgentService;
 using DotNetAgent.BasicTypes;
 using DotNetAgent.BasicTypes.Communication;
@@ -15,39 +14,10 @@ using DotNetAgent.Communication.Response;
 using DotNetAgent.Util;
 using Xunit;
 
-// The service files live in the one agent folder (/usr/share/DotNetAgent): the tests run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-namespace AgentService.Tests
+namespace AgentServiceTests
 {
-    /// <summary>
-    /// The collector stand-in (stubs/Collector) run as its own process on a free port, recording into a temp folder.
-    /// </summary>
-    public sealed class Collector : IDisposable
-    {
-        private readonly Process process;
-        public readonly string Folder = Service.TempFolder("collector");
-        public readonly int Port;
-
-        public Collector()
-        {
-            process = Service.Start("mono", Path.Combine(Service.Bin, "Collector.exe") + " 0 " + Folder);
-            Port = new Uri(process.StandardOutput.ReadLine().Split(' ')[1]).Port;
-        }
-
-        /// <summary>The recorded request bodies of one operation, as text, in order.</summary>
-        public List<string> Bodies(string op)
-        {
-            return Directory.GetFiles(Folder, "*-" + op + ".json").OrderBy(f => f)
-                .Select(f => Service.Json.Serialize(((Dictionary<string, object>)Service.Json.DeserializeObject(File.ReadAllText(f)))["body"])).ToList();
-        }
-
-        public void Dispose()
-        {
-            process.Kill();
-            process.WaitForExit();
-        }
-    }
+    using AgentRun.Tests;
+    using Collector = AgentRun.Tests.Collector;
 
     /// <summary>
     /// Keeps the agent folder's own files as they were: the service's calterio.net.info (which a refusal marks) is set
@@ -97,15 +67,7 @@ namespace AgentService.Tests
 
     public static class Service
     {
-        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-
-        public static string TempFolder(string name)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "agentservice-" + name + "-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
 
         public static Process Start(string program, string args, IDictionary<string, string> env = null)
         {
@@ -137,10 +99,21 @@ namespace AgentService.Tests
         {
             Environment.SetEnvironmentVariable("CALTERIO_HOST", "http://127.0.0.1:" + collectorPort);
             Environment.SetEnvironmentVariable("CALTERIO_LICENSEKEY", "any-licence-text");
-            string dir = TempFolder("conf");
+            string dir = Run.TempFolder("conf");
             File.WriteAllLines(Path.Combine(dir, "calterio.conf"),
                 new[] { "apm.protocol.https=false", "calterio.log.dir=" + Path.Combine(dir, "logs") }.Concat(lines));
             return dir;
+        }
+
+        /// <summary>The recorded request bodies of one operation, as JSON text, in order.</summary>
+        public static List<string> Bodies(this Collector collector, string op)
+        {
+            return collector.Requests(op).Select(request => Run.Json.Serialize(request["body"])).ToList();
+        }
+
+        public static int Port(this Collector collector)
+        {
+            return new Uri(collector.Url).Port;
         }
 
         /// <summary>Waits for what the service does on its own threads (at most 90 s unless given).</summary>
@@ -153,7 +126,7 @@ namespace AgentService.Tests
 
         public static Dictionary<string, object> Result(ServiceResult result)
         {
-            return (Dictionary<string, object>)Json.DeserializeObject(result.ResultData);
+            return (Dictionary<string, object>)Run.Json.DeserializeObject(result.ResultData);
         }
 
         public static AgentIdentifier Agent(string name, string operation = null, string data = null)

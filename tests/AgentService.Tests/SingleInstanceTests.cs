@@ -5,8 +5,10 @@ using DotNetAgent.AgentService;
 using DotNetAgent.Util;
 using Xunit;
 
-namespace AgentService.Tests
+namespace AgentServiceTests
 {
+    using Collector = AgentRun.Tests.Collector;
+
     /// <summary>DotNetAgentService (multimonitor=false) called as WCF calls it, against the collector stand-in.</summary>
     public class SingleInstanceTests
     {
@@ -17,7 +19,7 @@ namespace AgentService.Tests
             using (new AgentFolder())
             {
                 var service = Service.NewSingle();
-                service.InitializeService(Service.ConfigFolder(collector.Port));
+                service.InitializeService(Service.ConfigFolder(collector.Port()));
 
                 var reply = Service.Result(service.StartAgentService(Service.Agent("SvcShop")));
 
@@ -35,7 +37,7 @@ namespace AgentService.Tests
             using (new AgentFolder())
             {
                 var service = Service.NewSingle();
-                service.InitializeService(Service.ConfigFolder(collector.Port, "agent.polling.interval=3600"));
+                service.InitializeService(Service.ConfigFolder(collector.Port(), "agent.polling.interval=3600"));
                 var comm = Service.Connected(service);
                 string data = "[1000,2000,[[{\"ns\":\"transaction/http/svcshop/cart\",\"name\":\"rt\"},[12,3,5,30]]]]";
 
@@ -51,7 +53,7 @@ namespace AgentService.Tests
             using (new AgentFolder())
             {
                 var service = Service.NewSingle();
-                service.InitializeService(Service.ConfigFolder(collector.Port));
+                service.InitializeService(Service.ConfigFolder(collector.Port()));
                 Service.Connected(service);
 
                 service.SendAgentId(Service.Agent("SvcShop", "trace", "[1000,2000,[\"svcshop-trace\"]]"));
@@ -69,7 +71,7 @@ namespace AgentService.Tests
             using (new AgentFolder())
             {
                 var service = Service.NewSingle();
-                service.InitializeService(Service.ConfigFolder(collector.Port, "apdex.threshold=0.7"));
+                service.InitializeService(Service.ConfigFolder(collector.Port(), "apdex.threshold=0.7"));
                 string agent = Guid.NewGuid().ToString();
 
                 Assert.Equal(-1, Service.Result(service.CheckConfiguration(agent))["response-code"]);
