@@ -9,7 +9,7 @@ namespace DotNetAgent.BulkInstall
 
     /// <summary>
     /// Started from the tray icon: sets up logging, the install settings and the host list, then asks for the
-    /// directory login used for the installs.
+    /// directory login used for the installs and shows the host list.
     /// </summary>
     public class Program
     {
@@ -26,12 +26,16 @@ namespace DotNetAgent.BulkInstall
                 InstallConfig = new InstallConfigViewModel();
                 Machines = new MachineViewModel();
                 Application application = new Application();
+                // The login closes before the main window opens: only the main window ends the program.
+                application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 CredentialDialogView credentialView = new CredentialDialogView();
                 if (credentialView.ShowDialog() == true)
                 {
                     CredentialModel credential = ((CredentialViewModel)credentialView.DataContext).Credential;
                     InstallConfig.InstallConfig.ADCredentialConfigModel.ADUserName = credential.UserName;
                     InstallConfig.InstallConfig.ADCredentialConfigModel.ADPassword = credential.Password;
+                    application.ShutdownMode = ShutdownMode.OnMainWindowClose;
+                    application.Run(new BulkInstallView(Machines, InstallConfig));
                 }
             }
             catch (Exception ex)
