@@ -107,12 +107,20 @@ namespace DotNetAgent.CecilInstrumentation
 
         /// <summary>
         /// Just before the try, creates the tracker as new CustomTracker(GetType(), class name,
-        /// method name) and stores it in a new local 0, which the finally stops.
+        /// method name) and stores it in a new local 0, which the finally stops. In a struct,
+        /// GetType is called on a boxed copy of this.
         /// </summary>
         private void InjectCustomTracker(ILProcessor worker, Instruction tryStart)
         {
             body.Variables.Insert(0, new VariableDefinition(method.Module.Import(typeof(CustomTracker))));
             worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldarg_0));
+            if (method.DeclaringType.IsValueType)
+            {
+                // In a value type this is a managed pointer: its value is loaded and boxed for GetType.
+                TypeReference self = method.DeclaringType.HasGenericParameters ? method.DeclaringType.MakeGenericInstanceType(method.DeclaringType.GenericParameters.ToArray()) : method.DeclaringType;
+                worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldobj, self));
+                worker.InsertBefore(tryStart, worker.Create(OpCodes.Box, self));
+            }
             worker.InsertBefore(tryStart, worker.Create(OpCodes.Call, method.Module.Import(typeof(object).GetMethod("GetType"))));
             worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldstr, method.DeclaringType.Name));
             worker.InsertBefore(tryStart, worker.Create(OpCodes.Ldstr, method.Name));

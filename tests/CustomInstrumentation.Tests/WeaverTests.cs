@@ -56,13 +56,13 @@ namespace CustomInstrumentation.Tests
             return xml;
         }
 
-        /// <summary>Writes a config that keeps only the given methods of SampleApp.Worker.</summary>
+        /// <summary>Writes a config that keeps only the given methods of SampleApp.Worker and SampleApp.Point.</summary>
         private string WeaveXml(string snk, params string[] methods)
         {
             XElement root = XElement.Load(Catalogue());
             XElement assembly = root.Element("Assemblies").Element("Assembly");
             assembly.SetAttributeValue("StrongNameKey", snk);
-            assembly.Elements("Class").Where(c => c.Attribute("Name").Value != "Worker").Remove();
+            assembly.Elements("Class").Where(c => c.Attribute("Name").Value != "Worker" && c.Attribute("Name").Value != "Point").Remove();
             assembly.Descendants("Method").Where(m => !methods.Contains(m.Attribute("Name").Value)).Remove();
             string path = Path.Combine(dir, "weave.xml");
             root.Save(path);
@@ -101,7 +101,7 @@ namespace CustomInstrumentation.Tests
         {
             string original = Mono(sample, "", dir);
             string weaver = Path.Combine(BinDir, "Weaver.exe");
-            string xml = WeaveXml("", ".ctor", "Run", "Add", "Fail");
+            string xml = WeaveXml("", ".ctor", "Run", "Add", "Fail", "Scale");
 
             Assert.Equal("", Mono(weaver, "\"" + xml + "\"", dir));
             Assert.Equal(File.ReadAllBytes(Path.Combine(BinDir, "Sample.exe")), File.ReadAllBytes(Path.Combine(dir, "app", "Backup", "Sample_old.exe")));
@@ -116,6 +116,9 @@ namespace CustomInstrumentation.Tests
             Assert.Contains("{\"ai\":\"start\",\"this\":\"SampleApp.Worker\",\"cn\":\"Worker\",\"mn\":\"Run\"}Run called, count=1", woven);
             Assert.Matches("\\{\"ai\":\"stop\",\"jp\":\"SampleApp.Worker.Worker.Add\",\"et\":\"[0-9.,]+\"\\}", woven);
             Assert.Contains("{\"ai\":\"stop\",\"jp\":\"SampleApp.Worker.Worker.Fail\"", woven);
+            // An instance method of a struct: its receiver is boxed for the tracker, the method still changes the value itself.
+            Assert.Contains("{\"ai\":\"start\",\"this\":\"SampleApp.Point\",\"cn\":\"Point\",\"mn\":\"Scale\"}", woven);
+            Assert.Matches("\\{\"ai\":\"stop\",\"jp\":\"SampleApp.Point.Point.Scale\",\"et\":\"[0-9.,]+\"\\}", woven);
             // The program's own lines are unchanged: results, the early return and the caught exception.
             var plain = woven.Split('\n').Select(l => Regex.Replace(l, "\\{[^}]*\\}", "")).Where(l => l.Length > 0);
             Assert.Equal(original.Split('\n').Where(l => l.Length > 0), plain);

@@ -43,6 +43,17 @@ namespace SampleApp
         }
     }
 
+    public struct Point
+    {
+        public int X;
+
+        public int Scale(int factor)
+        {
+            X *= factor;
+            return X;
+        }
+    }
+
     public class Program
     {
         public static void Main()
@@ -52,6 +63,9 @@ namespace SampleApp
             worker.Run();
             worker.Run();
             Console.WriteLine("Add=" + worker.Add(2, 3) + " Add3=" + worker.Add(1, 2, 3) + " Twice=" + Worker.Twice(4));
+            var point = new Point { X = 2 };
+            point.Scale(3);
+            Console.WriteLine("Scale=" + point.Scale(2) + " X=" + point.X);
             try
             {
                 worker.Fail();
