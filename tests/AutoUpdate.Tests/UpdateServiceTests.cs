@@ -211,6 +211,30 @@ namespace AutoUpdate.Tests
             Assert.StartsWith("Agent Authenticode signature verification failed.", status[1]);
             Assert.False(File.Exists(UpdaterHome.IISInstaller));
         }
+        // Two passes of the helper's update check (AgentUpdateManager.ScheduleUpdate) with an IIS update that fails: the
+        // status sync after each pass reads the IIS updater's own status file, so the failure is not reported again.
+        [Fact]
+        public void FailedIISUpdateIsReportedOncePerFailure()
+        {
+            var manager = new UpdaterServiceManager();
+            ConfigurationManager config = update.Config();
+            manager.InitializeService(config);
+            Hashtable data = IISAnnouncement(update.Checksum);
+            config.UpdateConfiguration(data);
+            int before;
+            lock (update.Exporter.StatusLines)
+                before = update.Exporter.StatusLines.Count;
+            for (int pass = 0; pass < 2; pass++)
+            {
+                manager.ScheduleUpdate(data, config.GetCurrentConfig<IUpdaterConfig>(), config);
+                Assert.Equal("IIS_AGENT_UPDATE_FAILED", update.NextStatus(before + pass)[0]);
+                manager.UpdateStatus(new UpdateInfo(AgentUtility.GetUpdateInfoPath()));
+            }
+            Thread.Sleep(1000);
+            lock (update.Exporter.StatusLines)
+                Assert.Equal(before + 2, update.Exporter.StatusLines.Count);
+        }
+
         [Fact]
         public void InstallerIsKeptOnlyForAPendingVersion()
         {

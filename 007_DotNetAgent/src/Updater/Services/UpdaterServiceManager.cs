@@ -19,7 +19,7 @@ namespace DotNetAgent.Updater.Services
         /// the IIS updater.
         /// </summary>
         List<IUpdaterService> updateServices = new List<IUpdaterService>();
-        Dictionary<Type, IUpdateInfo> updateInfoHandlers = new Dictionary<Type, IUpdateInfo>();
+        Dictionary<Type, string> updateInfoHandlers = new Dictionary<Type, string>();
 
         public UpdaterServiceManager()
         {
@@ -27,9 +27,9 @@ namespace DotNetAgent.Updater.Services
             updateServices.Add(service);
             IUpdaterService service1 = new DotNetAgent.Updater.Services.IISUpdaterService();
             updateServices.Add(service1);
-            // Only the IIS updater has its own status info, read from a separate file;
-            // UpdateService uses whatever info the caller passes in.
-            updateInfoHandlers.Add(typeof(IISUpdaterService), new UpdateInfo("iisagent.info"));
+            // Only the IIS updater has its own status info, read at each pass from the file it writes in the agent
+            // folder; UpdateService uses whatever info the caller passes in.
+            updateInfoHandlers.Add(typeof(IISUpdaterService), System.IO.Path.Combine(AgentUtility.GetDotNetAgentPath(), IISUpdaterService.UPDATER_INFO_FILE));
         }
 
         public void InitializeService(string configDir)
@@ -173,8 +173,9 @@ namespace DotNetAgent.Updater.Services
                 AgentLogger.Instance.Log.Debug("Updating status.. Searching for " + type);
                 // Matching is on the exact runtime type, so a subclass of IISUpdaterService would
                 // not find this entry and would use the caller's info instead.
-                if (!updateInfoHandlers.TryGetValue(type, out updateInfo))
-                    updateInfo = null;
+                string updateInfoFile;
+                if (updateInfoHandlers.TryGetValue(type, out updateInfoFile))
+                    updateInfo = new UpdateInfo(updateInfoFile);
             }
             return updateInfo;
         }
