@@ -1,8 +1,9 @@
 // Plays the native CLR profiler's part for the agent, and no more. The profiler (not in this repository) rewrites
 // the monitored program so that it starts the agent (Instrumenter.Advisor.StartAgent), calls the agent's tracker
 // factories on entry to and exit from the methods it instruments, reports caught exceptions, and stops the agent
-// at the end. This program does some real work of its own (a custom method, an SQLite query, an HTTP call to a
-// local listener, a caught exception, a DotNetAgent.Api CustomTracker) and makes those calls around it by hand.
+// at the end. Its first call is the assembly-resolve hook (006), through which the agent loads from CYTATEC_HOME.
+// This program does some real work of its own (a custom method, an SQLite query, an HTTP call to a local listener,
+// a caught exception, a DotNetAgent.Api CustomTracker) and makes those calls around it by hand.
 //   mono ProfilerDriver.exe [rounds]
 using System;
 using System.Data;
@@ -41,6 +42,12 @@ namespace ProfilerDriver
         }
 
         public static int Main(string[] args)
+        {
+            new DotNetHook.Middleware().SetupAppDomain(); // the profiler's first call: the agent assemblies come from CYTATEC_HOME
+            return Run(args);
+        }
+
+        private static int Run(string[] args)
         {
             int rounds = args.Length > 0 ? int.Parse(args[0]) : 3;
             Advisor.StartAgent(null); // injected at start-up
