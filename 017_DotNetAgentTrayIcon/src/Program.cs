@@ -141,6 +141,9 @@ namespace DotNetAgent.TrayIcon
 
             // With no form, this loop runs until Application.Exit is called.
             Application.Run();
+            // Taken out of the tray here, not by its finalizer at exit (Mono's container does not hold it).
+            notifyIcon.Dispose();
+            trayContainer.Dispose();
         }
 
         static void M_NotifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)
