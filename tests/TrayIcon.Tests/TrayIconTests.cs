@@ -78,6 +78,8 @@ namespace TrayIcon.Tests
 
             Assert.Contains("started: " + Path.Combine(tray.Dir, "bin", "msiexec.exe") + " /x " + Code.ToLower(), output);
             Assert.Contains("main returned", output);
+            Assert.Contains("icon in tray: False", output);
+            Assert.Equal(0, tray.ExitCode);
         }
 
         [Fact]
@@ -87,6 +89,8 @@ namespace TrayIcon.Tests
 
             Assert.DoesNotContain(output, p => p.StartsWith("started: "));
             Assert.Equal("main returned", output.Last());
+            Assert.Contains("icon in tray: False", output);
+            Assert.Equal(0, tray.ExitCode);
             Assert.EndsWith("Tray Icon exited by user.", File.ReadLines(tray.AgentLog).Reverse().Skip(1).First());
         }
 

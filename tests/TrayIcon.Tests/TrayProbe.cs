@@ -9,7 +9,8 @@ namespace TrayIcon.Tests
     /// <summary>
     /// Test helper run as its own process beside a copy of the tray program: it starts the program's
     /// Main with the given arguments and, once the message loop idles, prints the menu and the
-    /// open windows, then clicks the given items in turn ("double-click" double-clicks the icon).
+    /// open windows, then clicks the given items in turn ("double-click" double-clicks the icon). Once
+    /// Main returns, it prints whether the icon is still in the tray (left to its finalizer at exit).
     /// Usage: TrayIcon.Tests.exe "item;item..." [tray arguments...], each item named by the start of its text.
     /// </summary>
     public static class TrayProbe
@@ -17,10 +18,11 @@ namespace TrayIcon.Tests
         public static void Main(string[] args)
         {
             EventHandler idle = null;
+            NotifyIcon notifyIcon = null;
             idle = (sender, e) =>
             {
                 Application.Idle -= idle;
-                var notifyIcon = FindNotifyIcon();
+                notifyIcon = FindNotifyIcon();
                 var menu = notifyIcon.ContextMenuStrip;
                 foreach (ToolStripItem item in menu.Items)
                 {
@@ -48,6 +50,10 @@ namespace TrayIcon.Tests
             Type.GetType("DotNetAgent.TrayIcon.Program, DotNetAgent.TrayIcon")
                 .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
                 .Invoke(null, new object[] { args.Skip(1).ToArray() });
+            if (notifyIcon != null)
+            {
+                Console.WriteLine("icon in tray: " + typeof(NotifyIcon).GetField("systray_active", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(notifyIcon));
+            }
             Console.WriteLine("main returned");
         }
 
