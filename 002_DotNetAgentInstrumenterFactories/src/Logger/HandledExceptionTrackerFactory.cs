@@ -7,7 +7,7 @@ namespace DotNetAgent.Instrumenter.Factories.Logger
     {
         public static object InvokeTracker(object thisObj, object methodName ,object context)
         {
-            System.IO.File.AppendAllText(@"D:\log.txt", "HandledExceptionTrackerFactory InvokeTracker.." + System.Environment.NewLine);
+            try { System.IO.File.AppendAllText(@"D:\log.txt", "HandledExceptionTrackerFactory InvokeTracker.." + System.Environment.NewLine); } catch (System.IO.IOException) { }
 
             return null;
         }
@@ -18,7 +18,7 @@ namespace DotNetAgent.Instrumenter.Factories.Logger
         /// </summary>
         public static object InvokeTracker(object thisObj,object param, object methodName, object context)
         {
-            System.IO.File.AppendAllText(@"D:\log.txt", "HandledExceptionTrackerFactory InvokeTracker.." + System.Environment.NewLine);
+            try { System.IO.File.AppendAllText(@"D:\log.txt", "HandledExceptionTrackerFactory InvokeTracker.." + System.Environment.NewLine); } catch (System.IO.IOException) { }
 
             return null;
         }
@@ -28,7 +28,7 @@ namespace DotNetAgent.Instrumenter.Factories.Logger
         /// </summary>
         public static object InvokeTracker(object thisObj,object param1, object logEvent, object param3, object methodName, object context)
         {
-            System.IO.File.AppendAllText(@"D:\log.txt", "HandledExceptionTrackerFactory InvokeTracker.." + System.Environment.NewLine);
+            try { System.IO.File.AppendAllText(@"D:\log.txt", "HandledExceptionTrackerFactory InvokeTracker.." + System.Environment.NewLine); } catch (System.IO.IOException) { }
 
             return null;
         }
