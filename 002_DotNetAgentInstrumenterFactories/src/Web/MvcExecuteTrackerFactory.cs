@@ -8,14 +8,14 @@ namespace DotNetAgent.Instrumenter.Factories.Web
         /// </summary>
         public static object InvokeTracker(object thisObj, object methodName ,object componentName, object thisObj1, object methodName1 ,object componentName1)
         {
-            System.IO.File.AppendAllText(@"D:\log1.txt", "MvcExecuteTrackerFactory InvokeTracker.." + System.Environment.NewLine);
+            try { System.IO.File.AppendAllText(@"D:\log1.txt", "MvcExecuteTrackerFactory InvokeTracker.." + System.Environment.NewLine); } catch (System.IO.IOException) { }
             // Always null; no tracker state reaches FinishTracker.
             return null;
         }
         
         public static void FinishTracker(object trackerObj, object methodName)
         {
-            System.IO.File.AppendAllText(@"D:\log1.txt", "MvcExecuteTrackerFactory FinishTracker.." + System.Environment.NewLine);
+            try { System.IO.File.AppendAllText(@"D:\log1.txt", "MvcExecuteTrackerFactory FinishTracker.." + System.Environment.NewLine); } catch (System.IO.IOException) { }
         }
     }
 }
