@@ -70,8 +70,8 @@ namespace DotNetAgent.Updater
 				exceptionInfo = e.EventMessage;
 
             // Only the first update failure is logged, and the attempt count is bumped so that
-            // UninstallAndInstall raises completion once the controller returns; a later failure
-            // reports completion straight away.
+            // UninstallAndInstall raises completion once the controller returns, unless a rollback
+            // handler reported it; a later failure reports completion straight away.
             if (updateAttempts == 0)
             {
                 LogEventInfo(string.Format("Update failed on {0} due to an exception: {1}\r\nRollback initiated. {2}", ProductCode, e.Error.Message, e.Error.StackTrace), EventLogType.Error);
@@ -158,8 +158,8 @@ namespace DotNetAgent.Updater
 				LogEventInfo("Uninstalling old and installing new version", EventLogType.Information);
 				controller.UninstallAndInstall();
                 // If updateAttempts is nonzero, the update-failed handler has already run, and
-                // completion is reported here instead.
-                if (updateAttempts > 0)
+                // completion is reported here only when no rollback handler has reported it.
+                if (updateAttempts > 0 && lastKnownError == (int)UpdateStatus.UPDATE_FAILED)
                 {
                     RaiseEvent();
                 }
@@ -219,8 +219,8 @@ namespace DotNetAgent.Updater
 				{
 					psi.CreateNoWindow = true;
 					psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-					// Output is redirected but never read, so a hidden child that writes a lot may
-					// block once the pipe buffer fills.
+					// Output is redirected, and it is read to the end while waiting for exit so
+					// the pipe buffer does not fill.
 					psi.RedirectStandardOutput = true;
 				}
 
@@ -230,6 +230,8 @@ namespace DotNetAgent.Updater
 
 				if(bWaitForExit)
 				{
+					if(bHidden)
+						proc.StandardOutput.ReadToEnd();
 					proc.WaitForExit();
 					returnCode = proc.ExitCode;
 				}
@@ -301,44 +303,44 @@ namespace DotNetAgent.Updater
 					{
 						Directory.CreateDirectory(destinationDirectory);
 					}
-					// File.Copy here does not overwrite, so an existing backup from an earlier run
-					// throws and skips the remaining config copies in this block.
+					// File.Copy here overwrites, so an existing backup from an earlier run is
+					// replaced by the current files.
 					if(File.Exists(sourceDirectory+ "\\" + configFile)) 
 					{	
-						File.Copy(sourceDirectory+ "\\" + configFile,destinationDirectory + "\\" + configFile);
+						File.Copy(sourceDirectory+ "\\" + configFile,destinationDirectory + "\\" + configFile,true);
 					}
 					if(File.Exists(sourceDirectory+ "\\" + serviceFile)) 
 					{	
-						File.Copy(sourceDirectory+ "\\" + serviceFile,destinationDirectory + "\\" + serviceFile);
+						File.Copy(sourceDirectory+ "\\" + serviceFile,destinationDirectory + "\\" + serviceFile,true);
 					}
 					else if(File.Exists(dataDirectory+ "\\" + serviceFile)) 
 					{	
-						File.Copy(dataDirectory +"\\"+ serviceFile,destinationDirectory + "\\" + serviceFile);
+						File.Copy(dataDirectory +"\\"+ serviceFile,destinationDirectory + "\\" + serviceFile,true);
 					}
 					
 					if(File.Exists(sourceLogsDirectory+ "\\" + infofile)) 
 					{	
-						File.Copy(sourceLogsDirectory+ "\\" + infofile ,destinationDirectory + "\\" + infofile);	
+						File.Copy(sourceLogsDirectory+ "\\" + infofile ,destinationDirectory + "\\" + infofile,true);	
 					}
 					
 					if(File.Exists(sourceDirectory+ "\\" + urlrewriteconfig)) 
 					{	
-						File.Copy(sourceDirectory + "\\" + urlrewriteconfig,destinationDirectory + "\\" + urlrewriteconfig);	
+						File.Copy(sourceDirectory + "\\" + urlrewriteconfig,destinationDirectory + "\\" + urlrewriteconfig,true);	
 					}
 
                     if (File.Exists(sourceDirectory + "\\" + transactionDropConfig))
                     {
-                        File.Copy(sourceDirectory + "\\" + transactionDropConfig, destinationDirectory + "\\" + transactionDropConfig);
+                        File.Copy(sourceDirectory + "\\" + transactionDropConfig, destinationDirectory + "\\" + transactionDropConfig, true);
                     }
                     
                     if (File.Exists(sourceDirectory + "\\" + bgTransactionConfig))
                     {
-                        File.Copy(sourceDirectory + "\\" + bgTransactionConfig, destinationDirectory + "\\" + bgTransactionConfig);
+                        File.Copy(sourceDirectory + "\\" + bgTransactionConfig, destinationDirectory + "\\" + bgTransactionConfig, true);
                     }
 
                     if (File.Exists(sourceDirectory + "\\" + appfilterconfig))
                     {
-                        File.Copy(sourceDirectory + "\\" + appfilterconfig, destinationDirectory + "\\" + appfilterconfig);
+                        File.Copy(sourceDirectory + "\\" + appfilterconfig, destinationDirectory + "\\" + appfilterconfig, true);
                     }
 				}
 				catch(Exception e)
