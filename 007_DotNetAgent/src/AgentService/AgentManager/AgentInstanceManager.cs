@@ -365,9 +365,15 @@ namespace DotNetAgent.AgentService.AgentManager
                     // of the loop.
                     for (int i = this.dataQueue.Count; i > 0; i--)
                     {
-                        if (this.dataQueue != null)
+                        Queue<AgentIdentifier> queue = this.dataQueue;
+                        if (queue != null)
                         {
-                            AgentIdentifier agentContainer = this.dataQueue.Dequeue();
+                            AgentIdentifier agentContainer;
+                            lock (queue)
+                            {
+                                agentContainer = queue.Count > 0 ? queue.Dequeue() : null;
+                            }
+
                             if (agentContainer != null)
                             {
                                 currentAppPath = agentContainer.ApplicationPath;
@@ -473,9 +479,13 @@ namespace DotNetAgent.AgentService.AgentManager
 
             this.dataUpdateQueue = null;
             AgentLogger.Instance.Log.InfoFormat("update queue stopped {0}", this.AgentName);
-            if (this.dataQueue != null)
+            Queue<AgentIdentifier> pendingQueue = this.dataQueue;
+            if (pendingQueue != null)
             {
-                this.dataQueue.Clear();
+                lock (pendingQueue)
+                {
+                    pendingQueue.Clear();
+                }
             }
 
             this.dataQueue = null;
@@ -531,7 +541,7 @@ namespace DotNetAgent.AgentService.AgentManager
         /// </summary>
         public void ShutdownManager()
         {
-            this.ShutDown(this.CommunicationService.CommunicationStatus != null ? this.CommunicationService.CommunicationStatus.Status : null);
+            this.ShutDown(this.CommunicationService != null && this.CommunicationService.CommunicationStatus != null ? this.CommunicationService.CommunicationStatus.Status : null);
         }
 
         /// <summary>
@@ -541,7 +551,16 @@ namespace DotNetAgent.AgentService.AgentManager
         /// <param name="args">work object</param>
         private void dataUpdateQueue_DoWork(object sender, ProcessingQueueEventArgs<AgentIdentifier> args)
         {
-            this.dataQueue.Enqueue(args.Work);
+            Queue<AgentIdentifier> queue = this.dataQueue;
+            if (queue == null)
+            {
+                return;
+            }
+
+            lock (queue)
+            {
+                queue.Enqueue(args.Work);
+            }
         }
 
         /// <summary>
