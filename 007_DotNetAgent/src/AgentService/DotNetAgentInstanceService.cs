@@ -24,6 +24,8 @@ namespace DotNetAgent.AgentService
     public class DotNetAgentInstanceService : IDotNetAgentService, IJobExecuter, IThreadAliveReporter, IAgentContainer
     {
         private Thread scheduler;
+        // Guards every read and write of AgentMap.
+        private readonly object agentMapLock = new object();
         /// <summary>
         /// 15000 milliseconds, so the scheduler waits 15 seconds before its first pass.
         /// </summary>
@@ -119,7 +121,12 @@ namespace DotNetAgent.AgentService
                 {
                     // The lookup uses InstanceId when it is set and falls back to the unique id,
                     // which matches the keys CreateAgentInstanceManager uses.
-                    if (!this.AgentMap.ContainsKey(agentId.InstanceId ?? Convert.ToString(agentId.AgentUniqueId)))
+                    bool isKnown;
+                    lock (agentMapLock)
+                    {
+                        isKnown = this.AgentMap.ContainsKey(agentId.InstanceId ?? Convert.ToString(agentId.AgentUniqueId));
+                    }
+                    if (!isKnown)
                     {
                         Logging.AgentLogger.Instance.Log.WarnFormat("Agent handling capacity exceeded. {0} with id {1} will not be sent to collector..", agentId.Name, agentId.AgentUniqueId.ToString());
                         resultMap["result"] = false;
@@ -163,7 +170,8 @@ namespace DotNetAgent.AgentService
                 Logging.AgentLogger.Instance.Log.DebugFormat("SendAgentId {0}, {1}:{2}, {3}", agentId.Name, agentId.AgentUniqueId, agentId.InstanceId, agentId.StringData);
                 // The manager is looked up by unique id first, because managers without an
                 // InstanceId are stored under that key.
-                IAgentInstanceManager manager = GetAgentInstanceManager(agentId.AgentUniqueId.ToString());
+                string managerKey = agentId.AgentUniqueId.ToString();
+                IAgentInstanceManager manager = GetAgentInstanceManager(managerKey);
                 if (manager != null)
                 {
                     if (!string.IsNullOrEmpty(manager.InstanceId))
@@ -186,6 +194,7 @@ namespace DotNetAgent.AgentService
                 {
                     // Fallback for managers stored under their InstanceId; a null or empty id is
                     // logged by GetAgentInstanceManager and returns null.
+                    managerKey = GetManagerId(agentId);
                     manager = GetAgentInstanceManager(agentId.InstanceId);
                     if (manager != null)
                     {
@@ -198,9 +207,9 @@ namespace DotNetAgent.AgentService
                     }
                 }
 
-                // The response key is InstanceId when it is set, and it can have been copied from
-                // the manager above. CommunicationStatus may remove that manager.
-                result.ResultData = SendResponse(new Hashtable(), GetManagerId(agentId));
+                // The response key is the key the manager was found under. CommunicationStatus may
+                // remove that manager.
+                result.ResultData = SendResponse(new Hashtable(), managerKey);
             }
             catch (Exception exception)
             {
@@ -212,9 +221,14 @@ namespace DotNetAgent.AgentService
 
         public void StopAgentService(AgentIdentifier agentId)
         {
-            // Only the InstanceId key is removed, so a manager stored under its unique id is not
-            // removed by this call.
-            RemoveAgentInstanceManager(agentId.InstanceId);
+            // The InstanceId key is removed when it is in the map; otherwise the unique id key is
+            // removed, as a manager without an InstanceId is stored under it.
+            string key = agentId.InstanceId;
+            if (string.IsNullOrEmpty(key) || GetAgentInstanceManager(key) == null)
+            {
+                key = agentId.AgentUniqueId.ToString();
+            }
+            RemoveAgentInstanceManager(key);
         }
                
 
@@ -227,7 +241,10 @@ namespace DotNetAgent.AgentService
                 IAgentInstanceManager manager = null;
                 // This throws ArgumentNullException when instanceId is null; the catch sets
                 // result=false.
-                this.AgentMap.TryGetValue(instanceId, out manager);
+                lock (agentMapLock)
+                {
+                    this.AgentMap.TryGetValue(instanceId, out manager);
+                }
                 if (manager != null)
                 {
                     // The configuration is refreshed before the maps are read, so the response
@@ -313,6 +330,8 @@ namespace DotNetAgent.AgentService
             IAgentInstanceManager instanceManager = new AgentManager.AgentInstanceManager(agentId.AgentUniqueId, agentId.Name, true);
             if (instanceManager.IsInitialized)
             {
+                lock (agentMapLock)
+                {
                 if (string.IsNullOrEmpty(instanceManager.InstanceId))
                 {
                     // Without an InstanceId the manager is keyed by its unique id, and the caller
@@ -324,6 +343,7 @@ namespace DotNetAgent.AgentService
                     AgentMap[instanceManager.InstanceId] = instanceManager;
                     instanceId = instanceManager.InstanceId;
                 }                
+                }
                 // Only UpdateAvailable is detached on removal; the other three handlers stay
                 // attached.
                 instanceManager.UpdateAvailable += new EventHandler<UpdateEventArgs>(instanceManager_UpdateAvailable);
@@ -379,8 +399,12 @@ namespace DotNetAgent.AgentService
                         Logging.AgentLogger.Instance.Log.DebugFormat("Map count {0}", this.AgentMap.Count.ToString());
                         // Execute works on a copy of the values, because calls on other threads
                         // may add or remove entries while it iterates.
-                        IAgentInstanceManager[] managers = new IAgentInstanceManager[this.AgentMap.Count];
-                        this.AgentMap.Values.CopyTo(managers, 0);
+                        IAgentInstanceManager[] managers;
+                        lock (agentMapLock)
+                        {
+                            managers = new IAgentInstanceManager[this.AgentMap.Count];
+                            this.AgentMap.Values.CopyTo(managers, 0);
+                        }
                         for (int i = 0, count = managers.Length; i < count; i++)
                         {
                             if (managers[i].IsInitialized)
@@ -519,7 +543,10 @@ namespace DotNetAgent.AgentService
             IAgentInstanceManager manager = null;
             if (!string.IsNullOrEmpty(agentUniqueId))
             {
-                this.AgentMap.TryGetValue(agentUniqueId, out manager);
+                lock (agentMapLock)
+                {
+                    this.AgentMap.TryGetValue(agentUniqueId, out manager);
+                }
             }
             else
             {
@@ -538,7 +565,10 @@ namespace DotNetAgent.AgentService
             IAgentInstanceManager manager = null;
             if (!string.IsNullOrEmpty(instanceId))
             {
-                this.AgentMap.TryGetValue(instanceId, out manager);
+                lock (agentMapLock)
+                {
+                    this.AgentMap.TryGetValue(instanceId, out manager);
+                }
             }
             if (manager != null)
             {
@@ -549,7 +579,10 @@ namespace DotNetAgent.AgentService
 
             if (!string.IsNullOrEmpty(instanceId))
             {
-                this.AgentMap.Remove(instanceId);
+                lock (agentMapLock)
+                {
+                    this.AgentMap.Remove(instanceId);
+                }
             }
             else
             {
