@@ -57,6 +57,16 @@ namespace DotNetAgent.AgentService
         private Queue<AgentIdentifier> metricContainer;
 
         /// <summary>
+        /// Guards access to metricContainer
+        /// </summary>
+        private readonly object metricLock = new object();
+
+        /// <summary>
+        /// Guards access to traceContainer
+        /// </summary>
+        private readonly object traceLock = new object();
+
+        /// <summary>
         /// Gets or sets communication service
         /// </summary>
         private IAgentCommunicationService commService;
@@ -431,7 +441,10 @@ namespace DotNetAgent.AgentService
                     {
                         try
                         {
-                            metricContainer.Enqueue(id);
+                            lock (this.metricLock)
+                            {
+                                metricContainer.Enqueue(id);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -441,18 +454,24 @@ namespace DotNetAgent.AgentService
                     }
                     else
                     {
-                        traceContainer.Enqueue(id);
+                        lock (this.traceLock)
+                        {
+                            traceContainer.Enqueue(id);
+                        }
                     }
                 }
 
                 // This keeps at least one "data" item queued so Execute's conversion step runs on
                 // each cycle. The placeholder's empty StringData is what gets converted.
-                if (metricContainer.Count == 0)
+                lock (this.metricLock)
                 {
-                    AgentIdentifier dataIdentifier = new AgentIdentifier();
-                    dataIdentifier.StringData = string.Empty;
-                    dataIdentifier.Operation = "data";
-                    metricContainer.Enqueue(dataIdentifier);
+                    if (metricContainer.Count == 0)
+                    {
+                        AgentIdentifier dataIdentifier = new AgentIdentifier();
+                        dataIdentifier.StringData = string.Empty;
+                        dataIdentifier.Operation = "data";
+                        metricContainer.Enqueue(dataIdentifier);
+                    }
                 }
             }
             else
@@ -540,10 +559,14 @@ namespace DotNetAgent.AgentService
                             MetricJSONConverter metricConverter = new MetricJSONConverter();
                             // The count is read once before the loop, so items that SendAgentId
                             // enqueues meanwhile stay for the next cycle. The same Queue is also
-                            // written from WCF calls with no lock.
+                            // written from WCF calls, so access goes through metricLock.
                             for (int i = this.metricContainer.Count; i > 0; i--)
                             {
-                                AgentIdentifier data = this.metricContainer.Dequeue();
+                                AgentIdentifier data;
+                                lock (this.metricLock)
+                                {
+                                    data = this.metricContainer.Dequeue();
+                                }
                                 if (data != null)
                                 {
                                     // sentAppPath only grows. It is kept for the whole life of the
@@ -658,6 +681,8 @@ namespace DotNetAgent.AgentService
 
                 // The count is taken once, so traces added during the loop wait for the next
                 // cycle. On the first failed send the loop stops and the rest stay queued.
+                lock (this.traceLock)
+                {
                 for (int i = traceContainer.Count; i > 0; i--)
                 {
                     if (traceContainer == null)
@@ -693,6 +718,7 @@ namespace DotNetAgent.AgentService
                 {
                     traceContainer.Clear();
                     AgentLogger.Instance.Log.Debug("Clearing trace agent data");
+                }
                 }
 
                 // re-schedule update based on configuration sent from server 
