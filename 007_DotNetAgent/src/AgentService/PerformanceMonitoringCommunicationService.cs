@@ -112,12 +112,12 @@ namespace DotNetAgent.AgentService
                     break;
                 }
                 //Slowing down connection with increase in number of retries.
+                ++nRetryCount;
                 if (nRetryCount <= 40)
                 {
-                    // The counter stops increasing after 41, so the cap of 5 minutes holds and the
-                    // check at 50 is never reached; the loop only ends on a reply other than
-                    // NotConnected.
-                    if (((++nRetryCount) % 10) == 0) retryDelayMs += (60 * 1000);
+                    // The delay stops increasing after attempt 40, so the cap of 5 minutes holds;
+                    // the loop gives up once the counter passes 50.
+                    if ((nRetryCount % 10) == 0) retryDelayMs += (60 * 1000);
                 }
 
                 if (nRetryCount > 50)
