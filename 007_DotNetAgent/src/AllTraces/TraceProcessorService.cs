@@ -972,12 +972,12 @@ namespace DotNetAgent.AllTraces
 
 		/// <summary>
 		/// Writes DB host and port into <paramref name="spanInfoMap"/>, choosing
-		/// between the connection string (preferred), the connection info's host/port and the
+		/// between the connection info's host/port (preferred) and the
 		/// explicitly provided fallback values. Skips writing <c>pn</c> if port is not positive.
 		/// </summary>
 		/// <param name="spanInfoMap">Destination span map.</param>
 		/// <param name="connectionInfo">Tracker connection info.</param>
-		/// <param name="connectionString">Raw connection string from the tracker (preferred source).</param>
+		/// <param name="connectionString">Raw connection string from the tracker; never written to the map.</param>
 		/// <param name="fallbackHost">Host to use if no other source is available.</param>
 		/// <param name="fallbackPort">Port to use if no other source is available.</param>
 		private static void FillDbHostPort(Dictionary<string, object> spanInfoMap, IConnectionInfo connectionInfo, string connectionString, string fallbackHost, int fallbackPort)
@@ -985,10 +985,10 @@ namespace DotNetAgent.AllTraces
 			string host = string.Empty;
 			int port = 0;
 
-			// Prefer the connection string when connection info is present.
+			// When a connection string is present, report the connection info's host, or the tracker's host if that is empty.
 			if (connectionInfo != null && !string.IsNullOrEmpty(connectionString))
 			{
-				host = connectionString;
+				host = !string.IsNullOrEmpty(connectionInfo.HostNameOrIP) ? connectionInfo.HostNameOrIP : (fallbackHost ?? string.Empty);
 				port = connectionInfo.Port;
 			}
 			// Fall back to the host/port on the connection info object.
