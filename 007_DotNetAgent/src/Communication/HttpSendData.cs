@@ -100,6 +100,7 @@ namespace DotNetAgent.Communication
                 if (isHttps)
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.ServerCertificateValidationCallback -= new System.Net.Security.RemoteCertificateValidationCallback(ValidateCertificate);
                     ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(ValidateCertificate);
                 }
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
