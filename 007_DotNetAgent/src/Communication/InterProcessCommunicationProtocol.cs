@@ -79,7 +79,7 @@ namespace DotNetAgent.Communication
                         agentId.IsAPMEnabled = GetAPMEnabled();
                         agentId.DotNetVersion = AgentUtility.DotNetVersion;
                     }
-                    if (AgentLogger.Instance.Log.IsInfoEnabled)
+                    if (agent != null && AgentLogger.Instance.Log.IsInfoEnabled)
                     {
                         AgentLogger.Instance.Log.InfoFormat("Connecting from IPC {0}, {1}, {2}", agent.AgentUniqueId.ToString(), agent.ApplicationName, agent.ApplicationType);
                     }
@@ -276,7 +276,7 @@ namespace DotNetAgent.Communication
 
                 if (this.proxyService != null)
                 {
-                    if ((agent.ConfigManager.GetCurrentConfig<IAgentConfig>() as IAgentConfig).ProtectedDebugMode) AgentLogger.Instance.Log.DebugFormat("stringData: {0}", agentId.StringData);
+                    if (agent != null && (agent.ConfigManager.GetCurrentConfig<IAgentConfig>() as IAgentConfig).ProtectedDebugMode) AgentLogger.Instance.Log.DebugFormat("stringData: {0}", agentId.StringData);
                     ServiceResult serviceResult = this.proxyService.SendAgentId(agentId);
                     if (AgentLogger.Instance.Log.IsDebugEnabled)
                     {
@@ -286,7 +286,7 @@ namespace DotNetAgent.Communication
                     response.InstanceId = serviceResult.InstanceId;
                     // Only "data" sends pull configuration back; other operations just forward
                     // their payload.
-                    if (response.Result && agentId.Operation == "data")
+                    if (response.Result && agentId.Operation == "data" && agent != null)
                     {
                         // Multi-monitor mode needs an instance id from the service and uses the
                         // "name#type" key. It also applies transaction-specific settings and an
