@@ -54,14 +54,14 @@ namespace DotNetAgent.Communication
         }
 
         /// <summary>
-        /// A buffer is filed by its own length, so a foreign array of, say, 300 bytes joins the
-        /// 1024 bucket and a later Rent(1000) could get it back too short.
+        /// A buffer is filed only when its length equals a bucket size exactly, so a foreign
+        /// array of, say, 300 bytes is discarded rather than pooled.
         /// </summary>
         public static void Return(byte[] buffer, bool clear = false)
         {
             if (buffer == null) return;
             int index = GetBucketIndex(buffer.Length);
-            if (index == -1)
+            if (index == -1 || _bucketSizes[index] != buffer.Length)
             {
                 return; // Not a pooled size, discard
             }
