@@ -154,11 +154,11 @@ namespace DotNetAgent.Communication
                             using (var ms = new MemoryStream())
                             {
                                 int bytesRead;
-                                // Read until no data is immediately available
+                                // Read until the reply line ends or the server closes the connection
                                 while ((bytesRead = stream.Read(readBuffer, 0, readBuffer.Length)) > 0)
                                 {
                                     ms.Write(readBuffer, 0, bytesRead);
-                                    if (!stream.DataAvailable) break;
+                                    if (readBuffer[bytesRead - 1] == 10) break; // \n
                                 }
                                 
                                 string readData = Encoding.ASCII.GetString(ms.ToArray());
