@@ -115,11 +115,12 @@ namespace DotNetAgent.Config
 
         public ApplicationIdentity Resolve(ApplicationContext context)
         {
-            // The ?? only reaches the second variable if the first read returns null; an empty
-            // string from the first read stops there and returns null below.
+            // The second variable is read when the first one is unset or empty; if both are
+            // empty, null is returned below.
             string appName = AgentUtility.ReadFromEnvironmentVariable(
-                "CALTERIO_APP_NAME", "") ??
-                AgentUtility.ReadFromEnvironmentVariable(
+                "CALTERIO_APP_NAME", "");
+            if (string.IsNullOrEmpty(appName))
+                appName = AgentUtility.ReadFromEnvironmentVariable(
                 "application.name", "");
 
             if (string.IsNullOrEmpty(appName))
