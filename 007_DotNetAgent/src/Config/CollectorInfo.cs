@@ -492,9 +492,9 @@ namespace DotNetAgent.Config
         
         private void ParseProxyConfig(string proxyurl)
         {
-            // Splits on a backslash, not a slash; the part after it must have the form
+            // Splits on a double slash or a backslash; the part after it must have the form
             // user:password@host:port, and a missing part throws an IndexOutOfRangeException.
-            string[] protoArray = proxyurl.Split(new char[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            string[] protoArray = proxyurl.Split(new string[] { "//", "\\" }, 2, StringSplitOptions.RemoveEmptyEntries);
             string[] credArray = protoArray[1].Split(new char[] { '@' }, 2, StringSplitOptions.RemoveEmptyEntries);
             string[] userArray = credArray[0].Split(new char[] { ':' }, 2, StringSplitOptions.RemoveEmptyEntries);
             string[] serverArray = credArray[1].Split(new char[] { ':' }, 2, StringSplitOptions.RemoveEmptyEntries);
