@@ -143,10 +143,9 @@ namespace DotNetAgent.Config
                 {
                     try
                     {
-                        // The presence check uses the top-level map but the value is read from the
-                        // agent-specific section, and both are the same map only when that section
-                        // is absent.
-                        ScheduledTime = Convert.ToDateTime(agentSpecificInfo["scheduledtime"]);
+                        // The presence check and the value both use the top-level map, as for the
+                        // weekday above.
+                        ScheduledTime = Convert.ToDateTime(configMap["scheduledtime"]);
                     }
                     catch (Exception ex)
                     {
