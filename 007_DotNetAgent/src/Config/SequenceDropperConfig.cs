@@ -103,7 +103,7 @@ namespace DotNetAgent.Config
                         var urlRewriteKeys = configMap["transaction.skip.patterns"].ToString();
                         // A comma-separated value is split without trimming, so "a, b" yields "a"
                         // and " b".
-                        List<string> patterns = urlRewriteKeys.Split(',').ToList();
+                        List<string> patterns = urlRewriteKeys.Length == 0 ? new List<string>() : urlRewriteKeys.Split(',').ToList();
                         sequenceDropList.AddRange(patterns);
                     }
                 }
