@@ -110,8 +110,10 @@ namespace DotNetAgent.Instrumenter.Factories.Web
             }
             catch (Exception ex)
             {
-                // The body stream is not restored on this path; the exception is passed on to
+                // The body stream is restored on this path; the exception is passed on to
                 // outer handlers.
+                if (memoryStream != null && httpContext.Response.Body == memoryStream)
+                    httpContext.Response.Body = originalBodyStream;
                 System.Exception exception = ex;
                 if (Agent.Instance != null && Agent.Instance.IsAgentEnabled && transaction != null)
                     inspectHttpContextForErrorsIsEnabled =TransactionFactory.EndTransaction(transaction, tracker, httpContext, exception, inspectHttpContextForErrorsIsEnabled);
