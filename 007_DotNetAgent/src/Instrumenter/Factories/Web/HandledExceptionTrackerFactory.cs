@@ -101,7 +101,14 @@ namespace DotNetAgent.Instrumenter.Factories.Web
             }
 
             // Runs even when no model was built; StartSequence ignores a null model.
-            StartSequence(thisObj, Convert.ToString(methodName), exceptionModel);
+            try
+            {
+                StartSequence(thisObj, Convert.ToString(methodName), exceptionModel);
+            }
+            catch (Exception e)
+            {
+                AgentLogger.Instance.Log.CriticalErrorFormat("Exception: {0}",e.Message);
+            }
         }
         
         [SecuritySafeCritical]
