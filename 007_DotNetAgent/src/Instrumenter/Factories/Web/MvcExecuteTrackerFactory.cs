@@ -78,7 +78,9 @@ namespace DotNetAgent.Instrumenter.Factories.Web
                 string mvcFormattedUrl = MvcNamingHelper.GetMvcFormattedUrl(string.Empty, controller, action);
 
                 AgentLogger.Instance.Log.Debug("Setting MVC Controller action as transaction name.");
-                bool retVal = transaction.SetTransactionName(mvcFormattedUrl, TransactionType.Web, TransactionNamePriority.MVC);
+                bool retVal = false;
+                if (!string.IsNullOrEmpty(action))
+                    retVal = transaction.SetTransactionName(mvcFormattedUrl, TransactionType.Web, TransactionNamePriority.MVC);
 
                 // The connect info is sent to the exporter once per transaction, before the drop
                 // check, so even a request dropped under its MVC name has reported its connection.
