@@ -86,10 +86,10 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
 
                         }
 
-                        // A non-empty raw name returns null with no tracker, and DropTransaction
-                        // is then reached only for empty names. The thread-profiling registration
+                        // An empty raw name returns null with no tracker, and DropTransaction
+                        // is then reached only for named transactions. The thread-profiling registration
                         // in finally still runs.
-                        if (!string.IsNullOrEmpty(transaction.TransactionMetaData.TransactionName.RawTransactionName)) return null;
+                        if (string.IsNullOrEmpty(transaction.TransactionMetaData.TransactionName.RawTransactionName)) return null;
 
                         if (Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().AgentCommunicationMode == DotNetAgent.BasicTypes.Communication.CommunicationMode.ExporterService && !transaction.IsConnectedToExporter)
                         {
