@@ -33,6 +33,7 @@ namespace DotNetAgent.Metrics.MetricData
         public override void ResetData()
         {
             base.ResetData();
+            ErrorCount = 0;
         }
 
         /// <summary>
