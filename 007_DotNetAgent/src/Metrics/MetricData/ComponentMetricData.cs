@@ -47,6 +47,8 @@ namespace DotNetAgent.Metrics.MetricData
 
             this.ResponseTime = 0;
             this.ComponentCount = 0;
+            this.ErrCount = 0;
+            this.ExternalServerDataMap.Clear();
         }
 
         public void RecordResponseTime(long responseTime, IConnectionInfo connectionInfo, IHttpConnectionInfo httpConnectionInfo, IErrorCountInfo errCountInfo)
@@ -104,7 +106,10 @@ namespace DotNetAgent.Metrics.MetricData
                 IExternalCompMetaData compMetaData = this.GetExternalComponentData(host, ip, port);
 
                 if (compMetaData != null)
+                {
                     compMetaData.UpdateData(responseTime, count);
+                    compMetaData.RecordErrData(errCount);
+                }
             }
             this.RecordErrorData(errCount);
         }
