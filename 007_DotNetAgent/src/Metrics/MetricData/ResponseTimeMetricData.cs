@@ -122,7 +122,7 @@ namespace DotNetAgent.Metrics.MetricData
         public void UpdateMetricData(IResponseTimeMetricData metricData)
         {
 
-            MinResponseTime = Count > 0 ? System.Math.Min(metricData.MinResponseTime, MinResponseTime) : metricData.MinResponseTime;
+            MinResponseTime = metricData.Count <= 0 ? MinResponseTime : Count > 0 ? System.Math.Min(metricData.MinResponseTime, MinResponseTime) : metricData.MinResponseTime;
             MaxResponseTime = System.Math.Max(metricData.MaxResponseTime, MaxResponseTime);
             IncrementCount(metricData.Count);
             RecordResponseTime(metricData.ResponseTime);
