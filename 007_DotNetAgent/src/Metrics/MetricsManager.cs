@@ -284,10 +284,9 @@ namespace DotNetAgent.Metrics
                         }
                         break;
                     case "bckgrnd":
-                        // The background and db branches look up by the full ToString name, while
-                        // the create methods store by NameSpace. A later update therefore finds
-                        // the entry only when the two strings are equal.
-                        contains = metricDictionaryForBg.TryGetValue(metricName.ToString(), out metric);
+                        // The background and db branches look up by NameSpace, the same key the
+                        // create methods store by.
+                        contains = metricDictionaryForBg.TryGetValue(metricName.NameSpace, out metric);
                         if (metric == null)
                         {
                             metric = CreateBackgroundMetric(metricName, metricData, true, config);
@@ -307,7 +306,7 @@ namespace DotNetAgent.Metrics
                         }
                         break;
                     case "db":
-                        contains = metricDictionaryForDb.TryGetValue(metricName.ToString(), out metric);
+                        contains = metricDictionaryForDb.TryGetValue(metricName.NameSpace, out metric);
                         if (metric == null)
                         {
                             metric = CreateDatabseMetric(metricName, metricData, true, config);
