@@ -772,8 +772,7 @@ namespace DotNetAgent.Sequences
                 long exclusiveDuration = rootTracker.ExclusiveDurationInMilliSeconds;
 
                 // When the root is shorter than the minimum duration, no tree is built and
-                // headerTraceItem stays null. Write then assumes a tree exists, while
-                // AddJSONObject checks for null.
+                // headerTraceItem stays null. Write and AddJSONObject both check for null.
                 if (duration >= minTrackerDuration)
                 {
                     rootTraceItem = new SequenceTrackItem((long)(rootTracker.StartTime - baseTime).TotalMilliseconds,
@@ -913,6 +912,9 @@ namespace DotNetAgent.Sequences
 		public void Write(TextWriter writer)
         {
             transactionDetails.Write(writer);
+
+            if (headerTraceItem == null)
+                return;
 
             headerTraceItem.Write(writer);   
 
