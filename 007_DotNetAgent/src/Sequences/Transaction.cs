@@ -382,7 +382,7 @@ namespace DotNetAgent.Sequences
                 return null;
 
             StackFrame stackFrame = null;
-            for (int i = stackTrace.GetFrames().Length - 1; i >= 0; i--)
+            for (int i = 0; i < stackTrace.GetFrames().Length; i++)
             {
                 // Traverse and find the first frame outside the agent's own assemblies.
                 stackFrame = stackTrace.GetFrames()[i];
