@@ -230,9 +230,9 @@ namespace DotNetAgent.Sequences
                 if (this.externalComponentMap != null && this.externalComponentMap.Count > 0)
                     jsonMap["ext_components"] = ConvertMapForJson(externalComponentMap);
                 
-                // The trace data entries are merged in only when the map has at most two entries.
-                // Larger maps are left out of the JSON.
-                if (this.traceDataMap != null && !(this.traceDataMap.Count > 2))
+                // The trace data entries are merged in whenever the map has any entries.
+                // Empty maps add nothing to the JSON.
+                if (this.traceDataMap != null && this.traceDataMap.Count > 0)
                 {
                     foreach (string key in this.traceDataMap.Keys)
                     {
