@@ -26,8 +26,9 @@ namespace DotNetAgent.Sequences
 
             if (filtersArr.Length > 0)
             {
-                // Adds to a static set that is never emptied, so ReInitialize only adds extensions
-                // and never removes them.
+                // Replaces the contents of the static set, so ReInitialize drops extensions that are
+                // no longer listed.
+                extns.Clear();
                 extns.AddMany(filtersArr);
                 AgentLogger.Instance.Log.InfoFormat("UrlFilter initilized with values: {0}", extns.ToString());
             }
