@@ -113,8 +113,8 @@ namespace DotNetAgent.Services
         }
 
         /// <summary>
-        /// Meant to be run on its own thread. It blocks until IsAlive turns false or an exception
-        /// ends the loop, and a single failure stops all further config checks.
+        /// Meant to be run on its own thread. It blocks until IsAlive turns false; a failure in one
+        /// pass is logged and the next pass still runs after the interval.
         /// </summary>
         public void CheckConfiguration(object param)
         {
@@ -126,6 +126,8 @@ namespace DotNetAgent.Services
                 AgentLogger.Instance.Log.Debug("Exporter Configuration checking thread is started.");
                 while (IsAlive)
                 {
+                    try
+                    {
                     var connectInfo = GetConnectInfoPayload();
                     AgentLogger.Instance.Log.DebugFormat("Config payload: {0}", connectInfo);
                     // The response is only used as a Hashtable; any other type turns into null
@@ -147,6 +149,11 @@ namespace DotNetAgent.Services
                     this.loglevelUpdateRule.Context["IsDataReceived"] = true;
                     loglevelUpdateRule.ExecuteRule();
                     #endregion
+                    }
+                    catch (Exception loopEx)
+                    {
+                        AgentLogger.Instance.Log.ErrorFormat("ex: {0}", loopEx.ToString());
+                    }
                     // The interval is read again on every pass, so a server change takes effect on
                     // the next sleep. For example, 60 seconds becomes 60000 ms. A very large value
                     // can overflow the int multiplication.
@@ -234,6 +241,8 @@ namespace DotNetAgent.Services
                 {
                     // TrackMetricInterval is cast to int milliseconds and read again each cycle.
                     Thread.Sleep((int)((ISequenceTrackConfig)agent.ConfigManager.GetCurrentConfig<IAgentConfig>()).TrackMetricInterval);
+                    try
+                    {
                     CollectApplicationData();
                     this.SendMetrics(param);
                     this.SendSequences(param);
@@ -252,6 +261,11 @@ namespace DotNetAgent.Services
 
                     this.loglevelUpdateRule.Context["IsDataReceived"] = true;
                     loglevelUpdateRule.ExecuteRule();                    
+                    }
+                    catch (Exception loopEx)
+                    {
+                        AgentLogger.Instance.Log.ErrorFormat("ex: {0}", loopEx.ToString());
+                    }
                 }
                 AgentLogger.Instance.Log.Warn("Prepare and send finished. Metrics will not be sent from agent.");
             }
