@@ -18,10 +18,11 @@ namespace DotNetAgent.Services
     {
         private readonly IAgent dotNetAgent;
         /// <summary>
-        /// Held weakly so queued sequences can still be collected; nothing in this class dequeues
-        /// or reads them.
+        /// Held weakly so queued sequences can still be collected; entries whose sequences have
+        /// been collected are dropped as new ones are added.
         /// </summary>
         private Queue<WeakReference> sequenceCollector = new Queue<WeakReference>();
+        private int pruneThreshold;
 
         /// <summary>
         /// Registers itself with the agent during construction, so the agent holds this instance
@@ -60,7 +61,21 @@ namespace DotNetAgent.Services
 
         public void AddSequenceToMonitor(ISequence sequence)
         {
-            sequenceCollector.Enqueue(new WeakReference(sequence));
+            lock (sequenceCollector)
+            {
+                sequenceCollector.Enqueue(new WeakReference(sequence));
+                if (sequenceCollector.Count > pruneThreshold)
+                {
+                    int pending = sequenceCollector.Count;
+                    for (int i = 0; i < pending; i++)
+                    {
+                        WeakReference reference = sequenceCollector.Dequeue();
+                        if (reference.IsAlive)
+                            sequenceCollector.Enqueue(reference);
+                    }
+                    pruneThreshold = sequenceCollector.Count * 2;
+                }
+            }
         }
     }
 }
