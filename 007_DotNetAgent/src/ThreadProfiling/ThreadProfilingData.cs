@@ -35,15 +35,16 @@ namespace DotNetAgent.ThreadProfiling
         }
 
         /// <summary>
-        /// Returns the difference from the stored value, then stores that difference, so the next
-        /// call subtracts a delta, not a reading. Example: 5000 ms then 8000 ms gives 5000, then
+        /// Returns the difference from the stored value, then stores the new reading, so the next
+        /// call returns the time used since this one. Example: 5000 ms then 8000 ms gives 5000, then
         /// 3000.
         /// </summary>
         public long GetCPUTime()
         {
            TimeSpan diff= new TimeSpan(ThreadTimerUtility.GetThreadTime());
-           cpuTime = diff - cpuTime;
-           return (long)cpuTime.TotalMilliseconds;
+           TimeSpan delta = diff - cpuTime;
+           cpuTime = diff;
+           return (long)delta.TotalMilliseconds;
         }
 
         public void SetStackTrace(int stackTraceDepth)
