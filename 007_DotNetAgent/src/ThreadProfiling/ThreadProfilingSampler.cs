@@ -230,7 +230,7 @@ namespace DotNetAgent.ThreadProfiling
                     {
                         // This uses <= MAX_THREADS while AddCurrentThread uses <, so up to
                         // MAX_THREADS + 1 thread entries can collect methods here.
-                        if(threadMethods.Count <=  MAX_THREADS)
+                        if(threadMethods.Count <=  MAX_THREADS || threadMethods.ContainsKey(args.Work.ThreadId))
                         {
                             TrackStackTrace(args.Work);
                         }
