@@ -521,11 +521,11 @@ if (identifyUserExecutionFlow)
         {
             get
             {
-                // When uri is set, its path takes precedence over rawUrl, so UpdateUrl has no
-                // effect on RequestUrl.
+                // When uri is set, its path takes precedence over rawUrl unless UpdateUrl has
+                // set the URL.
                 var url = this.rawUrl;
                 
-                if (this.uri != null)
+                if (this.uri != null && !isMvcUrlSet)
                     url = this.uri.AbsolutePath;
 
                 try
