@@ -235,12 +235,12 @@ namespace DotNetAgent.Trackers.http
                         // string can be shorter than the input.
                         if (string.IsNullOrEmpty(paramInfo)) continue;
 
-                        string[] paramKeyValue = paramInfo.Trim().Split(new char[] { '=' });
+                        string[] paramKeyValue = paramInfo.Trim().Split(new char[] { '=' }, 2);
                         if (paramKeyValue.Length < 1) continue;
 
                         string key = paramKeyValue[0];
-                        // A segment without '=' is written back as "key="; any text after a second
-                        // '=' is lost.
+                        // A segment without '=' is written back as "key="; any text after the first
+                        // '=' is kept whole as the value.
                         string value = paramKeyValue.Length < 2 ? string.Empty : paramKeyValue[1];
 
                         // Compares ignoring case against the untrimmed key text.
