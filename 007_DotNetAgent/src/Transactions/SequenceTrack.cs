@@ -104,6 +104,8 @@ namespace DotNetAgent.Transactions
         public void Write(TextWriter writer)
         {
             transactionDetails.Write(writer);
+            if (headerTraceItem == null)
+                return;
             headerTraceItem.Write(writer);
             foreach (SequenceTrackItem seq in headerTraceItem.Children)
             {
