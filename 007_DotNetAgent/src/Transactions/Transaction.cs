@@ -319,9 +319,9 @@ namespace DotNetAgent.Transactions
             string methodClassName = string.Empty;
             string methodName = string.Empty;
 
-            if (topOfStack != null)
+            if (topOfStack != null && topOfStack.GetMethod() != null)
             {
-                methodClassName = topOfStack.GetMethod().DeclaringType.Name;
+                methodClassName = topOfStack.GetMethod().DeclaringType?.Name ?? string.Empty;
                 methodName = topOfStack.GetMethod().Name;
             }
 
