@@ -23,9 +23,13 @@ namespace DotNetAgent.Transactions
                 return false;
             }
             filters = filters.ToLower();
-            // "*.js, .css" yields "js" and ".css": only the "*." form loses its dot, and an entry
-            // that keeps its leading dot never matches in SkipUrl.
+            // "*.js, .css" yields "js" and "css": each entry loses its leading dot so that it
+            // matches in SkipUrl.
             string[] all = filters.Replace("*.", "").Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < all.Length; i++)
+            {
+                all[i] = all[i].TrimStart('.');
+            }
             if (all.Length != 0)
             {
                 extns.AddMany(all);
