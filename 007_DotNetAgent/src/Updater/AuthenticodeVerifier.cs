@@ -99,7 +99,7 @@ namespace DotNetAgent.Updater
         /// Verifies the Authenticode signature of an MSI file.
         /// </summary>
         /// <param name="filePath">Full path to the MSI file.</param>
-        /// <param name="expectedPublisher">Expected certificate subject/publisher name (case-insensitive partial match).</param>
+        /// <param name="expectedPublisher">Expected certificate subject/publisher name (case-insensitive exact match of the signer's common name).</param>
         /// <param name="failureReason">Output parameter containing the reason for failure if verification fails.</param>
         /// <returns>True if the MSI is signed and the publisher matches; false otherwise.</returns>
         public static bool VerifyMsiSignature(string filePath, string expectedPublisher, out string failureReason)
@@ -244,8 +244,9 @@ namespace DotNetAgent.Updater
                     return false;
                 }
 
-                // Check if expected publisher is in the certificate subject
-                if (subject.IndexOf(expectedPublisher, StringComparison.OrdinalIgnoreCase) < 0)
+                // Check that the signer's common name is exactly the expected publisher
+                string signerName = cert2.GetNameInfo(X509NameType.SimpleName, false);
+                if (!string.Equals(signerName, expectedPublisher, StringComparison.OrdinalIgnoreCase))
                 {
                     failureReason = string.Format(
                         "Publisher mismatch. Expected '{0}' in subject, found: '{1}'.",
