@@ -163,16 +163,16 @@ namespace DotNetAgent.Updater
                     loggedScript = loggedScript.Replace(licenseKey, "********");
                 AgentLogger.Instance.Log.DebugFormat("Update Script: {0}", loggedScript);
                 string error, output;
-                // isInstalled becomes true whenever this call returns without throwing, even if
-                // the script wrote errors. Those errors are only logged.
-                UpdateUtility.RunPowershellScript(builder.ToString(), true, out error, out output);
+                // isInstalled becomes true only when the script ran, exited with 0 and wrote nothing
+                // to its error stream. Those errors are also logged.
+                int status = UpdateUtility.RunPowershellScript(builder.ToString(), true, out error, out output);
                 AgentLogger.Instance.Log.Debug("-----------.NET Core install output--------");
                 if (!string.IsNullOrEmpty(output))
                     AgentLogger.Instance.Log.DebugFormat("Output: {0}", output);
                 if (!string.IsNullOrEmpty(error))
                     AgentLogger.Instance.Log.CriticalErrorFormat("Error: {0}", error);
                 AgentLogger.Instance.Log.Debug("-------------------------------------------");
-                isInstalled = true;
+                isInstalled = status == 0 && string.IsNullOrEmpty(error);
             }
             catch (Exception ex)
             {
