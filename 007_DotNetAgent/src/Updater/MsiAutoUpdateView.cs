@@ -82,7 +82,7 @@ namespace DotNetAgent.Updater {
         }
 
         void controller_RollbackSuccess(object sender, UpdateApplicationEventArgs e) {
-            this.lastKnownError = 0;
+            this.lastKnownError = 4;
             RaiseUpdateEvent();
         }
 
