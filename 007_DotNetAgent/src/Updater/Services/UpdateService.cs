@@ -982,7 +982,7 @@ namespace DotNetAgent.Updater.Services {
                 // When today is the scheduled weekday but the configured time of day has already
                 // passed, the run moves to the same weekday next week rather than a time in the
                 // past.
-                if (daysToAdd == 0 && timeOfDay < DateTime.Now)
+                if (daysToAdd == 0 && timeOfDay.TimeOfDay < DateTime.Now.TimeOfDay)
                     daysToAdd = 7;
 
                 updateDate = DateTime.Now.AddDays(daysToAdd);
