@@ -148,6 +148,7 @@ namespace DotNetAgent.Updater
                 error = errorTask.Result;
                 p.Close();
             } catch (Exception ex) {
+                status = -1;
                 AgentLogger.Instance.Log.ErrorFormat("Ex: {0}", ex.ToString());
             }
             return status;
