@@ -637,9 +637,9 @@ namespace DotNetAgent.HealthMonitor.Util
                             XElement xmlDoc = XElement.Load(appFilterXmlFilePath);
 
                             var enabled = xmlDoc.Attribute("enabled").Value;
-                            // Any non-empty value of the attribute sets the machine-wide profiler
-                            // variables. The value itself is not compared to anything.
-                            if (!string.IsNullOrEmpty(enabled))
+                            // Any non-empty value of the attribute other than "false" sets the
+                            // machine-wide profiler variables.
+                            if (!string.IsNullOrEmpty(enabled) && !string.Equals(enabled.Trim(), "false", StringComparison.OrdinalIgnoreCase))
                             {
                                 Environment.SetEnvironmentVariable("COR_ENABLE_PROFILING", "1", EnvironmentVariableTarget.Machine);
                                 Environment.SetEnvironmentVariable("COR_PROFILER", "{989D151B-3F31-482E-926F-2E95D274BD36}", EnvironmentVariableTarget.Machine);
