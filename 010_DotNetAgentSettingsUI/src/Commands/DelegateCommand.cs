@@ -27,9 +27,13 @@ namespace DotNetAgent.SettingsUI.Commands
         }
 
         /// <summary>
-        /// Never raised, so bound controls check CanExecute only when they decide to.
+        /// Tied to CommandManager.RequerySuggested, so bound controls recheck CanExecute when commands are requeried.
         /// </summary>
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
 
         public void Execute(object parameter)
         {
