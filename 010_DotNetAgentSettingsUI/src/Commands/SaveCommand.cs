@@ -470,7 +470,19 @@ namespace DotNetAgent.SettingsUI.Commands
                 configModel.Add("startservice", this.configModel.ServiceConfig.CanServiceAutoStart.ToString());
                 // A missing service file is created by a full rewrite; an existing one gets its
                 // properties replaced in place.
-                WriteToFile(this.configModel.ServiceConfigFile, configModel, !File.Exists(this.configModel.ServiceConfigFile));
+                bool missing = !File.Exists(this.configModel.ServiceConfigFile);
+                if (missing)
+                {
+                    try
+                    {
+                        File.WriteAllText(this.configModel.ServiceConfigFile, string.Empty);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogException(ex);
+                    }
+                }
+                WriteToFile(this.configModel.ServiceConfigFile, configModel, missing);
             }
         }
 
