@@ -57,7 +57,8 @@ namespace DotNetAgent.SettingsUI.Commands
                             case ServiceControllerStatus.StartPending:
                             case ServiceControllerStatus.Running:
                             case ServiceControllerStatus.ContinuePending:
-                                controller.Start();
+                                if (controller.Status == ServiceControllerStatus.Paused) controller.Continue();
+                                else controller.Start();
                                 break;
                             case ServiceControllerStatus.StopPending:
                             case ServiceControllerStatus.Stopped:
