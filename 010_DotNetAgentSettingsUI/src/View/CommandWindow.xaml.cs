@@ -44,6 +44,8 @@ namespace DotNetAgent.SettingsUI.View
         /// <param name="e">The <see cref="EventArgs" /> instance containing the event data.</param>
         void CommandWindow_Activated(object sender, EventArgs e)
         {
+            this.Activated -= this.CommandWindow_Activated;
+
             // Background priority queues ExecuteCommand behind rendering and input, so the window
             // paints before a command that holds the UI thread runs.
             Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new ThreadStart(this.ExecuteCommand));
