@@ -15,11 +15,11 @@ namespace DotNetAgent.SettingsUI.View
         /// </summary>
         private bool hasShownPopup = false;
         /// <summary>
-        /// Baseline the change handler compares against, captured on source update.
+        /// Baseline the change handler compares against, captured when the view first loads.
         /// </summary>
         private bool initialCheckboxValue;
         /// <summary>
-        /// Stays false until the first source update, which keeps the handler silent.
+        /// Stays false until the view first loads, which keeps the handler silent.
         /// </summary>
         private bool isLoaded = false;
 
@@ -32,19 +32,28 @@ namespace DotNetAgent.SettingsUI.View
             this.DataContext = ViewModelLocator.CurrentConfigViewModel;
             this.multiDomainCheckBox.Checked += new RoutedEventHandler(this.MultiDomainSupport_CheckedChanged);
             this.multiDomainCheckBox.Unchecked += new RoutedEventHandler(this.MultiDomainSupport_CheckedChanged);
+            this.Loaded += (s, args) =>
+            {
+                if (!this.isLoaded)
+                {
+                    this.initialCheckboxValue = this.multiDomainCheckBox.IsChecked.GetValueOrDefault();
+                    this.isLoaded = true;
+                }
+            };
         }
 
         private void MultiDomainSupport_SourceUpdated(object sender, DataTransferEventArgs e)
         {
-            // Each source update takes the current value as the new baseline.
-            this.initialCheckboxValue = this.multiDomainCheckBox.IsChecked.GetValueOrDefault();
+            // The baseline is taken here only if the view has not loaded yet.
+            if (!this.isLoaded)
+                this.initialCheckboxValue = this.multiDomainCheckBox.IsChecked.GetValueOrDefault();
             this.isLoaded = true;
             this.MultiDomainSupport_CheckedChanged(sender, new RoutedEventArgs());
         }
 
         private void MultiDomainSupport_CheckedChanged(object sender, RoutedEventArgs e)
         {
-            // Toggles before the first source update raise no warning.
+            // Toggles before the view first loads raise no warning.
             if (!this.isLoaded)
                 return;
             bool currentCheckboxValue = this.multiDomainCheckBox.IsChecked.GetValueOrDefault();
