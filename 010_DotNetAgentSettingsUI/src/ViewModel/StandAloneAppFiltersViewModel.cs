@@ -476,7 +476,9 @@ namespace DotNetAgent.SettingsUI.ViewModel
                 }
             }
             catch (Exception)
-            { }
+            {
+                throw;
+            }
         }
 
         /// <summary>
