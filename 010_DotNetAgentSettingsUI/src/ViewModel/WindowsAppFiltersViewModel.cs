@@ -204,6 +204,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
 
                     OnPropertyChanged(MONITOREDSERVICES);
                     appFilterUpdate = false;
+                    UpdateAppFilterThreshold();
                 }
             }
 
@@ -325,7 +326,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
             }
             catch
             {
-                return;
+                throw;
             }
         }        
 
@@ -336,6 +337,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
 
         public void SelectAll(object application)
         {
+            SetSelectAll(true);
             UpdateAppFilters();
         }
 
