@@ -311,9 +311,8 @@ namespace WebServerManager
                 // Trim change collection
                 this.changes.RemoveAll(p => p == null || p.Change == ChangeType.None);
 
-                // Saves always go to the local server, even when this instance was built for a
-                // remote host name; loading uses that host name instead.
-                using (ServerManager manager = ServerManager.OpenRemote(LOCALHOST))
+                // Saves go to the same host name the models were loaded from.
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName))
                 {
                     // Perform saves for all sites
                     lock (this.sites)
