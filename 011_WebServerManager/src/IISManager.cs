@@ -227,6 +227,7 @@ namespace WebServerManager
                     // previous sites.
                     sites.Clear();
                     sites.AddRange(sitesModelList);
+                    success = true;
                 }
                 catch (Exception e)
                 {
@@ -279,6 +280,7 @@ namespace WebServerManager
                 List<IApplicationPool> appPoolsList = EnumerateAppPools(appPoolFilters);
                 applicationPools.Clear();
                 applicationPools.AddRange(appPoolsList);
+                success = true;
             }
             catch (Exception e)
             {
@@ -331,8 +333,8 @@ namespace WebServerManager
                 // grouping by site.
                 changes.RemoveAll(p => p == null || p.Change == ChangeType.None);
 
-                // Saving always opens localhost, whatever host name the manager was built with.
-                using (ServerManager manager = ServerManager.OpenRemote(LOCALHOST))
+                // Saving opens the host name the manager was built with.
+                using (ServerManager manager = ServerManager.OpenRemote(hostName))
                 {
                     lock (this.sites)
                     {
@@ -1074,11 +1076,11 @@ namespace WebServerManager
 
                 foreach (Microsoft.Web.Administration.Application app in site.Applications)
                 {
-                    // Entries are compared exactly against the lowercased site name joined to the
+                    // Entries are compared, ignoring case, against the site name joined to the
                     // app path. Site "Default Web Site" with app path "/api" needs the entry
-                    // "default web site/api", and the root app needs "default web site/".
-                    // Mixed-case entries never match here.
-                    if (appFilter == null || appFilter.Contains((site.Name + app.Path).ToLower()))
+                    // "default web site/api", and the root app needs "default web site/", in
+                    // any case.
+                    if (appFilter == null || new List<string>(appFilter).Exists(f => f.ToLower() == (site.Name + app.Path).ToLower()))
                     {
                         ApplicationModel appConfig = LoadApplication(siteModel, app);
                         siteModel.AddApplication(appConfig);
@@ -1509,8 +1511,8 @@ namespace WebServerManager
                     {
                         string sitePath = (site.Name + "/").ToLower();
                         // Sites are picked by a lowercased substring test, so a filter "shop web/"
-                        // also selects a site named "web". Apps are then filtered case-sensitively
-                        // in GetSite, so filters must already be lowercase to load any apps.
+                        // also selects a site named "web". Apps are then filtered in GetSite, also
+                        // ignoring case.
                         if (appFilters.Exists(p => p.ToLower().Contains(sitePath)))
                         {
                             SiteModel siteModel = GetSite(site, appFilters);
