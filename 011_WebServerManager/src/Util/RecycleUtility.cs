@@ -122,6 +122,7 @@ namespace WebServerManager.Util
             // needed.
             if (except)
             {
+                appPoolsOfOtherApps.RemoveAll(delegate(string pool) { return appPoolsOfAppsMappedToSites.Contains(pool); });
                 appPoolsOfAppsMappedToSites.Clear();
                 return appPoolsOfOtherApps;
             }
