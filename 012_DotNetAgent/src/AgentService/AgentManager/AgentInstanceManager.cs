@@ -587,7 +587,10 @@ namespace DotNetAgent.AgentService.AgentManager
                 {
                     return;
                 }
-                dataQueue.Enqueue(new AgentIdentifier() { Operation = "data", StringData = String.Empty });
+                lock (dataQueueLock)
+                {
+                    dataQueue.Enqueue(new AgentIdentifier() { Operation = "data", StringData = String.Empty });
+                }
             }
             if (dataQueue.Count > 0)
             {
@@ -608,7 +611,11 @@ namespace DotNetAgent.AgentService.AgentManager
                             continue;
                         }
 
-                        AgentIdentifier id = dataQueue.Dequeue();
+                        AgentIdentifier id;
+                        lock (dataQueueLock)
+                        {
+                            id = dataQueue.Dequeue();
+                        }
 
                         if (id == null)
                         {
@@ -872,7 +879,10 @@ namespace DotNetAgent.AgentService.AgentManager
             AgentLogger.Instance.Log.InfoFormat("update queue stopped {0}", new object[] { AgentRawName });
             if(dataQueue != null)
             {
-                dataQueue.Clear();
+                lock (dataQueueLock)
+                {
+                    dataQueue.Clear();
+                }
             }
 
             dataQueue = null;
@@ -919,7 +929,10 @@ namespace DotNetAgent.AgentService.AgentManager
         /// </summary>
         private void dataUpdateQueue_DoWork(object sender, ProcessingQueueEventArgs<AgentIdentifier> args)
         {
-            dataQueue.Enqueue(args.Work);
+            lock (dataQueueLock)
+            {
+                dataQueue.Enqueue(args.Work);
+            }
         }
 
         private void CommunicationService_AgentInstanceConnected(object sender, InstanceEventArgs e)
@@ -1065,6 +1078,7 @@ namespace DotNetAgent.AgentService.AgentManager
         }
 
         private Queue<AgentIdentifier> dataQueue = new Queue<AgentIdentifier>();
+        private readonly object dataQueueLock = new object();
         private ProcessingQueue<AgentIdentifier> dataUpdateQueue;
         private IConfigurationManager configurationManager;
         private volatile bool isInitialized = false;
