@@ -612,6 +612,8 @@ namespace DotNetAgent.AgentService
                 catch (Exception e)
                 {
                     AgentLogger.Instance.Log.ErrorFormat("Exception while executing. {0}, {1}", e.Message, e.StackTrace.ToString());
+                    // A failed pass waits the default interval: the configured one may be what failed.
+                    Thread.Sleep(60000);
                 }
             }
             AgentLogger.Instance.Log.Warn("Scheduler is not running..");
