@@ -260,7 +260,7 @@ namespace DotNetAgent.AgentService.ThreadProfiling
             // across sends until the daily update clears it. Duplicates are harmless because the
             // update skips methods already in the file.
             int count = 0;
-            foreach(var method in this.userMethods)
+            foreach(var method in this.userMethods.OrderByDescending(m => m.Value.Count))
             {
                 this.methodsForCustomInst.Add(method.Value);
                 count++;
