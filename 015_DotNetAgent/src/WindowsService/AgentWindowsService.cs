@@ -35,6 +35,7 @@ namespace DotNetAgent.WindowsService
         private PerformanceMonitorHostManager perfmonServiceHostManager;
         private List<IMonitoringServiceHost> monitoringServiceHostMangers;
         private IAzureVMExtension vmExtension;
+        private Exception hostStartException;
         private System.ComponentModel.IContainer components;
         public bool Enabled { get; private set; }
         private string serviceLocation = string.Empty;
@@ -122,12 +123,15 @@ namespace DotNetAgent.WindowsService
                 InitHostEnvironment();
 
                 AgentLogger.Instance.Log.InfoFormat("Starting host.. {0}", "6.0.2");
+                hostStartException = null;
                 // Managers start in list order, agent host first. An exception escaping one skips
                 // those after it and is reported as an ERROR status.
                 monitoringServiceHostMangers.ForEach(p =>
                 {
                     p.StartService(args);
                 });
+                if (hostStartException != null)
+                    throw hostStartException;
 
                 EventLog.WriteEntry(string.Format("Service started successfully from agent. Agent Version: {0}", "6.0.2"), EventLogEntryType.Information);
 
@@ -199,6 +203,8 @@ namespace DotNetAgent.WindowsService
             AgentLogger.Instance.Log.Info("Host started");
             EventLog.WriteEntry("Host started", EventLogEntryType.Information);
             Enabled = true;
+            if (sender == hostManager)
+                hostStartException = null;
             try
             {
                 // A recycle failure is only a warning; the host stays started.
@@ -215,6 +221,8 @@ namespace DotNetAgent.WindowsService
             if (e != null)
             { 
                 EventLog.WriteEntry(Convert.ToString(e.GetException()), EventLogEntryType.Error);
+                if (sender == hostManager)
+                    hostStartException = e.GetException();
             }
             Enabled = false;
         }
