@@ -78,7 +78,7 @@ namespace HealthMonitor.TestCaseModel
                 int count = 0;
 
                 // Apply source filter at the least.
-                foreach (EventLogEntry entry in log.Entries)
+                foreach (EventLogEntry entry in log.Entries.Cast<EventLogEntry>().Reverse())
                 {
                     if (!useSourceFilter || entry.Source == source)
                     {
