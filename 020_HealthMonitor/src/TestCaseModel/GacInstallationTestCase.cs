@@ -48,7 +48,7 @@ namespace HealthMonitor.TestCaseModel
                 // Read full assembly name from the input.
                 fullName = input.Key;
 
-                string assemblyPath = fullName;
+                string assemblyPath = GetGacAssemblyPath(fullName);
 
                 // See if presence needs to be checked.
                 var behaviour = this.GetTestBehaviour<BasePresenceBehaviour>();
@@ -81,6 +81,24 @@ namespace HealthMonitor.TestCaseModel
                 exception,
                 input.Key);
             return testOutput;
+        }
+
+        /// <summary>
+        /// Resolves the location of a global assembly cache assembly from its full name.
+        /// </summary>
+        /// <param name="fullName">The full assembly name.</param>
+        /// <returns>The assembly path, or an empty string when it is not in the cache.</returns>
+        private static string GetGacAssemblyPath(string fullName)
+        {
+            try
+            {
+                var assembly = System.Reflection.Assembly.ReflectionOnlyLoad(fullName);
+                return assembly.GlobalAssemblyCache ? assembly.Location : string.Empty;
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
         }
         #endregion
     }
