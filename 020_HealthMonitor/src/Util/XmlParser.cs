@@ -77,6 +77,12 @@ namespace HealthMonitor.Util
             var typeGroup = root.SelectSingleNode(
                 XmlSchemaConstants.TESTBEHAVIOURREF);
 
+            // If no behaviour reference section exists then return null.
+            if (typeGroup == null)
+            {
+                return null;
+            }
+
             // Read the test behaviours.
             var behaviours = XmlParser.Read<ITestBehaviour>(
                 typeGroup, XmlSchemaConstants.BEHAVIOURNODE,
@@ -114,11 +120,12 @@ namespace HealthMonitor.Util
                 XmlNode behaviourGroup = node.SelectSingleNode(
                     XmlSchemaConstants.BEHAVIOURGROUP
                     );
-                XmlNodeList behaviourNodes = behaviourGroup.SelectNodes(
+                XmlNodeList behaviourNodes = behaviourGroup == null ? null : behaviourGroup.SelectNodes(
                     XmlSchemaConstants.BEHAVIOURREFNODE
                     );
 
                 List<string> behaviours1 = new List<string>();
+                if (behaviourNodes != null)
                 foreach (XmlNode behaviourNode in behaviourNodes)
                 {
                     string behaviourName = XmlParser.ReadAttribute(behaviourNode,
