@@ -99,8 +99,9 @@ namespace HealthMonitor.Util.Zip
             foreach (var file in sortedFiles)
             {                
                 var filename = file.FullName;
-                // Strips every occurrence of rootDir, not just the prefix.
-                var entryName = filename.Replace(rootDir ?? "", ""); // Removing the absolute path.
+                // Strips only the leading rootDir, taken as a full path.
+                var rootFullPath = Path.GetFullPath(rootDir ?? ".");
+                var entryName = filename.StartsWith(rootFullPath, StringComparison.OrdinalIgnoreCase) ? filename.Substring(rootFullPath.Length) : filename; // Removing the absolute path.
 
                 CompressFile(filename, zipStream, entryName);
                 // PutNextEntry also closes the previous entry, so this explicit close only
