@@ -207,7 +207,8 @@ namespace PerfMonitor
 
                     // Convert.ToBoolean throws on text other than "true"/"false"; an empty or
                     // missing attribute yields false.
-                    var hasInstances = Convert.ToBoolean(GetAttributeValue(categoryNode, "HasInstances"));
+                    var hasInstancesValue = GetAttributeValue(categoryNode, "HasInstances");
+                    var hasInstances = !string.IsNullOrEmpty(hasInstancesValue) && Convert.ToBoolean(hasInstancesValue);
 
                     var linkValue = GetAttributeValue(categoryNode, "LinkCategory");
 
@@ -532,7 +533,11 @@ namespace PerfMonitor
                                 // Merge simple enumerables
                                 res[key] = MergeEnumerables(list1, list2);
                             }
-                            // allow any other object to fall here
+                            else
+                            {
+                                // any other object is replaced by the new value
+                                res[key] = value;
+                            }
                         }
                     }
                     else  // oraginal dictionary does not have the property in newDictionary
