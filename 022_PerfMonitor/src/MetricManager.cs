@@ -461,6 +461,8 @@ namespace PerfMonitor
                         var instanceMgr = infoManager.Find((p) => { return string.Equals(p.GroupID, (string)key, StringComparison.OrdinalIgnoreCase); });
                         if (instanceMgr == null)
                             instanceMgr = defaultInstanceManager;
+                        if (instanceMgr == null)
+                            continue;
                         var id = objs[key];
                         // An object value for a matched group maps instance names to ids. Each
                         // value is stored as its string form.
