@@ -52,9 +52,9 @@ namespace PerfMonitor
 
         public void SetGlobalCounter(string globalInstanceName, bool globalInstanceStatus)
         {
-            // An instance missing on the local machine logs error -301 and changes nothing, not
+            // An instance missing on the configured host logs error -301 and changes nothing, not
             // even the stored name. This path needs metricManager to be initialized first.
-            if (!PerformanceCounterCategory.InstanceExists(globalInstanceName, this.Name))
+            if (!PerformanceCounterCategory.InstanceExists(globalInstanceName, this.Name, this.metricManager.HostName))
             {
                 this.metricManager.LogException(-301, string.Format("{0} not found on {1}", globalInstanceName, this.Name));
                 return;
