@@ -295,8 +295,8 @@ namespace PerfMonitor
 				if (globalCounter != null)
 				{
 					value = GetCounterValue(globalCounter, GetCounterPath("Total"));
-					// The global value is recorded under Name, whereas instances use DisplayName.
-					metricManager.CreateMetricData(Group, "Total", CategoryDisplayName, Name).RecordData(value);
+					// The global value is recorded under DisplayName, as instances are.
+					metricManager.CreateMetricData(Group, "Total", CategoryDisplayName, DisplayName).RecordData(value);
 				}
 			}
 			else
