@@ -64,16 +64,16 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                     transaction.TransactionMetaData.SetRequestBeginTime(currentDateTime);
                     String url = transaction.TransactionMetaData.HttpRequest.RequestUrl;
                     transaction.SetTransactionName(url, TransactionType.Web, TransactionNamePriority.Framework);
-                    // Once HttpContext yields a raw name, the call returns without a tracker. Only
-                    // empty-named transactions go on to the drop check and the OperationContext
-                    // retry.
-                    if (!string.IsNullOrEmpty(transaction.TransactionMetaData.TransactionName.RawTransactionName)) return null;
-
-                    if (Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().AgentCommunicationMode == DotNetAgent.BasicTypes.Communication.CommunicationMode.ExporterService && !transaction.IsConnectedToExporter)
+                    // A named transaction goes on to the drop check. An empty name is left to the
+                    // OperationContext retry below.
+                    if (!string.IsNullOrEmpty(transaction.TransactionMetaData.TransactionName.RawTransactionName))
                     {
-                        ExporterUtility.SendConnectInfoToExporter(Agent.Instance, transaction);
+                        if (Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().AgentCommunicationMode == DotNetAgent.BasicTypes.Communication.CommunicationMode.ExporterService && !transaction.IsConnectedToExporter)
+                        {
+                            ExporterUtility.SendConnectInfoToExporter(Agent.Instance, transaction);
+                        }
+                        transaction.TransactionMetaData.DropTransaction(Agent.Instance.ConfigManager);
                     }
-                    transaction.TransactionMetaData.DropTransaction(Agent.Instance.ConfigManager);
                 }
                 // This branch is entered only when the raw name is still empty and a WCF context
                 // exists.
@@ -82,7 +82,7 @@ namespace DotNetAgent.Instrumenter.Factories.Web.WebService
                     transaction.TransactionMetaData.SetUpWebTransactionMetaData(OperationContext.Current);
                     String url = transaction.TransactionMetaData.HttpRequest.RequestUrl;
                     transaction.SetTransactionName(url, TransactionType.Web, TransactionNamePriority.Framework);
-                    if (!string.IsNullOrEmpty(transaction.TransactionMetaData.TransactionName.RawTransactionName)) return null;
+                    if (string.IsNullOrEmpty(transaction.TransactionMetaData.TransactionName.RawTransactionName)) return null;
 
                     if (Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().AgentCommunicationMode == DotNetAgent.BasicTypes.Communication.CommunicationMode.ExporterService && !transaction.IsConnectedToExporter)
                     {
