@@ -1,4 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
+using DotNetAgent.BasicTypes.Config;
+using DotNetAgent.BasicTypes.Managers;
+using DotNetAgent.BasicTypes.Metrics;
+using DotNetAgent.Config;
+using DotNetAgent.Metrics;
 using DotNetAgent.Metrics.MetricData;
 using Xunit;
 
@@ -48,6 +54,25 @@ namespace Agent.Tests
             ResponseTimeMetricData empty = new ResponseTimeMetricData();
             empty.UpdateMetricData(second);
             Assert.Equal(20, empty.MinResponseTime);
+
+            // An empty interval merged in keeps the minimum rather than bringing its zero.
+            first.UpdateMetricData(new ApdexMetricData(100));
+            Assert.Equal(20, first.MinResponseTime);
+        }
+
+        [Fact]
+        public void AgentServiceMergesTheSameBackgroundAndDbMetricsOfTwoReports()
+        {
+            IAgentConfig config = new ConfigurationManager(Path.GetTempPath()).GetCurrentConfig<IAgentConfig>();
+            string report = "[0,0,[[{\"ns\":\"Merge.Job\",\"name\":\"bckgrnd\"},[100,40,60,2,1]],[{\"ns\":\"Merge.Db\",\"name\":\"db\"},[30,30,30,1]]]]";
+            new MetricJSONConverter().ConvertToMetric(report, config);
+            new MetricJSONConverter().ConvertToMetric(report, config);
+
+            IMetricManager manager = MetricsController.ActiveMetricManager;
+            IApdexMetricData job = ((ICompositeMetricData)manager.FindMetric("Merge.Job").MetricData).ApdexMetricData;
+            Assert.Equal(new[] { 4L, 200L, 2L }, new[] { job.Count, job.ResponseTime, job.ErrorCount });
+            IMetric db = new List<IMetric>(manager.MetricsForDb).Find(m => m.MetricName.NameSpace == "Merge.Db");
+            Assert.Equal(2, ((IResponseTimeMetricData)db.MetricData).Count);
         }
     }
 }
