@@ -1,4 +1,5 @@
 using System.Collections;
+using DotNetAgent.Config;
 using DotNetAgent.Transactions;
 using DotNetAgent.Util;
 using Xunit;
@@ -39,6 +40,10 @@ namespace Agent.Tests
             Assert.Equal("api/items/42", UrlUtility.UrlRewrite("/api/items/42", rules));
             Assert.True(UrlUtility.IsSequenceDrop("/health/ping", new[] { "health/*" }));
             Assert.False(UrlUtility.IsSequenceDrop("/shop/health", new[] { "health/*" }));
+            // Skip patterns sent empty by the server leave no rule, not one that matches the root.
+            SequenceDropperConfig skip = new SequenceDropperConfig();
+            skip.UpdateConfiguration(new Hashtable { { "transaction.skip.patterns", "" } });
+            Assert.False(UrlUtility.IsSequenceDrop("/", skip.SequenceDropList));
 
             UrlFilter.Initialize("*.css, *.png");
             Assert.True(UrlFilter.SkipUrl("/img/Logo.PNG"));
