@@ -9,8 +9,8 @@ namespace DotNetAgent.Transactions
     public sealed class UrlFilter
     {
         /// <summary>
-        /// Shared, process-wide set of skipped extensions. Initialize only ever adds to it, so
-        /// ReInitialize keeps entries from earlier calls.
+        /// Shared, process-wide set of skipped extensions. Initialize replaces its contents, so
+        /// ReInitialize drops extensions that are no longer listed.
         /// </summary>
         static readonly Set<string> extns = new Set<string>();
 
@@ -32,6 +32,7 @@ namespace DotNetAgent.Transactions
             }
             if (all.Length != 0)
             {
+                extns.Clear();
                 extns.AddMany(all);
                 AgentLogger.Instance.Log.InfoFormat("UrlFilter initilized with values: {0}", extns.ToString());
             }
