@@ -48,6 +48,9 @@ namespace Agent.Tests
             UrlFilter.Initialize("*.css, *.png");
             Assert.True(UrlFilter.SkipUrl("/img/Logo.PNG"));
             Assert.False(UrlFilter.SkipUrl("/shop/orders.aspx"));
+            UrlFilter.ReInitialize(".css, .woff");
+            Assert.True(UrlFilter.SkipUrl("/fonts/icons.woff"));
+            Assert.False(UrlFilter.SkipUrl("/img/Logo.PNG"));
         }
     }
 }
