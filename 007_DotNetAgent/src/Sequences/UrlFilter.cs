@@ -20,9 +20,13 @@ namespace DotNetAgent.Sequences
             // Filters are lower-cased here and URLs in SkipUrl, so matching ignores case.
             filters = filters.ToLower();
 
-            // Removes "*." and splits on commas and spaces. For example, "*.JS, *.css" becomes
-            // {"js","css"}.
+            // Removes "*." and splits on commas and spaces, and each entry loses its leading dot.
+            // For example, "*.JS, .css" becomes {"js","css"}.
             string[] filtersArr = filters.Replace("*.", "").Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < filtersArr.Length; i++)
+            {
+                filtersArr[i] = filtersArr[i].TrimStart('.');
+            }
 
             if (filtersArr.Length > 0)
             {
