@@ -361,7 +361,7 @@ namespace DotNetAgent.Sequences
 
             if (stackFrame != null)
             {
-                className = stackFrame.GetMethod().DeclaringType.Name;
+                className = stackFrame.GetMethod().DeclaringType?.Name ?? string.Empty;
                 methodName = stackFrame.GetMethod().Name;
             }
 
