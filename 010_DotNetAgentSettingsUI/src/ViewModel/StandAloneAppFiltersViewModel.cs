@@ -339,6 +339,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
                     }
                     OnPropertyChanged(MONITOREDAPPLICATIONS);
                     appFilterUpdate = false;
+                    UpdateAppFilterThreshold();
                 }
             }
             OnPropertyChanged(MONITORALL);
@@ -554,6 +555,7 @@ namespace DotNetAgent.SettingsUI.ViewModel
         /// <param name="application">application</param>
         public void SelectAll(object application)
         {
+            SetSelectAll(true);
             UpdateAppFilters();
         }
 
