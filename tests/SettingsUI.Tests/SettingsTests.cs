@@ -186,6 +186,18 @@ namespace SettingsUI.Tests
         }
 
         [Fact]
+        public void SaveCreatesAMissingServiceFile()
+        {
+            File.Delete(Path.Combine(agentPath, "service.conf"));
+            ConfigViewModel vm = Load();
+            vm.Model.ServiceConfig.IISReset = true;
+
+            vm.SaveAllCommand.Execute(null);
+
+            Assert.True(Read(agentPath, "service.conf").GetBooleanProperty("iisreset"));
+        }
+
+        [Fact]
         public void TransactionNamesAreRewrittenHereAndInTheMonitorFolders()
         {
             ConfigViewModel vm = Load();
