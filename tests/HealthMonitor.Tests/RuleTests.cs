@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Xml.Linq;
 using HealthMonitor.Interfaces;
+using HealthMonitor.TestBehaviourModel;
 using HealthMonitor.TestCaseModel;
 using HealthMonitor.TestInputModel;
+using HealthMonitor.TestOutputModel;
 using HealthMonitor.Util;
 using Xunit;
 
@@ -77,6 +80,41 @@ namespace HealthMonitor.Tests
             var testCase = Assert.IsType<EventViewerTestCase>(Assert.Single(cases));
             Assert.Equal("events", testCase.Name);
             Assert.IsType<EventViewerTestInput>(Assert.Single(testCase.Inputs));
+        }
+
+        [Fact]
+        public void EventCountFilterTakesTheNewestEntries()
+        {
+            // Mono keeps a local event log in files under the folder this variable names.
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + dir);
+            try
+            {
+                EventLog.CreateEventSource("hm-tests", "HmTests");
+                EventLog.WriteEntry("hm-tests", "older");
+                EventLog.WriteEntry("hm-tests", "newer");
+                var testCase = new EventViewerTestCase("events");
+                testCase.SetTestBehaviour(new EventViewerBehaviour("latest", "hm-tests"));
+                testCase.SetTestInputs(new EventViewerTestInput("one", "HmTests", 1));
+
+                testCase.Execute();
+
+                var output = Assert.IsType<EventViewerTestOutput>(testCase.Outputs[0]);
+                Assert.Equal("newer", Assert.Single(output.Result).Message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
+        }
+
+        [Fact]
+        public void GacCaseFindsAnInstalledAssemblyByItsFullName()
+        {
+            var testCase = new GacInstallationTestCase("gac");
+            testCase.SetTestInputs(new GacInstallationTestInput("xml", typeof(System.Xml.XmlDocument).Assembly.FullName));
+            testCase.Execute();
+
+            Assert.True(testCase.Outputs[0].Status);
         }
 
         [Fact]
