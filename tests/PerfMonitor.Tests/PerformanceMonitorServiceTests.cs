@@ -74,6 +74,15 @@ namespace PerfMonitor.Tests
         }
 
         [Fact]
+        public void CategoryWithoutHasInstancesIsCollected()
+        {
+            var service = new PerformanceMonitorService();
+            Assert.True(service.Start(Config(Memory.Replace(" HasInstances='false'", ""))));
+            service.RecordData();
+            Assert.True(service.QueryData("Total", "Memory", "Mem", "MB") > 0);
+        }
+
+        [Fact]
         public void RecordedValuesAddUpUntilReset()
         {
             var service = new PerformanceMonitorService();
