@@ -74,12 +74,21 @@ namespace PerfMonitor.Tests
         }
 
         [Fact]
-        public void CategoryWithoutHasInstancesIsCollected()
+        public void CategoryWithoutHasInstancesOrAnInfoFileKeyOfNoGroupIsCollected()
         {
             var service = new PerformanceMonitorService();
             Assert.True(service.Start(Config(Memory.Replace(" HasInstances='false'", ""))));
             service.RecordData();
             Assert.True(service.QueryData("Total", "Memory", "Mem", "MB") > 0);
+
+            string info = Path.Combine(dir, "info.json");
+            File.WriteAllText(info, "{\"Other\":1}", System.Text.Encoding.Unicode);
+            string file = Config(Memory);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("Host=", "InfoFile=\"" + info + "\" Host="));
+            var withInfo = new PerformanceMonitorService();
+            withInfo.Start(file);
+            withInfo.RecordData();
+            Assert.True(withInfo.QueryData("Total", "Memory", "Mem", "MB") > 0);
         }
 
         [Fact]
