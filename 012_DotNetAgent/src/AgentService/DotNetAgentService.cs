@@ -43,6 +43,10 @@ namespace DotNetAgent.AgentService
         /// reads this queue directly.
         /// </summary>
         Queue<AgentIdentifier> metricContainer;
+        /// <summary>
+        /// Guards metricContainer and traceContainer, which WCF calls fill while Execute drains them.
+        /// </summary>
+        readonly object containerLock = new object();
         volatile bool enableService = true;
         /// <summary>
         /// 15000 ms, the pause Execute takes once before its first pass through the loop.
@@ -381,7 +385,10 @@ namespace DotNetAgent.AgentService
                             // metricContainer is null until StartAgentService has initialised the
                             // queues; the catch covers that case for metrics only, while a trace
                             // Enqueue would throw to the caller.
-                            metricContainer.Enqueue(id);
+                            lock (containerLock)
+                            {
+                                metricContainer.Enqueue(id);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -391,14 +398,20 @@ namespace DotNetAgent.AgentService
                     }
                     else
                     {
-                        traceContainer.Enqueue(id);
+                        lock (containerLock)
+                        {
+                            traceContainer.Enqueue(id);
+                        }
                     }
                 }
                 // Ensures Execute always has at least one "data" item to work through, even when
                 // the payload was a trace or the service is disabled.
-                if (metricContainer.Count == 0)
+                lock (containerLock)
                 {
-                    metricContainer.Enqueue(new AgentIdentifier() { StringData = string.Empty, Operation = "data" });
+                    if (metricContainer.Count == 0)
+                    {
+                        metricContainer.Enqueue(new AgentIdentifier() { StringData = string.Empty, Operation = "data" });
+                    }
                 }
             }
             else
@@ -485,7 +498,11 @@ namespace DotNetAgent.AgentService
                             // next cycle.
                             for (int i = metricContainer.Count; i > 0; i--)
                             {
-                                AgentIdentifier id = metricContainer.Dequeue();
+                                AgentIdentifier id;
+                                lock (containerLock)
+                                {
+                                    id = metricContainer.Dequeue();
+                                }
                                 if (id != null)
                                 {
                                     if (processedAppNames.Contains(id.ApplicationPath) == false)
@@ -623,13 +640,17 @@ namespace DotNetAgent.AgentService
                     return;
                 }
 
-                // Stops at the first null status. The queue is cleared below only when the last
-                // send succeeded, so after a break the items not yet sent stay queued.
+                // Stops at the first null status; the items not yet sent, and those queued
+                // meanwhile, stay queued for the next cycle.
                 for (int i = traceContainer.Count; i > 0; i--)
                 {
                     if (traceContainer != null)
                     {
-                        AgentIdentifier id = traceContainer.Dequeue();
+                        AgentIdentifier id;
+                        lock (containerLock)
+                        {
+                            id = traceContainer.Dequeue();
+                        }
                         if (id != null)
                         {
                             ICommunicationStatus status = commService.CommProtocol.Send(id.Operation, id.StringData, enableService);
@@ -644,12 +665,6 @@ namespace DotNetAgent.AgentService
                     }
                 }
 
-                if (result)
-                {
-                    // Clears only traces added after the loop's count was taken.
-                    traceContainer.Clear();
-                    AgentLogger.Instance.Log.Debug("Clearing trace agent data");
-                }
                 // Runs on a pool thread, and InvokeReScheduleUpdate waits 1 s first, so the update
                 // work never delays the send cycle.
                 ThreadPool.QueueUserWorkItem(InvokeReScheduleUpdate, configManager.GetCurrentConfig<IUpdaterConfig>());
