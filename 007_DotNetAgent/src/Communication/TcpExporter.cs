@@ -202,8 +202,7 @@ namespace DotNetAgent.Communication
 
         private static string EncodeTo64(string toEncode)
         {
-            // Non-ASCII characters become '?' before base64 encoding.
-            byte[] toEncodeAsBytes = Encoding.ASCII.GetBytes(toEncode);
+            byte[] toEncodeAsBytes = Encoding.UTF8.GetBytes(toEncode);
             string returnValue = Convert.ToBase64String(toEncodeAsBytes);
             return returnValue;
         }
