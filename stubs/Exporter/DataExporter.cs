@@ -132,7 +132,7 @@ namespace Exporter
                 string text;
                 try
                 {
-                    text = Encoding.ASCII.GetString(Convert.FromBase64String(line));
+                    text = Encoding.UTF8.GetString(Convert.FromBase64String(line));
                 }
                 catch (FormatException)
                 {
