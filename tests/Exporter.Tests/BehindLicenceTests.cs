@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -7,6 +8,7 @@ using DotNetAgent;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.Instrumenter.Factories.Custom;
+using DotNetAgent.Instrumenter.Factories.Db;
 using DotNetAgent.Services;
 using DotNetAgent.Util.ThreadProfiling;
 using Xunit;
@@ -45,6 +47,19 @@ namespace Exporter.Tests
             Assert.Contains("Reserve", Get<string>(spans[1], "fn"));
             Assert.Equal(Get<string>(spans[0], "si"), Get<string>(spans[1], "psi"));
             Assert.True(Get<long>(spans[1], "st") >= Get<long>(spans[0], "st"));
+        }
+
+        [Fact]
+        public void ADatabaseSpanNamesItsServerNotTheConnectionString()
+        {
+            int before = Received(fixture.Exporter.DataLines).Length;
+            var command = new SqlCommand("SELECT name FROM items", new SqlConnection("Server=db1;Database=shop;User Id=app;Password=secret"));
+            object outer = CustomMethodTrackerFactory.InvokeTracker(this, "Shop.Items.Load", "POCO");
+            DbCommandFactory.FinishTracker(DbCommandFactory.InvokeTracker(command, "ExecuteReader", "SQL"), "ExecuteReader");
+            CustomMethodTrackerFactory.FinishTracker(outer, "Shop.Items.Load");
+
+            object[] spans = Get<object[]>(fixture.WaitForData(before, "Shop.Items.Load"), "apm", "method_info", "span_info");
+            Assert.Equal("db1", Get<string>(spans[1], "hn"));
         }
 
         /// <summary>One polling interval's metric send, as AgentService.PrepareAndSend makes it after its wait.</summary>

@@ -3,6 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using DotNetAgent.AllTraces;
 using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
@@ -79,7 +83,7 @@ namespace Exporter.Tests
         }
 
         [Fact]
-        public void DataGoesToTheDataPortAsOneBase64LineEachInOrderWithNonAsciiAsQuestionMarks()
+        public void DataGoesToTheDataPortAsOneBase64LineEachInOrderWithNonAsciiKept()
         {
             IAgentConfig config = fixture.Agent.ConfigManager.GetCurrentConfig<IAgentConfig>();
             int before = Received(fixture.Exporter.DataLines).Length;
@@ -90,7 +94,45 @@ namespace Exporter.Tests
             WaitFor(() => Received(fixture.Exporter.DataLines).Length >= before + 2);
             string[] lines = Received(fixture.Exporter.DataLines).Skip(before).ToArray();
             Assert.Equal("{\"apm\":{\"n\":\"first\r\nline\"}}", lines[0]);
-            Assert.Equal("{\"apm\":{\"n\":\"caf?\"}}", lines[1]);
+            Assert.Equal("{\"apm\":{\"n\":\"caf\u00e9\"}}", lines[1]);
+        }
+
+        /// <summary>An answer that reaches the agent in two segments is read to its end of line.</summary>
+        [Fact]
+        public void AnAnswerInTwoSegmentsIsReadWhole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var exporter = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    new StreamReader(stream).ReadLine();
+                    foreach (string part in new[] { "{\"instance.status\":", "701}\r\n" })
+                    {
+                        stream.Write(Encoding.ASCII.GetBytes(part), 0, part.Length);
+                        Thread.Sleep(300);
+                    }
+                }
+            });
+            exporter.Start();
+            ConfigurationManager configManager;
+            try
+            {
+                Environment.SetEnvironmentVariable("APM_EXPORTER_STATUS_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+                configManager = new ConfigurationManager(fixture.Agent.ConfigManager.ConfigDirPath);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APM_EXPORTER_STATUS_PORT", fixture.Exporter.StatusPort.ToString());
+            }
+            bool socketError;
+            object answer = TcpExporter.Send(configManager.GetCurrentConfig<IAgentConfig>(), true, "{\"connect_info\":{}}", false, true, out socketError);
+            exporter.Join();
+            listener.Stop();
+
+            Assert.Equal(ResponseCodeType.LicenseExpired, fixture.Communication.CommProtocol.ResponseManager.ConnectionResponse(answer).CodeType);
         }
 
         /// <summary>
