@@ -199,8 +199,7 @@ namespace WebServerManager
         }
 
         /// <summary>
-        /// This overload returns false even when loading succeeds, and a null or empty filter
-        /// leaves the cached sites as they were.
+        /// A null or empty filter leaves the cached sites as they were and returns false.
         /// </summary>
         public bool LoadSites(List<string> appFilters)
         {
@@ -214,6 +213,7 @@ namespace WebServerManager
                     List<SiteModel> sites = EnumerateSites(appFilters);
                     this.sites.Clear();
                     this.sites.AddRange(sites);
+                    bSuccess = true;
                 }
                 catch (Exception ex)
                 {
@@ -257,8 +257,8 @@ namespace WebServerManager
         }
 
         /// <summary>
-        /// This overload also returns false on success; filters must already be lower case, because
-        /// pool names are lower-cased before they are compared.
+        /// Filters must already be lower case, because pool names are lower-cased before they are
+        /// compared.
         /// </summary>
         public bool LoadApplicationPools(IList<string> appPoolFilters)
         {
@@ -268,6 +268,7 @@ namespace WebServerManager
                 List<IApplicationPool> appPools = EnumerateAppPools(appPoolFilters);
                 applicationPools.Clear();
                 applicationPools.AddRange(appPools);
+                bSuccess = true;
             }
             catch (Exception ex)
             {
@@ -1018,10 +1019,10 @@ namespace WebServerManager
                 // Load its applications
                 foreach (Application app in site.Applications)
                 {
-                    // Filters are expected in lower case as the site name joined to the
+                    // Filters are compared, ignoring case, with the site name joined to the
                     // application path, for example "default web site/app"; the root application
                     // has path "/", so it becomes "default web site/".
-                    if (appFilter == null || appFilter.Contains((site.Name + app.Path).ToLower()))
+                    if (appFilter == null || new List<string>(appFilter).Exists(f => f.ToLower() == (site.Name + app.Path).ToLower()))
                     {
                         ApplicationModel app31 = this.LoadApplication(model, app);
                         model.AddApplication(app31);
