@@ -85,6 +85,11 @@ namespace WebServerManager.Tests
                 manager.LoadIIS(new List<string> { "default web site/shop" });
                 Assert.Equal(new[] { "Default Web Site/Shop" }, manager.GetApplications().ConvertAll(a => a.FullPath));
                 Assert.Equal(new[] { "ShopPool" }, new List<Interface.IApplicationPool>(manager.ApplicationPools).ConvertAll(p => p.Name));
+
+                // A filter matches in any case, and a filtered load reports its success.
+                Assert.True(manager.LoadSites(new List<string> { "Default Web Site/Shop" }));
+                Assert.Equal(new[] { "Default Web Site/Shop" }, manager.GetApplications().ConvertAll(a => a.FullPath));
+                Assert.True(manager.LoadApplicationPools(new List<string> { "shoppool" }));
             }
         }
 
