@@ -76,17 +76,17 @@ namespace DotNetAgent.CecilInstrumentation
             //END
 
             //Insert Stoptracker before after ret/Leave Statement
-            Instruction callStopTrakcer = Instruction.Create(OpCodes.Ldloc_0);
+            Instruction finallyStart = Instruction.Create(OpCodes.Ldloc_0);
             // The finally body is ldloc.0, callvirt StopTracker, endfinally. Local 0 is the
             // receiver, and the block sits just before the single exit instruction that every
             // leave targets.
-            worker.InsertBefore(ret, callStopTrakcer);
-            MethodInfo theInfo2 = typeof(CustomTracker).GetMethod("StopTracker", Type.EmptyTypes);
+            worker.InsertBefore(ret, finallyStart);
+            MethodInfo stopTrackerMethod = typeof(CustomTracker).GetMethod("StopTracker", Type.EmptyTypes);
             // Import makes the reflected Api.StopTracker usable as an operand in this module.
-            Instruction calltrakcer = worker.Create(OpCodes.Callvirt, method.Module.Import(theInfo2));
-            worker.InsertBefore(ret, calltrakcer);
+            Instruction callStopTracker = worker.Create(OpCodes.Callvirt, method.Module.Import(stopTrackerMethod));
+            worker.InsertBefore(ret, callStopTracker);
             Instruction endFinally = worker.Create(OpCodes.Endfinally);
-            worker.InsertAfter(calltrakcer, endFinally);
+            worker.InsertAfter(callStopTracker, endFinally);
             //End
 
             //Instert try and Finally before entry and exit for method
@@ -94,8 +94,8 @@ namespace DotNetAgent.CecilInstrumentation
             // The try runs from the first real instruction up to the handler. The handler ends at
             // ret (void) or at the return-value load, since Cecil's HandlerEnd is exclusive.
             exitHandler.TryStart = firstInstructionInMethod;
-            exitHandler.TryEnd = callStopTrakcer;
-            exitHandler.HandlerStart = callStopTrakcer;
+            exitHandler.TryEnd = finallyStart;
+            exitHandler.HandlerStart = finallyStart;
             exitHandler.HandlerEnd = ret;
             body.ExceptionHandlers.Add(exitHandler);
             //End

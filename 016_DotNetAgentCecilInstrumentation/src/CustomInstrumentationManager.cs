@@ -88,11 +88,11 @@ namespace DotNetAgent.CecilInstrumentation
                 // path string, so every overload of a listed name is instrumented.
                 var intersectedMethods = (from c in assembly.MainModule.Types
                                           from m in c.Methods
-                                          select new InsMethod { MethoDef = m, MethodName = m.DeclaringType.FullName + "." + m.Name, AssemblyPath = assemblyPath }).Where(m => toBeMatchedMethods.Contains(m, new InsMethodEqualityComparer()));
+                                          select new InsMethod { MethodDef = m, MethodName = m.DeclaringType.FullName + "." + m.Name, AssemblyPath = assemblyPath }).Where(m => toBeMatchedMethods.Contains(m, new InsMethodEqualityComparer()));
                 // This query is lazy, and so is intersectedMethods. Each enumeration here, in
                 // Count and in RemoveInstrumentedMethods re-runs the match against the module.
                 var customTrackerInterceptors = from m in intersectedMethods
-                                                select new AddCustomTrackerInterceptor(m.MethoDef);
+                                                select new AddCustomTrackerInterceptor(m.MethodDef);
                 foreach (var customTracker in customTrackerInterceptors)
                 {
                     customTracker.Intercept();
@@ -218,7 +218,7 @@ namespace DotNetAgent.CecilInstrumentation
         private class InsMethod
         {
             public string MethodName { get; set; }
-            public MethodDefinition MethoDef { get; set; }
+            public MethodDefinition MethodDef { get; set; }
             public AssemblyModel AssemblyMatch { get; set; }
             public string AssemblyPath { get; set; }
             public string Snk { get; set; }
