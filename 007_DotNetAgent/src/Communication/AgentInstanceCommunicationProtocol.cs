@@ -16,11 +16,11 @@ namespace DotNetAgent.Communication
         readonly ApplicationType applicationType;
         readonly string applicationName;
 
-        public AgentInstanceCommunicationProtocol(IConfigurationManager configManager, string instanceName, bool autoInitilize, ApplicationType applicationType, string applicationName) : base(configManager)
+        public AgentInstanceCommunicationProtocol(IConfigurationManager configManager, string instanceName, bool autoInitialize, ApplicationType applicationType, string applicationName) : base(configManager)
         {
             this.applicationType = applicationType;
             this.applicationName = applicationName;
-            if (autoInitilize)
+            if (autoInitialize)
             {
                 Initialize(instanceName);
             }

@@ -10,7 +10,7 @@ namespace DotNetAgent.Communication
 	public class DirectCommunicationProtocol : HttpCommunicationProtocol
 	{
 		public DirectCommunicationProtocol(IConfigurationManager configManager) : base(configManager) { }
-		public override void Initialize(string intanceName)
+		public override void Initialize(string instanceName)
 		{
 			this.AgentInstanceInfo = new AgentInstanceCache(string.Empty);
 		}

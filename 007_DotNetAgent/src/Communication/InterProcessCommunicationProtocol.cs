@@ -318,8 +318,8 @@ namespace DotNetAgent.Communication
                     // failure is logged without changing the send's response.
                     try
                     {
-                        var mulitplierMap = agent.PerformanceMonitorService.GetConfigMultiplierMap();
-                        agent.ConfigManager.UpdateMultiplier(mulitplierMap);
+                        var multiplierMap = agent.PerformanceMonitorService.GetConfigMultiplierMap();
+                        agent.ConfigManager.UpdateMultiplier(multiplierMap);
                     }
                     catch (Exception e)
                     {

@@ -13,8 +13,8 @@ namespace DotNetAgent.Communication
 {
     public class TcpCommunicationProtocol : AgentInstanceCommunicationProtocol
     {
-        public TcpCommunicationProtocol(IConfigurationManager configManager, string instanceName, bool autoInitilize, ApplicationType applicationType, string applicationName)
-    : base(configManager, instanceName, autoInitilize, applicationType, applicationName)
+        public TcpCommunicationProtocol(IConfigurationManager configManager, string instanceName, bool autoInitialize, ApplicationType applicationType, string applicationName)
+    : base(configManager, instanceName, autoInitialize, applicationType, applicationName)
         {
             ResponseManager = new TcpResponseManager(this);
         }

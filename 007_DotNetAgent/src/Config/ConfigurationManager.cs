@@ -822,13 +822,13 @@ namespace DotNetAgent.Config
                     {
                         if (txnKeyVal != null)
                         {
-                            var sequnceList = txnKeyVal["transactions"] as ArrayList;
+                            var sequenceList = txnKeyVal["transactions"] as ArrayList;
                             var configValMap = txnKeyVal["config_info"] as Hashtable;
                             // The loop assumes "transactions" is an ArrayList of strings. If it is
-                            // missing, sequnceList is null and the foreach throws, and the outer
+                            // missing, sequenceList is null and the foreach throws, and the outer
                             // catch abandons the remaining entries after the map has already been
                             // cleared.
-                            foreach (string txn in sequnceList)
+                            foreach (string txn in sequenceList)
                             {
 
                                 // Each transaction gets its own handler map so that an override on

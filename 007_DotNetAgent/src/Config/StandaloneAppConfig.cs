@@ -22,8 +22,8 @@ namespace DotNetAgent.Config
 
         public StandaloneAppConfig()
         {
-            string standAaloneConfigFile = Path.Combine(AgentUtility.GetDotNetAgentPath(), "standalone_appfilter.xml");
-            Initialize(standAaloneConfigFile);
+            string standaloneConfigFile = Path.Combine(AgentUtility.GetDotNetAgentPath(), "standalone_appfilter.xml");
+            Initialize(standaloneConfigFile);
         }
 
         public StandaloneAppConfig(string appFilterConfigFile)

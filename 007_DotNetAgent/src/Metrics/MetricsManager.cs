@@ -215,7 +215,7 @@ namespace DotNetAgent.Metrics
                         if (metric == null)
                         {
                             isNewEntry = true;
-                            metric = CreateDatabseMetric(metricName, metricData, false, config);
+                            metric = CreateDatabaseMetric(metricName, metricData, false, config);
                         }
                         break;
                     case "sum":
@@ -309,7 +309,7 @@ namespace DotNetAgent.Metrics
                         contains = metricDictionaryForDb.TryGetValue(metricName.NameSpace, out metric);
                         if (metric == null)
                         {
-                            metric = CreateDatabseMetric(metricName, metricData, true, config);
+                            metric = CreateDatabaseMetric(metricName, metricData, true, config);
                         }
                         else
                         {
@@ -426,7 +426,7 @@ namespace DotNetAgent.Metrics
             metricDictionaryForBg[metricName.NameSpace] = metric;
             return metric;
         }
-        private IMetric CreateDatabseMetric(IMetricNameHolder metricName, IMetricData metricData, bool update, IAgentConfig config)
+        private IMetric CreateDatabaseMetric(IMetricNameHolder metricName, IMetricData metricData, bool update, IAgentConfig config)
         {
             if (IsDbMetricStoreSizeFull(update, config))
                 return null;

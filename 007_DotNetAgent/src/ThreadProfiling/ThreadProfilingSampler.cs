@@ -58,10 +58,10 @@ namespace DotNetAgent.ThreadProfiling
             IsRunning = false;
 
             }
-            catch (Exception exOutter)
+            catch (Exception exOuter)
             {
                 IsRunning = false;
-                AgentLogger.Instance.Log.ErrorFormat("Ex : {0}",exOutter.ToString());
+                AgentLogger.Instance.Log.ErrorFormat("Ex : {0}",exOuter.ToString());
             }
         }
 

@@ -42,7 +42,7 @@ namespace DotNetAgent.Trackers
         {
         }
 
-        public BaseTracker(ITransactionTrackerState transactionTrackerState, IJointPointSignature signature, IMetricManager metricManger)
+        public BaseTracker(ITransactionTrackerState transactionTrackerState, IJointPointSignature signature, IMetricManager metricManager)
         {
             // Any failure here is only logged, so a half-built tracker can still exist; later
             // steps may then see null fields.

@@ -17,12 +17,12 @@ namespace DotNetAgent.Config.Rules
             // A singleton rule stops after its first successful run.
             if (!IsExecuted || !isSingleton)
             {
-                bool isDataRecieved = false;
+                bool isDataReceived = false;
                 // A missing IsDataReceived entry counts as false, so nothing changes until data
                 // has arrived.
-                isDataRecieved = Context["IsDataReceived"] != null ? Convert.ToBoolean(Context["IsDataReceived"]) : false;                
+                isDataReceived = Context["IsDataReceived"] != null ? Convert.ToBoolean(Context["IsDataReceived"]) : false;                
 
-                if (isDataRecieved)
+                if (isDataReceived)
                 {
                     AgentLogger.Instance.Log.Debug("Updating loglevel from DEBUG to " + agentLogConfig.LogLevel);                    
                     ((IUpdateLogger)AgentLogger.Instance).UpdateLogLevel(new AgentDebugLogModel(), agentLogConfig);

@@ -214,10 +214,10 @@ namespace DotNetAgent.Metrics.MetricData
         {
 
             // A component without a name yields null and the timing is dropped.
-            IComponentMetricData compMetricnData = this.componentStore.GetComponentData(componentInfo);
-            if (compMetricnData != null)
+            IComponentMetricData compMetricData = this.componentStore.GetComponentData(componentInfo);
+            if (compMetricData != null)
             {
-                compMetricnData.RecordResponseTime(respTime, connectionInfo, httpConnectionInfo,errCountInfo);
+                compMetricData.RecordResponseTime(respTime, connectionInfo, httpConnectionInfo,errCountInfo);
             }
         }
 

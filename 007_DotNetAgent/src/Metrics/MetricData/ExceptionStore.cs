@@ -25,11 +25,11 @@ namespace DotNetAgent.Metrics.MetricData
         /// </summary>
         public void ResetData()
         {
-            foreach(var truple in currExceptionMetricMap.Keys)
+            foreach(var exceptionKey in currExceptionMetricMap.Keys)
             {
-                if(currExceptionMetricMap[truple]!=null)
+                if(currExceptionMetricMap[exceptionKey]!=null)
                 {
-                    currExceptionMetricMap[truple].ResetData();
+                    currExceptionMetricMap[exceptionKey].ResetData();
                 }
             }
             foreach (var log in currLogMetricMap.Keys)

@@ -88,9 +88,9 @@ namespace DotNetAgent.Trackers.ConnectionBuilders
                                 if (parsedConStr.ContainsKey("port")) // No I18N
                                     port = Convert.ToInt32(parsedConStr["port"]);// No I18N
                             }
-                            catch (Exception caughtExce)
+                            catch (Exception caughtException)
                             {
-                                AgentLogger.Instance.Log.ErrorFormat("Exception at Port : {0}", caughtExce.ToString());
+                                AgentLogger.Instance.Log.ErrorFormat("Exception at Port : {0}", caughtException.ToString());
                             }
                         }
                     }

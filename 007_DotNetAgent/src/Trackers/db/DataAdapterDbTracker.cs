@@ -10,8 +10,8 @@ namespace DotNetAgent.Trackers.db
 {
     public class DataAdapterDbTracker : DbCommandTracker
     {
-        public DataAdapterDbTracker(ITransactionTrackerState transaction, IJointPointSignature signature, IMetricManager metricManger, float sqlTraceT, bool canCaptureSql, bool parameterised)
-            : base(transaction, signature, metricManger, sqlTraceT, canCaptureSql, parameterised)
+        public DataAdapterDbTracker(ITransactionTrackerState transaction, IJointPointSignature signature, IMetricManager metricManager, float sqlTraceT, bool canCaptureSql, bool parameterised)
+            : base(transaction, signature, metricManager, sqlTraceT, canCaptureSql, parameterised)
         {
             // The adapter's command is picked in order: select, then insert, then update. A
             // delete-only adapter is logged as invalid and gets no SQL details.

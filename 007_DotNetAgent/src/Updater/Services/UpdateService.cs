@@ -44,7 +44,7 @@ namespace DotNetAgent.Updater.Services {
         public const string DATE_FORMAT = "MM/dd/yyyy";
         public const string SCHEDULE_DATE_FORMAT = "yyyy/MM/dd";
         public const string TIME_FORMAT = "HH:mm";
-        public const int INVALID_SCHEUDLE = -1;
+        public const int INVALID_SCHEDULE = -1;
         public const int SCHEDULE_CANCELLED = 10;
         public const int UPDATE_SCHEDULED = 11;
         public const int SCHEDULE_FAILED = 12;
@@ -169,9 +169,9 @@ namespace DotNetAgent.Updater.Services {
                 if (!isAutoUpdate) {
                     LogEvent("Auto update disabled. Manual update starting", LoggerEntryType.Warning);
                     // A manual update needs a start time in the future. A time already past is
-                    // reported as INVALID_SCHEUDLE (-1) and ResetSchedule clears the cache.
+                    // reported as INVALID_SCHEDULE (-1) and ResetSchedule clears the cache.
                     if (scheduledTime < DateTime.Now) {
-                        int lastKnownError = INVALID_SCHEUDLE;
+                        int lastKnownError = INVALID_SCHEDULE;
                         UpdateErrorStatus(lastKnownError, string.Empty);
                         return;
                     } 
@@ -712,7 +712,7 @@ namespace DotNetAgent.Updater.Services {
                     case 0: //No error
                         updateStatus = "DOWNLOAD_SUCCESS";
                         break;
-                    case INVALID_SCHEUDLE: //upgrade forced but schedule time has passed
+                    case INVALID_SCHEDULE: //upgrade forced but schedule time has passed
                         updateStatus = "ERROR_INVALID_SCHEDULE";
                         break;
                     case SCHEDULE_CANCELLED: //scheduled cancelled
@@ -903,13 +903,13 @@ namespace DotNetAgent.Updater.Services {
         /// </summary>
         /// <returns></returns>
         protected virtual string GetAgentUpdateUri() {
-            string agentDowloadUri = string.Empty;
+            string agentDownloadUri = string.Empty;
             DotNetAgent.BasicTypes.Config.IAgentConfig agentConfig = configManager.GetCurrentConfig<DotNetAgent.BasicTypes.Config.IAgentConfig>();
             try {
                 if (agentConfig.AgentCommunicationMode == DotNetAgent.BasicTypes.Communication.CommunicationMode.ExporterService) {
                     // Exporter mode builds both URLs from the path given by the server, with the
                     // checksum file under that path. No request is made.
-                    agentDowloadUri = string.Format("http://{0}:{1}/{2}", agentConfig.CollectorInfo.ExporterHost, agentConfig.CollectorInfo.ExporterFilePort, agentDownloadPath);
+                    agentDownloadUri = string.Format("http://{0}:{1}/{2}", agentConfig.CollectorInfo.ExporterHost, agentConfig.CollectorInfo.ExporterFilePort, agentDownloadPath);
                     agentCheckSumUrl = String.Format("http://{0}:{1}/{2}/{3}.sha256", agentConfig.CollectorInfo.ExporterHost, agentConfig.CollectorInfo.ExporterFilePort, 
                         agentDownloadPath, "calterio-dotnetagent.msi");
                 }
@@ -932,19 +932,19 @@ namespace DotNetAgent.Updater.Services {
                     // empty URI, so no download is attempted.
                     if (resultHT == null || !resultHT.ContainsKey("data")) throw new Exception("Invalid response from collector");
                     Hashtable dataHT = resultHT["data"] as Hashtable;
-                    agentDowloadUri = (dataHT?["download_url"]) as string;
+                    agentDownloadUri = (dataHT?["download_url"]) as string;
                     agentCheckSumUrl = (dataHT?["checksum_url"]) as string;
                     // Only the path of each returned URL is kept. Scheme, host and port come from
                     // the configured APM host.
                     agentCheckSumUrl = BuildAgentUrl(agentConfig, agentCheckSumUrl);
-                    agentDowloadUri = BuildAgentUrl(agentConfig, agentDowloadUri);
+                    agentDownloadUri = BuildAgentUrl(agentConfig, agentDownloadUri);
                     if (!String.IsNullOrEmpty(agentCheckSumUrl)) LogEvent("checkSumUri " + agentCheckSumUrl);
                 }
             } catch (Exception e) {
                 LogEvent("Exception while sending status: " + e.ToString(), LoggerEntryType.Error); 
                 return String.Empty;
             }
-            return agentDowloadUri;
+            return agentDownloadUri;
         }
 
         private string BuildAgentUrl(DotNetAgent.BasicTypes.Config.IAgentConfig config, string uri) {

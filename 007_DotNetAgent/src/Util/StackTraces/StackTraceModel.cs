@@ -88,7 +88,7 @@ namespace DotNetAgent.Util.StackTraces
 
                     if (frames == null) return;
 
-                    StackFrame intialFrame = null;
+                    StackFrame initialFrame = null;
                     StackFrame finalFrame = null;
 
                     for (int i = 0; i < frames.Length; i++)
@@ -101,7 +101,7 @@ namespace DotNetAgent.Util.StackTraces
                         if (IsIgnoreFrame(frameModel))
                             continue;
                         if (i == 0)
-                            intialFrame = frames[i];
+                            initialFrame = frames[i];
                         if (i == frames.Length-1)
                             finalFrame = frames[i];
                         
