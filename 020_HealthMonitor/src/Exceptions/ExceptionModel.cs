@@ -29,10 +29,10 @@ namespace HealthMonitor.Exceptions
 
         public ExceptionModel(Exception ex)
         {
-            Initialzie(ex);
+            Initialize(ex);
         }
 
-        private void Initialzie(Exception ex)
+        private void Initialize(Exception ex)
         {
             if (ex != null)
             {

@@ -240,7 +240,7 @@ namespace HealthMonitor.Util
                 bool isTestInput = typeof(INamedModel).IsAssignableFrom(typeof(T));
 
                 // Read the name value.
-                string nameAttribteValue = XmlParser.ReadAttribute(typeNode,
+                string nameAttributeValue = XmlParser.ReadAttribute(typeNode,
                     XmlSchemaConstants.NAMEATTRIBUTE);
 
                 List<object> values =
@@ -248,7 +248,7 @@ namespace HealthMonitor.Util
 
                 if (isTestInput)
                 {
-                    values.Add(nameAttribteValue);
+                    values.Add(nameAttributeValue);
                 }
                 if (parameters.Count > 0)
                 {
@@ -619,14 +619,14 @@ namespace HealthMonitor.Util
                         typeof(HealthMonitor.TestAttributes.TypeAttribute), true);
 
                     // Iterate through the attributes and create new attribute.
-                    foreach (HealthMonitor.TestAttributes.TypeAttribute typeAttribtue
+                    foreach (HealthMonitor.TestAttributes.TypeAttribute typeAttribute
                         in typingAttributes)
                     {
-                        if (typeAttribtue != null)
+                        if (typeAttribute != null)
                         {
                             // Create a type attribute that has the type name.
                             XmlAttribute typeNode = XmlParser.CreateAttribute(
-                                XmlSchemaConstants.TYPEATTRIBUTE, typeAttribtue.PositionalString);
+                                XmlSchemaConstants.TYPEATTRIBUTE, typeAttribute.PositionalString);
 
                             // If the node is invalid, then exit.
                             if (typeNode == null)
