@@ -576,7 +576,7 @@ namespace DotNetAgent.AgentService
                                         sentAppPath.Add(data.ApplicationPath);
                                     }
                                     // This method feeds the converted metrics into the metric
-                                    // store that FillMetircsFromStore drains in Send. Its return
+                                    // store that FillMetricsFromStore drains in Send. Its return
                                     // value is not used.
                                     metricConverter.ConvertToMetric(data.StringData, configManager.GetCurrentConfig<IAgentConfig>());
                                 }
@@ -614,16 +614,16 @@ namespace DotNetAgent.AgentService
         /// <summary>
         /// Sends data to the server
         /// </summary>
-        /// <param name="agentCommnunicator">agent that is currently communicating</param>
+        /// <param name="agentCommunicator">agent that is currently communicating</param>
         /// <param name="addnInfo">additional info associated with the communicator</param>
-        public void Send(IAgentCommunicator agentCommnunicator, object addnInfo)
+        public void Send(IAgentCommunicator agentCommunicator, object addnInfo)
         {
             try
             {
                 Boolean isConnectionSucessful = false;
                 // This drains the metric store. When enableService is false it returns an empty
                 // list, so only the empty placeholder or traces go out.
-                List<object> metricsList = this.FillMetircsFromStore();
+                List<object> metricsList = this.FillMetricsFromStore();
                 if (metricsList == null)
                 {
                     AgentLogger.Instance.Log.CriticalError("Metriclist is null.");
@@ -731,7 +731,7 @@ namespace DotNetAgent.AgentService
             }
         }
 
-        private List<object> FillMetircsFromStore()
+        private List<object> FillMetricsFromStore()
         {
             List<object> metricsList = new List<object>();
             if (this.enableService)

@@ -475,10 +475,10 @@ namespace DotNetAgent.AgentService
 
                         try
                         {
-                            string encrytedPwd = PasswordConverter.EncryptPasswordAES(currentConfig.CollectorInfo.ProxyAuthPassword, currentConfig.CollectorInfo.LicenseKey, string.Empty);
+                            string encryptedPwd = PasswordConverter.EncryptPasswordAES(currentConfig.CollectorInfo.ProxyAuthPassword, currentConfig.CollectorInfo.LicenseKey, string.Empty);
                             AgentLogger.Instance.Log.CriticalError("updating agent configurations");
                             var propFile = PropertyFileReader.ReadFromFile(serviceConfigManager.GetConfigFile<IAgentConfig>());
-                            propFile.Properties["proxy.auth.password"] = encrytedPwd;
+                            propFile.Properties["proxy.auth.password"] = encryptedPwd;
                             var propWrite = new PropertyFileWriter(propFile.Properties, serviceConfigManager.GetConfigFile<IAgentConfig>());
                             propWrite.ReplaceProperties(serviceConfigManager.GetConfigFile<IAgentConfig>());
 

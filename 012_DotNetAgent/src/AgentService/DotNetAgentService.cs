@@ -510,7 +510,7 @@ namespace DotNetAgent.AgentService
                                         processedAppNames.Add(id.ApplicationPath);
                                     }
                                     // Converts the payload into the metric store, which
-                                    // FillMetircsFromStore then reads during Send.
+                                    // FillMetricsFromStore then reads during Send.
                                     converter.ConvertToMetric(id.StringData, configManager.GetCurrentConfig<IAgentConfig>());
                                 }
                             }
@@ -565,7 +565,7 @@ namespace DotNetAgent.AgentService
         /// Returns at most one item, so Send only ever sees zero or one metric payloads. The store
         /// is cleared even when CanCommunicate is false, which drops those metrics.
         /// </summary>
-        List<object> FillMetircsFromStore()
+        List<object> FillMetricsFromStore()
         {
             List<object> metricDatas = new List<object>();
             if (enableService)
@@ -587,12 +587,12 @@ namespace DotNetAgent.AgentService
         /// </summary>
         /// <param name="communicator"></param>
         /// <param name="addnInfo"></param>
-        public void Send(IAgentCommunicator agentCommnunicator, object addnInfo)
+        public void Send(IAgentCommunicator agentCommunicator, object addnInfo)
         {
             try
             {
                 bool result = false;
-                List<object> metricList = FillMetircsFromStore();
+                List<object> metricList = FillMetricsFromStore();
 
                 if (metricList == null)
                 {

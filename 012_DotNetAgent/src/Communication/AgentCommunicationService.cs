@@ -98,7 +98,7 @@ namespace DotNetAgent.Communication
             AgentLogger.Instance.Log.DebugFormat("Connecting to server...");
             bool doLoop = true;
             // Starts at -1 so the first ReConnect call passes 0 to GetConnectionRetryInterval.
-            long reConnctCounter = -1;
+            long reconnectCounter = -1;
             int sleepTime = 0;
             ICommunicationStatus commStatus = null;
 
@@ -140,7 +140,7 @@ namespace DotNetAgent.Communication
                     {
                         try
                         {
-                            ReConnect(ref reConnctCounter, ref sleepTime);
+                            ReConnect(ref reconnectCounter, ref sleepTime);
                         }
                         catch (Exception e)
                         {

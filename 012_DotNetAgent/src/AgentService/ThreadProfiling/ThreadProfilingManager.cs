@@ -323,11 +323,11 @@ namespace DotNetAgent.AgentService.ThreadProfiling
                     else
                     {
                         Hashtable methods = new Hashtable();
-                        Hashtable clasTable = new Hashtable();
+                        Hashtable classTable = new Hashtable();
 
                         methods.Add(method.Name, "POCO");
-                        clasTable.Add(method.ClassName, methods);
-                        customMethods.Add(method.AssemblyName, clasTable);
+                        classTable.Add(method.ClassName, methods);
+                        customMethods.Add(method.AssemblyName, classTable);
                     }
                 }
 
