@@ -56,12 +56,12 @@ namespace DotNetAgent.SettingsUI.Model
                 catch { }
                 
                 Hashtable appFilterNames = new Hashtable();
-                foreach (XElement singlApplication in configElement.Descendants(SINGLEAPPLICATION))
+                foreach (XElement singleApplication in configElement.Descendants(SINGLEAPPLICATION))
                 {
                     // A missing executable or name attribute throws here and the outer catch ends
                     // the whole load, skipping the .NET Core file too.
-                    string executableName = singlApplication.Attribute(EXECUTABLENAME).Value;
-                    string applicationName = singlApplication.Attribute(APPLICATIONNAME).Value;
+                    string executableName = singleApplication.Attribute(EXECUTABLENAME).Value;
+                    string applicationName = singleApplication.Attribute(APPLICATIONNAME).Value;
                     // Keys are lower-cased, so executables differing only in case collide and
                     // Hashtable.Add throws on the duplicate.
                     appFilterNames.Add(executableName.ToLower(),applicationName);

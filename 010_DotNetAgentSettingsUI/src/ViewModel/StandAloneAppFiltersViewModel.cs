@@ -714,9 +714,9 @@ namespace DotNetAgent.SettingsUI.ViewModel
                                     
                                     try
                                     {
-                                        FileVersionInfo filevs = FileVersionInfo.GetVersionInfo(path);
-                                        if (filevs != null)
-                                            version = filevs.FileVersion;
+                                        FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(path);
+                                        if (fileVersionInfo != null)
+                                            version = fileVersionInfo.FileVersion;
                                     }
                                     catch (Exception ex)
                                     {
