@@ -60,12 +60,12 @@ namespace DotNetAgent.Api.Manager.Commands
             {
                 // The parameter is the assembly name. A script is offered only after its XML has
                 // been saved.
-                String pckagePath = GeneralUtility.GetCustomDataFilePath(parameter.ToString(), ".xml");
-                if (File.Exists(pckagePath))
+                String packagePath = GeneralUtility.GetCustomDataFilePath(parameter.ToString(), ".xml");
+                if (File.Exists(packagePath))
                 {
                     // Both paths are quoted so spaces survive on the command line, for example
                     // "<weaver exe>" "<package xml>".
-                    Clipboard.SetText(QUOTE + GeneralUtility.AssemblyWeaverExeFile + QUOTE + " " + QUOTE + pckagePath + QUOTE);
+                    Clipboard.SetText(QUOTE + GeneralUtility.AssemblyWeaverExeFile + QUOTE + " " + QUOTE + packagePath + QUOTE);
                     ApiController.Instance.SendNotification("Script Copied to Clipboard..!!!", LogType.Info, NotifyType.Message);
                 }
                 else
@@ -143,7 +143,7 @@ namespace DotNetAgent.Api.Manager.Commands
                 }
 
                 // Runs in both branches, but is skipped when recycling throws.
-                ApiController.Instance.ToggleRecyleAppPool(false);
+                ApiController.Instance.ToggleRecycleAppPool(false);
             }
             catch (Exception ex)
             {

@@ -173,7 +173,7 @@ namespace DotNetAgent.Api.Manager.Controller
         /// <summary>
         /// Shows or hides the hint that IIS application pools should be recycled.
         /// </summary>
-        public void ToggleRecyleAppPool(bool isVisible)
+        public void ToggleRecycleAppPool(bool isVisible)
         {
             Raise(OnRecycleAppPoolToggled, new ToggleEventArgs(isVisible));
         }

@@ -126,7 +126,7 @@ namespace DotNetAgent.Api.Manager.Presenters
             // until their pools recycle; zero processes shows no reminder.
             int size = Process.GetProcessesByName("w3wp").Length;
             if (size != 0)
-                ApiController.Instance.ToggleRecyleAppPool(true);
+                ApiController.Instance.ToggleRecycleAppPool(true);
         }
 
         bool ValidateAssembly( IEnumerable<AssemblyModel> assemblyModels )
