@@ -234,9 +234,9 @@ namespace DotNetAgent.WindowsService
             try { 
                 if (vmExtension != null && e is VMStatusEventArgs)
                 {
-                    VMStatusEventArgs stevent = e as VMStatusEventArgs;
-                    if (stevent != null)
-                        vmExtension.UpdateStatus(stevent.Operation, stevent.Status, stevent.StatusCode, stevent.Message);
+                    VMStatusEventArgs statusEvent = e as VMStatusEventArgs;
+                    if (statusEvent != null)
+                        vmExtension.UpdateStatus(statusEvent.Operation, statusEvent.Status, statusEvent.StatusCode, statusEvent.Message);
                 }
             }
             catch { 
@@ -422,9 +422,9 @@ namespace DotNetAgent.WindowsService
 
             // SingletonInstance is the object passed to the constructor. It is initialized with
             // the config path only after Open.
-            object obji = host.SingletonInstance;
-            if (obji != null)
-                (obji as IDotNetAgentService).InitializeService(this.configPath);
+            object singleton = host.SingletonInstance;
+            if (singleton != null)
+                (singleton as IDotNetAgentService).InitializeService(this.configPath);
         }
 
         private string GetConnectionHost()
