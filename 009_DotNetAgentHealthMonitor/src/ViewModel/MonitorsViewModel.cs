@@ -113,9 +113,9 @@ namespace DotNetAgent.HealthMonitor.ViewModel
 
             // A status code at or above 700 is the collector's answer, so the server was reached.
             CommunicationStatusModel communication = new CommunicationStatusModel(apmHost, GetProperty(conf, Constants.APM_PORT, "443"), licenseKey);
-            communication.IsServerConnected = Monitors.Any(m => (int)m.MonitorStatus >= 700 || m.Status.IsAlive);
+            communication.IsServerConnected = Monitors.Any(m => m.MonitorStatus >= MonitorStatus.Started || m.Status.IsAlive);
             communication.IsLicenseCountExceeded = Monitors.Any(m => m.MonitorStatus == MonitorStatus.LicenseExceeded);
-            MonitorViewModel refused = Monitors.FirstOrDefault(m => (int)m.MonitorStatus > 700);
+            MonitorViewModel refused = Monitors.FirstOrDefault(m => m.MonitorStatus > MonitorStatus.Started);
             communication.LastKnownError = refused != null ? (string)new EnumToDescription().Convert(refused.MonitorStatus, typeof(string), null, null) : string.Empty;
 
             string installPath = Environment.GetEnvironmentVariable(Utility.SITE24X7_APM_INSTALL_PATH, EnvironmentVariableTarget.Machine);
