@@ -133,12 +133,12 @@ namespace DotNetAgent.Metrics.MetricData
                                 // Each host is recorded as one call carrying the whole component
                                 // response time, so a component with two hosts adds its time twice
                                 // and its count grows by one per host, not by its own count.
-                                compMetric.RecordResponseTime((long)Convert.ToDouble(componentMetricData.Value.ResponseTime), host, ip, port,metaData.ErrCount);
+                                compMetric.RecordResponseTime(componentMetricData.Value.ResponseTime, host, ip, port,metaData.ErrCount);
                             }
                         }
                         else
                         {
-                            compMetric.RecordResponseTime((long)Convert.ToDouble(componentMetricData.Value.ResponseTime), host, ip, port,componentMetricData.Value.ErrCount);
+                            compMetric.RecordResponseTime(componentMetricData.Value.ResponseTime, host, ip, port,componentMetricData.Value.ErrCount);
                         }
 
                     }
