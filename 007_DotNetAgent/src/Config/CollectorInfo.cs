@@ -153,7 +153,7 @@ namespace DotNetAgent.Config
                 this.ExporterHost = exporter_host;
 
                 string status_port = AgentUtility.ReadFromEnvironmentVariable("APM_EXPORTER_STATUS_PORT", "");
-                int status_port_parsed = 20021;
+                int status_port_parsed = BasicTypes.BasicTypesConstants.APM_EXPORTER_STATUS_PORT_DV;
                 // A non-numeric value keeps the default port, e.g. "abc" stays 20021.
                 if (!string.IsNullOrEmpty(status_port) && int.TryParse(status_port, out int sport))
                 {
@@ -162,7 +162,7 @@ namespace DotNetAgent.Config
                 this.ExporterStatusPort = status_port_parsed;
 
                 string data_port = AgentUtility.ReadFromEnvironmentVariable("APM_EXPORTER_DATA_PORT", "");
-                int data_port_parsed = 20022;
+                int data_port_parsed = BasicTypes.BasicTypesConstants.APM_EXPORTER_DATA_PORT_DV;
                 if (!string.IsNullOrEmpty(data_port) && int.TryParse(data_port, out int dport))
                 {
                     data_port_parsed = dport;
@@ -170,7 +170,7 @@ namespace DotNetAgent.Config
                 this.ExporterDataPort = data_port_parsed;
 
                 string file_port = AgentUtility.ReadFromEnvironmentVariable("APM_EXPORTER_FILE_PORT", "");
-                int file_port_parsed = 20023;
+                int file_port_parsed = BasicTypes.BasicTypesConstants.APM_EXPORTER_FILE_PORT_DV;
                 if (!string.IsNullOrEmpty(file_port) && int.TryParse(file_port, out int fport))
                 {
                     file_port_parsed = fport;
@@ -220,23 +220,23 @@ namespace DotNetAgent.Config
 
                     string port = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_STATUS_PORT"];
 
-                    int parsedPort = 20021;
+                    int parsedPort = BasicTypes.BasicTypesConstants.APM_EXPORTER_STATUS_PORT_DV;
                     if (!int.TryParse(port, out parsedPort))
-                        parsedPort = 20021;
+                        parsedPort = BasicTypes.BasicTypesConstants.APM_EXPORTER_STATUS_PORT_DV;
                     this.ExporterStatusPort = parsedPort;
 
                     string dataport = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_DATA_PORT"];
 
-                    int parsedDataport = 20022;
+                    int parsedDataport = BasicTypes.BasicTypesConstants.APM_EXPORTER_DATA_PORT_DV;
                     if (!int.TryParse(dataport, out parsedDataport))
-                        parsedDataport = 20022;
+                        parsedDataport = BasicTypes.BasicTypesConstants.APM_EXPORTER_DATA_PORT_DV;
                     this.ExporterDataPort = parsedDataport;
 
                     string fileport = System.Configuration.ConfigurationManager.AppSettings["APM_EXPORTER_FILE_PORT"];
 
-                    int parsedFileport = 20023;
+                    int parsedFileport = BasicTypes.BasicTypesConstants.APM_EXPORTER_FILE_PORT_DV;
                     if (!int.TryParse(fileport, out parsedFileport))
-                        parsedFileport = 20023;
+                        parsedFileport = BasicTypes.BasicTypesConstants.APM_EXPORTER_FILE_PORT_DV;
                     this.ExporterFilePort = parsedFileport;
 
 
@@ -330,9 +330,9 @@ namespace DotNetAgent.Config
                     if (string.IsNullOrEmpty(this.ExporterHost))
                     {
                         this.ExporterHost = oneAgentConfig.GetStringProperty("APM_EXPORTER_HOST", "localhost");
-                        this.ExporterStatusPort = oneAgentConfig.GetIntProperty("APM_EXPORTER_STATUS_PORT", 20021);
-                        this.ExporterDataPort = oneAgentConfig.GetIntProperty("APM_EXPORTER_DATA_PORT", 20022);
-                        this.ExporterFilePort = oneAgentConfig.GetIntProperty("APM_EXPORTER_FILE_PORT", 20023);
+                        this.ExporterStatusPort = oneAgentConfig.GetIntProperty("APM_EXPORTER_STATUS_PORT", BasicTypes.BasicTypesConstants.APM_EXPORTER_STATUS_PORT_DV);
+                        this.ExporterDataPort = oneAgentConfig.GetIntProperty("APM_EXPORTER_DATA_PORT", BasicTypes.BasicTypesConstants.APM_EXPORTER_DATA_PORT_DV);
+                        this.ExporterFilePort = oneAgentConfig.GetIntProperty("APM_EXPORTER_FILE_PORT", BasicTypes.BasicTypesConstants.APM_EXPORTER_FILE_PORT_DV);
                     }
                     // The environment channel type, when set, was already applied and is not
                     // overridden by the file.
@@ -362,9 +362,9 @@ namespace DotNetAgent.Config
                     if (string.IsNullOrEmpty(this.ExporterHost))
                     {
                         this.ExporterHost =  "localhost";
-                        this.ExporterStatusPort = 20021;
-                        this.ExporterDataPort = 20022;
-                        this.ExporterFilePort = 20023;
+                        this.ExporterStatusPort = BasicTypes.BasicTypesConstants.APM_EXPORTER_STATUS_PORT_DV;
+                        this.ExporterDataPort = BasicTypes.BasicTypesConstants.APM_EXPORTER_DATA_PORT_DV;
+                        this.ExporterFilePort = BasicTypes.BasicTypesConstants.APM_EXPORTER_FILE_PORT_DV;
                         AgentLogger.Instance.Log.ErrorFormat("The calterio.conf file does not exist at {0} setting default values for the Exporter config", configFilePath);
                     }
                     
