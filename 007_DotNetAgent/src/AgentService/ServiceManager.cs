@@ -131,8 +131,7 @@ namespace DotNetAgent.AgentService
 
         public static IPerformanceMonitorService GetPerfMonService(string type)
         {
-            IPerformanceMonitorService service = PerfMonServiceFactory.GetService(type);
-            return service;
+            return PerfMonServiceFactory.GetService(type);
         }
 
         public static IMonitoringServiceConfig GetServiceConfig(string configFile)

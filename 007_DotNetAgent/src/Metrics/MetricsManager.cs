@@ -524,8 +524,7 @@ namespace DotNetAgent.Metrics
         {
             const string OVERFLOW_URL_PATH = "db/0verf10w//";
             const string OVERFLOW_METRIC_NAME = "0verf10w";
-            IMetric metric = new Metric(new MetricNameHolder(OVERFLOW_METRIC_NAME, OVERFLOW_URL_PATH), metricData);
-            return metric;
+            return new Metric(new MetricNameHolder(OVERFLOW_METRIC_NAME, OVERFLOW_URL_PATH), metricData);
         }
 
 

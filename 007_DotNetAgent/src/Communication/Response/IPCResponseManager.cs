@@ -23,15 +23,13 @@ namespace DotNetAgent.Communication.Response
         public override event EventHandler<ConfigUpdateEventArgs> ConfigUpdated;
         public override IResponseCode ConnectionResponse(object response)
         {
-            IResponseCode resCode = ParseResponseCode(response);
-            return resCode;
+            return ParseResponseCode(response);
         }
 
         
         public override IResponseCode SendResponse(object response)
         {
-            IResponseCode resCode = ParseResponseCode(response);
-            return resCode;
+            return ParseResponseCode(response);
         }
 
         public override Hashtable UpdateConfiguration(string response)

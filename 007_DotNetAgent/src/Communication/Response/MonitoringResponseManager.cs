@@ -21,14 +21,12 @@ namespace DotNetAgent.Communication.Response
 
         public override IResponseCode ConnectionResponse(object responseObj)
         {
-            IResponseCode resCode = ProcessResponse(responseObj);
-            return resCode;
+            return ProcessResponse(responseObj);
         }
 
         public override IResponseCode SendResponse(object responseObj)
         {
-            IResponseCode resCode = ProcessResponse(responseObj);
-            return resCode;
+            return ProcessResponse(responseObj);
         }
 
         public override Hashtable UpdateConfiguration(string response)

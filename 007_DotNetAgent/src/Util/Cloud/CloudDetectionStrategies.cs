@@ -28,8 +28,7 @@ namespace DotNetAgent.Util.Cloud
                 AgentLogger.Instance.Log.DebugFormat("GetHttpResponse: {0}", instanceIdUrl);
 
                 WebClient client = new WebClient();
-                string resposne = client.DownloadString(instanceIdUrl);
-                return resposne;
+                return client.DownloadString(instanceIdUrl);
             }
             catch(Exception) { return null; }
         }
