@@ -12,6 +12,7 @@ using DotNetAgent.BasicTypes.Communication;
 using DotNetAgent.BasicTypes.Config;
 using DotNetAgent.BasicTypes.Managers;
 using DotNetAgent.BasicTypes.Services;
+using DotNetAgent.Communication;
 using DotNetAgent.Config;
 using DotNetAgent.Updater.Services;
 using DotNetAgent.Util;
@@ -718,7 +719,7 @@ namespace DotNetAgent.AgentService
                                     AgentLogger.Instance.Log.Warn("Agent is in Marked_for_Deleted state. Now shutting down.");
                                     AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Code.ToString());
                                     responseTable["result"] = false;
-                                    responseTable["response-code"] = 900;
+                                    responseTable["response-code"] = ResponseCodeConstants.DELETE_AGENT;
                                     RemoveAgentInstanceManager(agentName);
                                 }
                                 else
@@ -726,7 +727,7 @@ namespace DotNetAgent.AgentService
                                     AgentLogger.Instance.Log.Warn("Agent is in Marked_for_Deleted state. will be shut down soon.");
                                     AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", commStatus.Status.CodeType.ToString(), commStatus.Status.Code.ToString());
                                     responseTable["result"] = false;
-                                    responseTable["response-code"] = 910;
+                                    responseTable["response-code"] = ResponseCodeConstants.UNMANAGE_AGENT;
                                 }
                                 break;
                             case ResponseCodeType.ManageAgent:

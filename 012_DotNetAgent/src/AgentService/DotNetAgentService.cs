@@ -19,6 +19,7 @@ using System.Collections;
 using DotNetAgent.Config;
 using WelreRel.DotNetAgent.BasicTypes.Logging;
 using DotNetAgent.Config.Rules;
+using DotNetAgent.Communication;
 
 namespace DotNetAgent.AgentService
 {
@@ -295,7 +296,7 @@ namespace DotNetAgent.AgentService
                                 AgentLogger.Instance.Log.Warn("Agent is in Marked_for_Deleted state. Now shutting down.");
                                 AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", status.Status.CodeType.ToString(), status.Status.Code.ToString());
                                 responseTable["result"] = false;
-                                responseTable["response-code"] = 900;
+                                responseTable["response-code"] = ResponseCodeConstants.DELETE_AGENT;
                                 setDataAction["message"] = "Agent status is " + commService.CommunicationStatus.Status.Message;
                                 ShutDown(status.Status);
                             }
@@ -304,7 +305,7 @@ namespace DotNetAgent.AgentService
                                 AgentLogger.Instance.Log.Warn("Agent is in Marked_for_Deleted state. Will be shut down soon.");
                                 AgentLogger.Instance.Log.DebugFormat("Agent is {0} - {1}", status.Status.CodeType.ToString(), status.Status.Code.ToString());
                                 responseTable["result"] = false;
-                                responseTable["response-code"] = 910;
+                                responseTable["response-code"] = ResponseCodeConstants.UNMANAGE_AGENT;
                                 setDataAction["message"] = "Agent status is " + commService.CommunicationStatus.Status.Message;
                             }
                             break;
