@@ -44,8 +44,7 @@ namespace DotNetAgent.AgentService
         public static string GetNetCoreUpdateInfoPath()
         {
             // Always at the agent root, never per application.
-            string configFilePath = Path.Combine(AgentUtility.GetDotNetCoreAgentPath(), "update.info");
-            return configFilePath;
+            return Path.Combine(AgentUtility.GetDotNetCoreAgentPath(), "update.info");
         }
 
 
