@@ -450,8 +450,7 @@ namespace PerfMonitor
 		// Calculate the value using counter sample statistics for single-sample counters
 		private double Calculate(CounterSample current)
 		{
-			double value = CounterSample.Calculate(current);
-			return value;
+			return CounterSample.Calculate(current);
 		}
 
 		// Calculate the value using counter sample statistics for dual-sample counters 

@@ -20,8 +20,7 @@ namespace PerfMonitor.Strategies
 				return string.Empty;
 			
 			Dictionary<string, object> pc = metricManager.ToJson(instancename);
-			string jsonString = JSONFormatter.Instance.ToJSON(pc); 
-			return jsonString;	
+			return JSONFormatter.Instance.ToJSON(pc);	
 		}
 
 		#endregion
