@@ -23,8 +23,7 @@ namespace DotNetAgent.Util
                     builder.Append(chars[buffer[0] % chars.Length]);
                 }
             }
-            string randomString = builder.ToString();
-            return randomString;
+            return builder.ToString();
         }
         public static string GenerateRandomSaltKey(int size = 32)
         {
