@@ -59,8 +59,7 @@ namespace HealthMonitor.TestCaseModel
                 status = false;
             }
 
-            PingTestOutput output = new PingTestOutput(status, ex, result);
-            return output;
+            return new PingTestOutput(status, ex, result);
         }
 
     }
