@@ -197,8 +197,7 @@ namespace DotNetAgent.HelperService.Managers
                             ? resolvedName.Substring(0, resolvedName.Length - 4)
                             : resolvedName;
 
-                bool hasRunningProcess = Process.GetProcessesByName(processName).Any();
-                return hasRunningProcess;
+                return Process.GetProcessesByName(processName).Any();
             }
             catch
             {
