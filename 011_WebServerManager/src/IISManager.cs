@@ -1,419 +1,399 @@
+#region References
+
+using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;
-using Microsoft.Web.Administration;
+using System.Linq;
+using System.ServiceProcess;
+using WebServerManager.Extensions;
+using WebServerManager.Interface;
+using WebServerManager.Model;
+using WebServerManager.EventArgs;
+using WebServerManager.Enumerations;
+using Site = Microsoft.Web.Administration.Site;
+using System.Collections;
+
+#endregion
 
 namespace WebServerManager
 {
-    using WebServerManager.EventArgs;
-    using WebServerManager.Extensions;
-    using WebServerManager.Interface;
-    using WebServerManager.Model;
-    using WebServerManager.Enumerations;
-
     /// <summary>
-    /// Holds in-memory snapshots of sites, application pools and worker processes, together with a
-    /// list of pending appSettings edits that Save writes back. Each operation opens and disposes
-    /// its own ServerManager, so no connection outlives a call.
+    /// Exposes the sites, applications, application pools and worker processes of IIS through its server manager.
     /// </summary>
     public class IISManager : IDisposable
     {
-        #region Constant Definitions
+        #region Constants
 
         public const string APPSETTINGS = "appSettings";
+
         public const string LOCALHOST = "localhost";
 
-        public class ConfigurationConstants
-        {
-            public const string BINDINGS_INFO = "bindings.enabled";
+        public const string W3SVC = "w3svc";
 
-            public const bool BINDINGS_INFO_DV = true;
-
-            public const string BINDINGS_LIMIT = "bindings.limit";
-
-            public const int BINDINGS_LIMIT_DV = 20;
-        }
         #endregion
 
         #region Events
+
         public event EventHandler<ExceptionEventArgs> ExceptionEvent;
+
         #endregion
 
-        #region Indexers
-        /// <summary>
-        /// Indexed option store that GetSiteModel reads. A missing key returns the integer 0, not
-        /// null. A null or empty key is ignored on set, and setting an existing key overwrites it.
-        /// </summary>
-        public object this[string index]
-        {
-            get
-            {
-                if (configSettings.ContainsKey(index))
-                {
-                    return configSettings[index];
-                }
-                return 0;
-            }
-            set
-            {
-                if (!String.IsNullOrEmpty(index))
-                {
-                    configSettings[index] = value;
-                }
-            }
-        }
-        #endregion
+        #region Fields
 
-        #region Constructor
-        /// <summary>
-        /// A null or empty host name means localhost. The collections are created here, so the
-        /// Sites, WorkerProcesses and ApplicationPools properties are never null.
-        /// </summary>
+        private List<IChange> changes = new List<IChange>();
+        private List<SiteModel> sites;
+        private Dictionary<int, IWorkerProcess> workerProcesses;
+        private List<IApplicationPool> applicationPools;
+        private string hostName;
+        #endregion
+        #region Constructors
+
         public IISManager(string hostName = null)
         {
-            sites = new List<SiteModel>();
-            workerProcesses = new Dictionary<int, IWorkerProcess>();
-            applicationPools = new List<IApplicationPool>();
-            this.hostName = String.IsNullOrEmpty(hostName) ? LOCALHOST : hostName;
+            this.sites = new List<SiteModel>();
+            this.workerProcesses = new Dictionary<int, IWorkerProcess>();
+            this.applicationPools = new List<IApplicationPool>();
+            this.hostName = string.IsNullOrEmpty(hostName) ? LOCALHOST : hostName;
         }
         #endregion
-
         #region Properties
-        /// <summary>
-        /// Returns the list of sites currently connected with the manager
-        /// This list will never be a null reference.
-        /// </summary>
+
         public IEnumerable<SiteModel> Sites
         {
-            get
-            {
-                return sites;
-            }
+            get { return this.sites; }
         }
 
-        /// <summary>
-        /// Returns the list of app pool worker processes currently connected with the manager
-        /// This list will never be a null reference.
-        /// </summary>
         public IDictionary<int, IWorkerProcess> WorkerProcesses
         {
-            get
-            {
-                return workerProcesses;
-            }
+            get { return this.workerProcesses; }
         }
 
-        /// <summary>
-        /// Returns the list of application pools currently connected with the manager
-        /// This list will never be a null reference.
-        /// </summary>
         public IEnumerable<IApplicationPool> ApplicationPools
         {
-            get
-            {
-                return applicationPools;
-            }
+            get { return this.applicationPools; }
         }
         #endregion
-
-        #region Public Members
-
-        #region Data Fetchers
+        #region Public Methods
 
         /// <summary>
-        /// Loads all the IIS data applications, sites, app pools, worker processes
-        /// This method will clear existing data in the manager, and hence be used with caution.
-        /// Call this method with filters to load specific sites (or app pools ) to load only a
-        /// specific sites.
+        /// W3SVC service status
         /// </summary>
-        /// <remarks>
-        /// This method is retained only for backward compatibility sake and will be invoked
-        /// only if there is filter given that has zero filters / no filters given in any of the
-        /// overloads. Also there are two versions of this method defined. This depends on the
-        /// the framework the manager is refering to.
-        /// The correct approach using appHostConfig data or IIS configuration file will be
-        /// used, when an overload with filters are used. Otherwise, the framework default
-        /// approaches to loading IIS Data will be used.
-        /// </remarks>
+        /// <returns>True if the service is running, if any errors occur they are ignored and false returned (assuming it is not running)</returns>
+        public static bool IsW3SVCRunning()
+        {
+            // Any failure to query the service, such as it not being installed or access being
+            // denied, is reported as not running.
+            bool result = false;
+            try
+            {
+                ServiceController con = new ServiceController(W3SVC);
+                result = con.Status == ServiceControllerStatus.Running;
+            }
+            catch
+            {
+                return false;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The hostName parameter is not used; the local server is always queried.
+        /// </summary>
+        public static bool IsSiteActive(string applicationPath, string hostName = null)
+        {
+            try
+            {
+                using (ServerManager serverManager = ServerManager.OpenRemote(LOCALHOST))
+                {
+                    // The first site whose name prefixes the lower-cased path wins, so with sites
+                    // named "A" and "AB" the path "AB/x" may match "A" depending on site order.
+                    Site appsite = serverManager.Sites.FirstOrDefault(x => applicationPath.ToLower().StartsWith(x.Name.ToLower()));
+
+                    // With no matching site this throws, and the catch below turns that and every
+                    // other failure into true.
+                    return (appsite.State == ObjectState.Started);
+                }
+            }
+            catch { }
+            // Any failure reports the site as active, unlike IsW3SVCRunning which reports false on
+            // failure.
+            return true;
+        }
+
+        public static bool IsApplicationPoolActive(string applicationPath)
+        {
+            try
+            {
+                using (ServerManager serverManager = ServerManager.OpenRemote(LOCALHOST))
+                {
+                    Site appsite = serverManager.Sites.FirstOrDefault(x => applicationPath.ToLower().StartsWith(x.Name.ToLower()));
+                    // The application is picked by the path's ending, so "/" matches any path
+                    // ending in a slash; the first match in the site's order is used.
+                    string appPoolName = appsite.Applications.FirstOrDefault(x => applicationPath.ToLower().EndsWith(x.Path.ToLower())).ApplicationPoolName;
+                    // Pool names are compared without regard to case; if no pool matches, the null
+                    // pool throws and the method returns true.
+                    ApplicationPool apppool = serverManager.ApplicationPools.FirstOrDefault(x => appPoolName.ToLower() == x.Name.ToLower());
+                    return (apppool.State == ObjectState.Started);
+                }
+            }
+            catch { }
+            return true;
+        }
+
+        /// <summary>
+        /// Load all IIS object models
+        /// </summary>
         public void LoadIIS()
         {
             try
             {
-                // The existing data is cleared before loading. A load that fails part way leaves
-                // only what was loaded before the failure.
-                ClearData();
+                // Clear any previously laodes models
+                Clear();
                 LoadIIS7();
             }
             catch (Exception ex)
             {
-                // With true, LogException raises ExceptionEvent and then rethrows to the caller.
-                LogException(ex, true);
+                LogException(ex);
             }
         }
 
-        /// <summary>
-        /// This method is the more refined version to invoke, as it uses the appHostConfig
-        /// or the IIS configuration file to read the data loaded in to start with.
-        /// This method when invoked, will clear any existing data in the manager.
-        /// If the filters are null or has zero filters, the older behavior of loading
-        /// will be exhibited.
-        /// NOTE: This behavior is retained only for backward compatibility and not advised for usage.
-        /// This could be very expensive with huge configuration and as there is no solution
-        /// a.k.a mitigation to be done to avoid the performance bottleneck caused
-        /// Ensure to have correctly filtered values (with subapp path) of applications to be filtered on input.
-        /// Note: The filters here refer to the 'application paths' given as 'SiteName/AppPath'
-        /// (for example, say if 'Default Site' is a site name and '/' is the well known AppPath the input filter
-        /// will be 'Default Site/'
-        /// </summary>
-        /// <param name="appFilters"></param>
         public void LoadIIS(List<string> appFilters)
         {
-            // A null or empty list falls back to loading everything.
+            // A null or empty filter list means no filtering, so everything is loaded.
             if (appFilters == null || appFilters.Count == 0)
             {
+                // load all ap[pools & sites
                 LoadIIS();
                 return;
             }
-            // Clears the data, then loads the filtered sites, the pools those apps use, and the
-            // worker processes, in that order.
             LoadIIS7(appFilters);
         }
 
         /// <summary>
-        /// Loads the info only about sites (with /without apps)
-        /// This method will clear existing data in the manager and hence should be used with caution
+        /// Load only Sites from IIS
         /// </summary>
         /// <returns></returns>
         public bool LoadSites()
         {
-            bool success = false;
-            // The compatibility check always targets localhost, not the host name given to the
-            // manager.
+            bool bSuccess = false;
             if (!IsIISCompatible())
             {
-                return success;
+                return bSuccess;
             }
+
             try
             {
-                using (ServerManager manager = ServerManager.OpenRemote(hostName))
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName))
                 {
-                    LoadSites(manager);
+                    this.LoadSites(manager);
                 }
-                success = true;
+                bSuccess = true;
             }
             catch (Exception ex)
             {
-                LogException(ex, true);
-                success = false;
+                this.LogException(ex);
+                bSuccess = false;
             }
-            return success;
+
+            return bSuccess;
         }
 
         /// <summary>
-        /// Loads the site info, taking into account the app filters of the site name to use in a match up
-        /// This method will clear existing data in the manager, and hence be used with caution
+        /// A null or empty filter leaves the cached sites as they were and returns false.
         /// </summary>
-        /// <param name="appFilters"></param>
-        /// <returns></returns>
         public bool LoadSites(List<string> appFilters)
         {
-            bool success = false;
-            // A null or empty filter list leaves the loaded sites unchanged.
+            bool bSuccess = false;
+            // Sites are replaced only after enumeration finishes, but EnumerateSites rethrows
+            // through LogException, so a failure leaves the old list in place.
             if (appFilters != null && appFilters.Count > 0)
             {
                 try
                 {
-                    List<SiteModel> sitesModelList = EnumerateSites(appFilters);
-                    // The list is replaced only after enumeration succeeds, so a failure keeps the
-                    // previous sites.
-                    sites.Clear();
-                    sites.AddRange(sitesModelList);
-                    success = true;
+                    List<SiteModel> sites = EnumerateSites(appFilters);
+                    this.sites.Clear();
+                    this.sites.AddRange(sites);
+                    bSuccess = true;
                 }
-                catch (Exception e)
+                catch (Exception ex)
                 {
-                    LogException(e);
+                    LogException(ex);
                 }
             }
-            return success;
+
+            return bSuccess;
         }
 
-
         /// <summary>
-        /// Loads only app pools
+        /// Load only app pools from IIS
         /// </summary>
         /// <returns></returns>
         public bool LoadApplicationPools()
         {
-            bool success = false;
+            bool bSuccess = false;
+
             if (!IsIISCompatible())
             {
-                return success;
+                return bSuccess;
             }
+
             try
             {
-                using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
+                // The null check is redundant because the constructor never leaves hostName null
+                // or empty.
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName ?? LOCALHOST))
                 {
                     LoadApplicationPools(manager);
                 }
-                success = true;
+                bSuccess = true;
             }
             catch (Exception ex)
             {
-                LogException(ex, true);
-                success = false;
+                this.LogException(ex);
+                bSuccess = false;
             }
-            return success;
+
+            return bSuccess;
         }
 
-
         /// <summary>
-        /// Loads app pools which is filtered by the names
+        /// Filters must already be lower case, because pool names are lower-cased before they are
+        /// compared.
         /// </summary>
-        /// <param name="appPoolFilters"></param>
-        /// <returns></returns>
         public bool LoadApplicationPools(IList<string> appPoolFilters)
         {
-            bool success = false;
+            bool bSuccess = false;
             try
             {
-                // Names are compared against lowercased pool names, so filters must be lowercase.
-                List<IApplicationPool> appPoolsList = EnumerateAppPools(appPoolFilters);
+                List<IApplicationPool> appPools = EnumerateAppPools(appPoolFilters);
                 applicationPools.Clear();
-                applicationPools.AddRange(appPoolsList);
-                success = true;
+                applicationPools.AddRange(appPools);
+                bSuccess = true;
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogException(e);
+                LogException(ex);
             }
-            return success;
+            return bSuccess;
         }
 
-
         /// <summary>
-        /// Loads worker processes
+        /// Load only w3wp.exe worker process models
         /// </summary>
         /// <returns></returns>
         public bool LoadWorkerProcesses()
         {
-            bool success = false;
-            if (!IsIISCompatible())
+            bool bSuccess = false;
+
+            // IsIISCompatible always checks the local server, even when this instance targets a
+            // remote host.
+            if (IsIISCompatible())
             {
-                return success;
+                try
+                {
+                    this.LoadW3WPModels();
+                    bSuccess = true;
+                }
+                catch (Exception ex)
+                {
+                    this.LogException(ex);
+                    bSuccess = false;
+                }
             }
-            try
-            {
-                LoadW3WPModels();
-                success = true;
-            }
-            catch (Exception ex)
-            {
-                LogException(ex, true);
-                success = false;
-            }
-            return success;
+            return bSuccess;
         }
 
-        #endregion
-
-        #region Configuration Information CRUD
-        /// <summary>
-        /// Saves changes to the IIS Configuration
-        /// </summary>
-        /// <returns>
-        /// Returns the count of changes has been saved
-        /// returns -1, in case the save runs into issue / exception
-        /// </returns>
         public int Save()
         {
-            int changesSaved = 0;
+            int result = 0;
+
             try
             {
-                // Null entries and entries whose change went back to None are dropped before
-                // grouping by site.
-                changes.RemoveAll(p => p == null || p.Change == ChangeType.None);
+                // Trim change collection
+                this.changes.RemoveAll(p => p == null || p.Change == ChangeType.None);
 
-                // Saving opens the host name the manager was built with.
-                using (ServerManager manager = ServerManager.OpenRemote(hostName))
+                // Saves go to the same host name the models were loaded from.
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName))
                 {
+                    // Perform saves for all sites
                     lock (this.sites)
                     {
                         foreach (Site site in manager.Sites)
                         {
-                            // Changes are grouped by exact, case-sensitive site name.
-                            List<IChange> siteChanges = changes.FindAll(p => p.Site == site.Name);
+                            List<IChange> siteChanges = this.changes.FindAll(p => p.Site == site.Name);
+
+                            // The inner call is repeated once per change but each call already
+                            // handles the whole site list, so the same changes are applied
+                            // siteChanges.Count times; the work grows with the square of the
+                            // number of changes.
                             for (int index = 0; index < siteChanges.Count; index++)
                             {
-                                SaveApplicationChanges(site, siteChanges);
+                                this.SaveApplicationChanges(site, siteChanges);
                             }
                         }
-                        // One commit writes the edits for every site together. A failure before
-                        // this point writes nothing.
+
+                        // One commit writes every application's configuration edited above;
+                        // nothing reaches the configuration files before this point.
                         manager.CommitChanges();
                     }
 
-                    // The count is taken after null and None entries have been pruned, so it
-                    // reflects only real edits.
-                    changesSaved = changes.Count;
-                    changes.Clear();
+                    // Update the result
+                    result = this.changes.Count;
+                    this.changes.Clear();
                 }
             }
             catch (Exception ex)
             {
-                // Pending edits are discarded on failure as well, so a failed save cannot be
-                // retried with the same list. LogException then raises the event and rethrows.
-                changes.Clear();
-                LogException(ex, true);
-                changesSaved = -1;
+                // Clear the changes
+                this.changes.Clear();
+                LogException(ex);
+                result = -1;
             }
-            return changesSaved;
-        }
-        #endregion
 
-        #region Settings access members
+            return result;
+        }
+
         /// <summary>
-        /// Retrieves all the applications configured in the IIS server
+        /// Get applications from each web site registered
         /// </summary>
         /// <returns></returns>
         public List<ApplicationModel> GetApplications()
         {
-            // Returns null rather than an empty list when no sites are loaded. Callers must check
-            // for it.
-            if (sites == null || sites.Count == 0)
+            // Returns null, not an empty list, when no sites are loaded; callers such as
+            // GetApplications(bool) and GetWorkerProcess then throw.
+            if (this.sites == null || this.sites.Count == 0)
             {
                 return null;
             }
 
             List<ApplicationModel> apps = new List<ApplicationModel>();
-            foreach (SiteModel site in sites)
+            foreach (SiteModel item in this.sites)
             {
-                apps.AddRange(site.Applications);
+                apps.AddRange(item.Applications);
             }
             return apps;
         }
 
         /// <summary>
-        /// Add configuration settings in IIS
+        /// Changes are only recorded in memory and queued; Save writes them. An existing key is
+        /// updated in place, otherwise a new element is added to the cached section.
         /// </summary>
-        /// <param name="key">configuration key that needs to be added</param>
-        /// <param name="value">string representation of the value to be added along with the key under IIS appSettings section</param>
-        /// <param name="configSection">name of the configSection within which the setting will be added</param>
-        /// <param name="appPath">path of the IIS application to which the configuration needs to be added</param>
-        /// <param name="siteName">siteName within IIS where the app to which the configuration needs to be added is configured</param>
         public void AddConfiguration(string key, string value, string configSection, string appPath, string siteName)
         {
-            if (sites == null)
+            if (this.sites == null)
             {
                 return;
             }
 
             try
             {
-                ConfigElementModel element = QueryConfiguration(key, configSection, appPath, siteName);
+                // Query for the element
+                ConfigElementModel element = this.QueryConfiguration(key, configSection, appPath, siteName);
+
+                // Check if the element exists
                 if (element != null)
                 {
-                    // The element is marked Update only when UpdateValue returns true. Otherwise
-                    // its Change is left as it was.
+                    // Update the attribute value
                     if (element.ValueAttribute.UpdateValue(value))
                     {
                         element.Change = ChangeType.Update;
@@ -421,9 +401,10 @@ namespace WebServerManager
                 }
                 else
                 {
-                    // A new key can be added only to a section already present in the loaded
-                    // model. Otherwise nothing happens and no change is recorded.
-                    ConfigSectionModel section = QueryConfigSection(configSection, appPath, siteName);
+                    // Add the element
+                    ConfigSectionModel section = this.QueryConfigSection(configSection, appPath, siteName);
+                    // A section is only present if it was loaded for the application, so keys
+                    // cannot be added to an application whose section was never loaded.
                     if (section == null)
                     {
                         return;
@@ -433,8 +414,12 @@ namespace WebServerManager
                     element.AddAttribute("key", key);
                     element.AddAttribute("value", value);
                     section.AddElement(element);
+
+                    // Mark as add
                     element.Change = ChangeType.Add;
                 }
+
+                // Register change
                 RegisterChange(element);
             }
             catch (Exception ex)
@@ -443,31 +428,26 @@ namespace WebServerManager
             }
         }
 
-        /// <summary>
-        /// Removes configuration settings in IIS
-        /// </summary>
-        /// <param name="key">name of the key to be removed</param>
-        /// <param name="configSection">name of the config section under which the key, value pair to be removed is located</param>
-        /// <param name="appPath">path of the IIS application to which the configuration to be removed is present</param>
-        /// <param name="siteName">siteName within IIS where the app to which the configuration to be removed</param>
         public void RemoveConfiguration(string key, string configSection, string appPath, string siteName)
         {
-            if (sites == null)
+            if (this.sites == null)
             {
                 return;
             }
 
             try
             {
-                ConfigElementModel element = QueryConfiguration(key, configSection, appPath, siteName);
+                // Query for the value
+                ConfigElementModel element = this.QueryConfiguration(key, configSection, appPath, siteName);
                 if (element != null)
                 {
-                    // The element leaves the in-memory section now, and the server copy is removed
-                    // on Save.
+                    // Remove the element from the section
                     element.Parent.RemoveElement(element);
+                    // Mark as delete
                     element.Change = ChangeType.Delete;
                 }
-                // When the key is not found, the element is null and RegisterChange ignores it.
+                // A null element reaches RegisterChange, which ignores it, so removing a key that
+                // does not exist does nothing.
                 RegisterChange(element);
             }
             catch (Exception ex)
@@ -476,255 +456,58 @@ namespace WebServerManager
             }
         }
 
-        /// <summary>
-        /// Retrieves the configuration value from the IIS configuration.
-        /// </summary>
-        /// <param name="key">name of the key the value of which is to be retrieved</param>
-        /// <param name="configSection">name of the config section under which the key is located</param>
-        /// <param name="appPath">path of the IIS application to which the configuration belongs to</param>
-        /// <param name="siteName">siteName within IIS</param>
-        /// <returns></returns>
         public string QueryConfigurationValue(string key, string configSection, string appPath, string siteName)
         {
-            if (sites == null)
+            if (this.sites == null)
             {
                 return null;
             }
 
-            ConfigElementModel element = QueryConfiguration(key, configSection, appPath, siteName);
-            // Returns null when any argument is empty or when the site, app, section or key is not
-            // found.
-            return element == null ? null : Convert.ToString(element.ValueAttribute.Value);
+            ConfigElementModel element = this.QueryConfiguration(key, configSection, appPath, siteName);
+            if (element == null)
+            {
+                return null;
+            }
+            return Convert.ToString(element.ValueAttribute.Value);
         }
 
-        /// <summary>
-        /// Resets (restores) the configuration value in IIS
-        /// </summary>
-        /// <param name="key">name of the key which is to be restored</param>
-        /// <param name="configSection">name of the config section under which the key is found</param>
-        /// <param name="appPath">path of the IIS application that has the configuration value to be restored</param>
-        /// <param name="siteName">siteName within IIS</param>
         public void ResetConfigurationValue(string key, string configSection, string appPath, string siteName)
         {
-            if (sites == null)
+            if (this.sites == null)
             {
                 return;
             }
-            ConfigElementModel element = QueryConfiguration(key, configSection, appPath, siteName);
+
+            ConfigElementModel element = this.QueryConfiguration(key, configSection, appPath, siteName);
             if (element != null)
             {
-                // Once reset, the element goes back through RegisterChange. If its Change is None
-                // and it is already pending, it is dropped from the pending list.
+                // Reset is expected to bring the change state back to None, so RegisterChange then
+                // drops the element from the pending list.
                 element.Reset();
                 RegisterChange(element);
             }
         }
-        #endregion
 
-        #region Resource Access Members
         /// <summary>
-        /// Retrieve the application paths of all the applications running in a specific Worker process
+        /// Get applications for a process from each web site registered
         /// </summary>
         /// <param name="processId"></param>
         /// <returns></returns>
         public List<ApplicationModel> GetApplications(int processId)
         {
-            List<ApplicationModel> appModelList = new List<ApplicationModel>();
-            if (this.workerProcesses != null &&
-                this.sites != null &&
-                this.workerProcesses.Count > 0 &&
-                this.sites.Count > 0 &&
+            List<ApplicationModel> apps = new List<ApplicationModel>();
+
+            // Worker processes must have been loaded, by LoadIIS or LoadWorkerProcesses, before
+            // applications can be found by process id.
+            if (this.workerProcesses != null && this.sites != null && this.workerProcesses.Count > 0 && this.sites.Count > 0 &&
                 this.workerProcesses.ContainsKey(processId))
             {
-                // Applications are matched through the process's pool name, not its app domains.
                 IWorkerProcess process = this.workerProcesses[processId];
                 if (process != null)
                 {
-                    foreach (SiteModel siteModel in this.sites)
+                    foreach (SiteModel item in this.sites)
                     {
-                        appModelList.AddRange(siteModel.GetApplicationsBasedOnAppPool(
-                            process.ApplicationPool));
-                    }
-                }
-            }
-            return appModelList;
-        }
-
-        /// <summary>
-        /// Retreive the worker process that is serving a particular application path
-        /// </summary>
-        /// <param name="appPath"></param>
-        /// <returns></returns>
-        public IWorkerProcess GetWorkerProcess(string appPath)
-        {
-            IWorkerProcess workerProcess = null;
-            if (this.workerProcesses != null &&
-                this.workerProcesses.Count > 0 &&
-                this.sites != null &&
-                this.sites.Count > 0)
-            {
-                List<IWorkerProcess> processList = new List<IWorkerProcess>(
-                    this.workerProcesses.Values);
-                workerProcess = processList.Find(p =>
-                    {
-                        bool found = false;
-                        if (p != null && p.ApplicationDomains != null)
-                        {
-                            // The path must equal FullPath exactly, with case. GetApplications is
-                            // non-null here because the guard above requires loaded sites.
-                            ApplicationModel appModel = GetApplications().Find(app => app.FullPath == appPath);
-                            foreach (string appDomainId in p.ApplicationDomains)
-                            {
-                                // The first process hosting the app's domain id wins.
-                                found = appModel != null && appModel.AppDomainId == appDomainId;
-                                if (found)
-                                {
-                                    break;
-                                }
-                            }
-                        }
-                        return found;
-                    });
-            }
-            return workerProcess;
-        }
-
-        /// <summary>
-        /// Retrieve all the applications that are running under a specific Application Pool
-        /// </summary>
-        /// <param name="applicationPool"></param>
-        /// <returns></returns>
-        public List<string> GetApplications(string applicationPool)
-        {
-            List<string> appPathList = new List<string>();
-            if (!string.IsNullOrEmpty(applicationPool))
-            {
-                List<ApplicationModel> applications = GetApplications();
-                if (applications != null && applications.Count > 0)
-                {
-                    // The pool name comparison is case-sensitive, unlike GetAppPool.
-                    applications = applications.FindAll(p => p.ApplicationPool == applicationPool);
-                    appPathList = applications.ConvertAll(p => p.FullPath);
-                }
-            }
-            return appPathList;
-        }
-
-        /// <summary>
-        /// Returns the application model containing information about a physical IIS application based on the name / path
-        /// </summary>
-        /// <param name="appPath"></param>
-        /// <returns></returns>
-        public ApplicationModel GetApplication(string appPath)
-        {
-            if (sites == null || sites.Count == 0 || string.IsNullOrEmpty(appPath))
-            {
-                return null;
-            }
-
-            ApplicationModel app = null;
-            foreach (SiteModel site in sites)
-            {
-                List<ApplicationModel> appsList = new List<ApplicationModel>(site.Applications);
-                // The match ignores case. The first site in load order that has the path wins.
-                app = appsList.Find(p => string.Equals(p.FullPath, appPath, StringComparison.OrdinalIgnoreCase));
-                if (app != null)
-                {
-                    break;
-                }
-            }
-
-            return app;
-        }
-
-        /// <summary>
-        /// Retrieve the applications based on the 'Is32Bit' application pool property
-        /// </summary>
-        /// <param name="x86"></param>
-        /// <returns></returns>
-        public List<ApplicationModel> GetApplications(bool x86)
-        {
-            List<ApplicationModel> appModelList = GetApplications();
-            if (!x86)
-            {
-                // Every application's pool must be in the loaded pool list, because GetAppPool
-                // returns null for a pool that is not.
-                return appModelList.FindAll(p => !GetAppPool(p.ApplicationPool).Is32Bit);
-            }
-            return appModelList.FindAll(p => GetAppPool(p.ApplicationPool).Is32Bit);
-        }
-
-        /// <summary>
-        /// Retreive a site bsaed on the site name
-        /// </summary>
-        /// <param name="siteName"></param>
-        /// <returns></returns>
-        public SiteModel GetSite(string siteName)
-        {
-            if (sites == null || sites.Count == 0 || string.IsNullOrEmpty(siteName))
-            {
-                return null;
-            }
-
-            // The match ignores case, unlike QueryConfigSection, which matches site names exactly.
-            return sites.Find(p => string.Equals(p.Name, siteName, StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>
-        /// Retreive an application pool based on the name
-        /// </summary>
-        /// <param name="applicationPoolName"></param>
-        /// <returns></returns>
-        public IApplicationPool GetAppPool(string applicationPoolName)
-        {
-            IApplicationPool appPool = null;
-            if (applicationPools != null)
-            {
-                appPool = applicationPools.Find(p =>
-                    string.Equals(p.Name, applicationPoolName,
-                        StringComparison.OrdinalIgnoreCase));
-            }
-            return appPool;
-        }
-
-        /// <summary>
-        /// Clears the data in the manager
-        /// This includes the cache configured settings in the memory
-        /// </summary>
-        public void Clear()
-        {
-            ClearData();
-            // Stored options go too, so the binding settings revert. Pending changes are kept.
-            configSettings.Clear();
-        }
-
-        /// <summary>
-        /// Retrieve the list of applications that are active (latest running applications)
-        /// </summary>
-        /// <remarks>
-        /// This may return a possible empty list of Applications, which just has a Site Name
-        /// but no application (which is also latest in time)
-        /// The best way to find out is to invoke 'GetActiveAppPools' first and then filter it
-        /// with 'GetActiveApps' 
-        /// </remarks>
-        /// <returns></returns>
-        public List<ApplicationModel> GetActiveApps()
-        {
-            // Reads live server data, not the loaded snapshot. Returns null when no pool is
-            // active. Sites with no app on an active pool are still listed, with no applications.
-            List<ApplicationModel> apps = null;
-            List<IApplicationPool> appPools = GetActiveAppPools();
-            if (appPools != null && appPools.Count > 0)
-            {
-                // Lowercased because FilterAppsByAppPools compares against lowercased pool names.
-                List<string> activeApppools = appPools.ConvertAll(p => p.Name.ToLower());
-                List<SiteModel> activeApps = FilterAppsByAppPools(activeApppools);
-                if (activeApps != null)
-                {
-                    apps = new List<ApplicationModel>();
-                    foreach (SiteModel siteModel in activeApps)
-                    {
-                        apps.AddRange(siteModel.Applications);
+                        apps.AddRange(item.GetApplicationsBasedOnAppPool(process.ApplicationPool));
                     }
                 }
             }
@@ -732,48 +515,236 @@ namespace WebServerManager
         }
 
         /// <summary>
-        /// Retrieve the list of Application pools that are active now
+        /// Get Model of the worker process running the app domain on the path
+        /// </summary>
+        /// <param name="appPath"></param>
+        /// <returns>returns process model otherwise null</returns>
+        public IWorkerProcess GetWorkerProcess(string appPath)
+        {
+            IWorkerProcess workerProcess = null;
+            if (this.workerProcesses != null && this.workerProcesses.Count > 0 && this.sites != null && this.sites.Count > 0)
+            {
+                var processModels = new List<IWorkerProcess>(this.workerProcesses.Values);
+                workerProcess = processModels.Find(p =>
+                                                       {
+                                                           bool bResult = false;
+                                                           if (p != null && p.ApplicationDomains != null)
+                                                           {
+                                                               ApplicationModel appModel =
+                                                                   GetApplications().Find(
+                                                                       app => app.FullPath == appPath);
+                                                               foreach (string id in p.ApplicationDomains)
+                                                               {
+                                                                   // A process matches when any of its app domain ids
+                                                                   // equals the application's AppDomainId; the first
+                                                                   // such process in dictionary order is returned.
+                                                                   bResult = appModel != null && appModel.AppDomainId == id;
+                                                                   if (bResult)
+                                                                   {
+                                                                       // Found the process
+                                                                       break;
+                                                                   }
+                                                               }
+                                                           }
+                                                           return bResult;
+                                                       });
+            }
+            return workerProcess;
+        }
+
+        /// <summary>
+        /// Get the applications running in the app pool
+        /// </summary>
+        /// <param name="applicationPool"></param>
+        /// <returns></returns>
+        public List<string> GetApplications(string applicationPool)
+        {
+            List<string> result = new List<string>();
+
+            // Check inputs
+            if (!string.IsNullOrEmpty(applicationPool))
+            {
+                List<ApplicationModel> applications = this.GetApplications();
+                if (applications != null && applications.Count > 0)
+                {
+                    // Find the apps in the app pool
+                    applications = applications.FindAll(p => p.ApplicationPool == applicationPool);
+
+                    // Result containes the list of Physical Paths of these apps
+                    result = applications.ConvertAll(p => p.FullPath);
+                }
+            }
+
+            return result;
+        }
+
+        public ApplicationModel GetApplication(string appPath)
+        {
+            if (this.sites == null || this.sites.Count == 0 || string.IsNullOrEmpty(appPath))
+            {
+                return null;
+            }
+
+            ApplicationModel app = null;
+
+            foreach (SiteModel item in this.sites)
+            {
+                List<ApplicationModel> apps = new List<ApplicationModel>(item.Applications);
+                // Paths are compared without regard to case; the first site holding the path wins.
+                app = apps.Find(p => string.Equals(p.FullPath, appPath, StringComparison.OrdinalIgnoreCase));
+                if (app != null)
+                {
+                    break;
+                }
+            }
+            return app;
+        }
+
+        /// <summary>
+        /// Get all the applications registered on the machine with specified bitness
+        /// </summary>
+        /// <param name="x86"></param>
+        /// <returns></returns>
+        public List<ApplicationModel> GetApplications(bool x86)
+        {
+            List<ApplicationModel> apps = GetApplications();
+            return x86
+                       ? apps.FindAll(p => GetAppPool(p.ApplicationPool).Is32Bit)
+                       : apps.FindAll(p => !GetAppPool(p.ApplicationPool).Is32Bit);
+        }
+
+        public SiteModel GetSite(string siteName)
+        {
+            if (this.sites == null || this.sites.Count == 0 || string.IsNullOrEmpty(siteName))
+            {
+                return null;
+            }
+
+            return this.sites.Find(p => string.Equals(p.Name, siteName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public IApplicationPool GetAppPool(string applicationPoolName)
+        {
+            IApplicationPool result = null;
+            if (this.applicationPools != null)
+            {
+                result = this.applicationPools.Find(p => string.Equals(p.Name, applicationPoolName, StringComparison.OrdinalIgnoreCase));
+            }
+
+            return result;
+        }
+
+        public void Clear()
+        {
+            if (this.sites != null)
+            {
+                try
+                {
+                    // Each site model is cleared before the list is emptied; an exception is
+                    // passed to LogException, which rethrows, so the remaining collections are
+                    // then not cleared.
+                    this.sites.ForEach(p => p.Clear());
+                    this.sites.Clear();
+                }
+                catch (Exception ex)
+                {
+                    LogException(ex);
+                }
+            }
+
+            if (this.workerProcesses != null)
+            {
+                try
+                {
+                    foreach (var process in this.workerProcesses)
+                    {
+                        process.Value.Clear();
+                    }
+                    this.workerProcesses.Clear();
+                }
+                catch (Exception ex)
+                {
+                    LogException(ex);
+                }
+            }
+
+            if (this.applicationPools != null)
+            {
+                this.applicationPools.Clear();
+            }
+        }
+
+        public List<ApplicationModel> GetActiveApps()
+        {
+            List<ApplicationModel> activeApps = null;
+            List<IApplicationPool> appPools = this.GetActiveAppPools();
+
+            if (appPools != null && appPools.Count > 0)
+            {
+                // Names are lower-cased to match the lower-cased comparison in
+                // FilterAppsByAppPools.
+                List<string> activeApppools = appPools.ConvertAll(p => p.Name.ToLower());
+
+                List<SiteModel> activeSites = FilterAppsByAppPools(activeApppools);
+                if (activeSites != null)
+                {
+                    activeApps = new List<ApplicationModel>();
+                    foreach (SiteModel item in activeSites)
+                    {                        
+                        // Every site is returned, including sites with no active application, so
+                        // only their applications count toward the result.
+                        activeApps.AddRange(item.Applications);
+                    }
+                }                
+            }
+            return activeApps;
+        }
+
+        /// <summary>
+        /// Get the active app pools (having worker processes)
         /// </summary>
         /// <returns></returns>
         public List<IApplicationPool> GetActiveAppPools()
         {
+            // Returns null when no worker processes are running, not an empty list.
             List<IApplicationPool> appPools = null;
-            if (workerProcesses != null)
+
+            if (this.workerProcesses != null)
             {
-                List<WorkerProcessModel> workerProcessList = EnumerateWorkerProcess();
-                if (workerProcessList != null && workerProcessList.Count > 0)
+                List<WorkerProcessModel> processModels = EnumerateWorkerProcess();
+                if (processModels != null && processModels.Count > 0)
                 {
-                    // Lowercased because EnumerateAppPools compares against lowercased pool names.
-                    // Returns null when there are no worker processes.
-                    List<string> workerProcessString = workerProcessList.ConvertAll(p => p.ApplicationPool.ToLower());
-                    appPools = EnumerateAppPools(workerProcessString);
+                    // A pool with several worker processes appears here more than once;
+                    // EnumerateAppPools only tests membership, so each pool is still returned
+                    // once.
+                    List<string> activeAppPoolNames = processModels.ConvertAll(p => p.ApplicationPool.ToLower());
+
+                    appPools = EnumerateAppPools(activeAppPoolNames);
                 }
             }
             return appPools;
         }
+
         #endregion
 
-        #region Static members
-
-        #region IIS Detection methods
+        #region Static API
 
         /// <summary>
-        /// Check if 'IIS 7+ | IIS Hostable Web Core' is available in the machine
+        /// Check if IIS enabled on the machine
         /// </summary>
         /// <returns></returns>
         public static bool IsIISCompatible()
         {
             try
             {
-                // Any failure to open the server or read its sites counts as not compatible. A
-                // successful read always gives a count of 0 or more, so success alone returns
-                // true.
-                int sites = -1;
+                // Starting below zero means any count, including zero sites, counts as compatible;
+                // only an exception gives false.
+                int numSites = -1;
                 using (ServerManager manager = ServerManager.OpenRemote(LOCALHOST))
                 {
-                    sites = manager.Sites.Count;
+                    numSites = manager.Sites.Count;
                 }
-                return sites >= 0;
+                return numSites >= 0;
             }
             catch (Exception)
             {
@@ -781,24 +752,17 @@ namespace WebServerManager
             }
         }
 
-        #endregion
-
-        #region IIS Meta data methods
-
-        /// <summary>
-        /// Retreive the count of sites (including those sites do 
-        /// not have any applications) configured in the IIS on the host machine
-        /// </summary>
-        /// <returns></returns>
         public static int GetSitesCount(string hostName = null)
         {
             int count = 0;
-            // Compatibility is checked on localhost, but counting uses hostName. Errors from the
-            // counted host are not caught. Returns 0 when the check fails.
+            // Compatibility is checked on the local server even when counting a remote host; a
+            // failure opening the remote host is not caught.
             if (IsIISCompatible())
             {
                 using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
                 {
+                    // Counting by enumeration is the same as Sites.Count; an exception while
+                    // counting reaches the caller.
                     foreach (Site site in manager.Sites)
                     {
                         count++;
@@ -808,10 +772,6 @@ namespace WebServerManager
             return count;
         }
 
-        /// <summary>
-        /// Retreive the count of application pools configured in IIS on the host machine
-        /// </summary>
-        /// <returns></returns>
         public static int GetAppPoolsCount(string hostName = null)
         {
             int count = 0;
@@ -828,10 +788,6 @@ namespace WebServerManager
             return count;
         }
 
-        /// <summary>
-        /// Retrieve the count of applications configured in IIS on the host machine
-        /// </summary>
-        /// <returns></returns>
         public static int GetApplicationsCount(string hostName = null)
         {
             int count = 0;
@@ -841,7 +797,7 @@ namespace WebServerManager
                 {
                     foreach (Site site in manager.Sites)
                     {
-                        foreach (Microsoft.Web.Administration.Application app in site.Applications)
+                        foreach (Application app in site.Applications)
                         {
                             count++;
                         }
@@ -850,98 +806,82 @@ namespace WebServerManager
             }
             return count;
         }
-        #endregion
 
-        #region Actions / Utils
-
-        /// <summary>
-        /// Restarts (Recycles) an application pool running currently
-        /// </summary>
-        /// <param name="appPoolName"></param>
-        /// <returns></returns>
-        public static bool RecycleAppPool(string appPoolName, string hostName = null)
+        public static bool RecycleAppPool(string appPoolName,string hostName = null)
         {
-            bool restarted = false;
+            bool result = false;
             try
             {
-                if (!String.IsNullOrEmpty(appPoolName) && IsIISCompatible())
+                if(!string.IsNullOrEmpty(appPoolName) && IsIISCompatible())
                 {
-                    using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
+                    using(ServerManager manager = ServerManager.OpenRemote(hostName??LOCALHOST))
                     {
-                        ApplicationPool ap = manager.ApplicationPools[appPoolName];
-                        if (ap != null)
+                        ApplicationPool appPool = manager.ApplicationPools[appPoolName];
+                        // Only a pool that is started or starting is recycled; a stopped or
+                        // missing pool returns false rather than being started.
+                        if (appPool != null && (appPool.State == ObjectState.Started || appPool.State == ObjectState.Starting))
                         {
-                            // Only Started or Starting pools are recycled. Stopped or unknown
-                            // pools return false.
-                            if (ap.State == Microsoft.Web.Administration.ObjectState.Started ||
-                                ap.State == Microsoft.Web.Administration.ObjectState.Starting)
-                            {
-                                ap.Recycle();
-                                restarted = true;
-                            }
+                            appPool.Recycle();
+                            result = true;
                         }
                     }
                 }
             }
-            catch
-            {
-            }
-
-            return restarted;
+            catch { }
+            return result;
         }
-        #endregion
-        #endregion
+
         #endregion
 
-        internal ApplicationModel LoadApplication(
-            SiteModel siteModel, Microsoft.Web.Administration.Application app)
+        #region Internal methods
+
+        internal ApplicationModel LoadApplication(SiteModel siteModel, Application app)
         {
             if (siteModel == null || app == null)
             {
                 return null;
             }
-            // Returns null when either argument is null.
-            return new ApplicationModel(siteModel, app.Path, app.ApplicationPoolName,
-                app.EnabledProtocols);
+
+            return new ApplicationModel(siteModel, app.Path, app.ApplicationPoolName, app.EnabledProtocols);
         }
 
-        #region Load section
-        internal ConfigSectionModel LoadConfigSection(ApplicationModel appModel, Microsoft.Web.Administration.Application app)
+        internal ConfigSectionModel LoadConfigSection(ApplicationModel appModel, Application app)
         {
             if (app == null || appModel == null)
             {
                 return null;
             }
 
-            // Runs outside the try, so errors opening the configuration reach the caller, not the
-            // event.
-            Microsoft.Web.Administration.Configuration configuration = app.GetWebConfiguration();
-            if (configuration == null)
+            Configuration config = app.GetWebConfiguration();
+            if (config == null)
             {
                 return null;
             }
-
             try
             {
-                // Only the appSettings section is read. Errors inside are raised through the event
-                // without rethrowing, and null is returned.
-                ConfigurationSection section = configuration.GetSection(IISManager.APPSETTINGS);
+                // Only appSettings is ever loaded, whatever section name callers query later.
+                ConfigurationSection section = config.GetSection(APPSETTINGS);
                 if (section == null)
                 {
                     return null;
                 }
 
-                ConfigSectionModel configSection = new ConfigSectionModel(appModel, IISManager.APPSETTINGS);
+                ConfigSectionModel model = new ConfigSectionModel(appModel, APPSETTINGS);
+
+                // lood all values
                 foreach (ConfigurationElement item in section.GetCollection())
                 {
-                    ConfigElementModel element = LoadConfigElement(configSection, item);
-                    configSection.AddElement(element);
+                    ConfigElementModel value = this.LoadConfigElement(model, item);
+                    model.AddElement(value);
                 }
-                return configSection;
+                return model;
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogException(e, false);
+                // A configuration that cannot be read is only reported to the listener, so one
+                // broken application does not stop the whole load.
+                this.LogException(ex, false);
+
                 return null;
             }
         }
@@ -953,22 +893,23 @@ namespace WebServerManager
                 return null;
             }
 
-            ConfigElementModel element = new ConfigElementModel(section);
+            ConfigElementModel model = new ConfigElementModel(section);
             foreach (ConfigurationAttribute attribute in item.Attributes)
             {
-                // Every attribute is copied by name, not only key and value.
-                element.AddAttribute(attribute.Name, attribute.Value);
+                model.AddAttribute(attribute.Name, attribute.Value);
             }
-            return element;
+
+            return model;
         }
+
         #endregion
 
-        #region Explored methods
+        #region Private Methods
+
         /// <summary>
-        /// Keeps the pending list consistent. An element already tracked is dropped once its Change
-        /// returns to None. An untracked element is added only when it carries a real change. A
-        /// null element is ignored. Tracking relies on Contains, so it uses the element's Equals.
+        /// Register changes
         /// </summary>
+        /// <param name="element"></param>
         internal void RegisterChange(IChange element)
         {
             if (element == null)
@@ -976,20 +917,21 @@ namespace WebServerManager
                 return;
             }
 
-            // Update case
-            if (changes.Contains(element))
+            // Check if the element is already registered
+            if (this.changes.Contains(element))
             {
+                // Remove if change if seted back to none
                 if (element.Change == ChangeType.None)
                 {
-                    changes.Remove(element);
+                    this.changes.Remove(element);
                 }
                 return;
             }
 
-            // Add / Delete case
             if (element.Change != ChangeType.None)
             {
-                changes.Add(element);
+                // Add for new changes
+                this.changes.Add(element);
             }
         }
 
@@ -997,16 +939,23 @@ namespace WebServerManager
         {
             try
             {
-                ClearData();
-                LoadSites(appFilters);
-                // Lowercased because EnumerateAppPools compares against lowercased pool names.
+                // Reload all models
+                this.Clear();
+
+                // All sites have 1 or more applications
+                this.LoadSites(appFilters);
+
+                // Filters are the lower-cased pool names of the applications that passed the
+                // filter, so only pools in use by those applications are loaded.
                 List<string> appPools = this.GetApplications().ConvertAll(p => p.ApplicationPool.ToLower());
-                LoadApplicationPools(appPools);
-                LoadWorkerProcesses();
+                this.LoadApplicationPools(appPools);
+
+                // Worker processes
+                this.LoadWorkerProcesses();
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogException(e);
+                LogException(ex);
             }
         }
 
@@ -1014,14 +963,20 @@ namespace WebServerManager
         {
             try
             {
-                // Sites and pools are read through one connection. Worker processes are read
-                // through a separate one after it is disposed.
-                hostName = String.IsNullOrEmpty(hostName) ? LOCALHOST : hostName;
-                using (ServerManager manager = ServerManager.OpenRemote(hostName))
+                // The constructor already does this; it is repeated so a null or empty host name
+                // never reaches OpenRemote.
+                this.hostName = string.IsNullOrEmpty(this.hostName) ? LOCALHOST : this.hostName;
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName))
                 {
+                    // Web sites/Applications
                     this.LoadSites(manager);
+
+                    // Application pools
                     this.LoadApplicationPools(manager);
                 }
+
+                // Worker processes are read through a new connection, opened after the one above
+                // is disposed.
                 this.LoadW3WPModels();
             }
             catch (Exception)
@@ -1029,30 +984,22 @@ namespace WebServerManager
                 throw;
             }
         }
-        #endregion
-
-        #region What needs to first work
 
         private void LoadIIS6()
         {
         }
 
-        /// <summary>
-        /// Retrieve the information about the sites
-        /// </summary>
-        /// <param name="manager"></param>
         private void LoadSites(ServerManager manager)
         {
             try
             {
-                // The lock is shared with Save, so a save never sees a half-filled list.
                 lock (this.sites)
                 {
-                    sites.Clear();
-                    foreach (Site site in manager.Sites)
+                    this.sites.Clear();
+                    foreach (Site item in manager.Sites)
                     {
-                        SiteModel siteModel = GetSite(site);
-                        sites.Add(siteModel);
+                        SiteModel site = this.GetSite(item);
+                        this.sites.Add(site);
                     }
                 }
             }
@@ -1062,117 +1009,78 @@ namespace WebServerManager
             }
         }
 
-        /// <summary>
-        /// Retrieve the information about the sites based on ONLY the application path in appFilter
-        /// </summary>
-        /// <param name="site"></param>
-        /// <param name="appFilter"></param>
         private SiteModel GetSite(Site site, IList<string> appFilter = null)
         {
-            SiteModel siteModel = null;
+            SiteModel model = null;
             if (site != null)
             {
-                siteModel = GetSiteModel(site);
+                model = this.GetSiteModel(site);
 
-                foreach (Microsoft.Web.Administration.Application app in site.Applications)
+                // Load its applications
+                foreach (Application app in site.Applications)
                 {
-                    // Entries are compared, ignoring case, against the site name joined to the
-                    // app path. Site "Default Web Site" with app path "/api" needs the entry
-                    // "default web site/api", and the root app needs "default web site/", in
-                    // any case.
+                    // Filters are compared, ignoring case, with the site name joined to the
+                    // application path, for example "default web site/app"; the root application
+                    // has path "/", so it becomes "default web site/".
                     if (appFilter == null || new List<string>(appFilter).Exists(f => f.ToLower() == (site.Name + app.Path).ToLower()))
                     {
-                        ApplicationModel appConfig = LoadApplication(siteModel, app);
-                        siteModel.AddApplication(appConfig);
+                        ApplicationModel app31 = this.LoadApplication(model, app);
+                        model.AddApplication(app31);
                     }
                 }
             }
-            return siteModel;
+            return model;
         }
 
-        /// <summary>
-        /// Prepares a site model from an IIS Site 
-        /// </summary>
-        /// <param name="site"></param>
-        /// <returns></returns>
         private SiteModel GetSiteModel(Site site)
         {
-            SiteModel siteModel = null;
+            SiteModel model = null;
             if (site != null)
             {
-                siteModel = new SiteModel(this, site.Name, site.Id);
+                model = new SiteModel(this, site.Name, site.Id);
 
-                // Binding details are read only when the stored bindings.enabled value parses as
-                // true. When the key is missing, the indexer returns 0, "0" fails bool.TryParse,
-                // and bindings stay off.
-                object bindingValue = this[ConfigurationConstants.BINDINGS_INFO];
-                bool bAddBindingInfo = false;
-
-                if (bindingValue == null)
+                foreach (Binding item in site.Bindings)
                 {
-                    bindingValue = "";
-                }
-                bool.TryParse(bindingValue.ToString(), out bAddBindingInfo);
-
-                if (bAddBindingInfo)
-                {
-                    int limit;
-                    // A missing or unparsable bindings.limit yields 0. Zero means no cap and is
-                    // replaced by the site's binding count.
-                    int.TryParse((this[ConfigurationConstants.BINDINGS_LIMIT] ?? 0).ToString(), out limit);
-                    if (limit == 0)
+                    if (item != null)
                     {
-                        limit = site.Bindings.Count;
-                    }
+                        BindingModel binding = new BindingModel(
+                            item.Protocol, item.Host,
+                            item.EndPoint != null && item.IsIPPortHostBinding
+                                ? item.EndPoint.Port
+                                : 0,
+                            item.EndPoint != null && item.IsIPPortHostBinding
+                                ? item.EndPoint.Address.ToString()
+                                : string.Empty,
+                            item.BindingInformation);
 
-                    // Every binding, including those skipped by the check below, uses up one unit
-                    // of limit, and the loop stops only once limit drops below zero. So with limit
-                    // 2 the bindings at positions 0, 1 and 2 are visited, and with a negative
-                    // limit only the first is.
-                    foreach (Binding binding in site.Bindings)
-                    {
-                        if (binding != null && binding.EndPoint != null && binding.IsIPPortHostBinding)
-                        {
-                            BindingModel bindingModel = new BindingModel(
-                                binding.Protocol, binding.Host, binding.EndPoint.Port,
-                                binding.EndPoint.Address.ToString(), binding.BindingInformation);
-                            siteModel.AddBinding(bindingModel);
-                        }
-                        limit--;
-                        if (0 > limit)
-                        {
-                            break;
-                        }
+                        model.AddBinding(binding);
                     }
                 }
-
-                // Set the default value as unknown
-                siteModel.State = Enumerations.ObjectState.Unknown;
+                // Unknown is set first so the model keeps a valid state if reading site.State
+                // throws below.
+                model.State = (int)ObjectState.Unknown;
                 try
                 {
-                    // The cast is by numeric value into the library's own enumeration. If reading
-                    // the state throws, Unknown is kept.
-                    siteModel.State = (Enumerations.ObjectState)site.State;
+                    //work around. At times site.State doesn't return appropriate value. It causes invalid cast exception
+                    //it should be object state, not a string
+                    model.State = (int)site.State;
                 }
-                catch (Exception)
+                catch(Exception e)
                 {
-                    // Exception ignored 
+
                 }
 
-                // Failed-request tracing fields are set only when the site has that configuration.
-                siteModel.HasFailedRequestTracing = site.TraceFailedRequestsLogging != null;
-                if (siteModel.HasFailedRequestTracing)
+                // Failed request tracing
+                model.HasFailedRequestTracing = site.TraceFailedRequestsLogging != null;
+                if (model.HasFailedRequestTracing)
                 {
-                    siteModel.IsFailedRequestTracingEnabled =
-                        site.TraceFailedRequestsLogging.Enabled;
+                    model.IsFailedRequestTracingEnabled = site.TraceFailedRequestsLogging.Enabled;
                 }
             }
-            return siteModel;
+
+            return model;
         }
-        /// <summary>
-        /// Retrieve the application pool information
-        /// </summary>
-        /// <param name="manager"></param>
+
         private void LoadApplicationPools(ServerManager manager)
         {
             if (manager == null)
@@ -1182,13 +1090,11 @@ namespace WebServerManager
 
             try
             {
-                // The pools are cleared before refilling, so a failure mid-way leaves a partial
-                // list.
-                applicationPools.Clear();
-                foreach (ApplicationPool appPool in manager.ApplicationPools)
+                this.applicationPools.Clear();
+                foreach (ApplicationPool item in manager.ApplicationPools)
                 {
-                    IApplicationPool appPoolModel = GetAppPool(appPool);
-                    applicationPools.Add(appPoolModel);
+                    IApplicationPool appPool = this.GetAppPool(item);
+                    this.applicationPools.Add(appPool);
                 }
             }
             catch (Exception)
@@ -1197,56 +1103,52 @@ namespace WebServerManager
             }
         }
 
-        /// <summary>
-        /// Retreive an app pool model
-        /// </summary>
-        /// <param name="appPool"></param>
-        /// <returns></returns>
         private IApplicationPool GetAppPool(ApplicationPool appPool)
         {
-            IApplicationPool appPoolModel = null;
+            IApplicationPool result = null;
+            // Pools without a process model give null, which LoadApplicationPools adds to the list
+            // as it is.
             if (appPool != null && appPool.ProcessModel != null)
             {
-                Enumerations.ObjectState state = Enumerations.ObjectState.Unknown;
+                // Unknown stays the state if reading appPool.State throws.
+                int state = (int)ObjectState.Unknown;
                 try
                 {
-                    state = (Enumerations.ObjectState)appPool.State;
+                    //work around. At times appPool.State doesn't return appropriate value. It causes invalid cast exception
+                    //it should be object state, not a string
+                    state = (int)appPool.State;
                 }
-                catch (Exception)
+                catch(Exception e)
                 {
-                    // Exception ignored
+
                 }
-                // TimeSpan.Minutes is the minutes component only, in the range 0 to 59. An idle
-                // timeout of 1 hour 30 minutes passes 30.
-                appPoolModel = new ApplicationPoolModel(appPool.Name, appPool.AutoStart,
-                    appPool.Enable32BitAppOnWin64, appPool.ManagedRuntimeVersion,
-                    appPool.ProcessModel.IdleTimeout.Minutes,
-                    appPool.ProcessModel.LoadUserProfile,
-                    appPool.ProcessModel.MaxProcesses,
-                    appPool.ProcessModel.PingingEnabled, state);
+                result = new ApplicationPoolModel(appPool.Name, appPool.AutoStart,
+                                                  appPool.Enable32BitAppOnWin64,
+                                                  appPool.ManagedRuntimeVersion,
+                                                  appPool.ProcessModel.IdleTimeout.Minutes,
+                                                  appPool.ProcessModel.LoadUserProfile,
+                                                  appPool.ProcessModel.MaxProcesses,
+                                                  appPool.ProcessModel.PingingEnabled,
+                                                  state);
             }
-            return appPoolModel;
+
+            return result;
         }
 
-        /// <summary>
-        /// Enumerate the worker processes
-        /// </summary>
         private void LoadW3WPModels()
         {
             try
             {
-                // The server is queried before the lock is taken, so the lock is held only while
-                // the dictionary is swapped.
-                List<WorkerProcessModel> workerProcessList = this.EnumerateWorkerProcess();
+                List<WorkerProcessModel> models = this.EnumerateWorkerProcess();
                 lock (this.workerProcesses)
                 {
-                    workerProcesses.Clear();
-                    foreach (WorkerProcessModel process in workerProcessList)
+                    this.workerProcesses.Clear();
+                    // Entries are keyed by process id; a later entry with the same id replaces the
+                    // earlier one.
+                    foreach (WorkerProcessModel model in models)
                     {
-                        // Entries are keyed by process id, so a repeated id keeps the last process
-                        // seen.
-                        workerProcesses[process.ProcessId] = process;
-                    }
+                        this.workerProcesses[model.ProcessId] = model;
+                    } 
                 }
             }
             catch (Exception)
@@ -1255,11 +1157,6 @@ namespace WebServerManager
             }
         }
 
-        /// <summary>
-        /// Save the changes of the applications of a site
-        /// </summary>
-        /// <param name="site"></param>
-        /// <param name="siteChanges"></param>
         private void SaveApplicationChanges(Site site, List<IChange> siteChanges)
         {
             if (site == null || siteChanges == null || siteChanges.Count == 0)
@@ -1269,13 +1166,15 @@ namespace WebServerManager
 
             try
             {
-                foreach (Microsoft.Web.Administration.Application application in site.Applications)
+                // Perform save applications in the site
+                foreach (Application application in site.Applications)
                 {
-                    // Applications are matched by exact, case-sensitive path.
+                    // Application paths must match exactly, with case, for a change to be saved to
+                    // that application.
                     List<IChange> appChanges = siteChanges.FindAll(p => p != null && p.Path == application.Path);
                     for (int index = 0; index < appChanges.Count; index++)
                     {
-                        SaveSectionChanges(application, appChanges);
+                        SaveSectionChanges(application,appChanges);
                     }
                 }
             }
@@ -1285,27 +1184,29 @@ namespace WebServerManager
             }
         }
 
-        private void SaveSectionChanges(Microsoft.Web.Administration.Application application,
-            List<IChange> appChanges)
+        private void SaveSectionChanges(Application application, List<IChange> appChanges)
         {
             if (application == null || appChanges == null || appChanges.Count == 0)
             {
                 return;
             }
 
-            Microsoft.Web.Administration.Configuration configuration = application.GetWebConfiguration();
+            Configuration config = application.GetWebConfiguration();
             try
             {
-                // Only appSettings changes are written. Elements of other sections are left out.
-                ConfigurationSection section = configuration.GetSection(IISManager.APPSETTINGS);
-                List<IElement> sectionChanges = appChanges.FindAll(p => p is IElement).ConvertAll(
-                    Extensions.Extensions.Converter<IChange, IElement>);
-                // Changes that convert to null are dropped.
+                ConfigurationSection section = config.GetSection(APPSETTINGS);
+
+                // Retrieve the list of changes related to the section
+                List<IElement> sectionChanges = appChanges.FindAll(p => p is IElement).ConvertAll(Extensions.Extensions.Converter<IChange, IElement>);
                 sectionChanges.RemoveAll(p => p == null);
-                List<IElement> appSettingChanges = sectionChanges.FindAll(p => p.Section == IISManager.APPSETTINGS);
-                for (int index = 0; index < appSettingChanges.Count; index++)
+                // Only changes for the appSettings section are saved; changes for any other
+                // section name are ignored here and are still counted by Save.
+                List<IElement> changes = sectionChanges.FindAll(p => p.Section == APPSETTINGS);
+
+                // Perform save element changes
+                for (int index = 0; index < changes.Count; index++)
                 {
-                    SaveElementChanges(section, appSettingChanges);
+                    SaveElementChanges(section, changes);
                 }
             }
             catch (Exception)
@@ -1314,7 +1215,7 @@ namespace WebServerManager
             }
         }
 
-        private void SaveElementChanges(ConfigurationSection section, List<IElement> sectionChanges)
+        private void SaveElementChanges(ConfigurationSection section, List<WebServerManager.Interface.IElement> sectionChanges)
         {
             if (section == null || sectionChanges == null || sectionChanges.Count == 0)
             {
@@ -1323,45 +1224,46 @@ namespace WebServerManager
 
             try
             {
-                ConfigurationElementCollection collection = section.GetCollection();
-                // Changes with no key, or marked None, are left out and never written.
-                List<IElement> elementChanges = sectionChanges.FindAll(p => p != null &&
-                    !string.IsNullOrEmpty(p.Key) && p.Change != ChangeType.None);
-
-                for (int index = 0; index < elementChanges.Count; index++)
+                // Iterate through the change lists
+                var collection = section.GetCollection();
+                List<IElement> changes = sectionChanges.FindAll(p => p != null && !string.IsNullOrEmpty(p.Key) && p.Change != ChangeType.None);
+                for (int index = 0; index < changes.Count; index++)
                 {
-                    Microsoft.Web.Administration.ConfigurationElement element = null;
-                    ConfigurationAttributeCollection attrCollection = null;
-                    for (int innerIndex = 0; innerIndex < collection.Count; innerIndex++)
+                    ConfigurationElement element = null;
+                    ConfigurationAttributeCollection elementAttributes = null;
+                    for (int subIndex = 0; subIndex < collection.Count; subIndex++)
                     {
-                        attrCollection = collection[innerIndex].Attributes;
-                        // An existing entry is found by exact object equality on its "key"
-                        // attribute, which makes the match case-sensitive. Only the first matching
-                        // entry is touched.
-                        if (attrCollection["key"] != null &&
-                            object.Equals(attrCollection["key"].Value, elementChanges[index].Key))
+                        // Locate the appropriate variable (key)
+                        elementAttributes = collection[subIndex].Attributes;
+                        // Keys are compared with object.Equals, so the match is exact and
+                        // case-sensitive; an element with no key attribute is skipped.
+                        if (elementAttributes["key"] !=null &&  object.Equals(elementAttributes["key"].Value, changes[index].Key))
                         {
-                            element = collection[innerIndex];
-                            // The value is written as soon as the key matches, whatever the change
-                            // type. A Delete therefore writes the value and then removes the
-                            // entry.
-                            attrCollection["value"].Value = elementChanges[index].Value;
+                            element = collection[subIndex];
+                            // The value is written as soon as the key is found, before the change
+                            // type is checked; for a delete the element is removed right after, so
+                            // the write has no lasting effect.
+                            elementAttributes["value"].Value = changes[index].Value;
                             break;
                         }
                     }
 
-                    if (element != null && elementChanges[index].Change == ChangeType.Delete)
+                    // Perform changes
+                    if (element != null && changes[index].Change == ChangeType.Delete)
                     {
+                        // Delete the key
                         collection.Remove(element);
                     }
                     else if (element == null)
                     {
-                        if (elementChanges[index].Change == ChangeType.Add ||
-                            elementChanges[index].Change == ChangeType.Update)
+                        // Create the key if necessary
+                        if (changes[index].Change == ChangeType.Add ||
+                            changes[index].Change == ChangeType.Update)
                         {
+                            // add the item
                             element = collection.CreateElement();
-                            element.SetAttributeValue("key", elementChanges[index].Key);
-                            element.SetAttributeValue("value", elementChanges[index].Value);
+                            element.SetAttributeValue("key", changes[index].Key);
+                            element.SetAttributeValue("value", changes[index].Value);
                             collection.Add(element);
                         }
                     }
@@ -1373,10 +1275,16 @@ namespace WebServerManager
             }
         }
 
+        /// <summary>
+        /// Retrieve a value from the configuration file
+        /// </summary>
+        /// <param name="key">the app config key</param>
+        /// <param name="configSection">the Configuration Section name e.g. appSettings</param>
+        /// <param name="appPath">the FullPath of the web application</param>
+        /// <param name="siteName">the IIS SiteName ot the web application</param>
+        /// <returns></returns>
         private ConfigElementModel QueryConfiguration(string key, string configSection, string appPath, string siteName)
         {
-            // Any empty argument returns null. Errors are raised through the event without
-            // rethrowing.
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(configSection) ||
                 string.IsNullOrEmpty(appPath) || string.IsNullOrEmpty(siteName))
             {
@@ -1385,11 +1293,13 @@ namespace WebServerManager
 
             try
             {
-                ConfigSectionModel section = QueryConfigSection(configSection, appPath, siteName);
+                // Get the app config section model
+                ConfigSectionModel section = this.QueryConfigSection(configSection, appPath, siteName);
                 if (section == null)
                 {
                     return null;
                 }
+
                 return section.GetElement(key);
             }
             catch (Exception ex)
@@ -1400,6 +1310,29 @@ namespace WebServerManager
             return null;
         }
 
+        /// <summary>
+        /// Get an app config section model from its application model
+        /// </summary>
+        /// <param name="configSection"></param>
+        /// <param name="app"></param>
+        /// <returns></returns>
+        private ConfigSectionModel QueryConfigSection(string configSection, ApplicationModel app)
+        {
+            if (app == null || string.IsNullOrEmpty(configSection))
+            {
+                return null;
+            }
+
+            return app.GetSection(configSection);
+        }
+
+        /// <summary>
+        /// Get an app config section model from its name
+        /// </summary>
+        /// <param name="configSection"></param>
+        /// <param name="appPath"></param>
+        /// <param name="siteName"></param>
+        /// <returns></returns>
         private ConfigSectionModel QueryConfigSection(string configSection, string appPath, string siteName)
         {
             if (this.sites == null)
@@ -1407,13 +1340,11 @@ namespace WebServerManager
                 return null;
             }
 
-            if (string.IsNullOrEmpty(configSection) || string.IsNullOrEmpty(appPath) ||
-                string.IsNullOrEmpty(siteName))
+            if (string.IsNullOrEmpty(configSection) || string.IsNullOrEmpty(appPath) || string.IsNullOrEmpty(siteName))
             {
                 return null;
             }
 
-            // Site names are matched exactly, with case.
             SiteModel site = this.sites.Find(p => p.Name == siteName);
             if (site == null)
             {
@@ -1421,265 +1352,190 @@ namespace WebServerManager
             }
 
             ApplicationModel app = site.GetApplicationByPath(appPath);
-            return QueryConfigSection(configSection, app);
+            return this.QueryConfigSection(configSection, app);
         }
 
-        private ConfigSectionModel QueryConfigSection(string configSection, ApplicationModel app)
+        private void LogException(System.Exception e, bool bThrowExceptions = true)
         {
-            if (app == null || string.IsNullOrEmpty(configSection))
-            {
-                return null;
-            }
-            return app.GetSection(configSection);
-        }
-
-        /// <summary>
-        /// Log the exception
-        /// </summary>
-        /// <param name="e"></param>
-        private void LogException(Exception e, bool bThrowExceptions = true)
-        {
-            // A null exception is ignored. The event is raised before the optional rethrow, so
-            // handlers run even when the caller then catches.
             if (e == null)
             {
                 return;
             }
-            if (ExceptionEvent != null)
+
+            // marshal to the listener
+            if (this.ExceptionEvent != null)
             {
-                ExceptionEvent(this, (ExceptionEventArgs)e);
+                // The cast relies on a conversion defined on ExceptionEventArgs; subscribers are
+                // told of the exception before it is rethrown, so a listener sees it even when the
+                // caller catches it.
+                this.ExceptionEvent(this, (ExceptionEventArgs)e);
             }
+
             if (bThrowExceptions)
             {
+                // Rethrowing with "throw e" resets the stack trace to this method; callers that
+                // pass false (config loading and querying) only notify the listener and carry on.
                 throw e;
             }
         }
 
-        /// <summary>
-        /// Filter the applications of a site based on app pools names 
-        /// specified in the activeAppPools parameter
-        /// </summary>
-        /// <param name="activeApppools"></param>
-        /// <returns></returns>
         private List<SiteModel> FilterAppsByAppPools(List<string> activeApppools)
         {
-            List<SiteModel> siteModels = new List<SiteModel>();
+            List<SiteModel> filteredResult = new List<SiteModel>();
             try
             {
-                using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName ?? LOCALHOST))
                 {
-                    foreach (Site site in manager.Sites)
+                    foreach (Site siteitem in manager.Sites)
                     {
-                        SiteModel siteModel = GetSiteModel(site);
-
-                        foreach (Microsoft.Web.Administration.Application app in
-                            site.Applications)
+                        SiteModel site = this.GetSiteModel(siteitem);
+                        // Load its applications
+                        foreach (Application app in siteitem.Applications)
                         {
-                            // Entries in activeApppools must be lowercase to match.
                             if (activeApppools.Contains(app.ApplicationPoolName.ToLower()))
                             {
-                                ApplicationModel appModel = LoadApplication(siteModel, app);
-                                siteModel.AddApplication(appModel);
+                                ApplicationModel app31 = this.LoadApplication(site, app);
+                                site.AddApplication(app31);
                             }
                         }
-                        // Each site is added even when none of its apps matched.
-                        siteModels.Add(siteModel);
+                        filteredResult.Add(site);
                     }
                 }
             }
             catch (Exception ex)
             {
                 LogException(ex);
-                siteModels = null;
+                filteredResult = null;
             }
-            return siteModels;
+            return filteredResult;
         }
-
-        /// <summary>
-        /// Retreive and load only the sites (with the application paths) based on the site names and app paths given 
-        /// as filter
-        /// </summary>
-        /// <param name="appFilters"></param>
         private List<SiteModel> EnumerateSites(List<string> appFilters)
-        {
-            List<SiteModel> sitesList = new List<SiteModel>();
+        {            
+            List<SiteModel> filters = new List<SiteModel>();
             try
             {
-                using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName ?? LOCALHOST))
                 {
-                    foreach (Site site in manager.Sites)
+                    foreach (Site siteitem in manager.Sites)
                     {
-                        string sitePath = (site.Name + "/").ToLower();
-                        // Sites are picked by a lowercased substring test, so a filter "shop web/"
-                        // also selects a site named "web". Apps are then filtered in GetSite, also
-                        // ignoring case.
+                        // A site is kept when any filter contains "name/", for example "default
+                        // web site/" in "default web site/app"; a site whose name ends another
+                        // site's name can also match.
+                        string sitePath = (siteitem.Name + "/").ToLower();
                         if (appFilters.Exists(p => p.ToLower().Contains(sitePath)))
                         {
-                            SiteModel siteModel = GetSite(site, appFilters);
-                            if (sites != null) // only if the sites are loaded
+                            SiteModel site = this.GetSite(siteitem, appFilters);
+                            if (this.sites != null)
                             {
-                                sitesList.Add(siteModel);
+                                filters.Add(site);
                             }
                         }
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogException(e);
+                this.LogException(ex);
             }
-            return sitesList;
+            return filters;
+        }
+
+        private List<IApplicationPool> EnumerateAppPools(IList<string> appPoolFilters)
+        {
+            List<IApplicationPool> appPools = new List<IApplicationPool>();
+
+            try
+            {
+                // Open a new manager
+                using (ServerManager manager = ServerManager.OpenRemote(this.hostName ?? LOCALHOST))
+                {
+                    // enumerate registered application pools
+                    foreach (ApplicationPool item in manager.ApplicationPools)
+                    {
+                        // Filter names must be lower case; pools that give a null model are
+                        // skipped here, unlike in LoadApplicationPools.
+                        if (appPoolFilters.Contains(item.Name.ToLower()))
+                        {
+                            IApplicationPool appPool = GetAppPool(item);
+                            if (appPool != null)
+                            {
+                                appPools.Add(appPool);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.LogException(ex);
+            }
+            return appPools;
+        }
+        private List<WorkerProcessModel> EnumerateWorkerProcess()
+        {
+            List<WorkerProcessModel> processModels = new List<WorkerProcessModel>();
+
+            // Exceptions from opening the manager are not caught here, so the caller handles them.
+            using (ServerManager manager = ServerManager.OpenRemote(this.hostName ?? LOCALHOST))
+            {
+                if (this.CanLoadW3WPModels(manager))
+                {
+                    // enumerate remote WorkerProceses registered
+                    foreach (WorkerProcess item in manager.WorkerProcesses)
+                    {
+                        if (item != null)
+                        {
+                            WorkerProcessModel model =
+                                new WorkerProcessModel(item.ProcessId, item.AppPoolName);
+                            if (item.ApplicationDomains != null)
+                            {
+                                for (int index = 0; index < item.ApplicationDomains.Count; index++)
+                                {
+                                    model.AddAppDomain(item.ApplicationDomains[index].Id);
+                                }
+                            }
+
+                            processModels.Add(model);
+                        }
+                    }
+                }
+            }
+            return processModels;
         }
 
         /// <summary>
-        /// Retreive and load only the site information
-        /// based on the app pool names given as filter
+        /// Check if any worker processes are running
         /// </summary>
-        /// <param name="appPoolFilters"></param>
-        private List<IApplicationPool> EnumerateAppPools(IList<string> appPoolFilters)
-        {
-            List<IApplicationPool> appPoolList = new List<IApplicationPool>();
-            try
-            {
-                using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
-                {
-                    foreach (ApplicationPool appPool in manager.ApplicationPools)
-                    {
-                        // Entries in appPoolFilters must be lowercase to match. A null filter list
-                        // throws here. Pools without a model are skipped.
-                        if (appPoolFilters.Contains(appPool.Name.ToLower()))
-                        {
-                            IApplicationPool appPoolModel = GetAppPool(appPool);
-                            if (appPoolModel != null)
-                            {
-                                appPoolList.Add(appPoolModel);
-                            }
-                        }
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                LogException(e);
-            }
-            return appPoolList;
-        }
-
-        private List<WorkerProcessModel> EnumerateWorkerProcess()
-        {
-            List<WorkerProcessModel> workerProcessList = new List<WorkerProcessModel>();
-            using (ServerManager manager = ServerManager.OpenRemote(hostName ?? LOCALHOST))
-            {
-                // Yields an empty list when no worker process is running or they cannot be read.
-                // Other errors are not caught here.
-                if (CanLoadW3WPModels(manager))
-                {
-                    foreach (WorkerProcess wp in manager.WorkerProcesses)
-                    {
-                        if (wp != null)
-                        {
-                            WorkerProcessModel wpModel = new WorkerProcessModel(
-                                wp.ProcessId, wp.AppPoolName);
-                            if (wp.ApplicationDomains != null)
-                            {
-                                foreach (ApplicationDomain appDomain in wp.ApplicationDomains)
-                                {
-                                    wpModel.AddAppDomain(appDomain.Id);
-                                }
-                            }
-                            workerProcessList.Add(wpModel);
-                        }
-                    }
-                }
-            }
-            return workerProcessList;
-        }
-
+        /// <returns></returns>
         private bool CanLoadW3WPModels(ServerManager manager)
         {
-            bool canLoad = false;
+            bool result = false;
+
             if (manager == null)
             {
-                return canLoad;
+                return result;
             }
 
             try
             {
-                // Errors while reading the processes count as nothing to load, not as a failure.
-                canLoad = manager.WorkerProcesses.Count > 0;
+                // Reading the worker process list can throw, for example without enough rights;
+                // this is treated as no processes.
+                result = manager.WorkerProcesses.Count > 0;
             }
             catch (Exception)
             {
-                canLoad = false;
+                result = false;
             }
-            return canLoad;
+            return result;
         }
 
-        /// <summary>
-        /// Clears the data 
-        /// </summary>
-        private void ClearData()
-        {
-            if (sites != null)
-            {
-                try
-                {
-                    // Each site and worker process is cleared through its own Clear before the
-                    // lists are emptied. Errors are raised and rethrown.
-                    sites.ForEach(p => p.Clear());
-                    sites.Clear();
-                }
-                catch (Exception ex)
-                {
-                    LogException(ex, true);
-                }
-            }
-            if (workerProcesses != null)
-            {
-                try
-                {
-                    foreach (KeyValuePair<int, IWorkerProcess> wp in workerProcesses)
-                    {
-                        wp.Value.Clear();
-                    }
-                    workerProcesses.Clear();
-                }
-                catch (Exception ex)
-                {
-                    LogException(ex, true);
-                }
-            }
-            if (applicationPools != null)
-            {
-                applicationPools.Clear();
-            }
-        }
-        #endregion
-
-        #region Private Members
-        private List<SiteModel> sites;
-
-        private Dictionary<int, IWorkerProcess> workerProcesses;
-
-        private List<IApplicationPool> applicationPools;
-
-        private string hostName;
-
-        /// <summary>
-        /// Pending edits wait here until Save commits them or discards them on failure.
-        /// </summary>
-        private List<IChange> changes = new List<IChange>();
-
-        private Dictionary<string, object> configSettings = new Dictionary<string, object>();
         #endregion
 
         #region IDisposable Members
 
         public void Dispose()
         {
-            // Only clears the in-memory data and options. No server connection is held between
-            // calls.
-            Clear();
+            this.Clear();
         }
 
         #endregion
