@@ -1,68 +1,44 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Xml;
-using PerfMonitor;
-using PerfMonitor.Services.IIS;
+using System;
+using PerfMonitor.Model;
 
 namespace PerfMonitor.Services
 {
     /// <summary>
-    /// Performance Monitor Service
+    /// Common lifecycle for a monitor service: start, record, reset, export and query.
     /// </summary>
     public interface IPerformanceMonitorService
     {
         /// <summary>
-        /// Sets one configuration value by key.
+        /// Start Performance monitoring with configuration file.
         /// </summary>
-        void AlviRelConfig(string key, object value);
+        /// <param name="configFile">perfconfig file to load to initailize PerfomanceMonitorService</param>
+        /// <returns>if its success, return true, otherwise false.</returns>
+        bool Start(string configFile = "MetricsConfig.xml");
 
         /// <summary>
-        /// Loads configuration from a file path; refreshDictionary asks for the cached data to be
-        /// rebuilt.
+        /// Starts from a config object instead of a file name.
         /// </summary>
-        void Initialize(string configFile = null, bool refreshDictionary = false);
+        bool Start(PerfMonServiceConfig config);
 
-        void Initialize(XmlNode configuration, bool refreshDictionary = false);
+        bool Stop();
 
-        List<KeyValuePair<string, string>> BuildTierApplicationIdMappings();
+        bool RecordData();
 
-        Dictionary<string, List<string>> GetApplicationComponentNodeMapping();
-        
-        void Terminate();
+        void ResetData();
 
-        void RefreshData();
+        string Export();
 
-        bool IsMetricSelected(string name, out string logicalName, out int collectionId, out string category);
+        // Get notified when event collect data.
+        event EventHandler<PerfMonitor.Model.DataCollectionEventArgs> OnDataCollected;
 
         /// <summary>
-        /// Limits monitoring to the given applications; smart filtering also adds the ones active
-        /// on the server.
+        /// Query performance data
         /// </summary>
-        void FilterApplications(Dictionary<string, string> appNamesDictionary, bool bApplySmartFilter = false);
-
-        Dictionary<string, string> GetFilteredApplications();
-
-        string Version();
-
-        ServiceState State { get; }
-
-        SubJobList GetData(StringReader requestContent);
-
-        List<string> GetAllApplications();
-
-        Dictionary<string, int> GetMetricCollectionInterval();
-
-        string GetMaskedApplicationName(string instanceName);
-
-        string GetMaskedInstanceName(string instanceName, string category, bool isDirect);
-
-        Dictionary<string, string> GetMonitorConfiguration();
-
-        /// <summary>
-        /// Get current rule configurations 
-        /// </summary>
-        Dictionary<string, object> GetConfiguration(string appName);
-
-        XmlNode GetConfigurationXMLNode();
+        /// <param name="instanceName">instance name for data</param>
+        /// <param name="groupName">grouping name</param>
+        /// <param name="categoryName">category name for data</param>
+        /// <param name="counterName">counter name for data</param>
+        /// <returns></returns>
+        double QueryData(string instanceName, string groupName, string categoryName, string counterName);
     }
 }
