@@ -72,5 +72,19 @@ namespace Agent.Tests
             Assert.False(protocol.AgentInstanceInfo.IsInstanceManaged);
             Assert.Contains("monitor.status=910", File.ReadAllText(protocol.InfoFile));
         }
+
+        /// <summary>The agent service's answer over the pipe, as InterProcessCommunicationProtocol reads it.</summary>
+        [Fact]
+        public void PipeAnswerWithAFalseResultLeavesTheSharedCodeSuccessful()
+        {
+            var ipc = new InterProcessCommunicationProtocol(new ConfigurationManager(dir));
+            ipc.Initialize("test");
+
+            IResponseCode failed = ipc.ResponseManager.SendResponse("{\"result\":false,\"response-code\":1}");
+
+            Assert.Equal(ResponseCodeType.Normal, failed.CodeType);
+            Assert.False(failed.Result);
+            Assert.True(ipc.ResponseManager.GetResponseCode(ResponseCodeType.Normal).Result);
+        }
     }
 }

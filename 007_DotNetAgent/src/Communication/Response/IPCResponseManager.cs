@@ -110,7 +110,7 @@ namespace DotNetAgent.Communication.Response
                 resCode = GetResponseCode(Convert.ToInt32(respTable["response-code"]));
                 if (resCode != null)
                 {
-                    resCode.Result = result;
+                    resCode = new ResponseCode(resCode.Code, resCode.Message, resCode.CodeType, result);
                     if (AgentLogger.Instance.Log.IsDebugEnabled)
                         AgentLogger.Instance.Log.DebugFormat("resCode: {0}, {1}", resCode.Result.ToString(), resCode.CodeType.ToString());
                 }
