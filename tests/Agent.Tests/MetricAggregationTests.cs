@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using DotNetAgent.BasicTypes.Config;
@@ -58,6 +60,15 @@ namespace Agent.Tests
             // An empty interval merged in keeps the minimum rather than bringing its zero.
             first.UpdateMetricData(new ApdexMetricData(100));
             Assert.Equal(20, first.MinResponseTime);
+
+            // A transaction's component calls, merged into the interval: three calls and one failure on one host.
+            ComponentStore transaction = new ComponentStore();
+            transaction.UpdateComponents(new ArrayList { new Hashtable { { "name", "MSSQL" }, { "rt", 30 }, { "ct", 3 }, { "isExt", true }, { "host", "localhost" }, { "error", 1 } } });
+            ConcurrentDictionary<string, IComponentMetricData> interval = new ConcurrentDictionary<string, IComponentMetricData>();
+            transaction.CopyToMetricData(interval);
+            IExternalCompMetaData host = interval["MSSQL"].ExternalServerDataMap["localhost"];
+            Assert.Equal(new[] { 3L, 30L, 1L }, new[] { interval["MSSQL"].ComponentCount, interval["MSSQL"].ResponseTime, interval["MSSQL"].ErrCount });
+            Assert.Equal(new[] { 4L, 30L, 1L }, new[] { host.Count, host.ResponseTime, host.ErrCount });
         }
 
         [Fact]

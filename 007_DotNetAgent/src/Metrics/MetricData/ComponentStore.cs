@@ -130,15 +130,14 @@ namespace DotNetAgent.Metrics.MetricData
                                 GeneralStore.GetOrAddHost(metaData.Host, out ip, out host);
                                 port = metaData.Port;
 
-                                // Each host is recorded as one call carrying the whole component
-                                // response time, so a component with two hosts adds its time twice
-                                // and its count grows by one per host, not by its own count.
-                                compMetric.RecordResponseTime(componentMetricData.Value.ResponseTime, host, ip, port,metaData.ErrCount);
+                                // Each host merges its own totals; its Count also holds its failed
+                                // calls, which UpdateComponentData adds back with the errors.
+                                compMetric.UpdateComponentData(metaData.ResponseTime, metaData.Count - metaData.ErrCount, host, ip, port, metaData.ErrCount);
                             }
                         }
                         else
                         {
-                            compMetric.RecordResponseTime(componentMetricData.Value.ResponseTime, host, ip, port,componentMetricData.Value.ErrCount);
+                            compMetric.UpdateComponentData(componentMetricData.Value.ResponseTime, componentMetricData.Value.ComponentCount, host, ip, port,componentMetricData.Value.ErrCount);
                         }
 
                     }

@@ -52,13 +52,13 @@ namespace DotNetAgent.Metrics.MetricData.External
         }
 
         /// <summary>
-        /// RecordData adds one more to Count, so UpdateData(100, 3) raises Count by 4 and
-        /// ResponseTime by 100.
+        /// Merges pre-aggregated totals: UpdateData(100, 3) raises Count by 3 and ResponseTime by
+        /// 100.
         /// </summary>
         public void UpdateData(long responseTime, long count)
         {
             Count += count;
-            RecordData(responseTime);
+            ResponseTime += responseTime;
         }
 
         public long ErrCount
