@@ -644,14 +644,14 @@ namespace WebServerManager
         /// <returns></returns>
         public List<ApplicationModel> GetApplications(bool x86)
         {
-            List<ApplicationModel> appModelList = GetApplications();
+            List<ApplicationModel> appModelList = GetApplications() ?? new List<ApplicationModel>();
             if (!x86)
             {
-                // Every application's pool must be in the loaded pool list, because GetAppPool
-                // returns null for a pool that is not.
-                return appModelList.FindAll(p => !GetAppPool(p.ApplicationPool).Is32Bit);
+                // An application whose pool is not in the loaded pool list counts as 64-bit, the
+                // pool default.
+                return appModelList.FindAll(p => GetAppPool(p.ApplicationPool)?.Is32Bit != true);
             }
-            return appModelList.FindAll(p => GetAppPool(p.ApplicationPool).Is32Bit);
+            return appModelList.FindAll(p => GetAppPool(p.ApplicationPool)?.Is32Bit == true);
         }
 
         /// <summary>

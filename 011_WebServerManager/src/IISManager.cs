@@ -359,8 +359,7 @@ namespace WebServerManager
         /// <returns></returns>
         public List<ApplicationModel> GetApplications()
         {
-            // Returns null, not an empty list, when no sites are loaded; callers such as
-            // GetApplications(bool) and GetWorkerProcess then throw.
+            // Returns null, not an empty list, when no sites are loaded; callers check for it.
             if (this.sites == null || this.sites.Count == 0)
             {
                 return null;
@@ -607,10 +606,12 @@ namespace WebServerManager
         /// <returns></returns>
         public List<ApplicationModel> GetApplications(bool x86)
         {
-            List<ApplicationModel> apps = GetApplications();
+            // No loaded sites give no applications; an application whose pool is not loaded
+            // counts as 64-bit, the pool default.
+            List<ApplicationModel> apps = GetApplications() ?? new List<ApplicationModel>();
             return x86
-                       ? apps.FindAll(p => GetAppPool(p.ApplicationPool).Is32Bit)
-                       : apps.FindAll(p => !GetAppPool(p.ApplicationPool).Is32Bit);
+                       ? apps.FindAll(p => GetAppPool(p.ApplicationPool)?.Is32Bit == true)
+                       : apps.FindAll(p => GetAppPool(p.ApplicationPool)?.Is32Bit != true);
         }
 
         public SiteModel GetSite(string siteName)

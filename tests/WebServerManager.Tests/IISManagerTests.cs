@@ -61,6 +61,7 @@ namespace WebServerManager.Tests
         {
             using (var manager = new IISManager())
             {
+                Assert.Empty(manager.GetApplications(true));
                 manager.LoadIIS();
                 var shop = manager.GetApplication("default web site/shop");
                 Assert.Equal("Default Web Site/Shop", shop.FullPath);
@@ -74,6 +75,7 @@ namespace WebServerManager.Tests
                 Assert.Equal(3, manager.GetSite("intranet").State);
                 Assert.Equal(200, manager.GetWorkerProcess("Default Web Site/Shop").ProcessId);
                 Assert.Equal(new[] { "/Shop" }, manager.GetApplications(200).ConvertAll(a => a.Path));
+                Assert.Equal(new[] { "/Shop" }, manager.GetApplications(true).ConvertAll(a => a.Path));
             }
         }
 
