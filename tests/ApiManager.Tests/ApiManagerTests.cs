@@ -162,6 +162,12 @@ namespace ApiManager.Tests
 
             // Select, then Instrument: saved, then Weaver.exe weaves the saved XML.
             ApiController.Instance.PublishAPIAdded(selected);
+            // A save while the assembly is missing writes nothing and leaves the change to save later.
+            File.Move(sample, sample + ".away");
+            new ProcessCommand().Execute("Save");
+            File.Move(sample + ".away", sample);
+            Assert.Equal("Assembly [ Sample ] not exists.", notifications.Last().Message);
+            Assert.False(File.Exists(GeneralUtility.GetCustomDataFilePath("Sample", ".xml")));
             new ProcessCommand().Execute("Instrument");
             XElement saved = XElement.Load(GeneralUtility.GetCustomDataFilePath("Sample", ".xml"));
             Assert.Equal(new[] { "Add", "Run" }, saved.Descendants("Method").Select(m => m.Attribute("Name").Value));

@@ -98,11 +98,10 @@ namespace DotNetAgent.Api.Manager.Presenters
                         {
                             saveCommand.IsInstrument = e.IsInstrument;
                             saveCommand.Execute( outputModel );
+                            // Cleared only once written, so a save that validation blocked can be
+                            // repeated.
+                            packageViewModel.IsModified = false;
                         }
-                        // The modified flag is cleared even when validation fails and nothing is
-                        // written, so a repeated save reports no changes until something is edited
-                        // again.
-                        packageViewModel.IsModified = false;
                         // The recycle reminder is shown whenever a modified package is processed,
                         // including when validation blocked the save.
                         ShowRecycleAppPoolNote();
