@@ -39,7 +39,8 @@ namespace Agent.Tests
                 "WELREREL_COMMUNICATION_MODE=Direct",
             });
 
-            IAgentConfig config = new ConfigurationManager(dir).GetCurrentConfig<IAgentConfig>();
+            ConfigurationManager manager = new ConfigurationManager(dir);
+            IAgentConfig config = manager.GetCurrentConfig<IAgentConfig>();
             IAgentConfig defaults = new ConfigurationManager(Path.Combine(dir, "empty")).GetCurrentConfig<IAgentConfig>();
 
             Assert.True(config.IsProtocolAvailable);
@@ -50,6 +51,9 @@ namespace Agent.Tests
             Assert.False(config.CanCaptureSql);
             Assert.Equal(2000f, config.SqlTraceT);
             Assert.Equal(CommunicationMode.Direct, config.AgentCommunicationMode);
+            // The copy kept for comparing with the next reload holds the same values.
+            Assert.True(config.EnableTraceDropping);
+            Assert.True(manager.GetPrevConfig<IAgentConfig>().EnableTraceDropping);
 
             Assert.Equal(500f, defaults.ApdexT);
             Assert.Equal(2000f, defaults.STT);

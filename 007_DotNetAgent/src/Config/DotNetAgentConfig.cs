@@ -792,6 +792,8 @@ using WelreRel.DotNetAgent.BasicTypes.Logging;
         HelperServiceLogLevel = effectiveConfig.HelperServiceLogLevel;
         LogCleanUpRetentionInDays = effectiveConfig.LogCleanUpRetentionInDays;
         IncludeNetCoreExtensions = effectiveConfig.IncludeNetCoreExtensions;
+        EnableTraceDropping = effectiveConfig.EnableTraceDropping;
+        ProtectedDebugMode = effectiveConfig.ProtectedDebugMode;
         // agentConfigProp is null on a config built only by copying, so this returns at once there
         // and the copied values stand.
         SetDebugModeConfig();
