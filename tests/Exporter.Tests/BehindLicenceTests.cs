@@ -60,6 +60,22 @@ namespace Exporter.Tests
 
             object[] spans = Get<object[]>(fixture.WaitForData(before, "Shop.Items.Load"), "apm", "method_info", "span_info");
             Assert.Equal("db1", Get<string>(spans[1], "hn"));
+
+            // Outside any transaction, with background SQL tracking on: the new transaction is announced before its tracker runs.
+            IAgentConfig config = agent.ConfigManager.GetCurrentConfig<IAgentConfig>();
+            PropertyInfo trackBackground = config.GetType().GetProperty("TrackBackgroundSqlCalls");
+            int announced = Received(fixture.Exporter.StatusLines).Length;
+            trackBackground.SetValue(config, true);
+            try
+            {
+                object tracker = DbCommandFactory.InvokeTracker(command, "ExecuteScalar", "SQL");
+                Assert.Contains(Received(fixture.Exporter.StatusLines).Skip(announced), l => l.Contains("\"txn.name\":\"executescalar\""));
+                DbCommandFactory.FinishTracker(tracker, "ExecuteScalar");
+            }
+            finally
+            {
+                trackBackground.SetValue(config, false);
+            }
         }
 
         /// <summary>One polling interval's metric send, as AgentService.PrepareAndSend makes it after its wait.</summary>

@@ -97,6 +97,12 @@ namespace DotNetAgent.Instrumenter.Factories.Db
                 sequence.TransactionMetaData.SetRequestBeginTime(DateTime.UtcNow);
                 sequence.SetTransactionName(jointPointSignature.MethodName, TransactionType.BackGround, TransactionNamePriority.CustomTransactionName);
                 trasName = sequence.TransactionMetaData.TransactionName.RawTransactionName;
+                // In exporter mode, a newly named transaction announces itself to the exporter
+                // before the tracker is attached.
+                if (Agent.Instance.ConfigManager.GetCurrentConfig<IAgentConfig>().AgentCommunicationMode == CommunicationMode.ExporterService && !sequence.IsConnectedToExporter)
+                {
+                    DotNetAgent.Util.ExporterUtility.SendConnectInfoToExporter(Agent.Instance, sequence);
+                }
             }
 
             // Checked again because the new or renamed transaction may now be marked dropped. Web
