@@ -73,8 +73,8 @@ namespace DotNetAgent.BasicTypes
             return sb.ToString();
         }
         /// <summary>
-        /// Every field except IsAPMEnabled is copied, so a clone always has it false. The strings
-        /// are shared references, which is harmless because strings are immutable.
+        /// Every field is copied. The strings are shared references, which is harmless because
+        /// strings are immutable.
         /// </summary>
         public object Clone()
         {
@@ -89,6 +89,7 @@ namespace DotNetAgent.BasicTypes
             clone.ApplicationPath = this.ApplicationPath;
             clone.ApplicationType = this.ApplicationType;
             clone.DotNetVersion = this.DotNetVersion;
+            clone.IsAPMEnabled = this.IsAPMEnabled;
             return clone;
         }
         #endregion
