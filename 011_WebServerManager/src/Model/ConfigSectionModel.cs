@@ -49,9 +49,8 @@ namespace WebServerManager.Model
 
         internal ConfigElementModel GetElement(string keyValue)
         {
-            // Returns the first element with any attribute whose value equals keyValue, in
-            // insertion order.
-            return this.elements.Find(delegate(ConfigElementModel p) { return p.FindAttributeValue(keyValue) != null; });
+            // Returns the first element whose key attribute equals keyValue, in insertion order.
+            return this.elements.Find(delegate(ConfigElementModel p) { return p.KeyAttribute != null && object.Equals(p.KeyAttribute.Value, keyValue); });
         }
 
         /// <summary>
