@@ -33,8 +33,8 @@ namespace DotNetAgent.HealthMonitor.Converters
 			catch (Exception)
 			{
 			}
-			// Non-Visibility values are returned unchanged.
-			return value;
+			// A boolean is negated back, as Convert negates it; other values are returned unchanged.
+			return value is bool ? (object)!(bool)value : value;
 		}
 	}
 }
