@@ -50,7 +50,7 @@ namespace WebServerManager.Model
         internal ConfigElementModel GetElement(string keyValue)
         {
             // Returns the first element whose key attribute equals keyValue, in insertion order.
-            return this.elements.Find(delegate(ConfigElementModel p) { return p.KeyAttribute != null && object.Equals(p.KeyAttribute.Value, keyValue); });
+            return this.elements.Find(delegate(ConfigElementModel p) { return p.Key == keyValue; });
         }
 
         /// <summary>
